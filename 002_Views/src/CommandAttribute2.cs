@@ -1,0 +1,6 @@
+using System;
+
+[AttributeUsage(AttributeTargets.Method)]
+public sealed class CommandAttribute2 : Attribute
+{
+}

@@ -1,0 +1,8 @@
+/// <summary>
+/// Accumulate gathers values; Reset returns to the starting state.
+/// </summary>
+public interface IAccumulator
+{
+    void Accumulate();
+    void Reset();
+}

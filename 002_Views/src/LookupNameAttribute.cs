@@ -1,0 +1,17 @@
+using System;
+
+/// <summary>
+/// AllowMultiple lets one member carry several names.
+/// </summary>
+[AttributeUsage(AttributeTargets.Property | AttributeTargets.Field | AttributeTargets.Parameter, AllowMultiple = true)]
+public sealed class LookupNameAttribute : Attribute
+{
+    private readonly string _val;
+    public LookupNameAttribute([GeneralFlag] string name)
+    {
+        _val = name;
+    }
+
+    [GeneralFlag]
+    public string Name => _val;
+}

@@ -1,0 +1,9 @@
+using System;
+
+/// <summary>
+/// Marker attribute with no state; it can only be placed on methods.
+/// </summary>
+[AttributeUsage(AttributeTargets.Method)]
+public sealed class MethodFlagAttribute : Attribute {
+    public MethodFlagAttribute() {}
+}

@@ -1,0 +1,19 @@
+using System;
+
+[AttributeUsage(AttributeTargets.Method)]
+public sealed class MethodKeyAttribute : Attribute
+{
+    /// <summary>
+    /// Null when the parameterless constructor is used.
+    /// </summary>
+    private readonly string? _val;
+    public MethodKeyAttribute() { }
+
+    public MethodKeyAttribute([GeneralFlag] string name)
+    {
+        _val = name;
+    }
+
+    [MarkerAttribute2]
+    public string? Key => _val;
+}

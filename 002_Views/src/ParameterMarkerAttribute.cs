@@ -1,0 +1,7 @@
+/// <summary>
+/// Marks a method parameter.
+/// </summary>
+[AttributeUsage(AttributeTargets.Parameter)]
+public sealed class ParameterMarkerAttribute : Attribute
+{
+}

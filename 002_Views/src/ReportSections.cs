@@ -1,0 +1,121 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+
+public static class ReportSections
+{
+    /// <summary>
+    /// Instantiates every matching section type in this assembly via its parameterless constructor;
+    /// types whose construction throws are silently skipped. Results are sorted by ExportPriority.
+    /// </summary>
+    private static List<ReportSection> CreateSections()
+    {
+        List<ReportSection> sections = new List<ReportSection>();
+
+        foreach (Type sectionType in Assembly.GetExecutingAssembly().GetTypes().Where(IsSectionType))
+        {
+            try
+            {
+                if (Activator.CreateInstance(sectionType) is ReportSection section)
+                {
+                    sections.Add(section);
+                }
+            }
+            catch
+            {
+            }
+        }
+
+        return sections.OrderBy(section => section.ExportPriority).ToList();
+    }
+
+    /// <summary>
+    /// Only concrete classes in one resource-named namespace that implement ReportSection qualify.
+    /// </summary>
+    private static bool IsSectionType(Type type)
+    {
+        return type.Namespace == ResourceStringLoader.GetString(401137559) &&
+            type.GetInterfaces().Contains(typeof(ReportSection)) &&
+            !type.IsInterface &&
+            !type.IsAbstract;
+    }
+
+    private static void Accumulate(ReportSection section)
+    {
+        if (section is IAccumulator accumulator)
+        {
+            accumulator.Accumulate();
+        }
+    }
+
+    /// <summary>
+    /// The first result is cached on the options object, so later calls return the same list and
+    /// sections are accumulated only once per options instance.
+    /// </summary>
+    public static List<ReportSection> GetSections(PermissionsReportOptions options)
+    {
+        if (options.NestedMemberColumns != null)
+        {
+            return options.NestedMemberColumns;
+        }
+
+        List<ReportSection> sections = CreateSections().Where(section => IsIncluded(section, options)).ToList();
+
+        foreach (ReportSection section in sections)
+        {
+            Accumulate(section);
+        }
+
+        options.NestedMemberColumns = sections;
+        return sections;
+    }
+
+    /// <summary>
+    /// Four sections need both their statistics flag and the matching data flag; all others fall
+    /// back to their own default.
+    /// </summary>
+    private static bool IsIncluded(ReportSection section, PermissionsReportOptions options)
+    {
+        string sectionId = section.SectionId;
+
+        if (sectionId == ResourceStringLoader.GetString(401137277))
+        {
+            return options.IncludeFolderStatsData && options.IncludeFolderData;
+        }
+
+        if (sectionId == ResourceStringLoader.GetString(401137263))
+        {
+            return options.IncludeFileStatsData && options.IncludeFilePermissionsData;
+        }
+
+        if (sectionId == ResourceStringLoader.GetString(401137247))
+        {
+            return options.IncludePrincipalStatistics && options.IncludePrincipalsReport;
+        }
+
+        if (sectionId == ResourceStringLoader.GetString(401137226))
+        {
+            return options.IncludeShareStatsData && options.IncludeSharePermissionsData;
+        }
+
+        return section.IncludeByDefault;
+    }
+
+    /// <summary>
+    /// Builds fresh instances on each call and matches the id ignoring case; returns null when no
+    /// section has that id.
+    /// </summary>
+    public static ReportSection? FindSection(string sectionId)
+    {
+        ReportSection? section = CreateSections()
+            .FirstOrDefault(current => current.SectionId.Equals(sectionId, StringComparison.OrdinalIgnoreCase));
+
+        if (section != null)
+        {
+            Accumulate(section);
+        }
+
+        return section;
+    }
+}

@@ -1,0 +1,6 @@
+using System;
+
+[AttributeUsage(AttributeTargets.Class)]
+public sealed class ScreenAttribute : Attribute
+{
+}

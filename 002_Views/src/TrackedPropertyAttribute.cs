@@ -1,0 +1,6 @@
+using System;
+
+[AttributeUsage(AttributeTargets.Property)]
+public sealed class TrackedPropertyAttribute : Attribute
+{
+}

@@ -1,0 +1,15 @@
+using System.Windows.Controls;
+
+namespace Views;
+
+public sealed partial class InfoPanelView : UserControl
+{
+
+    /// <summary>
+    /// Holds no logic of its own; the XAML declares no content, so the view renders empty.
+    /// </summary>
+    public InfoPanelView()
+    {
+        InitializeComponent();
+    }
+}
