@@ -3,7 +3,7 @@ using PermissionsReporter.Model;
 
 namespace Views
 {
-    public sealed class AccountTypeFilter(FilterRule filter) : FilterRuleViewModelBase(filter)
+    public sealed class AccountTypeFilter(FilterRule filter) : FilterRuleViewModel2(filter)
     {
         public PermissionsReporter.Core.Model.SecurityPrincipalDetails.PrincipalType AccountType
         {

@@ -1,5 +1,5 @@
 namespace Views {
-    public sealed class ApplyScopeRuleViewModel : FilterRuleViewModelBase {
+    public sealed class ApplyScopeRuleViewModel : FilterRuleViewModel2 {
         public ApplyScopeRuleViewModel (PermissionsReporter.Model.FilterRule rule) : base (rule) {
         }
         

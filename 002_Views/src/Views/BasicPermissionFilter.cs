@@ -2,7 +2,7 @@ using PermissionsReporter.Model;
 
 namespace Views
 {
-    public sealed class BasicPermissionFilter(FilterRule filter) : FilterRuleViewModelBase(filter)
+    public sealed class BasicPermissionFilter(FilterRule filter) : FilterRuleViewModel2(filter)
     {
         public BasicPermissionType BasicPermissions
         {

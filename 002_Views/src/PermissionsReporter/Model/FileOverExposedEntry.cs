@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Security.AccessControl;
 using System.Windows.Media;
-using PermissionsReporter.Core.Utility.Palette;
 using PermissionsReporter.Strings;
 
 namespace PermissionsReporter.Model;

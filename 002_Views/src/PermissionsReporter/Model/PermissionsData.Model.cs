@@ -15,7 +15,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using LinkDotNet.StringBuilder;
 using PermissionsReporter.Core.ActiveDirectory;
 using PermissionsReporter.Core.Model;
-using PermissionsReporter.Core.Persistence;
 using PermissionsReporter.Core.Utility;
 using PermissionsReporter.Strings;
 
@@ -138,7 +137,7 @@ namespace PermissionsReporter.Model
             {
                 // Names go through the shared string cache, so many owners with the same name
                 // point to one string instance.
-                _name = StringCache.GetInstance().Intern(value);
+                _name = StringCache.GetInstance(StringCacheCategory.AccountName).Intern(value);
             }
         }
 
@@ -243,7 +242,7 @@ namespace PermissionsReporter.Model
             // "PDF" share one entry, while the shown Ext is upper-cased. GetOrAdd builds a new
             // FileTypeData on every call, even when the key already exists; only the first one
             // stored is kept.
-            var fetchFileType = this.FileTypeList.GetOrAdd(key: ext, addValue: new FileTypeData() { Ext = ext.ToUpper(), Parent = this});
+            var fetchFileType = this.FileTypeList.GetOrAdd(key: ext, value: new FileTypeData() { Ext = ext.ToUpper(), Parent = this});
 
             // Count and Size are updated without a lock on the entry, so the concurrent dictionary
             // only guards the lookup, not these increments.
@@ -750,10 +749,10 @@ namespace PermissionsReporter.Model
         {
             switch(scope)
             {
-                case ApplyScope.SubTreeOnly:
-                case ApplyScope.ChildrenOnly:
-                case ApplyScope.DescendantFilesOnly:
-                case ApplyScope.DescendantSubtreesOnly:
+                case ApplyScope.ThisFolderSubFoldersAndFiles:
+                case ApplyScope.ThisFolderAndFiles:
+                case ApplyScope.FilesOnly:
+                case ApplyScope.SubFoldersAndFilesOnly:
                     return true;
 
                 default:

@@ -720,7 +720,7 @@ namespace PermissionsReporter.Model
 
             IsDirty = false;
             Instance.ProjectPath = path;
-            SingletonValue.GetInstance().UpdateSavedMru(path);
+            SingletonValue.GetInstance().Add(path);
         }
 
         /// <summary>
@@ -739,7 +739,7 @@ namespace PermissionsReporter.Model
                     if (loaded != null) {
                         Instance = loaded;
                         Instance.ProjectPath = path;
-                        SingletonValue.GetInstance().UpdateSavedMru(path);
+                        SingletonValue.GetInstance().Add(path);
                     }
                 }
 

@@ -24,7 +24,7 @@ public static class DomainTranslator
 			return cached;
 		try
 		{
-			SecurityPrincipalInfo info = WindowsSecurity.GetPrincipalInfoFromSid(domainSid);
+			SecurityPrincipalInfo info = WindowsSecurity.GetPrincipalInfoFromSid(domainSid, null);
 			// Only SIDs resolving to a real domain are mapped; the local machine account database
 			// also reports a domain name, which is excluded here.
 			if (info.Type == SecurityPrincipalInfo.SidType.Domain && !string.IsNullOrEmpty(info.Domain) && !info.Domain.Equals(Environment.MachineName, StringComparison.OrdinalIgnoreCase))

@@ -264,7 +264,7 @@ public class IdentityResolutionService : IDisposable
         try
         {
             using DirectoryEntry gcEntry = DomainEntryFactory.CreateGlobalCatalogEntry(forestName);
-            using DirectorySearcher searcher = DomainEntryFactory.CreateSearcher(gcEntry, sizeLimit: 1, configureGlobalCatalog: true);
+            using DirectorySearcher searcher = DomainEntryFactory.CreateSearcher(gcEntry, 1, true);
 
             searcher.Filter = "(objectSid=" + AdHelper.ConvertSidToLdapQuery(sid) + ")";
             searcher.PropertiesToLoad.AddRange(commonProperties);
@@ -389,7 +389,7 @@ public class IdentityResolutionService : IDisposable
         {
             // Bind to the domain
             using DirectoryEntry knownDomainEntry = DomainEntryFactory.CreateDomainEntry(preferredDomainName);
-            using DirectorySearcher searcher = DomainEntryFactory.CreateSearcher(knownDomainEntry, sizeLimit: 1, configureGlobalCatalog: false);
+            using DirectorySearcher searcher = DomainEntryFactory.CreateSearcher(knownDomainEntry, 1, false);
             searcher.PropertiesToLoad.AddRange(commonProperties);
             searcher.Filter = "(objectSid=" + AdHelper.ConvertSidToLdapQuery(e.Sid) + ")";
 
@@ -474,7 +474,7 @@ public class IdentityResolutionService : IDisposable
         try
         {
             using DirectoryEntry gcEntry = DomainEntryFactory.CreateGlobalCatalogEntry(forestName);
-            using DirectorySearcher searcher = DomainEntryFactory.CreateSearcher(gcEntry, sizeLimit: 10, configureGlobalCatalog: true);
+            using DirectorySearcher searcher = DomainEntryFactory.CreateSearcher(gcEntry, 10, true);
 
             searcher.Filter = "(sidHistory=" + AdHelper.ConvertSidToLdapQuery(sid) + ")";
 
@@ -894,7 +894,7 @@ public class IdentityResolutionService : IDisposable
 
             _ct.ThrowIfCancellationRequested();
             // All group SIDs are loaded in one batch instead of one search per group.
-            List<PrincipalData> groupsResults = LdapBatchHelper.BatchLoadGroupsFromSids(groupSidEntriesInDomain, domainName, parentGroupDepth: 0);
+            List<PrincipalData> groupsResults = LdapBatchHelper.BatchLoadGroupsFromSids(groupSidEntriesInDomain, domainName, 0);
             members.AddRange(groupsResults);
         }
         catch (OperationCanceledException)

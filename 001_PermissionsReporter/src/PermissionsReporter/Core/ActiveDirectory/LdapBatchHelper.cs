@@ -2,7 +2,6 @@ using System.Collections.Concurrent;
 using System.DirectoryServices;
 using System.DirectoryServices.ActiveDirectory;
 using System.Security.Principal;
-using PermissionsReporter.Core.CrossPlatform;
 using PermissionsReporter.Core.Diagnostics;
 using PermissionsReporter.Core.Extensions;
 using PermissionsReporter.Core.Logging;
@@ -469,7 +468,7 @@ public static class LdapBatchHelper
 		try
 		{
 			using var globalCatalogEntry = DomainEntryFactory.CreateGlobalCatalogEntry(forestName);
-			using var searcher = DomainEntryFactory.CreateSearcher(globalCatalogEntry, 1000, useGlobalCatalog: true);
+			using var searcher = DomainEntryFactory.CreateSearcher(globalCatalogEntry, 1000, true);
 
 			searcher.Filter = BuildSidOrHistoryFilter(sids);
 			searcher.PropertiesToLoad.AddRange(SidPropertiesToLoad);
@@ -529,7 +528,7 @@ public static class LdapBatchHelper
 		try
 		{
 			using var globalCatalogEntry = DomainEntryFactory.CreateGlobalCatalogEntry(forestName);
-			using var searcher = DomainEntryFactory.CreateSearcher(globalCatalogEntry, 1000, useGlobalCatalog: true);
+			using var searcher = DomainEntryFactory.CreateSearcher(globalCatalogEntry, 1000, true);
 
 			searcher.Filter = BuildDnOrFilter(dns);
 			searcher.PropertiesToLoad.AddRange(PrincipalPropertiesToLoad);
@@ -643,7 +642,7 @@ public static class LdapBatchHelper
 		try
 		{
 			using var entry = DomainEntryFactory.CreateDomainEntry(domainName);
-			using var searcher = DomainEntryFactory.CreateSearcher(entry, 1000, useGlobalCatalog: false);
+			using var searcher = DomainEntryFactory.CreateSearcher(entry, 1000, false);
 
 			// Build OR filter: |(member=dn1)(member=dn2)(member=dn3)...
 			searcher.Filter = BuildDnOrFilter(dns);
@@ -809,7 +808,7 @@ public static class LdapBatchHelper
 		try
 		{
 			using var entry = DomainEntryFactory.CreateDomainEntry(domainName);
-			using var searcher = DomainEntryFactory.CreateSearcher(entry, 1000, useGlobalCatalog: false);
+			using var searcher = DomainEntryFactory.CreateSearcher(entry, 1000, false);
 
 			// Build OR filter: |(objectSid=sid1)(objectSid=sid2)(objectSid=sid3)...
 			searcher.Filter = BuildSidOrFilter(sids);

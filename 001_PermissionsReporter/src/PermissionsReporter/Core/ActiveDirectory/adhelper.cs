@@ -20,6 +20,8 @@ namespace PermissionsReporter.Core.ActiveDirectory;
 /// </summary>
 public static class AdHelper
 {
+    public const string AdObjectClass = "objectClass";
+
     /// <summary>
     /// User account control flags.
     /// </summary>
@@ -854,7 +856,7 @@ public static class AdHelper
         }
 
         using DirectoryEntry domainEntry = DomainEntryFactory.CreateDomainEntry(domain);
-        using DirectorySearcher searcher = DomainEntryFactory.CreateSearcher(domainEntry, 1000, includeDeleted: false);
+        using DirectorySearcher searcher = DomainEntryFactory.CreateSearcher(domainEntry, 1000, false);
         searcher.PropertiesToLoad.AddRange(_historicalSidPropertiesToLoad);
 
         // Search for objects that have this SID in their sIDHistory attribute

@@ -1,4 +1,5 @@
 using System.Runtime.Serialization;
+using System.IO;
 using System.Xml;
 using PermissionsReporter.Core.FileSystem;
 using System.Security.Cryptography;

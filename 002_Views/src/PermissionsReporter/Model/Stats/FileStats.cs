@@ -229,7 +229,7 @@ namespace PermissionsReporter.Model.Stats
         /// Gets simple key-value metrics summarizing the overall scan statistics.
         /// </summary>
         /// <returns>An enumerable collection of label-value pairs.</returns>
-        public IEnumerable<(string Label, string Value)> GetSimpleMetrics()
+        public IEnumerable<(string, string)> GetSimpleMetrics()
         {
             // The order of these pairs sets the order of the summary lines.
             yield return (StatsStrings.TotalFilesScanned, $"{FileCount:N0}");

@@ -75,7 +75,7 @@ public class FolderStats : IAccumulator, ReportSection
         MaxPermissionsFolderPath = maxPermsFolder;
 
         // Analyze Filter Stats
-        foreach (var stat in PermissionsStore.GetInstance().FilterStats.GetEntries().Where(e => AffectingRulePresets.Contains(e.GetPreset())))
+        foreach (var stat in PermissionsStore.GetInstance().FilterStats.GetGeneralEntries().Where(e => AffectingRulePresets.Contains(e.GetPreset())))
         {
             // The stored count overwrites the zero seeded by Reset instead of adding to it, so
             // each preset keeps the store's own total.
@@ -86,7 +86,7 @@ public class FolderStats : IAccumulator, ReportSection
         foreach (var entry in PermissionsStore.GetInstance().EnumerateEntries(false, true))
         {
             // Accumulate BasicPermissionTypeCounts
-            foreach (BasicPermissionType bpt in entry.GetBasicPermissionTypes())
+            foreach (BasicPermissionType bpt in entry.GetBasicPermissions())
             {
                 // A single entry can add to several permission types, so the type counts can sum
                 // to more than the number of entries.
@@ -172,7 +172,7 @@ public class FolderStats : IAccumulator, ReportSection
     /// </summary>
     public int ExportPriority => 100;
 
-    public IEnumerable<(string Label, string Value)> GetSimpleMetrics()
+    public IEnumerable<(string, string)> GetSimpleMetrics()
     {
         yield return (Strings.StatsStrings.TotalFolders, $"{FolderCount:N0}");
         yield return (Strings.StatsStrings.TotalPermissions, $"{PermissionCount:N0}");

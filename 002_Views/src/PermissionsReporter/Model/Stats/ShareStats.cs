@@ -215,7 +215,7 @@ public class ShareStats : IAccumulator, ReportSection
     public bool IncludeByDefault => true;
     public int ExportPriority => 400;
 
-    public IEnumerable<(string Label, string Value)> GetSimpleMetrics()
+    public IEnumerable<(string, string)> GetSimpleMetrics()
     {
         yield return (StatsStrings.TotalShares, $"{TotalShares:N0}");
         yield return (StatsStrings.UniqueServers, $"{UniqueServers:N0}");

@@ -248,7 +248,7 @@ public class PrincipalStats : IAccumulator, ReportSection
     /// </summary>
     public int ExportPriority => 300;
 
-    public IEnumerable<(string key, string value)> GetSimpleMetrics()
+    public IEnumerable<(string, string)> GetSimpleMetrics()
     {
         // The "N0" format groups thousands according to the current culture and shows no decimals,
         // so 12345 appears as "12,345" in English cultures.

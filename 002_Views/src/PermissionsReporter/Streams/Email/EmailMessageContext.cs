@@ -1,0 +1,10 @@
+namespace PermissionsReporter.Streams.Email;
+
+/// <summary>
+/// Identifiers of the parts an e-mailed report is grouped by; a report section names its part
+/// through <see cref="ReportSection.SectionId"/>.
+/// </summary>
+public static class EmailMessageContext
+{
+    public const string FileStatsPartId = "file_stats";
+}
