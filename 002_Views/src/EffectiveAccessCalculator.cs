@@ -333,32 +333,32 @@ static public class EffectiveAccessCalculator
         for (int i = 0; i < count; i++)
         {
             PermissionsNode acl = nodes[i];
-            ApplyScope? scope = PermissionScopeHelper.ResolveApplyScope(acl.fnk(), acl.fnr());
+            ApplyScope? scope = PermissionScopeHelper.ResolveApplyScope(acl.GetApplyScope(), acl.GetNoPropagateInherit());
             if (scope == null)
             {
                 continue;
             }
 
-            if (PermissionScopeHelper.IsCreatorSid(acl.fnt()) == false)
+            if (PermissionScopeHelper.IsCreatorSid(acl.GetSid()) == false)
             {
-                AddEntry(parentAcl, acl.fnt(), acl.Allow,
-                    acl.fnm(), scope.Value, settings);
+                AddEntry(parentAcl, acl.GetSid(), acl.Allow,
+                    acl.GetRights(), scope.Value, settings);
                 continue;
             }
 
             // This part is kept in zone as this-folder rights with no SID. AssignZoneEntry later
             // picks the SID it is credited to.
-            if (PermissionScopeHelper.HasSubFoldersOnly(acl.fnk()))
+            if (PermissionScopeHelper.HasSubFoldersOnly(acl.GetApplyScope()))
             {
-                AddEntry(zone, null, acl.Allow, acl.fnm(),
+                AddEntry(zone, null, acl.Allow, acl.GetRights(),
                     ApplyScope.ThisFolderOnly, settings);
             }
 
-            ApplyScope? inheritedScope = PermissionScopeHelper.ResolveInheritedScope(acl.fnk(), acl.fnr());
+            ApplyScope? inheritedScope = PermissionScopeHelper.ResolveInheritedScope(acl.GetApplyScope(), acl.GetNoPropagateInherit());
             if (inheritedScope != null)
             {
-                AddEntry(parentAcl, acl.fnt(), acl.Allow,
-                    acl.fnm(), inheritedScope.Value, settings);
+                AddEntry(parentAcl, acl.GetSid(), acl.Allow,
+                    acl.GetRights(), inheritedScope.Value, settings);
             }
         }
     }
@@ -382,8 +382,8 @@ static public class EffectiveAccessCalculator
             PermissionsNode acl = nodes[i];
             if (acl.IsInherited)
             {
-                AddEntry(ownerAcl, acl.fnt(), acl.Allow,
-                    acl.fnm(), acl.fnk(), settings);
+                AddEntry(ownerAcl, acl.GetSid(), acl.Allow,
+                    acl.GetRights(), acl.GetApplyScope(), settings);
             }
         }
     }

@@ -63,16 +63,16 @@ public static class FilterEvaluator2
                     return FilterEvaluator2.Compare(filterRule, node.SidString, changedFilterValue ?? (string)filterRule.FilterValue.Value);
 
                 case FilterCriteria.AccountType:
-                    return FilterEvaluator2.Compare(filterRule, node.fno().Type, (SecurityPrincipalDetails.PrincipalType)filterRule.FilterValue.Value);
+                    return FilterEvaluator2.Compare(filterRule, node.GetPrincipal().Type, (SecurityPrincipalDetails.PrincipalType)filterRule.FilterValue.Value);
 
                 case FilterCriteria.AccountEnabled:
-                    return FilterEvaluator2.Compare(filterRule, node.fnq(), (bool)filterRule.FilterValue.Value);
+                    return FilterEvaluator2.Compare(filterRule, node.IsPrincipalEnabled(), (bool)filterRule.FilterValue.Value);
 
                 case FilterCriteria.ApplyScope:
-                    return FilterEvaluator2.Compare(filterRule, node.fnk(), (ApplyScope)filterRule.FilterValue.Value);
+                    return FilterEvaluator2.Compare(filterRule, node.GetApplyScope(), (ApplyScope)filterRule.FilterValue.Value);
 
                 case FilterCriteria.PermissionBasic:
-                    return FilterEvaluator2.Compare(filterRule, PermissionMapper.ClassifyRights(node.fnm(), node.fnk()), (BasicPermissionType)filterRule.FilterValue.Value);
+                    return FilterEvaluator2.Compare(filterRule, PermissionMapper.ClassifyRights(node.GetRights(), node.GetApplyScope()), (BasicPermissionType)filterRule.FilterValue.Value);
 
                 case FilterCriteria.PermissionAdvanced:
                     return FilterEvaluator2.Compare(filterRule, FilterEvaluator2.GetAllowedEntries(node.AdvancedPermissionsList), (FileSystemRights)filterRule.FilterValue.Value);
@@ -80,10 +80,10 @@ public static class FilterEvaluator2
                 case FilterCriteria.PermissionsMatchParent:
                     // Passing true selects the exclusive parent comparison; the inclusive
                     // criterion below passes false, and both use the rule's chosen match fields.
-                    return FilterEvaluator2.Compare(filterRule, node.Parent.ewd(true, FilterEvaluator2.GetMatchFields(filterRule)), (bool)filterRule.FilterValue.Value);
+                    return FilterEvaluator2.Compare(filterRule, node.Parent.MatchesPermissionFilter(true, FilterEvaluator2.GetMatchFields(filterRule)), (bool)filterRule.FilterValue.Value);
 
                 case FilterCriteria.PermissionsMatchParentInclusive:
-                    return FilterEvaluator2.Compare(filterRule, node.Parent.ewd(false, FilterEvaluator2.GetMatchFields(filterRule)), (bool)filterRule.FilterValue.Value);
+                    return FilterEvaluator2.Compare(filterRule, node.Parent.MatchesPermissionFilter(false, FilterEvaluator2.GetMatchFields(filterRule)), (bool)filterRule.FilterValue.Value);
 
                 case FilterCriteria.PermissionsDenyAccess:
                     // When Allow is null, neither deny nor allow is treated as true, so an entry
@@ -127,15 +127,15 @@ public static class FilterEvaluator2
                 }
 
                 case FilterCriteria.DomainNameDns:
-                    return FilterEvaluator2.Compare(filterRule, node.fno().DnsDomainname, (string)filterRule.FilterValue.Value);
+                    return FilterEvaluator2.Compare(filterRule, node.GetPrincipal().DnsDomainname, (string)filterRule.FilterValue.Value);
 
                 case FilterCriteria.DomainNameNetbios:
-                    return FilterEvaluator2.Compare(filterRule, node.fno().NetBiosDomainName, (string)filterRule.FilterValue.Value);
+                    return FilterEvaluator2.Compare(filterRule, node.GetPrincipal().NetBiosDomainName, (string)filterRule.FilterValue.Value);
 
                 case FilterCriteria.DomainSid:
                     // A missing domain SID is compared as an empty string, and MatchesString makes
                     // an empty value match only the negated operators.
-                    return FilterEvaluator2.Compare(filterRule, node.fnt().AccountDomainSid?.ToString() ?? string.Empty, (string)filterRule.FilterValue.Value);
+                    return FilterEvaluator2.Compare(filterRule, node.GetSid().AccountDomainSid?.ToString() ?? string.Empty, (string)filterRule.FilterValue.Value);
 
                 case FilterCriteria.GroupEmpty:
                     return FilterEvaluator2.Compare(filterRule, node.IsGroup && !node.HasGroupMembers, (bool)filterRule.FilterValue.Value);
@@ -143,10 +143,10 @@ public static class FilterEvaluator2
                 case FilterCriteria.SidLookupFailed:
                     // A lookup is treated as failed when the resolved name is still the raw SID
                     // text, compared case-sensitively.
-                    return FilterEvaluator2.Compare(filterRule, string.Equals(node.fno().AccountName, node.fno().SidString, StringComparison.Ordinal), (bool)filterRule.FilterValue.Value);
+                    return FilterEvaluator2.Compare(filterRule, string.Equals(node.GetPrincipal().AccountName, node.GetPrincipal().SidString, StringComparison.Ordinal), (bool)filterRule.FilterValue.Value);
 
                 case FilterCriteria.SidWellKnown:
-                    return FilterEvaluator2.Compare(filterRule, node.fno().IsWellKnownSid, (bool)filterRule.FilterValue.Value);
+                    return FilterEvaluator2.Compare(filterRule, node.GetPrincipal().IsWellKnownSid, (bool)filterRule.FilterValue.Value);
 
                 default:
                     throw new InvalidEnumArgumentException();
@@ -256,7 +256,7 @@ public static class FilterEvaluator2
             return isNegating;
         }
 
-        ConcurrentBag<SecurityPrincipalDetails> groups = groupNode.fno().GroupMembers;
+        ConcurrentBag<SecurityPrincipalDetails> groups = groupNode.GetPrincipal().GroupMembers;
         FilterCriteria filterCriteria = filterRule.FilterCriteria;
 
         switch (filterCriteria)
@@ -385,7 +385,7 @@ public static class FilterEvaluator2
             // cached member.
             if (permsEntry.HasGroupMembers)
             {
-                foreach (SecurityPrincipalDetails member in permsEntry.fno().GroupMembers)
+                foreach (SecurityPrincipalDetails member in permsEntry.GetPrincipal().GroupMembers)
                 {
                     if (string.Equals(filterValue, member.AccountName, StringComparison.OrdinalIgnoreCase) ||
                         string.Equals(filterValue, member.DisplayName, StringComparison.OrdinalIgnoreCase) ||

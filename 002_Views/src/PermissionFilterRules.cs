@@ -10,7 +10,7 @@ using PermissionsReporter.Model;
 public static class PermissionFilterRules
 {
     public static void AddBooleanRule(FilterRuleGroup filterRuleGroup, FilterCriteria filterCriteria, bool value) {
-        filterRuleGroup.AddRule(new FilterRule(FilterDataType.Boolean, FilterOperator.Equal, new FilterValue(value), filterCriteria));
+        filterRuleGroup.AddRule(new FilterRule(FilterDataType.Boolean, FilterOperator.IsEqualTo, new FilterValue(value), filterCriteria));
     }
 
     /// <summary>
@@ -18,24 +18,24 @@ public static class PermissionFilterRules
     /// is complete by the time the group holds it.
     /// </summary>
     public static void AddBooleanRuleWithOptions(FilterRuleGroup filterRuleGroup, FilterCriteria filterCriteria, bool allow, FilterPermsMatchFields permsMatchFields) {
-        var filterRule = new FilterRule(FilterDataType.Boolean, FilterOperator.Equal, new FilterValue(allow), filterCriteria);
+        var filterRule = new FilterRule(FilterDataType.Boolean, FilterOperator.IsEqualTo, new FilterValue(allow), filterCriteria);
         filterRule.FilterOptions.Value = permsMatchFields;
         filterRuleGroup.AddRule(filterRule);
     }
 
     public static void AddPrincipalTypeRule(FilterRuleGroup filterRuleGroup, SecurityPrincipalDetails.PrincipalType principalType) {
-        filterRuleGroup.AddRule(new FilterRule(FilterDataType.IsPrincipalType, FilterOperator.Equal, new FilterValue(principalType), FilterCriteria.PrincipalType));
+        filterRuleGroup.AddRule(new FilterRule(FilterDataType.AccountType, FilterOperator.IsEqualTo, new FilterValue(principalType), FilterCriteria.AccountType));
     }
 
     /// <summary>
-    /// Adds an allow-access rule and a Permissions rule against FullControl to the caller's group,
+    /// Adds an allow-access rule and a basic-permission rule against FullControl to the caller's group,
     /// then one OR group holding the Everyone SID matches.
     /// </summary>
     public static void AddEveryoneSidRules(FilterRuleGroup filterRuleGroup) {
         AddBooleanRule(filterRuleGroup, FilterCriteria.PermissionsAllowAccess, true);
-        filterRuleGroup.AddRule(new FilterRule(FilterDataType.BasicPermissionType, FilterOperator.LessThan, new FilterValue(BasicPermissionType.FullControl), FilterCriteria.Permissions));
-        // The two child groups below are combined with OR, so a row matches if either FullName or
-        // SearchableName matches.
+        filterRuleGroup.AddRule(new FilterRule(FilterDataType.PermissionsBasic, FilterOperator.Contains, new FilterValue(BasicPermissionType.FullControl), FilterCriteria.PermissionBasic));
+        // The two child groups below are combined with OR, so a row matches if either the account
+        // SID or the SID of a group member matches.
         var privilegedGroup = new FilterRuleGroup(filterRuleGroup) { FilterLogicalOperator = FilterLogicalOperator.Or };
         // Exact SIDs and glob SIDs are each joined with '|' into one value, so each comparison is
         // a single rule rather than one rule per SID.
@@ -45,13 +45,13 @@ public static class PermissionFilterRules
         // field may satisfy either form.
         var planeGroup = new FilterRuleGroup(filterRuleGroup) { FilterLogicalOperator = FilterLogicalOperator.Or };
         privilegedGroup.AddChildGroup(planeGroup);
-        planeGroup.AddRule(new FilterRule(FilterDataType.Text, FilterOperator.Equal, new FilterValue(sidMatch), FilterCriteria.FullName));
-        planeGroup.AddRule(new FilterRule(FilterDataType.Text, FilterOperator.GlobLikeAny, new FilterValue(globSidMatch), FilterCriteria.FullName));
-        // Same pair of matches as above, applied to SearchableName instead of FullName.
+        planeGroup.AddRule(new FilterRule(FilterDataType.String, FilterOperator.IsEqualTo, new FilterValue(sidMatch), FilterCriteria.AccountSid));
+        planeGroup.AddRule(new FilterRule(FilterDataType.String, FilterOperator.MatchesWildcardPattern, new FilterValue(globSidMatch), FilterCriteria.AccountSid));
+        // Same pair of matches as above, applied to the group members' SIDs instead of the account SID.
         var patternGroup = new FilterRuleGroup(filterRuleGroup) { FilterLogicalOperator = FilterLogicalOperator.Or };
         privilegedGroup.AddChildGroup(patternGroup);
-        patternGroup.AddRule(new FilterRule(FilterDataType.Text, FilterOperator.Equal, new FilterValue(sidMatch), FilterCriteria.SearchableName));
-        patternGroup.AddRule(new FilterRule(FilterDataType.Text, FilterOperator.GlobLikeAny, new FilterValue(globSidMatch), FilterCriteria.SearchableName));
+        patternGroup.AddRule(new FilterRule(FilterDataType.String, FilterOperator.IsEqualTo, new FilterValue(sidMatch), FilterCriteria.AccountSidInGroup));
+        patternGroup.AddRule(new FilterRule(FilterDataType.String, FilterOperator.MatchesWildcardPattern, new FilterValue(globSidMatch), FilterCriteria.AccountSidInGroup));
         filterRuleGroup.AddChildGroup(privilegedGroup);
     }
 
@@ -61,45 +61,45 @@ public static class PermissionFilterRules
     /// </summary>
     public static void AddExtendedPrincipalTypes(FilterRuleGroup filterRuleGroup) {
         var orGroup = new FilterRuleGroup(filterRuleGroup) { FilterLogicalOperator = FilterLogicalOperator.Or };
-        AddPrincipalTypeRule(orGroup, SecurityPrincipalDetails.PrincipalType.ManagedServiceAccountGlobalManaged);
-        AddPrincipalTypeRule(orGroup, SecurityPrincipalDetails.PrincipalType.ManagedServiceAccountLocalManaged);
-        AddPrincipalTypeRule(orGroup, SecurityPrincipalDetails.PrincipalType.ManagedServiceAccountMicrosoftManaged);
-        AddPrincipalTypeRule(orGroup, SecurityPrincipalDetails.PrincipalType.ManagedServiceAccountStandalone);
+        AddPrincipalTypeRule(orGroup, SecurityPrincipalDetails.PrincipalType.ManagedServiceAccount);
+        AddPrincipalTypeRule(orGroup, SecurityPrincipalDetails.PrincipalType.ManagedServiceAccountDisabled);
+        AddPrincipalTypeRule(orGroup, SecurityPrincipalDetails.PrincipalType.GroupManagedServiceAccount);
+        AddPrincipalTypeRule(orGroup, SecurityPrincipalDetails.PrincipalType.GroupManagedServiceAccountDisabled);
         filterRuleGroup.AddChildGroup(orGroup);
     }
 
     /// <summary>
-    /// User accounts and foreign security principals are OR-ed in their own child group.
+    /// Enabled and disabled user accounts are OR-ed in their own child group.
     /// </summary>
     public static void AddCorePrincipalTypes(FilterRuleGroup filterRuleGroup) {
         var orGroup = new FilterRuleGroup(filterRuleGroup) { FilterLogicalOperator = FilterLogicalOperator.Or };
-        AddPrincipalTypeRule(orGroup, SecurityPrincipalDetails.PrincipalType.UserAccount);
-        AddPrincipalTypeRule(orGroup, SecurityPrincipalDetails.PrincipalType.ForeignSecurityPrincipal);
+        AddPrincipalTypeRule(orGroup, SecurityPrincipalDetails.PrincipalType.User);
+        AddPrincipalTypeRule(orGroup, SecurityPrincipalDetails.PrincipalType.UserDisabled);
         filterRuleGroup.AddChildGroup(orGroup);
     }
 
     /// <summary>
-    /// The Administrators group matches on either name field, either by its exact SID string or by
+    /// The Administrators group matches on either SID field, either by its exact SID string or by
     /// LocalAdminsGlobPattern, and only on entries that allow access.
     /// </summary>
     public static void AddLocalAdminsRules(FilterRuleGroup filterRuleGroup) {
         AddBooleanRule(filterRuleGroup, FilterCriteria.PermissionsAllowAccess, true);
         var builtinAdminGroup = new FilterRuleGroup(filterRuleGroup) { FilterLogicalOperator = FilterLogicalOperator.Or };
-        builtinAdminGroup.AddRule(new FilterRule(FilterDataType.Text, FilterOperator.Equal, new FilterValue(WellKnownSidHelper.AdministratorsGroupSidString), FilterCriteria.FullName));
-        builtinAdminGroup.AddRule(new FilterRule(FilterDataType.Text, FilterOperator.Equal, new FilterValue(WellKnownSidHelper.AdministratorsGroupSidString), FilterCriteria.SearchableName));
-        builtinAdminGroup.AddRule(new FilterRule(FilterDataType.Text, FilterOperator.GlobLikeAny, new FilterValue(WellKnownSidHelper.LocalAdminsGlobPattern), FilterCriteria.FullName));
-        builtinAdminGroup.AddRule(new FilterRule(FilterDataType.Text, FilterOperator.GlobLikeAny, new FilterValue(WellKnownSidHelper.LocalAdminsGlobPattern), FilterCriteria.SearchableName));
+        builtinAdminGroup.AddRule(new FilterRule(FilterDataType.String, FilterOperator.IsEqualTo, new FilterValue(WellKnownSidHelper.AdministratorsGroupSidString), FilterCriteria.AccountSid));
+        builtinAdminGroup.AddRule(new FilterRule(FilterDataType.String, FilterOperator.IsEqualTo, new FilterValue(WellKnownSidHelper.AdministratorsGroupSidString), FilterCriteria.AccountSidInGroup));
+        builtinAdminGroup.AddRule(new FilterRule(FilterDataType.String, FilterOperator.MatchesWildcardPattern, new FilterValue(WellKnownSidHelper.LocalAdminsGlobPattern), FilterCriteria.AccountSid));
+        builtinAdminGroup.AddRule(new FilterRule(FilterDataType.String, FilterOperator.MatchesWildcardPattern, new FilterValue(WellKnownSidHelper.LocalAdminsGlobPattern), FilterCriteria.AccountSidInGroup));
         filterRuleGroup.AddChildGroup(builtinAdminGroup);
     }
 
     /// <summary>
-    /// Domain admins match only by glob pattern, on either name field.
+    /// Domain admins match only by glob pattern, on either SID field.
     /// </summary>
     public static void AddDomainAdminsRules(FilterRuleGroup filterRuleGroup) {
         AddBooleanRule(filterRuleGroup, FilterCriteria.PermissionsAllowAccess, true);
         var domainAdminGroup = new FilterRuleGroup(filterRuleGroup) { FilterLogicalOperator = FilterLogicalOperator.Or };
-        domainAdminGroup.AddRule(new FilterRule(FilterDataType.Text, FilterOperator.GlobLikeAny, new FilterValue(WellKnownSidHelper.DomainAdminsGlobPattern), FilterCriteria.FullName));
-        domainAdminGroup.AddRule(new FilterRule(FilterDataType.Text, FilterOperator.GlobLikeAny, new FilterValue(WellKnownSidHelper.DomainAdminsGlobPattern), FilterCriteria.SearchableName));
+        domainAdminGroup.AddRule(new FilterRule(FilterDataType.String, FilterOperator.MatchesWildcardPattern, new FilterValue(WellKnownSidHelper.DomainAdminsGlobPattern), FilterCriteria.AccountSid));
+        domainAdminGroup.AddRule(new FilterRule(FilterDataType.String, FilterOperator.MatchesWildcardPattern, new FilterValue(WellKnownSidHelper.DomainAdminsGlobPattern), FilterCriteria.AccountSidInGroup));
         filterRuleGroup.AddChildGroup(domainAdminGroup);
     }
 
@@ -115,11 +115,11 @@ public static class PermissionFilterRules
             AddBooleanRule(filterRuleGroup, FilterCriteria.PermissionsDenyAccess, true);
         }
         AddBooleanRule(filterRuleGroup, FilterCriteria.IsInherited, false);
-        // An empty AdsPath or an empty DrivePath is accepted. One of the two being empty is
-        // enough.
+        // Empty account-name placeholders (the account itself, or as a group member) for the user to
+        // fill in; an empty value matches nothing until it is filled.
         var rootOrGroup = new FilterRuleGroup(filterRuleGroup) { FilterLogicalOperator = FilterLogicalOperator.Or };
-        rootOrGroup.AddRule(new FilterRule(FilterDataType.Text, FilterOperator.Equal, new FilterValue(string.Empty), FilterCriteria.AdsPath));
-        rootOrGroup.AddRule(new FilterRule(FilterDataType.Text, FilterOperator.Equal, new FilterValue(string.Empty), FilterCriteria.DrivePath));
+        rootOrGroup.AddRule(new FilterRule(FilterDataType.String, FilterOperator.IsEqualTo, new FilterValue(string.Empty), FilterCriteria.AccountName));
+        rootOrGroup.AddRule(new FilterRule(FilterDataType.String, FilterOperator.IsEqualTo, new FilterValue(string.Empty), FilterCriteria.AccountNameInGroup));
         filterRuleGroup.AddChildGroup(rootOrGroup);
     }
 
@@ -137,13 +137,13 @@ public static class PermissionFilterRules
     };
 
     /// <summary>
-    /// One Permissions rule is added per mapped level, and the rules are OR-ed, so a match on any
+    /// One basic-permission rule is added per mapped level, and the rules are OR-ed, so a match on any
     /// of them passes. For example, Modify adds two rules: Modify and FullControl.
     /// </summary>
     public static void AddBasicPermissionRules(FilterRuleGroup filterRuleGroup, BasicPermissionType basicPermissionType) {
         var group = new FilterRuleGroup(filterRuleGroup) { FilterLogicalOperator = FilterLogicalOperator.Or };
         foreach (var bpt in MatchingBasicPermissionTypes(basicPermissionType)) {
-            group.AddRule(new FilterRule(FilterDataType.BasicPermissionType, FilterOperator.LessThan, new FilterValue(bpt), FilterCriteria.Permissions));
+            group.AddRule(new FilterRule(FilterDataType.PermissionsBasic, FilterOperator.Contains, new FilterValue(bpt), FilterCriteria.PermissionBasic));
         }
         filterRuleGroup.AddChildGroup(group);
     }
@@ -154,86 +154,101 @@ public static class PermissionFilterRules
     /// </summary>
     public static void AddEmptyValueRule(FilterRuleGroup filterRuleGroup, FilterCriteria filterCriteria) {
         filterRuleGroup.AddRule(new FilterRule(
-                FilterDataType.Text,
-                FilterOperator.Equal,
+                FilterDataType.String,
+                FilterOperator.IsEqualTo,
                 new FilterValue(string.Empty),
                 filterCriteria));
     }
 
     /// <summary>
-    /// Adds an OR group of two rules: IsBuiltinAdmin is false, or IsDomainAdmin is false.
+    /// Adds an OR group of two rules: the account is disabled, or a disabled account is a member.
     /// </summary>
     public static void AddNotInheritedRules(FilterRuleGroup filterRuleGroup) {
         var domainOrLocalAdminGroup = new FilterRuleGroup(filterRuleGroup) { FilterLogicalOperator = FilterLogicalOperator.Or };
-        domainOrLocalAdminGroup.AddRule(new FilterRule(FilterDataType.Boolean, FilterOperator.Equal, new FilterValue(false), FilterCriteria.IsBuiltinAdmin));
-        domainOrLocalAdminGroup.AddRule(new FilterRule(FilterDataType.Boolean, FilterOperator.Equal, new FilterValue(false), FilterCriteria.IsDomainAdmin));
+        domainOrLocalAdminGroup.AddRule(new FilterRule(FilterDataType.Boolean, FilterOperator.IsEqualTo, new FilterValue(false), FilterCriteria.AccountEnabled));
+        domainOrLocalAdminGroup.AddRule(new FilterRule(FilterDataType.Boolean, FilterOperator.IsEqualTo, new FilterValue(false), FilterCriteria.AccountEnabledInGroup));
         filterRuleGroup.AddChildGroup(domainOrLocalAdminGroup);
     }
 
     /// <summary>
     /// Combines three conditions in the caller's group: access is allowed, the level matches
-    /// through MatchingBasicPermissionTypes, and AdsPath or DrivePath is empty.
+    /// through MatchingBasicPermissionTypes, and the empty account-name placeholders.
     /// </summary>
     public static void AddBasicPermissionMatchRules(FilterRuleGroup filterRuleGroup, BasicPermissionType basicPermsType) {
         AddBooleanRule(filterRuleGroup, FilterCriteria.PermissionsAllowAccess, true);
         AddBasicPermissionRules(filterRuleGroup, basicPermsType);
         var rootOrGroup = new FilterRuleGroup(filterRuleGroup) { FilterLogicalOperator = FilterLogicalOperator.Or };
-        rootOrGroup.AddRule(new FilterRule(FilterDataType.Text, FilterOperator.Equal, new FilterValue(string.Empty), FilterCriteria.AdsPath));
-        rootOrGroup.AddRule(new FilterRule(FilterDataType.Text, FilterOperator.Equal, new FilterValue(string.Empty), FilterCriteria.DrivePath));
+        rootOrGroup.AddRule(new FilterRule(FilterDataType.String, FilterOperator.IsEqualTo, new FilterValue(string.Empty), FilterCriteria.AccountName));
+        rootOrGroup.AddRule(new FilterRule(FilterDataType.String, FilterOperator.IsEqualTo, new FilterValue(string.Empty), FilterCriteria.AccountNameInGroup));
         filterRuleGroup.AddChildGroup(rootOrGroup);
     }
 
     /// <summary>
-    /// Matches the anonymous logon SID on either name field, only for entries that allow access.
+    /// Matches the anonymous logon SID on either SID field, only for entries that allow access.
     /// </summary>
     public static void AddAnonymousLogonRules(FilterRuleGroup filterRuleGroup) {
         AddBooleanRule(filterRuleGroup, FilterCriteria.PermissionsAllowAccess, true);
         var orGroup = new FilterRuleGroup(filterRuleGroup) { FilterLogicalOperator = FilterLogicalOperator.Or };
-        orGroup.AddRule(new FilterRule(FilterDataType.Text, FilterOperator.Equal, new FilterValue(WellKnownSidHelper.AnonymousLogonSidString), FilterCriteria.FullName));
-        orGroup.AddRule(new FilterRule(FilterDataType.Text, FilterOperator.Equal, new FilterValue(WellKnownSidHelper.AnonymousLogonSidString), FilterCriteria.SearchableName));
+        orGroup.AddRule(new FilterRule(FilterDataType.String, FilterOperator.IsEqualTo, new FilterValue(WellKnownSidHelper.AnonymousLogonSidString), FilterCriteria.AccountSid));
+        orGroup.AddRule(new FilterRule(FilterDataType.String, FilterOperator.IsEqualTo, new FilterValue(WellKnownSidHelper.AnonymousLogonSidString), FilterCriteria.AccountSidInGroup));
         filterRuleGroup.AddChildGroup(orGroup);
     }
 
     /// <summary>
-    /// Group and ComputerLocalGroup are placed in a child group whose operator is Or.
+    /// Matches the Guests group by its exact SID and the guest account and Domain Guests by their
+    /// patterns, on either SID field, only for entries that allow access.
+    /// </summary>
+    public static void AddGuestAccessRules(FilterRuleGroup filterRuleGroup) {
+        AddBooleanRule(filterRuleGroup, FilterCriteria.PermissionsAllowAccess, true);
+        var guestGroup = new FilterRuleGroup(filterRuleGroup) { FilterLogicalOperator = FilterLogicalOperator.Or };
+        var globGuestMatch = string.Join('|', WellKnownSidHelper.GuestAccountGlobPattern, WellKnownSidHelper.DomainGuestsGlobPattern);
+        guestGroup.AddRule(new FilterRule(FilterDataType.String, FilterOperator.IsEqualTo, new FilterValue(WellKnownSidHelper.GuestsGroupSidString), FilterCriteria.AccountSid));
+        guestGroup.AddRule(new FilterRule(FilterDataType.String, FilterOperator.IsEqualTo, new FilterValue(WellKnownSidHelper.GuestsGroupSidString), FilterCriteria.AccountSidInGroup));
+        guestGroup.AddRule(new FilterRule(FilterDataType.String, FilterOperator.MatchesWildcardPattern, new FilterValue(globGuestMatch), FilterCriteria.AccountSid));
+        guestGroup.AddRule(new FilterRule(FilterDataType.String, FilterOperator.MatchesWildcardPattern, new FilterValue(globGuestMatch), FilterCriteria.AccountSidInGroup));
+        filterRuleGroup.AddChildGroup(guestGroup);
+    }
+
+    /// <summary>
+    /// Enabled and disabled computer accounts are placed in a child group whose operator is Or.
     /// </summary>
     public static void AddAlternatePrincipalTypes(FilterRuleGroup filterRuleGroup) {
         var andGroup = new FilterRuleGroup(filterRuleGroup) { FilterLogicalOperator = FilterLogicalOperator.Or };
-        AddPrincipalTypeRule(andGroup, SecurityPrincipalDetails.PrincipalType.Group);
-        AddPrincipalTypeRule(andGroup, SecurityPrincipalDetails.PrincipalType.ComputerLocalGroup);
+        AddPrincipalTypeRule(andGroup, SecurityPrincipalDetails.PrincipalType.Computer);
+        AddPrincipalTypeRule(andGroup, SecurityPrincipalDetails.PrincipalType.ComputerDisabled);
         filterRuleGroup.AddChildGroup(andGroup);
     }
 
     /// <summary>
-    /// Adds an allow-access rule and a Permissions rule against Special directly to the caller's
+    /// Adds an allow-access rule and a basic-permission rule against Special directly to the caller's
     /// group, without a child group.
     /// </summary>
     public static void AddSpecialPermissionRule(FilterRuleGroup filterRuleGroup) {
         AddBooleanRule(filterRuleGroup, FilterCriteria.PermissionsAllowAccess, true);
-        filterRuleGroup.AddRule(new FilterRule(FilterDataType.BasicPermissionType, FilterOperator.LessThan, new FilterValue(BasicPermissionType.Special), FilterCriteria.Permissions));
+        filterRuleGroup.AddRule(new FilterRule(FilterDataType.PermissionsBasic, FilterOperator.Contains, new FilterValue(BasicPermissionType.Special), FilterCriteria.PermissionBasic));
     }
 
     /// <summary>
     /// A null or empty value adds nothing, so the filter is left unchanged. Otherwise both Contains
-    /// rules go into a child group built with no parent and the And operator.
+    /// rules (account SID, or SID of a group member) go into a child group with the Or operator.
     /// </summary>
     public static void AddNameMatchRules(FilterRuleGroup filterRuleGroup, string? value) {
         if (string.IsNullOrEmpty(value)) { return; }
-        var orGroup = new FilterRuleGroup() { FilterLogicalOperator = FilterLogicalOperator.And };
-        orGroup.AddRule(new FilterRule(FilterDataType.Text, FilterOperator.Contains, new FilterValue(value), FilterCriteria.FullName));
-        orGroup.AddRule(new FilterRule(FilterDataType.Text, FilterOperator.Contains, new FilterValue(value), FilterCriteria.SearchableName));
+        var orGroup = new FilterRuleGroup() { FilterLogicalOperator = FilterLogicalOperator.Or };
+        orGroup.AddRule(new FilterRule(FilterDataType.String, FilterOperator.Contains, new FilterValue(value), FilterCriteria.AccountSid));
+        orGroup.AddRule(new FilterRule(FilterDataType.String, FilterOperator.Contains, new FilterValue(value), FilterCriteria.AccountSidInGroup));
         filterRuleGroup.AddChildGroup(orGroup);
     }
 
     /// <summary>
-    /// A null or empty path adds nothing. Otherwise the AdsPath and DrivePath Contains rules go
-    /// into a child group built with no parent and the And operator.
+    /// A null or empty name adds nothing. Otherwise the account-name and group-member-name Contains
+    /// rules go into a child group with the Or operator.
     /// </summary>
     public static void AddValueMatchRules(FilterRuleGroup filterRuleGroup, string? path) {
         if (string.IsNullOrEmpty(path)) { return; }
-        var orGroup = new FilterRuleGroup() { FilterLogicalOperator = FilterLogicalOperator.And };
-        orGroup.AddRule(new FilterRule(FilterDataType.Text, FilterOperator.Contains, new FilterValue(path), FilterCriteria.AdsPath));
-        orGroup.AddRule(new FilterRule(FilterDataType.Text, FilterOperator.Contains, new FilterValue(path), FilterCriteria.DrivePath));
+        var orGroup = new FilterRuleGroup() { FilterLogicalOperator = FilterLogicalOperator.Or };
+        orGroup.AddRule(new FilterRule(FilterDataType.String, FilterOperator.Contains, new FilterValue(path), FilterCriteria.AccountName));
+        orGroup.AddRule(new FilterRule(FilterDataType.String, FilterOperator.Contains, new FilterValue(path), FilterCriteria.AccountNameInGroup));
         filterRuleGroup.AddChildGroup(orGroup);
     }
 }

@@ -58,7 +58,8 @@ namespace Telerik.Windows.Controls
         public static readonly DependencyProperty IsOpenProperty = DropDownPart.RegisterIsOpen(typeof(RadDropDownButton));
 
         public static readonly DependencyProperty DropDownContentProperty = DependencyProperty.Register(
-            nameof(DropDownContent), typeof(object), typeof(RadDropDownButton), new PropertyMetadata(null));
+            nameof(DropDownContent), typeof(object), typeof(RadDropDownButton),
+            new PropertyMetadata(null, (d, e) => ((RadDropDownButton)d).OnDropDownContentChanged(e.OldValue, e.NewValue)));
 
         public static readonly DependencyProperty DropDownContentTemplateProperty = DependencyProperty.Register(
             nameof(DropDownContentTemplate), typeof(DataTemplate), typeof(RadDropDownButton), new PropertyMetadata(null));
@@ -104,7 +105,20 @@ namespace Telerik.Windows.Controls
 
         protected override IEnumerator LogicalChildren
         {
-            get { return DropDownPart.Append(base.LogicalChildren, part.Popup); }
+            get { return DropDownPart.Append(base.LogicalChildren, part?.Popup, DropDownContent, this); }
+        }
+
+        private void OnDropDownContentChanged(object oldValue, object newValue)
+        {
+            if (oldValue is FrameworkElement oldElement && oldElement.Parent == this)
+            {
+                RemoveLogicalChild(oldElement);
+            }
+
+            if (newValue is FrameworkElement newElement && newElement.Parent == null)
+            {
+                AddLogicalChild(newElement);
+            }
         }
 
         /// <summary>
@@ -135,7 +149,8 @@ namespace Telerik.Windows.Controls
         public static readonly DependencyProperty IsOpenProperty = DropDownPart.RegisterIsOpen(typeof(RadSplitButton));
 
         public static readonly DependencyProperty DropDownContentProperty = DependencyProperty.Register(
-            nameof(DropDownContent), typeof(object), typeof(RadSplitButton), new PropertyMetadata(null));
+            nameof(DropDownContent), typeof(object), typeof(RadSplitButton),
+            new PropertyMetadata(null, (d, e) => ((RadSplitButton)d).OnDropDownContentChanged(e.OldValue, e.NewValue)));
 
         public static readonly DependencyProperty DropDownContentTemplateProperty = DependencyProperty.Register(
             nameof(DropDownContentTemplate), typeof(DataTemplate), typeof(RadSplitButton), new PropertyMetadata(null));
@@ -169,7 +184,20 @@ namespace Telerik.Windows.Controls
 
         protected override IEnumerator LogicalChildren
         {
-            get { return DropDownPart.Append(base.LogicalChildren, part.Popup); }
+            get { return DropDownPart.Append(base.LogicalChildren, part?.Popup, DropDownContent, this); }
+        }
+
+        private void OnDropDownContentChanged(object oldValue, object newValue)
+        {
+            if (oldValue is FrameworkElement oldElement && oldElement.Parent == this)
+            {
+                RemoveLogicalChild(oldElement);
+            }
+
+            if (newValue is FrameworkElement newElement && newElement.Parent == null)
+            {
+                AddLogicalChild(newElement);
+            }
         }
 
         protected override void OnPreviewMouseLeftButtonDown(MouseButtonEventArgs e)
@@ -200,8 +228,9 @@ namespace Telerik.Windows.Controls
 
     /// <summary>
     /// The drop-down of <see cref="RadDropDownButton"/> and <see cref="RadSplitButton"/>: a Popup under the button
-    /// whose ContentPresenter shows the owner's DropDownContent with DropDownContentTemplate. The Popup is a
-    /// logical child of the owner, so DataContext flows into the content and ParentOfType finds the owner.
+    /// whose ContentPresenter shows the owner's DropDownContent with DropDownContentTemplate. The Popup and the
+    /// content element are logical children of the owner, so DataContext flows into the content (also before the
+    /// first opening) and ParentOfType finds the owner.
     /// </summary>
     internal sealed class DropDownPart
     {
@@ -230,8 +259,17 @@ namespace Telerik.Windows.Controls
                 Placement = PlacementMode.Bottom,
                 StaysOpen = false,
             };
-            Popup.SetBinding(Popup.IsOpenProperty, new Binding { Source = owner, Path = new PropertyPath(isOpen), Mode = BindingMode.TwoWay });
-            Popup.Closed += (sender, e) => closedAt = DateTime.UtcNow;
+            var isOpenBinding = new Binding { Source = owner, Path = new PropertyPath(isOpen), Mode = BindingMode.TwoWay };
+            Popup.SetBinding(Popup.IsOpenProperty, isOpenBinding);
+            Popup.Closed += (sender, e) =>
+            {
+                closedAt = DateTime.UtcNow;
+                owner.SetCurrentValue(isOpen, false);
+                if (BindingOperations.GetBindingExpression(Popup, Popup.IsOpenProperty) == null)
+                {
+                    Popup.SetBinding(Popup.IsOpenProperty, isOpenBinding);
+                }
+            };
         }
 
         internal Popup Popup { get; }
@@ -250,7 +288,10 @@ namespace Telerik.Windows.Controls
                 "IsOpen", typeof(bool), ownerType, new FrameworkPropertyMetadata(false, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault));
         }
 
-        internal static IEnumerator Append(IEnumerator children, object extra)
+        /// <summary>
+        /// The owner's logical children: its own, the popup, and the drop-down content when the owner is its parent.
+        /// </summary>
+        internal static IEnumerator Append(IEnumerator children, Popup popup, object content, FrameworkElement owner)
         {
             var list = new List<object>();
             if (children != null)
@@ -261,7 +302,16 @@ namespace Telerik.Windows.Controls
                 }
             }
 
-            list.Add(extra);
+            if (popup != null)
+            {
+                list.Add(popup);
+            }
+
+            if (content is FrameworkElement element && element.Parent == owner)
+            {
+                list.Add(element);
+            }
+
             return list.GetEnumerator();
         }
 

@@ -2,6 +2,7 @@
 // Telerik.Windows.Controls.GridView.GridViewDataControl and their event args, keyboard command provider and
 // search panel): a WPF DataGrid with Telerik-style columns, sort/group descriptors and a Sorting event.
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Collections.Specialized;
@@ -211,6 +212,29 @@ namespace Telerik.Windows.Controls.GridView
         /// Raised when a search panel is shown or hidden (the stand-in grid hosts none, so it is not raised).
         /// </summary>
         public event EventHandler<VisibilityChangedEventArgs> SearchPanelVisibilityChanged;
+
+        /// <summary>
+        /// The rows' source; besides any IEnumerable it takes an IListSource such as a DataTable.
+        /// </summary>
+        public new object ItemsSource
+        {
+            get { return base.ItemsSource; }
+            set
+            {
+                if (value == null || value is IEnumerable)
+                {
+                    base.ItemsSource = (IEnumerable)value;
+                }
+                else if (value is IListSource listSource)
+                {
+                    base.ItemsSource = listSource.GetList();
+                }
+                else
+                {
+                    throw new ArgumentException("ItemsSource must be an IEnumerable or an IListSource.", nameof(value));
+                }
+            }
+        }
 
         public new GridViewColumnCollection Columns
         {
@@ -428,7 +452,7 @@ namespace Telerik.Windows.Controls.GridView
             ApplyDescriptors(false);
         }
 
-        protected override void OnItemsSourceChanged(System.Collections.IEnumerable oldValue, System.Collections.IEnumerable newValue)
+        protected override void OnItemsSourceChanged(IEnumerable oldValue, IEnumerable newValue)
         {
             base.OnItemsSourceChanged(oldValue, newValue);
 
@@ -448,9 +472,18 @@ namespace Telerik.Windows.Controls.GridView
         {
             column.SortingState = state;
             string name = column.UniqueName;
-            if (!string.IsNullOrEmpty(name))
+            if (string.IsNullOrEmpty(name))
             {
-                sortStates[name] = state;
+                return;
+            }
+
+            sortStates[name] = state;
+
+            // A handler may have set a new ItemsSource, which generates the columns again.
+            GridViewColumn live = columns[name];
+            if (live != null && live != column)
+            {
+                live.SortingState = state;
             }
         }
 

@@ -65,7 +65,7 @@ namespace Telerik.Windows.Controls
 
         protected override int VisualChildrenCount
         {
-            get { return 1; }
+            get { return root == null ? 0 : 1; }
         }
 
         protected override Visual GetVisualChild(int index)

@@ -42,12 +42,12 @@ namespace Telerik.Windows.Controls
 
         protected override int VisualChildrenCount
         {
-            get { return 1; }
+            get { return box == null ? 0 : 1; }
         }
 
         protected override System.Collections.IEnumerator LogicalChildren
         {
-            get { return new object[] { box }.GetEnumerator(); }
+            get { return (box == null ? new object[0] : new object[] { box }).GetEnumerator(); }
         }
 
         protected override Visual GetVisualChild(int index)

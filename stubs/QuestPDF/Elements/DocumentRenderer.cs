@@ -245,7 +245,7 @@ internal static class DocumentRenderer
             if (height > Remaining + Band.Epsilon && pageHasContent)
             {
                 NewPage();
-                RepeatHeader(group[0]);
+                DrawHeader(group[0].RepeatHeader);
             }
 
             foreach (var band in group)
@@ -258,6 +258,8 @@ internal static class DocumentRenderer
 
         private void PlaceBand(Band band)
         {
+            // Parts of a split band repeat the header of the band they came from.
+            var header = band.RepeatHeader;
             while (true)
             {
                 if (band.Height <= Remaining + Band.Epsilon)
@@ -270,7 +272,7 @@ internal static class DocumentRenderer
                 if (pageHasContent && fitsOnEmptyPage)
                 {
                     NewPage();
-                    RepeatHeader(band);
+                    DrawHeader(header);
                     continue;
                 }
 
@@ -279,7 +281,7 @@ internal static class DocumentRenderer
                 {
                     Draw(head);
                     NewPage();
-                    RepeatHeader(tail);
+                    DrawHeader(header);
                     band = tail;
                     continue;
                 }
@@ -287,7 +289,7 @@ internal static class DocumentRenderer
                 if (pageHasContent)
                 {
                     NewPage();
-                    RepeatHeader(band);
+                    DrawHeader(header);
                     continue;
                 }
 
@@ -313,9 +315,8 @@ internal static class DocumentRenderer
         /// A table row that starts a page gets its table's header above it. The header does not
         /// count as content, so a row too tall for the rest of the page is not moved again.
         /// </summary>
-        private void RepeatHeader(Band band)
+        private void DrawHeader(Band header)
         {
-            var header = band?.RepeatHeader;
             if (header != null && header.Height < Remaining)
             {
                 header.Draw(context, margin, cursor, header.Height);

@@ -84,7 +84,7 @@ public struct FileOverExposedEntry(PermissionsItem permItem, FileSystemRights co
     /// agree. With no item it describes the Read and ThisFolderOnly fallbacks, while AccountName
     /// shows Unknown and AllowDenyString shows Unknown because Allow is null.
     /// </summary>
-    public readonly string BasicPermissionDescription => PermissionMapper.GetBasicPermissionDescription(GrantedRights, Scope);
+    public readonly string BasicPermissionDescription => PermissionMapper.GetBasicPermissionsDescription(GrantedRights, Scope);
 
     /// <summary>
     /// Gets a brush color that determines the foreground color to apply to the value in <see cref="BasicPermissionDescription"/> property,

@@ -205,5 +205,79 @@ namespace PermissionsReporter.Strings
         public static string NotSet { get { return L("NotSet"); } }
 
         public static string NoItemsText { get { return L("NoItemsText"); } }
+
+        public static string AccessTypeLabel { get { return L("AccessTypeLabel"); } }
+
+        public static string ParentGroupLabelPrefix { get { return L("ParentGroupLabelPrefix"); } }
+
+        public static string MemberIndentPrefix { get { return L("MemberIndentPrefix"); } }
+
+        public static string FileSystemRightsFullControlValue { get { return L("FileSystemRightsFullControlValue"); } }
+
+        public static string FileSystemRightsModifyValue { get { return L("FileSystemRightsModifyValue"); } }
+
+        public static string FileSystemRightsModifyValue1 { get { return L("FileSystemRightsModifyValue1"); } }
+
+        public static string FileSystemRightsModifyValue2 { get { return L("FileSystemRightsModifyValue2"); } }
+
+        public static string FileSystemRightsReadAndExecuteValue { get { return L("FileSystemRightsReadAndExecuteValue"); } }
+
+        public static string FileSystemRightsCommonRead { get { return L("FileSystemRightsCommonRead"); } }
+
+        public static string FileSystemRightsReadValue { get { return L("FileSystemRightsReadValue"); } }
+
+        public static string FileSystemRightsWriteValue { get { return L("FileSystemRightsWriteValue"); } }
+
+        public static string FileSystemRightsListFolderValue { get { return L("FileSystemRightsListFolderValue"); } }
+
+        public static string FileSystemRightsListFolderValue2 { get { return L("FileSystemRightsListFolderValue2"); } }
+
+        public static string FileSystemRightsSpecialValue { get { return L("FileSystemRightsSpecialValue"); } }
+
+        public static string FileSystemRightsSpecialValue2 { get { return L("FileSystemRightsSpecialValue2"); } }
+
+        public static string FileSystemRightsExecuteFileValue { get { return L("FileSystemRightsExecuteFileValue"); } }
+
+        public static string FileSystemRightsListDirectoryValue { get { return L("FileSystemRightsListDirectoryValue"); } }
+
+        public static string FileSystemRightsReadAttributesValue { get { return L("FileSystemRightsReadAttributesValue"); } }
+
+        public static string FileSystemRightsReadAttributesValue2 { get { return L("FileSystemRightsReadAttributesValue2"); } }
+
+        public static string FileSystemRightsReadExtendedAttributes3Value { get { return L("FileSystemRightsReadExtendedAttributes3Value"); } }
+
+        public static string FileSystemRightsReadExtendedAttributesValue { get { return L("FileSystemRightsReadExtendedAttributesValue"); } }
+
+        public static string FileSystemRightsCreateFilesValue { get { return L("FileSystemRightsCreateFilesValue"); } }
+
+        public static string FileSystemRightsAppendDataValue { get { return L("FileSystemRightsAppendDataValue"); } }
+
+        public static string FileSystemRightsAppendDataValue2 { get { return L("FileSystemRightsAppendDataValue2"); } }
+
+        public static string FileSystemRightsWriteAttributes1Value { get { return L("FileSystemRightsWriteAttributes1Value"); } }
+
+        public static string FileSystemRightsWriteAttributes2Value { get { return L("FileSystemRightsWriteAttributes2Value"); } }
+
+        public static string FileSystemRightsWriteExtendedAttributes1Value { get { return L("FileSystemRightsWriteExtendedAttributes1Value"); } }
+
+        public static string FileSystemRightsWriteExtendedAttributes2Value { get { return L("FileSystemRightsWriteExtendedAttributes2Value"); } }
+
+        public static string FileSystemRightsDeleteSubdirectoriesAndFilesValue { get { return L("FileSystemRightsDeleteSubdirectoriesAndFilesValue"); } }
+
+        public static string FileSystemRightsChildrenDeleteValue { get { return L("FileSystemRightsChildrenDeleteValue"); } }
+
+        public static string FileSystemRightsDeleteValue { get { return L("FileSystemRightsDeleteValue"); } }
+
+        public static string FileSystemRightsSelfDeleteValue { get { return L("FileSystemRightsSelfDeleteValue"); } }
+
+        public static string FileSystemRightsReadPermissions { get { return L("FileSystemRightsReadPermissions"); } }
+
+        public static string FileSystemRightsChangePermissionsValue { get { return L("FileSystemRightsChangePermissionsValue"); } }
+
+        public static string FileSystemRightsChangePermissionsValue2 { get { return L("FileSystemRightsChangePermissionsValue2"); } }
+
+        public static string FileSystemRightsTakeOwnershipValue { get { return L("FileSystemRightsTakeOwnershipValue"); } }
+
+        public static string FileSystemRightsTakeOwnershipValue2 { get { return L("FileSystemRightsTakeOwnershipValue2"); } }
     }
 }

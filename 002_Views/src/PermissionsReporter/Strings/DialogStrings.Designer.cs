@@ -159,5 +159,13 @@ namespace PermissionsReporter.Strings
         public static string EmailTestError { get { return L("EmailTestError"); } }
 
         public static string GmailAuthError { get { return L("GmailAuthError"); } }
+
+        public static string AsyncThreadCaughtUnexpectedException { get { return L("AsyncThreadCaughtUnexpectedException"); } }
+
+        public static string ComparisonOperationCompleted { get { return L("ComparisonOperationCompleted"); } }
+
+        public static string LanguageChangedRestart { get { return L("LanguageChangedRestart"); } }
+
+        public static string TrialNoticeFooter { get { return L("TrialNoticeFooter"); } }
     }
 }

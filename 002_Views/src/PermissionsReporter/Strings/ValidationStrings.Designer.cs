@@ -293,5 +293,17 @@ namespace PermissionsReporter.Strings {
                 return L(ResourceStringLoader.GetString(401207150));
             }
         }
+
+        public static string EquationStringCantBeEmpty {
+            get {
+                return L(nameof(EquationStringCantBeEmpty));
+            }
+        }
+
+        public static string GridColumnSecurityPrincipal {
+            get {
+                return L(nameof(GridColumnSecurityPrincipal));
+            }
+        }
     }
 }

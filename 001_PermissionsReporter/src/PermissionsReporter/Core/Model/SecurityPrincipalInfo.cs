@@ -27,6 +27,7 @@ public class SecurityPrincipalInfo
     }
 
     public SecurityIdentifier Sid { get; set; }
+    public string SidString => Sid?.Value;
     public string AccountName { get; set; } = string.Empty;
     public string Domain { get; set; } = string.Empty;
     public string Computer { get; set; } = string.Empty;

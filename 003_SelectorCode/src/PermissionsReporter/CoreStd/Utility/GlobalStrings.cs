@@ -1,0 +1,5 @@
+namespace PermissionsReporter.CoreStd.Utility;
+
+public static class GlobalStrings
+{
+}
