@@ -2,6 +2,7 @@ using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.Messaging;
 using PermissionsReporter;
 using PermissionsReporter.ViewModel;
+using PermissionsReporter.CoreStd.Utility;
 
 /// <summary>
 /// Generic viewmodel shared between datagrid viewmodels
@@ -31,7 +32,7 @@ public class AccumulatorViewModel : ViewModelBase
         WeakReferenceMessenger.Default.Register<TaggedValue>(this, (recipient, message) =>
         {
             // Only the settings load tag matters here; all other tagged values are ignored.
-            if (message.Tag == OptionProperties.PropSettingLoad) // Settings were imported or reset
+            if (message.Tag == GenericKeys.UpdateGlobalSettings) // Settings were imported or reset
             {
                 // The reset runs on the messenger thread without the lock used by
                 // AccumulateWorker.

@@ -48,6 +48,12 @@ public sealed class CommandLineParser {
             [ResourceStringLoader.GetString(401143057)] = OptionKind.Flag,
             [ResourceStringLoader.GetString(401143046)] = OptionKind.Flag,
             [ResourceStringLoader.GetString(401143282)] = OptionKind.Flag,
+            // Options that CommandRunner reads by these names.
+            ["projectFile"] = OptionKind.Path,
+            ["startingPath"] = OptionKind.Path,
+            ["sendEmailAddress"] = OptionKind.Value,
+            ["emailSubject"] = OptionKind.Value,
+            ["attachmentType"] = OptionKind.Value,
         };
 
     /// <summary>
@@ -249,6 +255,10 @@ public sealed class CommandLineParser {
     }
 
     public bool TryGetOption(string name, out string value) {
+        // A switch as a scheduled task writes it (" /name:") is looked up by its bare name.
+        if (CommandLineParser.TryParseOption(name.Trim(), allowShortPrefix: false, out var option, out _)) {
+            name = option;
+        }
         return this.valuesByOption.TryGetValue(name, out value);
     }
 

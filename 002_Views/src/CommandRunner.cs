@@ -22,7 +22,7 @@ public sealed class CommandRunner
 {
 	private readonly Action<string> _openProject;
 
-	private readonly Action<bool> _setProjectDirty;
+	private readonly Action<bool> _startScan;
 
 	private readonly Action _onProjectFoldersChanged;
 
@@ -36,10 +36,10 @@ public sealed class CommandRunner
 	/// </summary>
 	private static readonly List<string> _errorNotificationLines = new List<string>();
 
-	public CommandRunner(Action<string> openProject, Action<bool> setProjectIsDirty, Action onProjectFoldersChanged, Action<string> setTitleBarText)
+	public CommandRunner(Action<string> openProject, Action<bool> startScan, Action onProjectFoldersChanged, Action<string> setTitleBarText)
 	{
 		_openProject = openProject;
-		_setProjectDirty = setProjectIsDirty;
+		_startScan = startScan;
 		_onProjectFoldersChanged = onProjectFoldersChanged;
 		_setTitleBarText = setTitleBarText;
 	}
@@ -149,11 +149,10 @@ public sealed class CommandRunner
 		{
 			throw new Exception(ValidationStrings.NoActiveProjectFolders);
 		}
-		// Unless this flag is set, the loaded project is marked clean so that no save prompt
-		// appears.
+		// Unless this flag is set, the loaded project is scanned at once, non-interactively.
 		if (!CommandLineParser.GetCurrent().HasFlagTwo())
 		{
-			_setProjectDirty(false);
+			_startScan(false);
 		}
 	}
 
@@ -171,7 +170,7 @@ public sealed class CommandRunner
 			LoadFolderFromShellMenu(folder);
 			if (!CommandLineParser.GetCurrent().HasFlagTwo())
 			{
-				_setProjectDirty(false);
+				_startScan(false);
 			}
 		}
 	}
@@ -239,7 +238,7 @@ public sealed class CommandRunner
 
 	private void Finish()
 	{
-		if (CommandLineParser.GetCurrent().TryGetOption("logFile", out var logFile) && logFile != null)
+		if (CommandLineParser.GetCurrent().TryGetOption(ResourceStringLoader.GetString(401143468), out var logFile) && logFile != null)
 		{
 			try
 			{
@@ -632,13 +631,13 @@ public sealed class CommandRunner
 	public static void ExportReport(string outFile, ExportReportViewModel exportSettings)
 	{
 		string extension = Path.GetExtension(outFile);
-		ReportExporter.ExportFileFormat exportFileFormat = ReportExporter.ParseFormat(extension);
-		if (exportFileFormat == ReportExporter.ExportFileFormat.Unknown)
+		Views.ReportExporter.ExportFileFormat exportFileFormat = Views.ReportExporter.ParseFormat(extension);
+		if (exportFileFormat == Views.ReportExporter.ExportFileFormat.Unknown)
 		{
 			throw new Exception(string.Format(ValidationStrings.InvalidExportFileType, extension));
 		}
 		// Only the checked columns from each group are passed to the exporter.
-		ReportExporter reportExporter = new ReportExporter(exportSettings.FolderPermissionsColumns.Where((FolderPermissionsColumn column) => column.IsChecked), exportSettings.FilePermissionsColumns.Where((FilePermissionsColumn column) => column.IsChecked), exportSettings.SharePermissionsColumns.Where((SharePermissionsOption column) => column.IsChecked), exportSettings.OwnerReportColumns.Where((OwnerReportColumnOption column) => column.IsChecked));
+		Views.ReportExporter reportExporter = new Views.ReportExporter(exportSettings.FolderPermissionsColumns.Where((FolderPermissionsColumn column) => column.IsChecked), exportSettings.FilePermissionsColumns.Where((FilePermissionsColumn column) => column.IsChecked), exportSettings.SharePermissionsColumns.Where((SharePermissionsOption column) => column.IsChecked), exportSettings.OwnerReportColumns.Where((OwnerReportColumnOption column) => column.IsChecked));
 		reportExporter.Export(outFile, exportFileFormat, exportSettings.AnyFolderColumnChecked(exportFileFormat), exportSettings.AnyOwnerColumnChecked(exportFileFormat), exportSettings.AnyFileColumnChecked(exportFileFormat), exportSettings.IncludeFilePermissionsDiffData, exportSettings.IncludeOverexposedFilePermissions, exportSettings.AnyShareColumnChecked(exportFileFormat), exportSettings.HTMLExportMode, exportSettings.PdfPageSize, exportSettings.PdfPageOrientation, exportSettings.CanIncludeEventLog(exportFileFormat), exportSettings.CanIncludeNestedMembers(exportFileFormat), exportSettings.SeparateCsvFieldsSemicolon, exportSettings.CanIncludeEmptyGroups(exportFileFormat), exportSettings.CanIncludeStats(exportFileFormat), exportSettings.IncludeFolderStatsData, exportSettings.IncludeFileStatsData, exportSettings.IncludeShareStatsData, exportSettings.CanIncludePrincipals(exportFileFormat), exportSettings.IncludePrincipalDetails, exportSettings.IncludeGroupMembers, exportSettings.IncludeMemberOf, exportSettings.IncludePrincipalStatistics, exportSettings.IncludePermissionsTableGroupMembers, exportSettings.IncludeSummarySheet, null);
 	}
 }

@@ -47,7 +47,7 @@ public sealed class CsvExporter : ReportSectionBase
 
         // Total work is the entry count for the chosen group member setting, so each row written
         // adds one unit of progress.
-        GetExportState().SetTotalWork(GetDataSource().GetGroupMemberCountOfRoots(reportSettings.IncludePermissionsTableGroupMembers));
+        GetExportState().SetTotalWork(GetDataSource().SumTotalEntries(reportSettings.IncludePermissionsTableGroupMembers));
         GetExportState().StartOperation(GetFolderPermissionsTitle());
 
         using FileStream fileStream = new(reportSettings.GetOutputPath(), FileMode.Create);

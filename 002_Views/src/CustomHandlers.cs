@@ -1,3 +1,4 @@
+using System.IO;
 using System.Text;
 using PermissionsReporter.Core.FileSystem;
 public static class LogFile {

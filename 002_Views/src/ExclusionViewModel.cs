@@ -207,7 +207,7 @@ public sealed class ExclusionViewModel : ViewModelBase
         }
         catch (Exception ex)
         {
-            IDialogService dialogService = AppHost.egg().egh().GetService<IDialogService>();
+            IDialogService dialogService = AppHost.GetInstance().GetServiceProvider().GetService<IDialogService>();
             dialogService?.ShowError(ResourceStringLoader.GetString(401190461) + ex.Message, null);
         }
     }

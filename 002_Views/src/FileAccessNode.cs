@@ -5,7 +5,8 @@ using System.Text;
 using System.Windows.Media;
 using LinkDotNet.StringBuilder;
 using PermissionsReporter.Core.Model;
-using PermissionsReporter.Core.Shell.ShellEx;
+using PermissionsReporter.Core.Shell;
+using static PermissionsReporter.Core.Shell.ShellEx;
 using PermissionsReporter.Model;
 using PermissionsReporter.Strings;
 using Views;
@@ -263,7 +264,7 @@ public sealed class FileAccessNode : FileSystemNode
             {
                 // Errors other than out-of-memory fall back to the simple icon lookup. Both sizes
                 // share that same fallback call.
-                return ShellIconProvider.GetIconShellItemSource(Name, IconSizeEnum.SmallIconSize, false);
+                return ShellIconProvider.GetShellIcon(Name, IconSizeEnum.SmallIconSize, false);
             }
             catch (Exception ex) when (!(ex is OutOfMemoryException))
             {
@@ -278,7 +279,7 @@ public sealed class FileAccessNode : FileSystemNode
         {
             try
             {
-                return ShellIconProvider.GetIconShellItemSource(Name, IconSizeEnum.ExtraLargeIconSize, false);
+                return ShellIconProvider.GetShellIcon(Name, IconSizeEnum.ExtraLargeIconSize, false);
             }
             catch (Exception ex) when (!(ex is OutOfMemoryException))
             {

@@ -54,7 +54,7 @@ public sealed class FileStatsViewModel : AccumulatorViewModel
     /// <summary>
     /// Gets the percentage of exposed size rounded with the % symbol.
     /// </summary>
-    public string ReportedSizePercentageFormatted => ReportedSizePercentage.ToString(@"0.##") + Symbols.Percentage;
+    public string ReportedSizePercentageFormatted => ReportedSizePercentage.ToString(@"0.##") + "%";
 
     /// <summary>
     /// Gets the count of items with non-inherited permissions.

@@ -256,7 +256,7 @@ public static class FilterEvaluator2
             return isNegating;
         }
 
-        ConcurrentBag<SecurityPrincipalDetails> groups = groupNode.GetPrincipal().GroupMembers;
+        IReadOnlyList<SecurityPrincipalDetails> groups = groupNode.GetPrincipal().GroupMembers;
         FilterCriteria filterCriteria = filterRule.FilterCriteria;
 
         switch (filterCriteria)

@@ -121,56 +121,56 @@ public sealed class FilterRuleCache
                 PermissionFilterRules.AddBooleanRule(filterRuleGroup, FilterCriteria.IsInherited, false);
                 // The empty principal value is a placeholder that SubstitutePrincipal later
                 // replaces with a SID; it must stay an empty string for that swap to find it.
-                filterRuleGroup.AddRule(new FilterRule(FilterDataType.String, FilterOperator.IsEqualTo, new FilterValue(string.Empty), FilterCriteria.Principal));
+                filterRuleGroup.AddRule(new FilterRule(FilterDataType.String, FilterOperator.IsEqualTo, new FilterValue(string.Empty), FilterCriteria.AccountSid));
                 break;
             }
             case FilterRulePreset.PermissionsExplicitlyAllowingAccountAccess:
             {
                 PermissionFilterRules.AddBooleanRule(filterRuleGroup, FilterCriteria.PermissionsAllowAccess, true);
                 PermissionFilterRules.AddBooleanRule(filterRuleGroup, FilterCriteria.IsInherited, false);
-                filterRuleGroup.AddRule(new FilterRule(FilterDataType.String, FilterOperator.IsEqualTo, new FilterValue(string.Empty), FilterCriteria.Principal));
+                filterRuleGroup.AddRule(new FilterRule(FilterDataType.String, FilterOperator.IsEqualTo, new FilterValue(string.Empty), FilterCriteria.AccountSid));
                 break;
             }
             case FilterRulePreset.PermissionsExplicitlyDenyingAccountAccess:
             {
                 PermissionFilterRules.AddBooleanRule(filterRuleGroup, FilterCriteria.PermissionsDenyAccess, true);
                 PermissionFilterRules.AddBooleanRule(filterRuleGroup, FilterCriteria.IsInherited, false);
-                filterRuleGroup.AddRule(new FilterRule(FilterDataType.String, FilterOperator.IsEqualTo, new FilterValue(string.Empty), FilterCriteria.Principal));
+                filterRuleGroup.AddRule(new FilterRule(FilterDataType.String, FilterOperator.IsEqualTo, new FilterValue(string.Empty), FilterCriteria.AccountSid));
                 break;
             }
             case FilterRulePreset.PermissionsAllowingAccountWrite:
             {
                 PermissionFilterRules.AddBooleanRule(filterRuleGroup, FilterCriteria.PermissionsAllowAccess, true);
                 PermissionFilterRules.AddBasicPermissionRules(filterRuleGroup, BasicPermissionType.Write);
-                filterRuleGroup.AddRule(new FilterRule(FilterDataType.String, FilterOperator.IsEqualTo, new FilterValue(string.Empty), FilterCriteria.Principal));
+                filterRuleGroup.AddRule(new FilterRule(FilterDataType.String, FilterOperator.IsEqualTo, new FilterValue(string.Empty), FilterCriteria.AccountSid));
                 break;
             }
             case FilterRulePreset.PermissionsAllowingAccountFullControl:
             {
                 PermissionFilterRules.AddBooleanRule(filterRuleGroup, FilterCriteria.PermissionsAllowAccess, true);
-                filterRuleGroup.AddRule(new FilterRule(FilterDataType.WindowsFileAccessFlags, FilterOperator.Contains, new FilterValue(BasicPermissionType.FullControl), FilterCriteria.Permissions));
-                filterRuleGroup.AddRule(new FilterRule(FilterDataType.String, FilterOperator.IsEqualTo, new FilterValue(string.Empty), FilterCriteria.Principal));
+                filterRuleGroup.AddRule(new FilterRule(FilterDataType.PermissionsBasic, FilterOperator.Contains, new FilterValue(BasicPermissionType.FullControl), FilterCriteria.PermissionBasic));
+                filterRuleGroup.AddRule(new FilterRule(FilterDataType.String, FilterOperator.IsEqualTo, new FilterValue(string.Empty), FilterCriteria.AccountSid));
                 break;
             }
             case FilterRulePreset.FoldersOwnedByAccount:
             {
                 // Ownership compares against the descriptor owner instead of the principal;
                 // Refresh skips this preset and CountOwner counts it instead.
-                filterRuleGroup.AddRule(new FilterRule(FilterDataType.String, FilterOperator.IsEqualTo, new FilterValue(string.Empty), FilterCriteria.SecurityDescriptorOwner));
+                filterRuleGroup.AddRule(new FilterRule(FilterDataType.String, FilterOperator.IsEqualTo, new FilterValue(string.Empty), FilterCriteria.FolderOwnerSid));
                 break;
             }
             case FilterRulePreset.PermissionsAllowingAccountRead:
             {
                 PermissionFilterRules.AddBooleanRule(filterRuleGroup, FilterCriteria.PermissionsAllowAccess, true);
                 PermissionFilterRules.AddBasicPermissionRules(filterRuleGroup, BasicPermissionType.Read);
-                filterRuleGroup.AddRule(new FilterRule(FilterDataType.String, FilterOperator.IsEqualTo, new FilterValue(string.Empty), FilterCriteria.Principal));
+                filterRuleGroup.AddRule(new FilterRule(FilterDataType.String, FilterOperator.IsEqualTo, new FilterValue(string.Empty), FilterCriteria.AccountSid));
                 break;
             }
             case FilterRulePreset.PermissionsAllowingAccountModify:
             {
                 PermissionFilterRules.AddBooleanRule(filterRuleGroup, FilterCriteria.PermissionsAllowAccess, true);
                 PermissionFilterRules.AddBasicPermissionRules(filterRuleGroup, BasicPermissionType.Modify);
-                filterRuleGroup.AddRule(new FilterRule(FilterDataType.String, FilterOperator.IsEqualTo, new FilterValue(string.Empty), FilterCriteria.Principal));
+                filterRuleGroup.AddRule(new FilterRule(FilterDataType.String, FilterOperator.IsEqualTo, new FilterValue(string.Empty), FilterCriteria.AccountSid));
                 break;
             }
             default:

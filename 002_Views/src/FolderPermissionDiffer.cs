@@ -7,7 +7,6 @@ using System.Collections.Concurrent;
 using System.Diagnostics.CodeAnalysis;
 using System.Security.Principal;
 
-using static PermissionsReporter.Core.Model.SharedSecurityEnums;
 using PermissionsReporter.Core.Model;
 using PermissionsReporter.Core.Utility;
 using PermissionsReporter.Model;
@@ -80,7 +79,7 @@ public sealed class FolderPermissionDiffer
     {
         ReportDifference("Total Folder Count", previousStore.GetFolderCount(), currentStore.GetFolderCount(), ChangeRecord.ChangeType.StatsFolderCountChanged);
         ReportDifference("Total File Count", previousStore.GetFileCount(), currentStore.GetFileCount(), ChangeRecord.ChangeType.StatsFileCountChanged);
-        ReportDifference("Total File Size", previousStore.GetTotalBytes(), currentStore.GetTotalBytes(), ChangeRecord.ChangeType.StatsFileSizeChanged, WindowsApi.GetFileSizeString);
+        ReportDifference("Total File Size", previousStore.GetTotalBytes(), currentStore.GetTotalBytes(), ChangeRecord.ChangeType.StatsDataSizeChanged, WindowsApi.GetFileSizeString);
         ReportDifference("Total Permissions Count", previousStore.SumVisibleEntries(false), currentStore.SumVisibleEntries(false), ChangeRecord.ChangeType.StatsPermissionCountChanged);
     }
 
@@ -117,14 +116,14 @@ public sealed class FolderPermissionDiffer
     {
         // If the previous scan did not finish this folder, its entries and children are skipped
         // entirely, so nothing below it is reported.
-        if (previous.State != FolderProcessingState.Complete)
+        if (previous.State != FolderNode.NodeState.Complete)
             return;
 
         bool hasChange = false;
         // Check the base metadata before diffing child grouping details.
         if (!previous.Owner.Equals(current.Owner, StringComparison.OrdinalIgnoreCase))
         {
-            ReportChange(ChangeRecord.ChangeType.OwnerChanged, current.FullPath,
+            ReportChange(ChangeRecord.ChangeType.FolderOwnerChanged, current.FullPath,
                 $"Owner changed from {previous.Owner} to {current.Owner}");
             hasChange = true;
         }

@@ -9,14 +9,14 @@ using PermissionsReporter.Model;
 /// </summary>
 public sealed record FolderSnapshot
 {
-    private Reporting.FolderNode m_folder;
+    private Views.FolderNode m_folder;
     private List<PermissionsItem> m_permissionsItems;
     private readonly int m_depth;
     private string m_fullPath;
     private readonly List<AccessRuleEntry>? m_children;
 
     public FolderSnapshot(
-        Reporting.FolderNode folder,
+        Views.FolderNode folder,
         List<PermissionsItem> permissionsItems,
         int depth,
         string fullPath,
@@ -29,12 +29,12 @@ public sealed record FolderSnapshot
         m_children = children;
     }
 
-    public Reporting.FolderNode GetFolder()
+    public Views.FolderNode GetFolder()
     {
         return m_folder;
     }
 
-    public void SetFolder(Reporting.FolderNode folder)
+    public void SetFolder(Views.FolderNode folder)
     {
         m_folder = folder;
     }
@@ -101,7 +101,7 @@ public sealed record FolderSnapshot
     }
 
     public void Deconstruct(
-        out Reporting.FolderNode folder,
+        out Views.FolderNode folder,
         out List<PermissionsItem> permissionsItems,
         out int depth,
         out string fullPath,

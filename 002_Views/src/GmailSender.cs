@@ -69,7 +69,7 @@ public sealed class GmailSender(GlobalSettings settings) : IAsyncDataSource
         // reads the refresh token back from the settings.
         PersistCredential(cred);
         _settings.OAuthProfileName = await GetSummaryAsync(ct);
-        _settings.OAuthProvider = "OAuth2";
+        _settings.OAuthProvider = "Gmail";
         return true;
     }
 

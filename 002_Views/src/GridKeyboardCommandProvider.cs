@@ -3,6 +3,9 @@ using Telerik.Windows.Controls.GridView;
 using PermissionsReporter.Controls;
 internal sealed class GridKeyboardCommandProvider: DefaultKeyboardCommandProvider {
     private GridViewEx grid;
+    public GridKeyboardCommandProvider(GridViewEx grid) : base(grid) {
+        this.grid = grid;
+    }
     private static readonly ExpandRowDetailsCommand expandCommand = new ExpandRowDetailsCommand();
     public override IEnumerable<ICommand> ProvideCommandsForKey(Key key) {
         IEnumerable<ICommand> commands = base.ProvideCommandsForKey(key);

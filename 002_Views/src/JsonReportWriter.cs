@@ -52,7 +52,7 @@ public sealed class JsonReportWriter :
     public override void WriteSection(PermissionsReportOptions e)
     {
         // Sets the progress total before any section reports a step.
-        GetExportState().SetProgressStep(CountExportItems(e, 1));
+        GetExportState().SetTotalWork(CountExportItems(e, 1));
 
         // FileMode.Create truncates an existing file, so a rerun never leaves stale bytes after
         // the new output.
@@ -269,9 +269,9 @@ public sealed class JsonReportWriter :
         _writer.WriteBoolean(@"ExcludeExcludedPrincipals", GetDataSource().ExcludeExcludedPrincipals());
         _writer.WriteNumber(@"FolderCount", GetDataSource().GetFolderCount());
         _writer.WriteNumber(@"FileCount", GetDataSource().GetFileCount());
-        _writer.WriteNumber(@"TotalFileSize", GetDataSource().GetTotalFileSize());
+        _writer.WriteNumber(@"TotalFileSize", GetDataSource().GetTotalBytes());
         // Duration is written in milliseconds.
-        _writer.WriteNumber(@"Duration", GetDataSource().GetDuration().GetTotalMilliseconds());
+        _writer.WriteNumber(@"Duration", GetDataSource().GetDuration().TotalMilliseconds);
     }
 
     /// <summary>
@@ -280,7 +280,7 @@ public sealed class JsonReportWriter :
     /// </summary>
     private void WriteFolderData(PermissionsReportOptions exporter)
     {
-        GetExportState().StatusColumn0(GetFolderPermissionsTitle());
+        GetExportState().StartOperation(GetFolderPermissionsTitle());
 
         StartArray(@"FolderPermissions");
 
@@ -292,7 +292,7 @@ public sealed class JsonReportWriter :
             }
 
             // Progress advances by one for each entry written.
-            GetExportState().StatusColumn1(1);
+            GetExportState().AddCompletedWork(1);
 
             StartObject(@"FolderPermissionEntry");
 
@@ -369,7 +369,7 @@ public sealed class JsonReportWriter :
 
             case FolderPermissionsColumnEnum.BasicPermissions:
                 _writer.WriteStartArray(@"BasicPermissions");
-                foreach (var ace in entry.BasicPermissions())
+                foreach (var ace in entry.GetBasicPermissions())
                 {
                     _writer.WriteStringValue(ace.ToString());
                 }
@@ -378,10 +378,10 @@ public sealed class JsonReportWriter :
                 break;
 
             case FolderPermissionsColumnEnum.AccessScope:
-                _writer.WriteString(@"AccessScope", entry.ApplyScope().ToString());
+                _writer.WriteString(@"AccessScope", entry.GetApplyScope().ToString());
                 // ContainerOnly appears only when it is true. It is omitted rather than written as
                 // false.
-                if (entry.IsContainerOnly())
+                if (entry.HasContainerScope())
                 {
                     _writer.WriteBoolean(@"ContainerOnly", true);
                 }
@@ -389,10 +389,10 @@ public sealed class JsonReportWriter :
                 break;
 
             case FolderPermissionsColumnEnum.AdvancedPermissions:
-                _writer.WriteString(@"AdvancedPermissions", entry.Rights().ToString());
+                _writer.WriteString(@"AdvancedPermissions", entry.GetRights().ToString());
                 // The numeric mask is written alongside the flag names so consumers can test bits
                 // without parsing text.
-                _writer.WriteNumber(@"RightsMask", (int)entry.Rights());
+                _writer.WriteNumber(@"RightsMask", (int)entry.GetRights());
                 break;
 
             case FolderPermissionsColumnEnum.DisplayName:
@@ -406,9 +406,9 @@ public sealed class JsonReportWriter :
             case FolderPermissionsColumnEnum.AccountEnabled:
                 // Principals that do not support an enabled state get an explicit null, so the key
                 // is always present for this column.
-                if (entry.SecurityPrincipal().SupportsEnabledState)
+                if (entry.GetPrincipal().SupportsEnabledState)
                 {
-                    _writer.WriteBoolean(@"AccountEnabled", entry.SecurityPrincipal().IsEnabled);
+                    _writer.WriteBoolean(@"AccountEnabled", entry.GetPrincipal().IsEnabled);
                 }
                 else
                 {
@@ -422,7 +422,7 @@ public sealed class JsonReportWriter :
                 break;
 
             case FolderPermissionsColumnEnum.Risk:
-                _writer.WriteString(@"Risk", PermissionMapper.GetRiskLevel(entry.Rights(), entry.ApplyScope()).ToString());
+                _writer.WriteString(@"Risk", PermissionMapper.GetRiskLevel(entry.GetRights(), entry.GetApplyScope()).ToString());
                 break;
 
             case FolderPermissionsColumnEnum.FolderInherits:
@@ -443,18 +443,18 @@ public sealed class JsonReportWriter :
     /// </summary>
     private void WriteFilePermissionsData(PermissionsReportOptions exporter)
     {
-        GetExportState().StatusColumn0(GetFilePermissionsTitle());
+        GetExportState().StartOperation(GetFilePermissionsTitle());
 
         StartArray(@"FilePermissions");
 
-        foreach (var file in GetDataSource().GetFilePermissions().OrderBy(_ => _.FullPath))
+        foreach (var file in GetDataSource().GetPrincipalEntries().OrderBy(_ => _.FullPath))
         {
             if (IsWriting())
             {
                 break;
             }
 
-            GetExportState().StatusColumn1(1);
+            GetExportState().AddCompletedWork(1);
 
             StartObject(@"FilePermissionEntry");
 
@@ -565,7 +565,7 @@ public sealed class JsonReportWriter :
 
     private void WriteSharePermissionsData(PermissionsReportOptions exporter)
     {
-        GetExportState().StatusColumn0(GetSharesTitle());
+        GetExportState().StartOperation(GetSharesTitle());
 
         StartArray(@"SharePermissions");
 
@@ -576,7 +576,7 @@ public sealed class JsonReportWriter :
                 break;
             }
 
-            GetExportState().StatusColumn1(1);
+            GetExportState().AddCompletedWork(1);
 
             StartObject(@"SharePermissionEntry");
 
@@ -647,7 +647,7 @@ public sealed class JsonReportWriter :
 
     private void WriteOwnerReportData(PermissionsReportOptions exporter)
     {
-        GetExportState().StatusColumn0(GetFileOwnersTitle());
+        GetExportState().StartOperation(GetFileOwnersTitle());
 
         StartArray(@"OwnerReport");
 
@@ -659,7 +659,7 @@ public sealed class JsonReportWriter :
                 break;
             }
 
-            GetExportState().StatusColumn1(1);
+            GetExportState().AddCompletedWork(1);
 
             StartObject(@"OwnerName");
 
@@ -726,11 +726,11 @@ public sealed class JsonReportWriter :
 
     private void WritePrincipalsReport(PermissionsReportOptions exporter)
     {
-        GetExportState().StatusColumn0(GetPrincipalsTitle());
+        GetExportState().StartOperation(GetPrincipalsTitle());
 
         StartArray(@"SecurityPrincipals");
 
-        foreach (var principal in PrincipalCatalog.GetSecurityPrincipalsReport())
+        foreach (var principal in PrincipalCatalog.GetPrincipals())
         {
             if (IsWriting())
             {
@@ -739,10 +739,10 @@ public sealed class JsonReportWriter :
 
             // Progress advances before the include check, so skipped principals still count as a
             // step.
-            GetExportState().StatusColumn1(1);
+            GetExportState().AddCompletedWork(1);
 
             // If we are omitting group entries that have no members, only write the group if it has at least one member
-            if (!PrincipalCatalog.ShouldIncludeInReport(principal, exporter.IncludeEmptyGroups))
+            if (!PrincipalCatalog.ShouldInclude(principal, exporter.IncludeEmptyGroups))
             {
                 continue;
             }
@@ -814,7 +814,7 @@ public sealed class JsonReportWriter :
             if (exporter.IncludePrincipalStatistics)
             {
                 _writer.WriteStartArray(@"TopLevelFolderPermissions");
-                foreach (var folderStats in PrincipalCatalog.GetFolderStatistics(principal))
+                foreach (var folderStats in PrincipalCatalog.GetStatistics(principal))
                 {
                     _writer.WriteStartObject();
                     _writer.WriteString(@"AccessType", folderStats.GetPreset().ToString());
@@ -833,7 +833,7 @@ public sealed class JsonReportWriter :
 
     private void WriteEventLogReport()
     {
-        GetExportState().StatusColumn0(GetEventLogTitle());
+        GetExportState().StartOperation(GetEventLogTitle());
 
         StartArray(@"EventLogEntries");
 
@@ -845,7 +845,7 @@ public sealed class JsonReportWriter :
                 break;
             }
 
-            GetExportState().StatusColumn1(1);
+            GetExportState().AddCompletedWork(1);
 
             StartObject(@"EventLogEntry");
 
@@ -919,8 +919,8 @@ public sealed class JsonReportWriter :
 
             // Each section updates the status text with its own name, and progress advances once
             // per section.
-            GetExportState().StatusColumn0(section.SectionName);
-            GetExportState().StatusColumn1(1);
+            GetExportState().StartOperation(section.SectionName);
+            GetExportState().AddCompletedWork(1);
 
             StartObject(@"Dashboard");
 
@@ -942,7 +942,7 @@ public sealed class JsonReportWriter :
 
                     // List metrics carry text in Description. Other metrics get a Chart object
                     // only when Details is set, and get just a Label otherwise.
-                    if (metric.Type == DashboardLaneType.List)
+                    if (metric.Type == VisualizationKind.KeyValue)
                     {
                         _writer.WriteString(@"Description", metric.Value);
                     }
@@ -951,7 +951,7 @@ public sealed class JsonReportWriter :
                         _writer.WriteStartObject(@"Chart");
 
                         _writer.WriteStartArray(@"Labels");
-                        foreach (var catLabel in metric.Details.GetCategoryLabels())
+                        foreach (var catLabel in metric.Details.GetValues())
                         {
                             _writer.WriteStringValue(catLabel);
                         }
@@ -959,7 +959,7 @@ public sealed class JsonReportWriter :
                         _writer.WriteEndArray();
 
                         _writer.WriteStartArray(@"Data");
-                        foreach (var dataRow in metric.Details.GetDataPoints())
+                        foreach (var dataRow in metric.Details.GetGroups())
                         {
                             // Each data row becomes a nested array of strings, one string per
                             // token.

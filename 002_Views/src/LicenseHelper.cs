@@ -5,6 +5,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Ookii.Dialogs.Wpf;
 using PermissionsReporter.Core.FileSystem;
 using PermissionsReporter.Core.Settings;
+using PermissionsReporter.Core.Utility;
 using PermissionsReporter.CoreStd.Utility;
 using PermissionsReporter.Licensing;
 using PermissionsReporter.Strings;

@@ -332,6 +332,13 @@ public static class PermissionMapper {
 	};
 
 	/// <summary>
+	/// The labels of the basic permissions that GetBasicPermissions lists for these rights, in the
+	/// same order, joined with ", ".
+	/// </summary>
+	public static string GetBasicPermissionsDescription(FileSystemRights right, ApplyScope applyScope) =>
+		string.Join(", ", GetBasicPermissions(right, applyScope).Select(e => BasicPermissionLabels.GetValueOrDefault(e, (string.Empty, string.Empty)).Item1));
+
+	/// <summary>
 	/// Mirrors ClassifyRights step for step, so keep the two in step when either changes. The
 	/// FullControl branch returns the shared static list, which callers must not modify.
 	/// </summary>

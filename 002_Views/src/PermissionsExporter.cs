@@ -562,7 +562,7 @@ public sealed class PermissionsExporter
         public int GetAccessEntryIndex(AccessEntry e)
         {
             // Tuple value equality covers all permission shape
-            (FileSystemRights, ApplyScope, bool, bool?) key = (e.GetRights(), e.GetApplyScope(), e.GetInheritanceFlag(), e.Allow);
+            (FileSystemRights, ApplyScope, bool, bool?) key = (e.GetRights(), e.GetApplyScope(), e.IsInherited, e.Allow);
             if (AccessEntryIndex.TryGetValue(key, out int value))
             {
                 return value;
@@ -575,7 +575,7 @@ public sealed class PermissionsExporter
                     Strings.Intern(e.BasicPermissionDescription),
                     Strings.Intern(PermissionsExporter.GetAccessDescription(e.GetRights(), e.GetApplyScope())),
                     Strings.Intern(e.ScopeString),
-                    Strings.Intern(e.GetAdvancedPermissionsDescription()),
+                    Strings.Intern(e.AdvancedPermissionsDescription),
                     Strings.Intern(e.RiskString),
                     Strings.Intern(e.AllowDenyString)
             });
@@ -605,7 +605,7 @@ public sealed class PermissionsExporter
                 Strings.Intern(e.TypeString),
                 Strings.Intern(e.SidString),
                 Strings.Intern(e.HistoricalSidString),
-                Strings.Intern(e.GetAccountEnabledString()),
+                Strings.Intern(e.GetEnabledText()),
                 securityPrincipalDetails.IsGroup ? 1 : 0,
                 securityPrincipalDetails.HasGroupMembers ? 1 : 0,
                 0

@@ -38,26 +38,26 @@ public sealed class PermissionsXmlReportWriter : ReportSectionBase
         writer.WriteAttributeString("version", "1.0");
         writer.WriteNullableDateTime("TimeStamp", DateTime.Now);
 
-        var accessNodesByFolder = GetDataSource().GetFileAccessNodes().ToLookup(n => n.Parent);
+        var accessNodesByFolder = GetDataSource().GetPrincipalEntries().ToLookup(n => n.Parent);
         var existingPrincipals = GetExistingPrincipals();
 
-        GetExportState().UpdateProgressBarMaximum(existingPrincipals.Count + GetDataSource().CountAllFoldersWithPermissions(false) + GetDataSource().GetFileAccessNodes().Count + GetDataSource().GetOwnerNodes().Count + GetDataSource().ShareSecurityEntries.Count + Logger.Instance.LogEntries.Count);
+        GetExportState().SetTotalWork(existingPrincipals.Count + GetDataSource().SumTotalEntries(false) + GetDataSource().GetPrincipalEntries().Count + GetDataSource().GetOwnerData().Count + GetDataSource().ShareSecurityEntries.Count + Logger.Instance.LogEntries.Count);
 
         WriteReportContext(writer);
 
-        GetExportState().UpdateProgressBarText(GetPrincipalsTitle());
+        GetExportState().StartOperation(GetPrincipalsTitle());
         WritePrincipals(writer, existingPrincipals);
 
-        GetExportState().UpdateProgressBarText(GetFolderPermissionsTitle());
+        GetExportState().StartOperation(GetFolderPermissionsTitle());
         WriteFolderNodes(writer, GetDataSource().RootFolderNodes, accessNodesByFolder);
 
-        GetExportState().UpdateProgressBarText(GetFileOwnersTitle());
+        GetExportState().StartOperation(GetFileOwnersTitle());
         WriteOwnership(writer);
 
-        GetExportState().UpdateProgressBarText(GetSharesTitle());
+        GetExportState().StartOperation(GetSharesTitle());
         WriteShares(writer);
 
-        GetExportState().UpdateProgressBarText(GetEventLogTitle());
+        GetExportState().StartOperation(GetEventLogTitle());
         WriteLogEntries(writer);
 
         // End of document...
@@ -70,7 +70,7 @@ public sealed class PermissionsXmlReportWriter : ReportSectionBase
         Dictionary<string, SecurityPrincipalDetails> principlesDictionary = [];
 
         // Collect principals we want to report...
-        foreach (var securityPrincipalDetails in GetDataSource().GetSecurityPrincipals().GetValues(false))
+        foreach (var securityPrincipalDetails in GetDataSource().GetPrincipalCache().GetPrincipals(false))
         {
             principlesDictionary.TryAdd(securityPrincipalDetails.SidString, securityPrincipalDetails);
         }
@@ -100,7 +100,7 @@ public sealed class PermissionsXmlReportWriter : ReportSectionBase
                 break;
             }
 
-            GetExportState().UpdateProgressBarValue(1);
+            GetExportState().AddCompletedWork(1);
 
             writer.WriteStartElement("entry");
 
@@ -214,7 +214,7 @@ public sealed class PermissionsXmlReportWriter : ReportSectionBase
                         break;
                     }
 
-                    GetExportState().UpdateProgressBarValue(1);
+                    GetExportState().AddCompletedWork(1);
 
                     writer.WriteStartElement("permission");
 
@@ -226,7 +226,7 @@ public sealed class PermissionsXmlReportWriter : ReportSectionBase
                         writer.WriteElementBool("typeIsRaw", true);
                     }
                     writer.WriteNullableBool("allowDeny", item.Allow);
-                    writer.WriteElementString("sid", item.GetSecurityPrincipalReal().SidString);
+                    writer.WriteElementString("sid", item.GetPrincipal().SidString);
 
                     writer.WriteEndElement();
                 }
@@ -242,7 +242,7 @@ public sealed class PermissionsXmlReportWriter : ReportSectionBase
                     break;
                 }
 
-                GetExportState().UpdateProgressBarValue(1);
+                GetExportState().AddCompletedWork(1);
 
                 writer.WriteStartElement("attributesDiff");
 
@@ -327,7 +327,7 @@ public sealed class PermissionsXmlReportWriter : ReportSectionBase
                 break;
             }
 
-            GetExportState().UpdateProgressBarValue(1);
+            GetExportState().AddCompletedWork(1);
 
             writer.WriteStartElement("share");
 
@@ -354,14 +354,14 @@ public sealed class PermissionsXmlReportWriter : ReportSectionBase
     {
         writer.WriteStartElement("ownershipNodes");
 
-        foreach (var owner in GetDataSource().GetOwnerNodes())
+        foreach (var owner in GetDataSource().GetOwnerData())
         {
             if (IsWriting())
             {
                 break;
             }
 
-            GetExportState().UpdateProgressBarValue(1);
+            GetExportState().AddCompletedWork(1);
 
             writer.WriteStartElement("owner");
 
@@ -400,7 +400,7 @@ public sealed class PermissionsXmlReportWriter : ReportSectionBase
                 break;
             }
 
-            GetExportState().UpdateProgressBarValue(1);
+            GetExportState().AddCompletedWork(1);
 
             writer.WriteStartElement("entry");
             writer.WriteNullableDateTime("dateTime", entry.DateTime);

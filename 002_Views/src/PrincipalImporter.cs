@@ -153,7 +153,7 @@ public sealed class PrincipalImporter
 		};
 
 		_securityPrincipals[sidString] = sp;
-		GetModel().GetPrincipalCache().cry(sid, null, sp);
+		GetModel().GetPrincipalCache().AddPrincipal(sid, null, sp);
 		return sp;
 	}
 
@@ -287,7 +287,7 @@ public sealed class PrincipalImporter
 			case SecurityPrincipalDetails.PrincipalType.Service:
 			case SecurityPrincipalDetails.PrincipalType.ComputerService:
 			case SecurityPrincipalDetails.PrincipalType.Device:
-				return SecurityPrincipalInfo.SidType.Known;
+				return SecurityPrincipalInfo.SidType.WellKnownGroup;
 
 			case SecurityPrincipalDetails.PrincipalType.Alias:
 				return SecurityPrincipalInfo.SidType.Alias;
@@ -832,7 +832,7 @@ public sealed class PrincipalImporter
 							{
 								int lastIndex = fileLogOccurrences.Count - 1;
 								var lo = fileLogOccurrences[lastIndex];
-								lo.Path = reader.Value;
+								lo = lo with { Path = reader.Value };
 								fileLogOccurrences[lastIndex] = lo;
 							}
 						}
@@ -899,7 +899,7 @@ public sealed class PrincipalImporter
 						{
 							if (currentFileTypeInfo != null)
 							{
-								currentFileTypeInfo.Ext = StringCache.GetInstance(StringCacheCategory.FileExtension).Intern(reader.Value);
+								currentFileTypeInfo.Ext = StringCache.GetInstance(StringCacheCategory.FileExt).Intern(reader.Value);
 							}
 						}
 						else if (nodeName == SizeElement)
@@ -1031,15 +1031,15 @@ public sealed class PrincipalImporter
 						}
 						else if (nodeName == ShareRightsElement)
 						{
-							currentShare?.bsf((FileSystemRights)reader.ReadContentAsInt());
+							currentShare?.SetRights((FileSystemRights)reader.ReadContentAsInt());
 						}
 						else if (nodeName == AceTypeElement)
 						{
-							currentShare?.bsh((AceType)(byte)reader.ReadContentAsInt());
+							currentShare?.SetAccessType((AceType)(byte)reader.ReadContentAsInt());
 						}
 						else if (nodeName == AceFlagsElement)
 						{
-							currentShare?.bsj((AceFlags)(byte)reader.ReadContentAsInt());
+							currentShare?.SetAccessFlags((AceFlags)(byte)reader.ReadContentAsInt());
 						}
 						else if (nodeName == FolderPathElement)
 						{
@@ -1057,7 +1057,7 @@ public sealed class PrincipalImporter
 						}
 						else if (nodeName == OwnerTypeElement)
 						{
-							currentShare?.bsl((SecurityPrincipalInfo.SidType)Convert.ToByte(reader.Value));
+							currentShare?.SetLevel((SecurityPrincipalInfo.SidType)Convert.ToByte(reader.Value));
 						}
 						else if (nodeName == EffectiveRightsElement)
 						{
@@ -1106,7 +1106,7 @@ public sealed class PrincipalImporter
 							{
 								string sidString = spOfCDetail.SidString;
 								_securityPrincipals[sidString] = spOfCDetail;
-								GetModel().GetPrincipalCache().cry(spOfCDetail.Sid, spOfCDetail.Computer, spOfCDetail);
+								GetModel().GetPrincipalCache().AddPrincipal(spOfCDetail.Sid, spOfCDetail.Computer, spOfCDetail);
 								if (currentMemberOf.Count > 0)
 								{
 									// Membership SIDs are copied, because currentMemberOf is
@@ -1217,7 +1217,7 @@ public sealed class PrincipalImporter
 									{
 										principalDetails = knownPrincipal;
 									}
-									else if (GetModel().GetPrincipalCache().cru(sid, null, out SecurityPrincipalDetails cachedPrincipal))
+									else if (GetModel().GetPrincipalCache().TryGetCached(sid, null, out SecurityPrincipalDetails cachedPrincipal))
 									{
 										principalDetails = cachedPrincipal;
 									}

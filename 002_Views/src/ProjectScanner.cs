@@ -7,7 +7,7 @@ using PermissionsReporter.Core.Settings;
 using PermissionsReporter.Core.Utility;
 using PermissionsReporter.Core.Logging;
 using PermissionsReporter.Model;
-using PermissionsReporter.Model.Exclusion;
+using static PermissionsReporter.Model.Exclusion;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -167,7 +167,7 @@ public sealed class ProjectScanner : IDisposable
             }
             finally
             {
-                selectedProject.State = IsCancelRequested() ? Project.ProjectState.Canceled : Project.ProjectState.NotRunning;
+                selectedProject.State = IsCancelRequested() ? Project.ProjectState.Cancelled : Project.ProjectState.Idle;
             }
         });
     }

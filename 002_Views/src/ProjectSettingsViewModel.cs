@@ -70,7 +70,7 @@ public sealed class ProjectSettingsViewModel : ViewModelBase
     /// The dialog service is resolved from the host on every access rather than held by this
     /// object.
     /// </summary>
-    public static IDialogService MessageService => AppHost.egg().egh().GetService<IDialogService>();
+    public static IDialogService MessageService => AppHost.GetInstance().GetServiceProvider().GetService<IDialogService>();
 
     public ObservableCollection<OverExposedSidToggle> FilePermissionsOverExposedSids
     {

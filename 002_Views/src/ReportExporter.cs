@@ -81,7 +81,7 @@ public sealed class ReportExporter : ReportSectionBase
     {
         // Progress is seeded before the file is opened. Each section later reports progress one
         // item at a time.
-        GetExportState().cow(CountExportItems(options, 2));
+        GetExportState().SetTotalWork(CountExportItems(options, 2));
         // FileMode.Create truncates an existing workbook at this path.
         using var stream = File.Open(options.GetOutputPath(), FileMode.Create);
         using var workbookExporter = SpreadExporter.CreateWorkbookExporter(SpreadDocumentFormat.Xlsx, stream);
@@ -89,7 +89,7 @@ public sealed class ReportExporter : ReportSectionBase
         // The summary sheet is also written when no other section would produce a sheet.
         if (options.IncludeSummarySheet || !HasAnyExportSection(options))
         {
-            GetExportState().cox(GetSummaryTitle());
+            GetExportState().StartOperation(GetSummaryTitle());
             ExportProjectSummaryData(workbookExporter, options);
         }
 
@@ -98,38 +98,38 @@ public sealed class ReportExporter : ReportSectionBase
         // early when it has zero columns.
         if (options.IncludeFolderData && !IsWriting())
         {
-            GetExportState().cox(GetFolderPermissionsTitle());
+            GetExportState().StartOperation(GetFolderPermissionsTitle());
             ExportFolderPermissionsData(options.FolderPermissionsColumns, workbookExporter, options.IncludePermissionsTableGroupMembers);
         }
 
         if (options.IncludeFilePermissionsData && !IsWriting())
         {
-            GetExportState().cox(GetFilePermissionsTitle());
+            GetExportState().StartOperation(GetFilePermissionsTitle());
             ExportFilePermissionsData(options.FilePermissionsColumns, options.IncludeFilePermissionsDiffData,
                 options.IncludeOverexposedFilePermissions, workbookExporter);
         }
 
         if (options.IncludeOwnerData && !IsWriting())
         {
-            GetExportState().cox(GetFileOwnersTitle());
+            GetExportState().StartOperation(GetFileOwnersTitle());
             ExportOwnerData(options.OwnerReportColumns, workbookExporter);
         }
 
         if (options.IncludeSharePermissionsData && !IsWriting())
         {
-            GetExportState().cox(GetSharesTitle());
+            GetExportState().StartOperation(GetSharesTitle());
             ExportShareData(options.SharePermissionsColumns, workbookExporter);
         }
 
         if (options.IncludePrincipalsReport && !IsWriting())
         {
-            GetExportState().cox(GetPrincipalsTitle());
+            GetExportState().StartOperation(GetPrincipalsTitle());
             ExportPrincipalsReport(workbookExporter, options);
         }
 
         if (options.IncludeEventLogData && !IsWriting())
         {
-            GetExportState().cox(GetEventLogTitle());
+            GetExportState().StartOperation(GetEventLogTitle());
             ExportEventLogData(workbookExporter);
         }
 
@@ -148,7 +148,7 @@ public sealed class ReportExporter : ReportSectionBase
     /// </summary>
     private IEnumerable<FilterRuleEntry> GetFilterStatsOrderedForExport()
     {
-        var existingStats = GetDataSource().FilterStats.aww().ToList();
+        var existingStats = GetDataSource().FilterStats.GetGeneralEntries().ToList();
         foreach (FilterRulePreset preset in FilterStatsPresetOrder)
         {
             var filterStat = existingStats.Find(existingStat => existingStat.GetPreset() == preset);
@@ -512,7 +512,7 @@ public sealed class ReportExporter : ReportSectionBase
             ExportStrings.ReportCreatedLabel + labelSeparator + DateTime.Now,
             ExportStrings.ProjectPathsLabel + labelSeparator + Project.Instance.FolderPathsString,
             ExportStrings.ExcludedPathsLabel + labelSeparator + Project.Instance.ExcludedFolderPathsString,
-            ExportStrings.FilterStatusLabel + labelSeparator + GetDataSource().auc()
+            ExportStrings.FilterStatusLabel + labelSeparator + GetDataSource().GetFilterStatusText()
         };
         foreach (var row in projectSummaryRows)
         {
@@ -527,10 +527,10 @@ public sealed class ReportExporter : ReportSectionBase
         var countFormat = ResourceStringLoader.GetString(401144704);
         var projectTotalsRows = new List<string>
         {
-            StatsStrings.TotalFolders + totalSeparator + GetDataSource().ath().ToString(countFormat),
-            StatsStrings.TotalFilesScanned + totalSeparator + GetDataSource().ati().ToString(countFormat),
-            StatsStrings.TotalDataSize + totalSeparator + WindowsApi.GetFileSizeString(GetDataSource().atj()),
-            StatsStrings.TotalPermissions + totalSeparator + GetDataSource().atp().apq().ToString(countFormat)
+            StatsStrings.TotalFolders + totalSeparator + GetDataSource().GetFolderCount().ToString(countFormat),
+            StatsStrings.TotalFilesScanned + totalSeparator + GetDataSource().GetFileCount().ToString(countFormat),
+            StatsStrings.TotalDataSize + totalSeparator + WindowsApi.GetFileSizeString(GetDataSource().GetTotalBytes()),
+            StatsStrings.TotalPermissions + totalSeparator + GetDataSource().GetStatistics().GetNodeCount().ToString(countFormat)
         };
 
         foreach (FilterRuleEntry filterStat in GetFilterStatsOrderedForExport())
@@ -637,7 +637,7 @@ public sealed class ReportExporter : ReportSectionBase
             foreach (var securityEntry in GetDataSource().ShareSecurityEntries.OrderBy(se => se.Server).ThenBy(se => se.Name))
             {
                 if (IsWriting()) break;
-                GetExportState().coz(1L);
+                GetExportState().AddCompletedWork(1L);
 
                 try
                 {
@@ -731,10 +731,10 @@ public sealed class ReportExporter : ReportSectionBase
         int rowCount = 0;
         try
         {
-            foreach (var owner in GetDataSource().atr().OrderBy(o => o.Name))
+            foreach (var owner in GetDataSource().GetOwnerData().OrderBy(o => o.Name))
             {
                 if (IsWriting()) break;
-                GetExportState().coz(1L);
+                GetExportState().AddCompletedWork(1L);
 
                 // The whole owner block is checked before writing, so an owner's row and its
                 // file-type rows never straddle two sheets. Example: 1,048,570 rows written plus 1
@@ -858,10 +858,10 @@ public sealed class ReportExporter : ReportSectionBase
         {
             int sheetIndex = 2;
             int rowCount = 0;
-            foreach (var fileData in GetDataSource().ats().OrderBy(n => n.FullPath))
+            foreach (var fileData in GetDataSource().GetPrincipalEntries().OrderBy(n => n.FullPath))
             {
                 if (IsWriting()) break;
-                GetExportState().coz(1L);
+                GetExportState().AddCompletedWork(1L);
 
                 try
                 {
@@ -1079,7 +1079,7 @@ public sealed class ReportExporter : ReportSectionBase
             foreach (AccessEntry folderPermissionEntry in GetEntries(includeGroupMembers))
             {
                 if (IsWriting()) break;
-                GetExportState().coz(1L);
+                GetExportState().AddCompletedWork(1L);
 
                 try
                 {
@@ -1164,7 +1164,7 @@ public sealed class ReportExporter : ReportSectionBase
                             cellExporter.SetValue(folderPermissionEntry.AdvancedPermissionsDescription);
                             break;
                         case FolderPermissionsColumnEnum.AccountEnabled:
-                            cellExporter.SetValue(folderPermissionEntry.fnu());
+                            cellExporter.SetValue(folderPermissionEntry.GetEnabledText());
                             break;
                         case FolderPermissionsColumnEnum.ScanState:
                             cellExporter.SetValue(folderPermissionEntry.ScanStateString);
@@ -1220,7 +1220,7 @@ public sealed class ReportExporter : ReportSectionBase
             foreach (var logEntry in Logger.Instance.LogEntries.OrderBy(e => e.DateTime))
             {
                 if (IsWriting()) break;
-                GetExportState().coz(1L);
+                GetExportState().AddCompletedWork(1L);
 
                 try
                 {
@@ -1263,10 +1263,10 @@ public sealed class ReportExporter : ReportSectionBase
         var titleStyle = new SpreadCellFormat { CellStyle = GetHeadingStyle(exporter, 1) };
         var headerFormat = new SpreadCellFormat { CellStyle = GetTextStyle(exporter, 5) };
         var subHeaderStyle = new SpreadCellFormat { CellStyle = GetHeadingStyle(exporter, 3) };
-        var headers = options.IncludePrincipalDetails ? PrincipalCatalog.bqq() : PrincipalCatalog.bqp();
+        var headers = options.IncludePrincipalDetails ? PrincipalCatalog.GetDetailsHeaders() : PrincipalCatalog.GetCompactHeaders();
         // Titles of detail blocks are merged across the widest of the header sets, so they cover
         // every sub-table.
-        var maxColumns = Math.Max(headers.Length, Math.Max(PrincipalCatalog.bqr().Length, PrincipalCatalog.bqs().Length));
+        var maxColumns = Math.Max(headers.Length, Math.Max(PrincipalCatalog.GetMemberHeaders().Length, PrincipalCatalog.GetMemberOfHeaders().Length));
         // Column widths follow only the main header count. Sub-tables with more columns use
         // default widths past that count.
         var worksheet = CreateFixedWidthWorksheet(exporter, SafeSheetName(GetPrincipalsTitle()), headers.Length);
@@ -1286,18 +1286,18 @@ public sealed class ReportExporter : ReportSectionBase
 
             worksheet.SkipRows(1);
             WriteHeaderRow();
-            var principals = PrincipalCatalog.bqu().ToList();
+            var principals = PrincipalCatalog.GetPrincipals().ToList();
             // Three rows are used so far: title, blank and header.
             rowCursor = 3;
 
             foreach (var securityEntry in principals)
             {
                 if (IsWriting()) break;
-                GetExportState().coz(1L);
+                GetExportState().AddCompletedWork(1L);
 
                 // The same filter call is used in both passes, so the summary rows and the detail
                 // blocks cover the same principals.
-                if (PrincipalCatalog.brg(securityEntry, options.IncludeEmptyGroups))
+                if (PrincipalCatalog.ShouldInclude(securityEntry, options.IncludeEmptyGroups))
                 {
                     if (rowCursor + 1 >= MaxWorksheetRows)
                     {
@@ -1310,8 +1310,8 @@ public sealed class ReportExporter : ReportSectionBase
                     using (var rowExporter = worksheet.CreateRowExporter())
                     {
                         string[] principalMemberList = options.IncludePrincipalDetails
-                            ? PrincipalCatalog.brc(securityEntry, options.IncludeNestedMemberData)
-                            : PrincipalCatalog.brb(securityEntry, options.IncludeNestedMemberData);
+                            ? PrincipalCatalog.GetDetailsRow(securityEntry, options.IncludeNestedMemberData)
+                            : PrincipalCatalog.GetCompactRow(securityEntry, options.IncludeNestedMemberData);
                         // The last two list positions are written as numbers. Member count is
                         // numeric only for groups, and other principals keep the list's text
                         // there.
@@ -1321,7 +1321,7 @@ public sealed class ReportExporter : ReportSectionBase
                         {
                             if (i == memberCountIndex && securityEntry.IsGroup)
                             {
-                                AddRowWithNumericCell(rowExporter, PrincipalCatalog.bqx(securityEntry, options.IncludeNestedMemberData));
+                                AddRowWithNumericCell(rowExporter, PrincipalCatalog.GetMemberCount(securityEntry, options.IncludeNestedMemberData));
                             }
                             else if (i == memberOfIndex)
                             {
@@ -1343,14 +1343,14 @@ public sealed class ReportExporter : ReportSectionBase
             foreach (var securityEntry in principals)
             {
                 if (IsWriting()) break;
-                GetExportState().coz(1L);
+                GetExportState().AddCompletedWork(1L);
 
-                if (PrincipalCatalog.brg(securityEntry, options.IncludeEmptyGroups))
+                if (PrincipalCatalog.ShouldInclude(securityEntry, options.IncludeEmptyGroups))
                 {
-                    var memberCount = PrincipalCatalog.bqx(securityEntry, options.IncludeNestedMemberData);
+                    var memberCount = PrincipalCatalog.GetMemberCount(securityEntry, options.IncludeNestedMemberData);
                     bool includePrincipalGroupMembers = options.IncludeGroupMembers && securityEntry.IsGroup && securityEntry.HasGroupMembers;
                     bool includePrincipalGroupMemberOf = options.IncludeMemberOf && securityEntry.HasMemberOf;
-                    int exportPrincipalStatisticsCount = options.IncludePrincipalStatistics ? PrincipalCatalog.brf(securityEntry).Count() : 0;
+                    int exportPrincipalStatisticsCount = options.IncludePrincipalStatistics ? PrincipalCatalog.GetStatistics(securityEntry).Count() : 0;
                     bool hasExportPrincipalStatisticsCount = exportPrincipalStatisticsCount > 0;
 
                     if (includePrincipalGroupMembers || includePrincipalGroupMemberOf || hasExportPrincipalStatisticsCount)
@@ -1366,7 +1366,7 @@ public sealed class ReportExporter : ReportSectionBase
                             StartNextSheet();
                         }
 
-                        string suffix = PrincipalCatalog.bqy(securityEntry, memberCount);
+                        string suffix = PrincipalCatalog.FormatMemberCount(securityEntry, memberCount);
                         using (var rowExporter = worksheet.CreateRowExporter())
                         {
                             using var cellExporter = rowExporter.CreateCellExporter();
@@ -1437,20 +1437,20 @@ public sealed class ReportExporter : ReportSectionBase
         using (var headerRowExporter = worksheet.CreateRowExporter())
         {
             headerRowExporter.SetOutlineLevel(1);
-            foreach (string header in PrincipalCatalog.bqr())
+            foreach (string header in PrincipalCatalog.GetMemberHeaders())
             {
                 AddRowWithCell(headerRowExporter, header, headerStyle);
             }
         }
         rowIndex++;
 
-        foreach (var member in PrincipalCatalog.bqw(principal, includeNestedMembers))
+        foreach (var member in PrincipalCatalog.GetMembers(principal, includeNestedMembers))
         {
             if (IsWriting()) break;
 
             using var rowExporter = worksheet.CreateRowExporter();
             rowExporter.SetOutlineLevel(1);
-            foreach (string value in PrincipalCatalog.brd(member))
+            foreach (string value in PrincipalCatalog.GetMemberRow(member))
             {
                 AddRowWithCell(rowExporter, value, null);
             }
@@ -1467,7 +1467,7 @@ public sealed class ReportExporter : ReportSectionBase
         using (var headerRowExporter = worksheet.CreateRowExporter())
         {
             headerRowExporter.SetOutlineLevel(1);
-            foreach (string header in PrincipalCatalog.bqs())
+            foreach (string header in PrincipalCatalog.GetMemberOfHeaders())
             {
                 AddRowWithCell(headerRowExporter, header, headerStyle);
             }
@@ -1480,7 +1480,7 @@ public sealed class ReportExporter : ReportSectionBase
 
             using var rowExporter = worksheet.CreateRowExporter();
             rowExporter.SetOutlineLevel(1);
-            foreach (string value in PrincipalCatalog.bre(group))
+            foreach (string value in PrincipalCatalog.GetMemberOfRow(group))
             {
                 AddRowWithCell(rowExporter, value, null);
             }
@@ -1498,7 +1498,7 @@ public sealed class ReportExporter : ReportSectionBase
     /// </summary>
     private int WriteStatistics(IWorksheetExporter worksheet, SecurityPrincipalDetails principal, SpreadCellFormat headerStyle, int rowIndex)
     {
-        var statistics = PrincipalCatalog.brf(principal).ToList();
+        var statistics = PrincipalCatalog.GetStatistics(principal).ToList();
         if (statistics.Count == 0)
         {
             return rowIndex;
@@ -1507,7 +1507,7 @@ public sealed class ReportExporter : ReportSectionBase
         using (var headerRowExporter = worksheet.CreateRowExporter())
         {
             headerRowExporter.SetOutlineLevel(1);
-            foreach (string header in PrincipalCatalog.bqt())
+            foreach (string header in PrincipalCatalog.GetStatisticsHeaders())
             {
                 AddRowWithCell(headerRowExporter, header, headerStyle);
             }
@@ -1537,9 +1537,9 @@ public sealed class ReportExporter : ReportSectionBase
         foreach (var ownStatSection in ReportSections.GetSections(options))
         {
             if (IsWriting()) break;
-            GetExportState().cox(ownStatSection.SectionName);
+            GetExportState().StartOperation(ownStatSection.SectionName);
             ExportOwnStatSection(exporter, ownStatSection);
-            GetExportState().coz(1L);
+            GetExportState().AddCompletedWork(1L);
         }
     }
 
@@ -1593,9 +1593,9 @@ public sealed class ReportExporter : ReportSectionBase
             // A group that starts with a table is merged across the table's columns.
             int rowWidth = 2;
             var firstField = group.GetItems().FirstOrDefault();
-            if (firstField?.Type is VisualizationKind.Table or VisualizationKind.Diagram)
+            if (firstField?.Type is VisualizationKind.Table or VisualizationKind.Chart)
             {
-                rowWidth = firstField.Details?.cdq().Count ?? 2;
+                rowWidth = firstField.Details?.GetValues().Count ?? 2;
             }
 
             mergedCells.Add((rowIndex, rowWidth));
@@ -1604,7 +1604,7 @@ public sealed class ReportExporter : ReportSectionBase
             foreach (ReportField field in group.GetItems())
             {
                 var artifactType = field.Type;
-                if (artifactType == VisualizationKind.KeyValuePair)
+                if (artifactType == VisualizationKind.KeyValue)
                 {
                     using (var rowExporter = worksheetExporter.CreateRowExporter())
                     {
@@ -1613,7 +1613,7 @@ public sealed class ReportExporter : ReportSectionBase
                     }
                     rowIndex++;
                 }
-                else if (artifactType is VisualizationKind.Table or VisualizationKind.Diagram)
+                else if (artifactType is VisualizationKind.Table or VisualizationKind.Chart)
                 {
                     // A table without details writes no rows, but the group header was already
                     // recorded for merging.
@@ -1624,14 +1624,14 @@ public sealed class ReportExporter : ReportSectionBase
 
                     using (var rowExporter = worksheetExporter.CreateRowExporter())
                     {
-                        foreach (string column in field.Details.cdq())
+                        foreach (string column in field.Details.GetValues())
                         {
                             AddRowWithCell(rowExporter, column, headerStyle);
                         }
                     }
                     rowIndex++;
 
-                    foreach (List<string> row in field.Details.cds())
+                    foreach (List<string> row in field.Details.GetGroups())
                     {
                         using (var rowExporter = worksheetExporter.CreateRowExporter())
                         {

@@ -23,12 +23,12 @@ public static class ReportFormatter
             {
                 switch (row.Type)
                 {
-                    case VisualizationKind.Text:
+                    case VisualizationKind.KeyValue:
                         sb.AppendLine($"  {row.Label} {row.Value}");
                         break;
 
                     case VisualizationKind.Table:
-                    case VisualizationKind.TableAlt:
+                    case VisualizationKind.Chart:
                         // A table row without details is dropped silently, and kinds other than
                         // text and the two table kinds add nothing.
                         if (row.Details is not null)

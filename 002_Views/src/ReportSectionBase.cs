@@ -131,7 +131,7 @@ public abstract class ReportSectionBase
 
         if (parameters.IncludePrincipalsReport)
         {
-            totalRows += PrincipalCatalog.bqu().Count() * principalRows;
+            totalRows += PrincipalCatalog.GetPrincipals().Count() * principalRows;
         }
 
         if (parameters.IncludeEventLogData)

@@ -645,6 +645,17 @@ public sealed partial class ShareDiscoveryViewModel : ViewModelBase
 		}
 	}
 
+	/// <summary>
+	///		How folders are added; stored as a number in the settings. FolderBrowse is 0, so a
+	///		missing setting opens the single-folder input.
+	/// </summary>
+	private enum FolderInputMode
+	{
+		FolderBrowse,
+		FolderImport,
+		ShareDiscovery
+	}
+
 	#region Factory
 
 	/// <summary>

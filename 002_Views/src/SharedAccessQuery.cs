@@ -80,11 +80,11 @@ public static class SharedAccessQuery
 
             if (!string.IsNullOrEmpty(info.Domain))
             {
-                return info.Domain + @"\" + info.Name;
+                return info.Domain + @"\" + info.AccountName;
             }
             else
             {
-                return info.Name;
+                return info.AccountName;
             }
         }
         catch (Exception)

@@ -8,7 +8,8 @@ using PermissionsReporter.Core.Settings;
 using PermissionsReporter.Strings;
 using PermissionsReporter.ViewModel;
 using Action = Microsoft.Win32.TaskScheduler.Action;
-using ExportFileFormat = Reporting.ReportExporter.ExportFileFormat;
+using ExportFileFormat = Views.ReportExporter.ExportFileFormat;
+using Trigger = Microsoft.Win32.TaskScheduler.Trigger;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -525,7 +526,7 @@ public sealed partial class TaskEditViewModel : ViewModelBase
         foreach (string exportFilePath in exportFilePaths)
         {
             // Parse output type switches
-            switch (Reporting.ReportExporter.ParseFormat(Path.GetExtension(exportFilePath)))
+            switch (Views.ReportExporter.ParseFormat(Path.GetExtension(exportFilePath)))
             {
                 // A path whose extension matches no known format is ignored without an error.
                 case ExportFileFormat.Unknown:
@@ -560,6 +561,43 @@ public sealed partial class TaskEditViewModel : ViewModelBase
                     throw new InvalidEnumArgumentException();
             }
         }
+    }
+    /// <summary>
+    /// Reads the schedule back from the task's first trigger; a task without one, or with a kind
+    /// of trigger the editor does not offer, keeps the defaults.
+    /// </summary>
+    private void PopulateSchedulingTriggerFromTask()
+    {
+        Trigger? trigger = _taskDefinition.Triggers.FirstOrDefault();
+        switch (trigger)
+        {
+            case TimeTrigger:
+                TriggerType = TaskTriggerType.Time;
+                break;
+            case DailyTrigger daily:
+                TriggerType = TaskTriggerType.Daily;
+                DailyInterval = daily.DaysInterval;
+                break;
+            case WeeklyTrigger weekly:
+                TriggerType = TaskTriggerType.Weekly;
+                WeeklyDays = weekly.DaysOfWeek;
+                WeeklyInterval = weekly.WeeksInterval;
+                break;
+            case MonthlyTrigger monthly:
+                TriggerType = TaskTriggerType.Monthly;
+                DayOfMonth = monthly.DaysOfMonth.FirstOrDefault(1);
+                MonthsOfYear = monthly.MonthsOfYear;
+                break;
+            case MonthlyDOWTrigger monthlyDow:
+                TriggerType = TaskTriggerType.MonthlyDOW;
+                MonthlyDays = monthlyDow.DaysOfWeek;
+                WeeksOfMonth = monthlyDow.WeeksOfMonth;
+                MonthsOfYear = monthlyDow.MonthsOfYear;
+                break;
+            default:
+                return;
+        }
+        StartDateTime = trigger.StartBoundary;
     }
     #endregion Populate Schedule Fields From Trigger
 

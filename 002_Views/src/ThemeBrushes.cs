@@ -1,4 +1,3 @@
-using PermissionsReporter.CoreStd.Extensions;
 using PermissionsReporter.CoreStd.Utility;
 using System.Windows;
 using System.Windows.Media;

@@ -3,6 +3,7 @@ using System.Linq;
 using System.Windows.Input;
 using Telerik.Windows.Controls;
 using Telerik.Windows.Controls.GridView;
+using PermissionsReporter.Code_Behind;
 
 /// <summary>
 /// Adds Space as an extra key for expanding rows and keeps all the default key commands.

@@ -8,6 +8,7 @@ using System.Windows;
 using System.Windows.Controls;
 using CommunityToolkit.Mvvm.Messaging;
 using PermissionsReporter;
+using PermissionsReporter.Core.ActiveDirectory;
 using Telerik.Windows.Controls;
 using Tulpep.ActiveDirectoryObjectPicker;
 
@@ -46,7 +47,7 @@ namespace Views
                 picker.ShowAdvancedView = true;
                 // Fetched attributes come back in this order, and the indexes 0, 1 and 2 below
                 // depend on it.
-                picker.AttributesToFetch = new Collection<string> { ObjectSid, Name, SAMAccountName };
+                picker.AttributesToFetch = new Collection<string> { AdAttributeNames.ObjectSid, AdAttributeNames.Name, AdAttributeNames.SamAccountName };
                 if (picker.ShowDialog() == System.Windows.Forms.DialogResult.OK)
                 {
                     var input = new List<string>();
@@ -84,8 +85,9 @@ namespace Views
                         catch (Exception) { }
                     }
                     // Replaces the filter string rather than appending; selecting nothing yields
-                    // an empty string.
-                    ViewModel.FilterString = string.Join(Constants.Semicolon, input);
+                    // an empty string. The names are joined with '|', the separator of
+                    // alternatives that the filter evaluator splits on.
+                    ViewModel.FilterString = string.Join('|', input);
                 }
             }
             catch (COMException comEx)

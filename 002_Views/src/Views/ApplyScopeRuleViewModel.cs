@@ -13,7 +13,7 @@ namespace Views {
                 // when the scope actually differs.
                 if (!Equals(filterRule.FilterValue.Value, value)) {
 					filterRule.FilterValue.Value = value;
-					OnPropertyChanged(StringTable.GetString(401194358));
+					OnPropertyChanged(ResourceStringLoader.GetString(401194358));
 				}
 			}
 		}

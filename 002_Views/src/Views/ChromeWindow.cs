@@ -36,6 +36,11 @@ namespace Views
 
         public ChromeWindow()
         {
+            // Every derived window takes the application's ChromeWindow style (MainWindowStyle.xaml),
+            // which gives the template part Ids.WindowRoot; an implicit style would only reach
+            // windows of exactly this type.
+            SetResourceReference(StyleProperty, typeof(ChromeWindow));
+
             // Intercepts WM_GETMINMAXINFO so a maximized borderless window fits the monitor's work
             // area instead of covering the taskbar; handled stops default processing from
             // overwriting the adjusted values.

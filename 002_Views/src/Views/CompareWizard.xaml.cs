@@ -16,13 +16,14 @@ public sealed partial class CompareWizard : ChromeWindow
     {
         this.InitializeComponent();
         this.RegisterEscapeToClose();
+        this.DataContext = new ComparisonViewModel();
 
         this.WireMessenger();
     }
 
     private void WireMessenger()
     {
-        WeakReferenceMessenger.Default.Register<ComparisonCompletedMessage>(this, (r, m) =>
+        WeakReferenceMessenger.Default.Register<TaggedValue>(this, (r, m) =>
         {
             // Only react to completions whose payload is this window's own view model, because the
             // default messenger is shared by every open wizard.
@@ -31,7 +32,8 @@ public sealed partial class CompareWizard : ChromeWindow
                 return;
             }
 
-            if (m.Tag.ToLower() == "results")
+            // The view model tags the message it sends when a comparison has finished.
+            if (m.Tag == "Comparison Completed.")
             {
                 // Clearing ItemsSource first makes the grid rebind even when the view model hands
                 // back the same collection instance.

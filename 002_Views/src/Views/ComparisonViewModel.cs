@@ -4,7 +4,6 @@ using PermissionsReporter.Utility;
 using PermissionsReporter.ViewModel;
 using PermissionsReporter.Core.Constants;
 using PermissionsReporter.Core.Settings;
-using PermissionsReporter.CoreStd.Search;
 using PermissionsReporter.CoreStd.Utility;
 using PermissionsReporter.Core.FileSystem;
 using PermissionsReporter.Core.Utility;
@@ -389,11 +388,11 @@ namespace Views
       try
       {
         action();
-        Microsoft.Extensions.DependencyInjection.ServiceProviderServiceExtensions.GetService<IDialogService>( ServiceHost.GetInstance().GetServiceProvider() )?.ShowMessage( DialogStrings.ExportSuccess, null );
+        Microsoft.Extensions.DependencyInjection.ServiceProviderServiceExtensions.GetService<IDialogService>( AppHost.GetInstance().GetServiceProvider() )?.ShowMessage( DialogStrings.ExportSuccess, null );
       }
       catch ( Exception ex )
       {
-        Microsoft.Extensions.DependencyInjection.ServiceProviderServiceExtensions.GetService<IDialogService>( ServiceHost.GetInstance().GetServiceProvider() )?.ShowError( string.Format(DialogStrings.ExportFailed, ex.GetFullMessage() ), null );
+        Microsoft.Extensions.DependencyInjection.ServiceProviderServiceExtensions.GetService<IDialogService>( AppHost.GetInstance().GetServiceProvider() )?.ShowError( string.Format(DialogStrings.ExportFailed, ex.GetFullMessage() ), null );
       }
     }
     /// <summary>
@@ -495,7 +494,7 @@ namespace Views
 
       var cellFormat = new SpreadCellFormat
       {
-        CellStyle = ReportExporter.GetHeadingStyle( workbookExporter, 1 ),
+        CellStyle = global::ReportExporter.GetHeadingStyle( workbookExporter, 1 ),
       };
 
       // Initialize column widths

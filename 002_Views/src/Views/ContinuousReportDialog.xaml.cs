@@ -20,6 +20,7 @@ public sealed partial class SearchableGridView : ChromeWindow
     public SearchableGridView()
     {
         InitializeComponent();
+        DataContext = new EventLogViewModel();
         RegisterMessages();
     }
 

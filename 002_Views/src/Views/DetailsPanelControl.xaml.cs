@@ -81,13 +81,13 @@ public sealed partial class DetailsPanelControl : UserControl
         {
             // The scope covers only the directory lookup and is disposed before the modal dialog
             // opens, so it does not stay active while the dialog is shown.
-            using var wc = new OperationScope();
+            using var wc = new WaitCursorScope();
 
             var computer = PermissionsReporter.Core.FileSystem.PathHelper.GetComputerFromPath(vm.FullPath);
             var propertyList = AdHelper.GetDirectoryEntryProperties(vm.GetPrincipal(), computer);
 
             wc.Dispose();
-            var dlg = new ActiveDirectoryPropertiesDialog(propertyList) {
+            var dlg = new PropertiesWindow(propertyList) {
                 Owner = Window.GetWindow(this)
             };
 

@@ -6,23 +6,23 @@ using PermissionsReporter.Strings;
 
 namespace Views;
 
-public sealed class EquationStringValue : FilterRuleViewModel2, IDataErrorInfo
+public sealed class AdvancedPrincipalFilterVM : FilterRuleViewModel2, IDataErrorInfo
 {
     private AdChooserType adChooserType;
 
-    public EquationStringValue(FilterRule model, AdChooserType type) : base(model)
+    public AdvancedPrincipalFilterVM(FilterRule model, AdChooserType type) : base(model)
     {
         ADChooserType = type;
     }
 
     /// <summary>
-    /// Reassigning the filter string after the display name changes sends FilterString change
+    /// Re-reads the combo list and reassigns the filter string, which sends FilterString change
     /// notices again. An empty filter is skipped, because the setter would ignore it anyway.
     /// </summary>
     public void RefreshFilter()
     {
         var filter = FilterString;
-        OnPropertyChanged(nameof(DisplayName));
+        OnPropertyChanged(nameof(ComboStrings));
         if (!string.IsNullOrEmpty(filter))
             FilterString = filter; // Rematch to new displayname
     }
@@ -37,7 +37,7 @@ public sealed class EquationStringValue : FilterRuleViewModel2, IDataErrorInfo
             // At most short.MaxValue (32767) principals are read, so very large caches do not
             // flood the combo list.
             foreach (var security in PermissionsStore.GetInstance().GetPrincipalCache()
-                         .GetAllSecurityPrincipalDetails(false).Take(short.MaxValue))
+                         .GetPrincipals(false).Take(short.MaxValue))
                 try
                 {
                     switch (ADChooserType)

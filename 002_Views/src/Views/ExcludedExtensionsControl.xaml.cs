@@ -35,9 +35,9 @@ public sealed partial class ExcludedExtensionsControl
     [SuppressMessage("ReSharper", "RedundantCast")]
     private void OnResetToDefaultsClick(object? sender, RoutedEventArgs e)
     {
-        // Only an ExtensionsViewModel data context is reset; any other context leaves the text
+        // Only a ProjectSettingsViewModel data context is reset; any other context leaves the text
         // unchanged.
-        if (this.DataContext is ExtensionsViewModel settings)
+        if (this.DataContext is ProjectSettingsViewModel settings)
         {
             // Replaces the whole excluded-extensions text with the project default, discarding
             // user edits.

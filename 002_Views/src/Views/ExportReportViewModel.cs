@@ -16,7 +16,6 @@ using PermissionsReporter.Core.Settings;
 using PermissionsReporter.Core.Utility;
 using PermissionsReporter.CoreStd.Utility;
 using PermissionsReporter.Licensing;
-using PermissionsReporter.Messaging;
 using PermissionsReporter.Model.Columns;
 using PermissionsReporter.Strings;
 using PermissionsReporter.ViewModel;
@@ -25,8 +24,8 @@ namespace Views
 {
     using ExportFileFormat = ReportExporter.ExportFileFormat;
     using HTMLExportMode = HtmlReportExporter.HTMLExportMode;
-    using PdfPageOrientation = PdfReportExporter.PdfPageOrientation;
-    using PdfPageSize = PdfReportExporter.PdfPageSize;
+    using PdfPageOrientation = PdfExportSettings.PdfPageOrientation;
+    using PdfPageSize = PdfExportSettings.PdfPageSize;
 
     /// <summary>
     /// ViewModel for export and settings management with multiple tabs
@@ -294,13 +293,12 @@ namespace Views
         public bool IsRichExportFormat => IsRichFormatSupported(FileExportFormat);
 
         /// <summary>
-        /// These four formats have sheets or tabs. CSV, XML and JSON do not, and several options
+        /// These three formats have sheets or tabs. CSV, XML and JSON do not, and several options
         /// below are limited to them.
         /// </summary>
         private static bool IsRichFormatSupported(ExportFileFormat e)
         {
-            return e == ExportFileFormat.Html || e == ExportFileFormat.Excel || e == ExportFileFormat.Pdf ||
-                   e == ExportFileFormat.Ods;
+            return e == ExportFileFormat.Html || e == ExportFileFormat.Excel || e == ExportFileFormat.Pdf;
         }
 
         /// <summary>
@@ -1196,7 +1194,7 @@ namespace Views
                     this.exportFileFormat = value;
                     
                     // Ensure coordination between HtmlExportMode and FileExportFormat
-                    this.HTMLExportMode = this.exportFileFormat == ExportFileFormat.Html ? HTMLExportMode.Report : HTMLExportMode.Tree;
+                    this.HTMLExportMode = this.exportFileFormat == ExportFileFormat.Html ? HTMLExportMode.Tree : HTMLExportMode.Table;
 
                     if (this.exportFileFormat == ExportFileFormat.Xml)
                     {

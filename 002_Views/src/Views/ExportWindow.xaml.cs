@@ -13,6 +13,7 @@ namespace Views
         public ExportWindow()
         {
             InitializeComponent();
+            DataContext = new ExportReportViewModel();
             // Forces a fresh layout pass once the native window handle exists.
             SourceInitialized += (x, y) => this.InvalidateMeasure();
 
@@ -90,7 +91,7 @@ namespace Views
                         // Ticking the verification box turns the prompt off for later exports.
                         GetViewModel().PromptOpenExportFile = !dialog.IsVerificationChecked;
                         // Resumes the waiting sender with true only when Yes was pressed.
-                        aMessage.Continue(result == yesButton);
+                        aMessage.Cast([result == yesButton]);
                     }
                 }
             }

@@ -9,8 +9,8 @@ namespace Views;
 
 public static class FilterOptionSources
 {
-    private static readonly FilterOperator[] EqualNotEqualFilterOperators = { FilterOperator.Equal, FilterOperator.NotEqual };
-    private static readonly FilterOperator[] ContainsNotContainsFilterOperators = { FilterOperator.Contains, FilterOperator.NotContains };
+    private static readonly FilterOperator[] EqualNotEqualFilterOperators = { FilterOperator.IsEqualTo, FilterOperator.IsNotEqualTo };
+    private static readonly FilterOperator[] ContainsNotContainsFilterOperators = { FilterOperator.Contains, FilterOperator.DoesNotContain };
     /// <summary>
     /// Read once and cached, so every binding gets the same array.
     /// </summary>
@@ -34,8 +34,8 @@ public static class FilterOptionSources
     public static IEnumerable<BasicPermissionType> BasicPermissionTypes => Enum.GetValues<BasicPermissionType>();
 
     /// <summary>
-    /// Only rights that have an entry in BrushHelper.AccessRights are offered, not every
+    /// Only rights that have an entry in PermissionMapper.RightsLabels are offered, not every
     /// FileSystemRights value.
     /// </summary>
-    public static IEnumerable<FileSystemRights> FileSystemRightsValues => BrushHelper.AccessRights.Keys;
+    public static IEnumerable<FileSystemRights> FileSystemRightsValues => PermissionMapper.RightsLabels.Keys;
 }

@@ -126,7 +126,7 @@ public sealed class FilterRuleCommand : ObservableObject, ICommand
 
         TargetGroup.Reset();
         // Listeners learn that filtering changed, with this command as the sender.
-        _ = WeakReferenceMessenger.Default.Send(new ComparisonCompletedMessage(this, nameof(Execute)));
+        _ = WeakReferenceMessenger.Default.Send(new TaggedValue(this, nameof(Execute)));
     }
     #endregion
 }

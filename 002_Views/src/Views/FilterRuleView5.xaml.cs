@@ -14,11 +14,11 @@ public sealed partial class FilterRuleView5 : UserControl, IFilterRuleView
     }
 
     /// <summary>
-    /// Wraps the given rule in a FilterRuleViewModel that becomes this view's DataContext.
+    /// Wraps the given boolean rule in a BoolFilterRuleViewModel that becomes this view's DataContext.
     /// </summary>
     public FilterRuleView5(FilterRule filter)
         : this()
     {
-        DataContext = new FilterRuleViewModel(filter);
+        DataContext = new BoolFilterRuleViewModel(filter);
     }
 }

@@ -73,8 +73,8 @@ public sealed class FilterRulesViewModel
             
             switch (category)
             {
-                // Permission and Security both go to the first column.
-                case FilterRuleCategory.Permission:
+                // Inheritance and Security both go to the first column.
+                case FilterRuleCategory.Inheritance:
                 case FilterRuleCategory.Security:
                     FirstColumnGroups.Add(group);
                     break;
@@ -127,7 +127,7 @@ public sealed class FilterRulesViewModel
         
         if (hasData)
         {
-            foreach (var stat in stats.FilterStats.GetCounts())
+            foreach (var stat in stats.FilterStats.GetGeneralEntries())
             {
                 dictionary[stat.GetPreset()] = stat.Count;
             }

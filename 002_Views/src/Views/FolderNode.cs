@@ -925,7 +925,7 @@ namespace Views
 
 				foreach (PermissionsNode node in this.PermissionsNodes)
 				{
-					result.Append(node.ToStringFieldedPermissionListItem(extendedMode));
+					result.Append(node.BuildDescription(extendedMode));
 				}
 			}
 			else
@@ -1110,7 +1110,7 @@ namespace Views
 
 							if (permNode.HasGroupMembers)
 							{
-								inheritedCount += permNode.RecursiveGetNonFoldersAndMembersCount().GroupMemberCount;
+								inheritedCount += permNode.GroupMemberCount;
 							}
 						}
 
@@ -1130,7 +1130,7 @@ namespace Views
 
 									if (permNode.HasGroupMembers)
 									{
-										int groupItemCounts = permNode.RecursiveGetNonFoldersAndMembersCount().GroupMemberCount;
+										int groupItemCounts = permNode.GroupMemberCount;
 										visibleGroupCount += groupItemCounts;
 
 										// Group members always count towards visibleGroupCount,
@@ -1157,7 +1157,7 @@ namespace Views
 
 										if (visibleNode.HasGroupMembers)
 										{
-											int groupItemCounts = visibleNode.RecursiveGetNonFoldersAndMembersCount().GroupMemberCount;
+											int groupItemCounts = visibleNode.GroupMemberCount;
 											visibleGroupCount += groupItemCounts;
 
 											if (includeGroups)
@@ -1265,7 +1265,7 @@ namespace Views
 
 								if (permNode.HasGroupMembers)
 								{
-									permCount += permNode.RecursiveGetNonFoldersAndMembersCount().GroupMemberCount;
+									permCount += permNode.GroupMemberCount;
 								}
 							}
 						}
@@ -1282,7 +1282,7 @@ namespace Views
 
 								if (includeGroupMembers && permNode.HasGroupMembers)
 								{
-									permCount += permNode.RecursiveGetNonFoldersAndMembersCount().GroupMemberCount;
+									permCount += permNode.GroupMemberCount;
 								}
 							}
 						}
@@ -1387,7 +1387,7 @@ namespace Views
 
 					PermissionsNode containerNode = paClearedNode[j];
 
-					if (ignoreParentScope && (permNode.AceType != containerNode.AceType))
+					if (ignoreParentScope && (permNode.GetApplyScope() != containerNode.GetApplyScope()))
 					{
 						continue;
 					}
@@ -1397,7 +1397,7 @@ namespace Views
 						continue;
 					}
 
-					if (checkParentRights && (permNode.AccessPermissionType != containerNode.AccessPermissionType))
+					if (checkParentRights && (permNode.GetRights() != containerNode.GetRights()))
 					{
 						continue;
 					}
@@ -1407,7 +1407,7 @@ namespace Views
 						continue;
 					}
 
-					if (checkParentSid && (!object.Equals(permNode.SecurityPrincipal, containerNode.SecurityPrincipal)))
+					if (checkParentSid && (!object.Equals(permNode.GetPrincipal(), containerNode.GetPrincipal())))
 					{
 						continue;
 					}
@@ -1545,21 +1545,50 @@ namespace Views
 			public long ItemCount { get; init; }
 
 			public long FolderCount { get; init; }
+
+			public long GetItemCount() => this.ItemCount;
+
+			public long GetFolderCount() => this.FolderCount;
 		}
 
-		public readonly record struct NodeSummary
+		/// <summary>
+		/// Mutable, so PermissionsStore can fill a summary field by field from its statistics.
+		/// </summary>
+		public record struct NodeSummary
 		{
-			public long TotalCount { get; init; }
+			public long TotalCount { get; set; }
 
-			public long VisiblePermissionsCount { get; init; }
+			public long VisiblePermissionsCount { get; set; }
 
-			public long VisibleGroupCount { get; init; }
+			public long VisibleGroupCount { get; set; }
 
-			public long InheritedCount { get; init; }
+			public long InheritedCount { get; set; }
 
-			public long ExplicitCount { get; init; }
+			public long ExplicitCount { get; set; }
 
-			public long SidCount { get; init; }
+			public long SidCount { get; set; }
+
+			public readonly long GetTotalCount() => this.TotalCount;
+
+			public void SetTotalCount(long value) => this.TotalCount = value;
+
+			public readonly long GetVisiblePermissionsCount() => this.VisiblePermissionsCount;
+
+			public readonly long GetVisibleGroupCount() => this.VisibleGroupCount;
+
+			public void SetVisibleGroupCount(long value) => this.VisibleGroupCount = value;
+
+			public readonly long GetInheritedCount() => this.InheritedCount;
+
+			public void SetInheritedCount(long value) => this.InheritedCount = value;
+
+			public readonly long GetExplicitCount() => this.ExplicitCount;
+
+			public void SetExplicitCount(long value) => this.ExplicitCount = value;
+
+			public readonly long GetSidCount() => this.SidCount;
+
+			public void SetSidCount(long value) => this.SidCount = value;
 
 			/// <summary>
 			/// Adds each field, so summaries of separate subtrees can be combined.

@@ -19,7 +19,7 @@ using CommonStrings = PermissionsReporter.Strings.CommonStrings;
 
 namespace Views;
 
-public sealed class HtmlReportExporter( ) : ExportJob {
+public sealed class HtmlReportExporter( ) : ReportSectionBase {
   public enum HTMLExportMode {
     Table,
     Tree
@@ -30,22 +30,22 @@ public sealed class HtmlReportExporter( ) : ExportJob {
   private static string folderPermissionsSectionHeader() {
     // Removes one fixed substring from the title to form a section name. Every section header
     // helper follows this same rule so the names match the contents links.
-    return GetFolderPermissionsTitle().Replace(StringTable.GetString(401142245), string.Empty);
+    return GetFolderPermissionsTitle().Replace(ResourceStringLoader.GetString(401142245), string.Empty);
   }
   private static string filePermissionsSectionHeader() {
-    return GetFilePermissionsTitle().Replace(StringTable.GetString(401142245), string.Empty);
+    return GetFilePermissionsTitle().Replace(ResourceStringLoader.GetString(401142245), string.Empty);
   }
   private static string eventLogSectionHeader() {
-    return GetEventLogTitle().Replace(StringTable.GetString(401142245), string.Empty);
+    return GetEventLogTitle().Replace(ResourceStringLoader.GetString(401142245), string.Empty);
   }
   private static string ownerReportSectionHeader() {
-    return GetFileOwnersTitle().Replace(StringTable.GetString(401142245), string.Empty);
+    return GetFileOwnersTitle().Replace(ResourceStringLoader.GetString(401142245), string.Empty);
   }
   private static string sharePermissionsSectionHeader() {
-    return GetSharesTitle().Replace(StringTable.GetString(401142245), string.Empty);
+    return GetSharesTitle().Replace(ResourceStringLoader.GetString(401142245), string.Empty);
   }
   private static string sourceInformationSectionHeader() {
-    return GetPrincipalsTitle().Replace(StringTable.GetString(401142245), string.Empty);
+    return GetPrincipalsTitle().Replace(ResourceStringLoader.GetString(401142245), string.Empty);
   }
 
 
@@ -64,16 +64,16 @@ public sealed class HtmlReportExporter( ) : ExportJob {
 
   private Dictionary<string, string> getReplacementStrings() {
     return new Dictionary<string, string>(StringComparer.Ordinal) {
-      { StringTable.GetString(401139013), DateTime.Now.ToString(CultureInfo.CurrentCulture) },
-      { StringTable.GetString(401138995), GlobalStrings.ApplicationNameWithVersion },
-      { StringTable.GetString(401138987), GlobalStrings.ApplicationName },
-      { StringTable.GetString(401138951), WebUtility.HtmlEncode(Project.Instance.FolderPathsString) },
-      { StringTable.GetString(401139199), WebUtility.HtmlEncode(Project.Instance.ExcludedFolderPathsString) },
-      { StringTable.GetString(401139158), WebUtility.HtmlEncode(GetDataSource().GetDuration()) },
-      { StringTable.GetString(401139150), Strings.TreeFilterPlaceholder },
-      { StringTable.GetString(401139112), Strings.ExpandAllLabel },
-      { StringTable.GetString(401139079), Strings.CollapseAllLabel },
-      { StringTable.GetString(401138812), Strings.NoMatchesLabel }
+      { ResourceStringLoader.GetString(401139013), DateTime.Now.ToString(CultureInfo.CurrentCulture) },
+      { ResourceStringLoader.GetString(401138995), GlobalStrings.ApplicationNameWithVersion },
+      { ResourceStringLoader.GetString(401138987), GlobalStrings.ApplicationName },
+      { ResourceStringLoader.GetString(401138951), WebUtility.HtmlEncode(Project.Instance.FolderPathsString) },
+      { ResourceStringLoader.GetString(401139199), WebUtility.HtmlEncode(Project.Instance.ExcludedFolderPathsString) },
+      { ResourceStringLoader.GetString(401139158), WebUtility.HtmlEncode(GetDataSource().GetDuration().ToString()) },
+      { ResourceStringLoader.GetString(401139150), Strings.TreeFilterPlaceholder },
+      { ResourceStringLoader.GetString(401139112), Strings.ExpandAllLabel },
+      { ResourceStringLoader.GetString(401139079), Strings.CollapseAllLabel },
+      { ResourceStringLoader.GetString(401138812), Strings.NoMatchesLabel }
     };
   }
 
@@ -91,7 +91,7 @@ public sealed class HtmlReportExporter( ) : ExportJob {
   }
 
 
-  public override void WriteReport(ExportRequest request) {
+  public override void WriteSection(PermissionsReportOptions request) {
     var templateDir = PathHelper.GetAppTemplatePath();
     var headerTokenFilePath = System.IO.Path.Combine(templateDir, GlobalStrings.HtmlHeaderFileName);
     var footerTokenFilePath = System.IO.Path.Combine(templateDir, GlobalStrings.HtmlFooterFileName);
@@ -101,7 +101,7 @@ public sealed class HtmlReportExporter( ) : ExportJob {
 
     // The progress total must cover every IncrementProgress call below, including the principal
     // loops that tick twice per principal.
-    GetExportState().SetProgressTotal(CountExportItems(request, 2));
+    GetExportState().SetTotalWork(CountExportItems(request, 2));
 
     using FileStream stream = File.Create(request.GetOutputPath());
     // Compression is requested before any bytes are written. TryEnableCompression implies a
@@ -157,7 +157,7 @@ public sealed class HtmlReportExporter( ) : ExportJob {
   }
 
 
-  private void writeHtml(ExportRequest request, Stream stream) {
+  private void writeHtml(PermissionsReportOptions request, Stream stream) {
     // The XmlWriter shares the file stream with raw byte writes, so every raw write must be
     // preceded by a Flush. UTF8Encoding(false) keeps a byte order mark out of the middle of the
     // file.
@@ -174,32 +174,32 @@ public sealed class HtmlReportExporter( ) : ExportJob {
     // Each section checks IsWriting() first. Once it returns true, no further section starts, but
     // any section already written stays in the file.
     if (request.IncludeFolderData && !IsWriting()) {
-      GetExportState().SetMessage(GetFolderPermissionsTitle());
+      GetExportState().StartOperation(GetFolderPermissionsTitle());
       writeFolderPermissionsData(request.FolderPermissionsColumns, writer, stream, request.IncludePrincipalsReport, request.IncludeEmptyGroups, request.IncludePermissionsTableGroupMembers);
     }
 
     if (request.IncludeFilePermissionsData && !IsWriting()) {
-      GetExportState().SetMessage(GetFilePermissionsTitle());
+      GetExportState().StartOperation(GetFilePermissionsTitle());
       writeFilePermissionsData(request.FilePermissionsColumns, request.IncludeFilePermissionsDiffData, request.IncludeOverexposedFilePermissions, writer, stream);
     }
 
     if (request.IncludeOwnerData && !IsWriting()) {
-      GetExportState().SetMessage(GetFileOwnersTitle());
+      GetExportState().StartOperation(GetFileOwnersTitle());
       writeOwnerData(request.OwnerReportColumns, writer);
     }
 
     if (request.IncludeSharePermissionsData && !IsWriting()) {
-      GetExportState().SetMessage(GetSharesTitle());
+      GetExportState().StartOperation(GetSharesTitle());
       writeSharePermissionsData(request.SharePermissionsColumns, writer);
     }
 
     if (request.IncludePrincipalsReport && !IsWriting()) {
-      GetExportState().SetMessage(GetPrincipalsTitle());
+      GetExportState().StartOperation(GetPrincipalsTitle());
       writePrincipalsData(writer, request);
     }
 
     if (request.IncludeEventLogData && !IsWriting()) {
-      GetExportState().SetMessage(GetEventLogTitle());
+      GetExportState().StartOperation(GetEventLogTitle());
       writeEventLogData(writer);
     }
 
@@ -215,10 +215,10 @@ public sealed class HtmlReportExporter( ) : ExportJob {
     // Both templates are checked before the output file is created, so a missing template leaves
     // no partial report behind.
     if (!PathCommon.GetFileExistsLong(headerTokenFilePath))
-      throw new FileNotFoundException(StringTable.GetString(401138795), headerTokenFilePath);
+      throw new FileNotFoundException(ResourceStringLoader.GetString(401138795), headerTokenFilePath);
 
     if (!PathCommon.GetFileExistsLong(footerTokenFilePath))
-      throw new FileNotFoundException(StringTable.GetString(401138721), footerTokenFilePath);
+      throw new FileNotFoundException(ResourceStringLoader.GetString(401138721), footerTokenFilePath);
 
     // Simple size check
     var headerSize = new System.IO.FileInfo(headerTokenFilePath).Length;
@@ -228,10 +228,10 @@ public sealed class HtmlReportExporter( ) : ExportJob {
     const long MAX_TEMPLATE_SIZE = 1024 * 1024; // 1 MB
 
     if (headerSize > MAX_TEMPLATE_SIZE)
-      throw new Exception(StringTable.GetString(401138943) + MAX_TEMPLATE_SIZE.ToString(StringTable.GetString(401138865)) + StringTable.GetString(401138872));
+      throw new Exception(ResourceStringLoader.GetString(401138943) + MAX_TEMPLATE_SIZE.ToString(ResourceStringLoader.GetString(401138865)) + ResourceStringLoader.GetString(401138872));
 
     if (footerSize > MAX_TEMPLATE_SIZE)
-      throw new Exception(StringTable.GetString(401138863) + MAX_TEMPLATE_SIZE.ToString(StringTable.GetString(401138865)) + StringTable.GetString(401138872));
+      throw new Exception(ResourceStringLoader.GetString(401138863) + MAX_TEMPLATE_SIZE.ToString(ResourceStringLoader.GetString(401138865)) + ResourceStringLoader.GetString(401138872));
   }
 
 
@@ -239,21 +239,21 @@ public sealed class HtmlReportExporter( ) : ExportJob {
     writeSectionHeader(writer, GetEventLogTitle(), eventLogSectionHeader());
 
     // Write table headers.
-    writer.WriteStartElement(StringTable.GetString(401138529));
-    writer.WriteStartElement(StringTable.GetString(401138517));
-    writer.WriteElementString(StringTable.GetString(401138524), Strings.EventLogDateHeader);
-    writer.WriteElementString(StringTable.GetString(401138524), Strings.EventLogSeverityHeader);
-    writer.WriteElementString(StringTable.GetString(401138524), Strings.EventLogMessageHeader);
-    writer.WriteElementString(StringTable.GetString(401138524), Strings.EventLogPathHeader);
+    writer.WriteStartElement(ResourceStringLoader.GetString(401138529));
+    writer.WriteStartElement(ResourceStringLoader.GetString(401138517));
+    writer.WriteElementString(ResourceStringLoader.GetString(401138524), Strings.EventLogDateHeader);
+    writer.WriteElementString(ResourceStringLoader.GetString(401138524), Strings.EventLogSeverityHeader);
+    writer.WriteElementString(ResourceStringLoader.GetString(401138524), Strings.EventLogMessageHeader);
+    writer.WriteElementString(ResourceStringLoader.GetString(401138524), Strings.EventLogPathHeader);
     writer.WriteEndElement();
 
     // Write table rows.
     if (Logger.Instance.LogEntries.Count == 0) {
-      writer.WriteStartElement(StringTable.GetString(401138517));
-      writer.WriteStartElement(StringTable.GetString(401138503));
+      writer.WriteStartElement(ResourceStringLoader.GetString(401138517));
+      writer.WriteStartElement(ResourceStringLoader.GetString(401138503));
       // The event log has four fixed columns, so its empty row uses a fixed span value instead of
       // a counted one.
-      writer.WriteAttributeString(StringTable.GetString(401138510), StringTable.GetString(401138492));
+      writer.WriteAttributeString(ResourceStringLoader.GetString(401138510), ResourceStringLoader.GetString(401138492));
       writer.WriteString(CommonStrings.NoItemsText);
       writer.WriteEndElement();
       writer.WriteEndElement();
@@ -264,13 +264,13 @@ public sealed class HtmlReportExporter( ) : ExportJob {
         if (IsWriting()) {
           break;
         }
-        GetExportState().IncrementProgress(1L);
+        GetExportState().AddCompletedWork(1L);
 
-        writer.WriteStartElement(StringTable.GetString(401138517));
-        writer.WriteElementString(StringTable.GetString(401138503), entry.DateTime.ToString(StringTable.GetString(401138468)));
-        writer.WriteElementString(StringTable.GetString(401138503), entry.SeverityString);
-        writer.WriteElementString(StringTable.GetString(401138503), entry.Message);
-        writer.WriteElementString(StringTable.GetString(401138503), entry.RelatedPath);
+        writer.WriteStartElement(ResourceStringLoader.GetString(401138517));
+        writer.WriteElementString(ResourceStringLoader.GetString(401138503), entry.DateTime.ToString(ResourceStringLoader.GetString(401138468)));
+        writer.WriteElementString(ResourceStringLoader.GetString(401138503), entry.SeverityString);
+        writer.WriteElementString(ResourceStringLoader.GetString(401138503), entry.Message);
+        writer.WriteElementString(ResourceStringLoader.GetString(401138503), entry.RelatedPath);
         writer.WriteEndElement();
       }
     }
@@ -279,7 +279,7 @@ public sealed class HtmlReportExporter( ) : ExportJob {
   }
 
 
-  private static void writeSettings(XmlWriter writer, ExportRequest request) {
+  private static void writeSettings(XmlWriter writer, PermissionsReportOptions request) {
     (string Value, string Description, bool Section)[] sections = new[] {
       (GetFolderPermissionsTitle(), folderPermissionsSectionHeader(), request.IncludeFolderData),
       (GetFilePermissionsTitle(), filePermissionsSectionHeader(), request.IncludeFilePermissionsData),
@@ -291,17 +291,17 @@ public sealed class HtmlReportExporter( ) : ExportJob {
 
     // Don't bother writing the Settings if only one section is exported.
     if (sections.Count(e => e.Section) > 1) {
-      writer.WriteElementString(StringTable.GetString(401138476), GetContentsLabel());
+      writer.WriteElementString(ResourceStringLoader.GetString(401138476), GetContentsLabel());
 
       var firstWrite = true;
       foreach ((string value, string description, _) in sections.Where(e => e.Section)) {
         // A separator goes between entries, not before the first. For example, three sections
         // produce two separators.
         if (!firstWrite) {
-          writer.WriteElementString(StringTable.GetString(401138455), string.Empty);
+          writer.WriteElementString(ResourceStringLoader.GetString(401138455), string.Empty);
         }
-        writer.WriteStartElement(StringTable.GetString(401138462));
-        writer.WriteAttributeString(StringTable.GetString(401138438), StringTable.GetString(401138443) + description);
+        writer.WriteStartElement(ResourceStringLoader.GetString(401138462));
+        writer.WriteAttributeString(ResourceStringLoader.GetString(401138438), ResourceStringLoader.GetString(401138443) + description);
         writer.WriteString(value);
         writer.WriteEndElement();
 
@@ -312,14 +312,14 @@ public sealed class HtmlReportExporter( ) : ExportJob {
       // The statistics links use SectionId, which writeMetricsSection also passes to
       // writeSectionHeader, so these anchors resolve to the metrics sections.
       if (statistics.Count > 0) {
-        writer.WriteElementString(StringTable.GetString(401138455), string.Empty);
-        writer.WriteElementString(StringTable.GetString(401138455), string.Empty);
-        writer.WriteElementString(StringTable.GetString(401138675), Strings.StatisticsHeaderColon);
+        writer.WriteElementString(ResourceStringLoader.GetString(401138455), string.Empty);
+        writer.WriteElementString(ResourceStringLoader.GetString(401138455), string.Empty);
+        writer.WriteElementString(ResourceStringLoader.GetString(401138675), Strings.StatisticsHeaderColon);
 
         foreach (ReportSection section in statistics) {
-          writer.WriteElementString(StringTable.GetString(401138455), string.Empty);
-          writer.WriteStartElement(StringTable.GetString(401138462));
-          writer.WriteAttributeString(StringTable.GetString(401138438), StringTable.GetString(401138443) + section.SectionId);
+          writer.WriteElementString(ResourceStringLoader.GetString(401138455), string.Empty);
+          writer.WriteStartElement(ResourceStringLoader.GetString(401138462));
+          writer.WriteAttributeString(ResourceStringLoader.GetString(401138438), ResourceStringLoader.GetString(401138443) + section.SectionId);
           writer.WriteString(section.SectionName);
           writer.WriteEndElement();
         }
@@ -332,7 +332,7 @@ public sealed class HtmlReportExporter( ) : ExportJob {
     writeSectionHeader(writer, GetSharesTitle(), sharePermissionsSectionHeader());
 
     // Write table headers.
-    writer.WriteStartElement(StringTable.GetString(401138529));
+    writer.WriteStartElement(ResourceStringLoader.GetString(401138529));
     writeColumnHeaders(sharePermissionsColumns, writer);
 
     if (GetDataSource().ShareSecurityEntries.Count == 0) {
@@ -343,9 +343,9 @@ public sealed class HtmlReportExporter( ) : ExportJob {
         if (IsWriting()) {
           break;
         }
-        GetExportState().IncrementProgress(1L);
+        GetExportState().AddCompletedWork(1L);
 
-        writer.WriteStartElement(StringTable.GetString(401138517));
+        writer.WriteStartElement(ResourceStringLoader.GetString(401138517));
         foreach (SharePermissionsOption column in sharePermissionsColumns) {
           // Columns follow the order the caller chose. An enum value without a case throws instead
           // of producing a shorter row.
@@ -363,7 +363,7 @@ public sealed class HtmlReportExporter( ) : ExportJob {
             _ => throw new InvalidEnumArgumentException()
           };
 
-          writer.WriteElementString(StringTable.GetString(401138503), columnText);
+          writer.WriteElementString(ResourceStringLoader.GetString(401138503), columnText);
         }
         writer.WriteEndElement();
       }
@@ -373,8 +373,8 @@ public sealed class HtmlReportExporter( ) : ExportJob {
 
 
   private static void writeSectionHeader(XmlWriter writer, string label, string name) {
-    writer.WriteStartElement(StringTable.GetString(401138476));
-    writer.WriteAttributeString(StringTable.GetString(401138662), name);
+    writer.WriteStartElement(ResourceStringLoader.GetString(401138476));
+    writer.WriteAttributeString(ResourceStringLoader.GetString(401138662), name);
     writer.WriteString(label);
     writer.WriteEndElement();
   }
@@ -384,7 +384,7 @@ public sealed class HtmlReportExporter( ) : ExportJob {
     writeSectionHeader(writer, GetFileOwnersTitle(), ownerReportSectionHeader());
 
     // Write table headers.
-    writer.WriteStartElement(StringTable.GetString(401138529));
+    writer.WriteStartElement(ResourceStringLoader.GetString(401138529));
     writeColumnHeaders(ownerReportColumns, writer);
 
     // With no owners, one spanning "no items" row is written, so the table keeps its header and is
@@ -396,24 +396,24 @@ public sealed class HtmlReportExporter( ) : ExportJob {
         if (IsWriting()) {
           break;
         }
-        GetExportState().IncrementProgress(1L);
+        GetExportState().AddCompletedWork(1L);
 
         string? columnText;
 
         // Write a row and subrow for each owner.
-        writer.WriteStartElement(StringTable.GetString(401138517));
+        writer.WriteStartElement(ResourceStringLoader.GetString(401138517));
         foreach (OwnerReportColumnOption column in ownerReportColumns) {
-          writer.WriteStartElement(StringTable.GetString(401138503));
+          writer.WriteStartElement(ResourceStringLoader.GetString(401138503));
           // The owner row carries a class attribute, which marks it apart from the file-type
           // subrows that follow it.
-          writer.WriteAttributeString(StringTable.GetString(401138665), StringTable.GetString(401138653));
+          writer.WriteAttributeString(ResourceStringLoader.GetString(401138665), ResourceStringLoader.GetString(401138653));
           columnText = column.OwnerReportColumnEnumOption switch {
             OwnerReportColumnEnum.Name => ownerData.Name,
             OwnerReportColumnEnum.Size => ownerData.SizeLabel,
-            OwnerReportColumnEnum.Count => ownerData.Count.ToString(StringTable.GetString(401144704)),
-            OwnerReportColumnEnum.FileTypes => ownerData.FileTypeCount.ToString(StringTable.GetString(401144704)),
+            OwnerReportColumnEnum.Count => ownerData.Count.ToString(ResourceStringLoader.GetString(401144704)),
+            OwnerReportColumnEnum.FileTypes => ownerData.FileTypeCount.ToString(ResourceStringLoader.GetString(401144704)),
             OwnerReportColumnEnum.DominantFileType => ownerData.DominantFileType,
-            OwnerReportColumnEnum.Concentration => ownerData.DominantFileTypePercentage.ToString(StringTable.GetString(401144510)) + StringTable.GetString(401138628),
+            OwnerReportColumnEnum.Concentration => ownerData.DominantFileTypePercentage.ToString(ResourceStringLoader.GetString(401144510)) + ResourceStringLoader.GetString(401138628),
             _ => throw new InvalidEnumArgumentException()
           };
 
@@ -424,7 +424,7 @@ public sealed class HtmlReportExporter( ) : ExportJob {
 
         // Write the extension details within a row for each owner.
         foreach (FileTypeData fileTypeData in ownerData.FileTypeList.Values.OrderByDescending(o => o.Size)) {
-          writer.WriteStartElement(StringTable.GetString(401138517));
+          writer.WriteStartElement(ResourceStringLoader.GetString(401138517));
           foreach (OwnerReportColumnOption column in ownerReportColumns) {
             switch (column.OwnerReportColumnEnumOption) {
               case OwnerReportColumnEnum.Name:
@@ -447,7 +447,7 @@ public sealed class HtmlReportExporter( ) : ExportJob {
                 throw new InvalidEnumArgumentException();
             }
 
-            writer.WriteElementString(StringTable.GetString(401138503), columnText);
+            writer.WriteElementString(ResourceStringLoader.GetString(401138503), columnText);
           }
           writer.WriteEndElement();
         }
@@ -468,34 +468,34 @@ public sealed class HtmlReportExporter( ) : ExportJob {
     writeReportScript(stream);
 
     // Write HTML table start.
-    writeToFile(stream, StringTable.GetString(401138636));
+    writeToFile(stream, ResourceStringLoader.GetString(401138636));
     writeJavascriptRequiredNote(stream);
-    writeToFile(stream, StringTable.GetString(401138607));
+    writeToFile(stream, ResourceStringLoader.GetString(401138607));
 
     // Write table data.
     createExporter().ExportFilePermissionsJson(
-        stream, GetDataSource().GetFileMatches().OrderBy(e => e.FullPath), filePermissionsColumns, includeDiffInfo, includeOverexposedData);
+        stream, GetDataSource().GetPrincipalEntries().OrderBy(e => e.FullPath), filePermissionsColumns, includeDiffInfo, includeOverexposedData);
 
     // Write HTML table end.
-    writeToFile(stream, StringTable.GetString(401138272));
+    writeToFile(stream, ResourceStringLoader.GetString(401138272));
   }
 
 
   private static void writeColumnHeaders<TColumn>(IReadOnlyList<TColumn> columns, XmlWriter writer) where TColumn : ExportColumnBase {
-    writer.WriteStartElement(StringTable.GetString(401138517));
+    writer.WriteStartElement(ResourceStringLoader.GetString(401138517));
     foreach (TColumn column in columns) {
-      writer.WriteElementString(StringTable.GetString(401138524), column.ColumnDescription);
+      writer.WriteElementString(ResourceStringLoader.GetString(401138524), column.ColumnDescription);
     }
     writer.WriteEndElement();
   }
 
 
   private static void writeNoRecordsFound<TColumn>(IReadOnlyCollection<TColumn> columns, XmlWriter writer) where TColumn : ExportColumnBase {
-    writer.WriteStartElement(StringTable.GetString(401138517));
-    writer.WriteStartElement(StringTable.GetString(401138503));
+    writer.WriteStartElement(ResourceStringLoader.GetString(401138517));
+    writer.WriteStartElement(ResourceStringLoader.GetString(401138503));
     // The colspan-style attribute equals the column count. For example, 5 columns produce one cell
     // spanning 5, which keeps the table rectangular.
-    writer.WriteAttributeString(StringTable.GetString(401138510), columns.Count.ToString());
+    writer.WriteAttributeString(ResourceStringLoader.GetString(401138510), columns.Count.ToString());
     writer.WriteString(CommonStrings.NoItemsText);
     writer.WriteEndElement();
     writer.WriteEndElement();
@@ -508,19 +508,19 @@ public sealed class HtmlReportExporter( ) : ExportJob {
 
     if (usingTreeView) {
       // Write table headers.
-      writer.WriteStartElement(StringTable.GetString(401138529));
-      writer.WriteStartElement(StringTable.GetString(401138517));
-      writeLegendXml(StringTable.GetString(401138259), Strings.LegendAllow, writer);
-      writeLegendXml(StringTable.GetString(401138266), Strings.LegendDeny, writer);
-      writeLegendXml(StringTable.GetString(401138253), CommonStrings.Inherited, writer);
-      writeLegendXml(StringTable.GetString(401138228), CommonStrings.NonInherited, writer);
+      writer.WriteStartElement(ResourceStringLoader.GetString(401138529));
+      writer.WriteStartElement(ResourceStringLoader.GetString(401138517));
+      writeLegendXml(ResourceStringLoader.GetString(401138259), Strings.LegendAllow, writer);
+      writeLegendXml(ResourceStringLoader.GetString(401138266), Strings.LegendDeny, writer);
+      writeLegendXml(ResourceStringLoader.GetString(401138253), CommonStrings.Inherited, writer);
+      writeLegendXml(ResourceStringLoader.GetString(401138228), CommonStrings.NonInherited, writer);
       // WriteFullEndElement forces explicit closing tags. A self-closing form of an empty element
       // is not treated as closed by HTML parsers.
       writer.WriteFullEndElement();
       writer.WriteFullEndElement();
     } else if (folderPermissionsColumns.Any(e => e.FolderPermissionsColumnOption == FolderPermissionsColumnEnum.AdvancedPermissions)) {
-      writer.WriteStartElement(StringTable.GetString(401138239));
-      writer.WriteAttributeString(StringTable.GetString(401138665), StringTable.GetString(401138209));
+      writer.WriteStartElement(ResourceStringLoader.GetString(401138239));
+      writer.WriteAttributeString(ResourceStringLoader.GetString(401138665), ResourceStringLoader.GetString(401138209));
       writer.WriteString(PermissionsItem.FormatPermissionMap());
       writer.WriteEndElement();
     }
@@ -531,16 +531,16 @@ public sealed class HtmlReportExporter( ) : ExportJob {
     writeReportScript(stream);
 
     // Write HTML table start.
-    writeToFile(stream, StringTable.GetString(401138205));
+    writeToFile(stream, ResourceStringLoader.GetString(401138205));
     writeJavascriptRequiredNote(stream);
-    writeToFile(stream, StringTable.GetString(401138430));
+    writeToFile(stream, ResourceStringLoader.GetString(401138430));
 
     // Write table data.
     IEnumerable<AccessEntry>? exportItems = usingTreeView ? null : GetEntries(includePermissionsTableGroupMembers);
     createExporter().ExportFolderPermissionsJson(stream, GetDataSource().RootFolderNodes, exportItems, folderPermissionsColumns, usingTreeView, includePrincipalsReport, includeEmptyGroups, includePermissionsTableGroupMembers);
 
     // Write HTML table end.
-    writeToFile(stream, StringTable.GetString(401138272));
+    writeToFile(stream, ResourceStringLoader.GetString(401138272));
   }  
 
 
@@ -562,16 +562,16 @@ public sealed class HtmlReportExporter( ) : ExportJob {
     }
     fileScriptWritten = true;
 
-    writeToFile(stream, StringTable.GetString(401138365));
-    using Stream script = typeof(HtmlReportExporter).Assembly.GetManifestResourceStream(StringTable.GetString(401138348))
-        ?? throw new FileNotFoundException(StringTable.GetString(401138029), StringTable.GetString(401138348));
+    writeToFile(stream, ResourceStringLoader.GetString(401138365));
+    using Stream script = typeof(HtmlReportExporter).Assembly.GetManifestResourceStream(ResourceStringLoader.GetString(401138348))
+        ?? throw new FileNotFoundException(ResourceStringLoader.GetString(401138029), ResourceStringLoader.GetString(401138348));
     script.CopyTo(stream);
-    writeToFile(stream, StringTable.GetString(401137968));
+    writeToFile(stream, ResourceStringLoader.GetString(401137968));
   }
 
 
   private static void writeJavascriptRequiredNote(Stream stream) {
-    writeToFile(stream, StringTable.GetString(401137954) + WebUtility.HtmlEncode(Strings.JsRequiredNote) + StringTable.GetString(401137945));
+    writeToFile(stream, ResourceStringLoader.GetString(401137954) + WebUtility.HtmlEncode(Strings.JsRequiredNote) + ResourceStringLoader.GetString(401137945));
   }
 
 
@@ -584,9 +584,9 @@ public sealed class HtmlReportExporter( ) : ExportJob {
 
 
   private static void writeLegendXml(string className, string label, XmlWriter writer) {
-    writer.WriteStartElement(StringTable.GetString(401138503));
-    writer.WriteStartElement(StringTable.GetString(401138167));
-    writer.WriteAttributeString(StringTable.GetString(401138665), className);
+    writer.WriteStartElement(ResourceStringLoader.GetString(401138503));
+    writer.WriteStartElement(ResourceStringLoader.GetString(401138167));
+    writer.WriteAttributeString(ResourceStringLoader.GetString(401138665), className);
     // The legend element is empty, so it must get a full end tag. Otherwise the label would be
     // parsed as its child.
     writer.WriteFullEndElement();
@@ -595,14 +595,14 @@ public sealed class HtmlReportExporter( ) : ExportJob {
   }
   
   
-  private void writePrincipalsData(XmlWriter writer, ExportRequest request) {
+  private void writePrincipalsData(XmlWriter writer, PermissionsReportOptions request) {
     writeSectionHeader(writer, GetPrincipalsTitle(), sourceInformationSectionHeader());
 
-    var principals = PrincipalCatalog.OrderedPrincipalDetails().ToList();
+    var principals = PrincipalCatalog.GetPrincipals().ToList();
     // With no principals, a single "no items" line replaces both the summary table and the detail
     // blocks.
     if (principals.Count == 0) {
-      writer.WriteStartElement(StringTable.GetString(401138168));
+      writer.WriteStartElement(ResourceStringLoader.GetString(401138168));
       writer.WriteString(CommonStrings.NoItemsText);
       writer.WriteEndElement();
 
@@ -617,11 +617,11 @@ public sealed class HtmlReportExporter( ) : ExportJob {
       if (IsWriting()) {
         return;
       }
-      GetExportState().IncrementProgress(1L);
+      GetExportState().AddCompletedWork(1L);
 
       // The same filter as the summary table, so a principal appears in the details only if it has
       // a summary row.
-      if (!PrincipalCatalog.ShouldExportSecurityPrincipal(principal, request.IncludeEmptyGroups)) {
+      if (!PrincipalCatalog.ShouldInclude(principal, request.IncludeEmptyGroups)) {
         continue;
       }
 
@@ -630,19 +630,19 @@ public sealed class HtmlReportExporter( ) : ExportJob {
   }
 
 
-  private void writePrincipalsTableXml(XmlWriter writer, IList<SecurityPrincipalDetails> principals, ExportRequest request) {
+  private void writePrincipalsTableXml(XmlWriter writer, IList<SecurityPrincipalDetails> principals, PermissionsReportOptions request) {
     // Write header id.
-    writer.WriteElementString(StringTable.GetString(401138144), Strings.AllPrincipalsHeader);
+    writer.WriteElementString(ResourceStringLoader.GetString(401138144), Strings.AllPrincipalsHeader);
 
     // Write table headers.
-    writer.WriteStartElement(StringTable.GetString(401138529));
+    writer.WriteStartElement(ResourceStringLoader.GetString(401138529));
 
     // The header and row column sets must be switched by the same flag, or the rows will not line
     // up with the headers.
-    string[] columns = request.IncludePrincipalDetails ? PrincipalCatalog.ExportHeaderColumnsMore() : PrincipalCatalog.ExportHeaderColumns();
-    writer.WriteStartElement(StringTable.GetString(401138517));
+    string[] columns = request.IncludePrincipalDetails ? PrincipalCatalog.GetDetailsHeaders() : PrincipalCatalog.GetCompactHeaders();
+    writer.WriteStartElement(ResourceStringLoader.GetString(401138517));
     foreach (var column in columns) {
-      writer.WriteElementString(StringTable.GetString(401138524), column);
+      writer.WriteElementString(ResourceStringLoader.GetString(401138524), column);
     }
     writer.WriteEndElement();
 
@@ -651,17 +651,17 @@ public sealed class HtmlReportExporter( ) : ExportJob {
       if (IsWriting()) {
         break;
       }
-      GetExportState().IncrementProgress(1L);
+      GetExportState().AddCompletedWork(1L);
 
-      if (!PrincipalCatalog.ShouldExportSecurityPrincipal(principal, request.IncludeEmptyGroups)) {
+      if (!PrincipalCatalog.ShouldInclude(principal, request.IncludeEmptyGroups)) {
         continue;
       }
 
-      string[] infos = request.IncludePrincipalDetails ? PrincipalCatalog.ExportRowColumnsMore(principal, request.IncludeNestedMemberData) : PrincipalCatalog.ExportRowColumns(principal, request.IncludeNestedMemberData);
+      string[] infos = request.IncludePrincipalDetails ? PrincipalCatalog.GetDetailsRow(principal, request.IncludeNestedMemberData) : PrincipalCatalog.GetCompactRow(principal, request.IncludeNestedMemberData);
 
-      writer.WriteStartElement(StringTable.GetString(401138517));
+      writer.WriteStartElement(ResourceStringLoader.GetString(401138517));
       foreach (var info in infos) {
-        writer.WriteElementString(StringTable.GetString(401138503), info);
+        writer.WriteElementString(ResourceStringLoader.GetString(401138503), info);
       }
       writer.WriteEndElement();
     }
@@ -670,18 +670,18 @@ public sealed class HtmlReportExporter( ) : ExportJob {
   }
 
 
-  private void writeSecurityPrincipalDetailsXml(XmlWriter writer, SecurityPrincipalDetails principal, ExportRequest request) {
+  private void writeSecurityPrincipalDetailsXml(XmlWriter writer, SecurityPrincipalDetails principal, PermissionsReportOptions request) {
     // The nesting iterations feed the footnote appended to the account name, so the heading
     // reflects how deep member data was expanded.
-    var memberIterations = PrincipalCatalog.CalculateNestingIterations(principal, request.IncludeNestedMemberData);
-    var nestingFootnote = PrincipalCatalog.GetNestingFootnote(principal, memberIterations);
+    var memberIterations = PrincipalCatalog.GetMemberCount(principal, request.IncludeNestedMemberData);
+    var nestingFootnote = PrincipalCatalog.FormatMemberCount(principal, memberIterations);
 
     // Write subheader for the principal.
-    writer.WriteStartElement(StringTable.GetString(401138144));
+    writer.WriteStartElement(ResourceStringLoader.GetString(401138144));
     // The account name becomes the subheader's attribute. This matches the per-principal naming
     // used for the other section headers.
-    writer.WriteAttributeString(StringTable.GetString(401138662), principal.AccountName);
-    writer.WriteAttributeString(StringTable.GetString(401138155), StringTable.GetString(401138143));
+    writer.WriteAttributeString(ResourceStringLoader.GetString(401138662), principal.AccountName);
+    writer.WriteAttributeString(ResourceStringLoader.GetString(401138155), ResourceStringLoader.GetString(401138143));
     writer.WriteString(principal.AccountName + nestingFootnote);
     writer.WriteEndElement();
 
@@ -703,16 +703,16 @@ public sealed class HtmlReportExporter( ) : ExportJob {
 
 
   private void writeGroupMembersTableXml(XmlWriter writer, SecurityPrincipalDetails principal, bool includeNestedMemberData) {
-    writer.WriteElementString(StringTable.GetString(401138099), Strings.MembersHeader);
-    writer.WriteStartElement(StringTable.GetString(401138529));
+    writer.WriteElementString(ResourceStringLoader.GetString(401138099), Strings.MembersHeader);
+    writer.WriteStartElement(ResourceStringLoader.GetString(401138529));
 
-    writer.WriteStartElement(StringTable.GetString(401138517));
-    foreach (var info in PrincipalCatalog.MemberColumns()) {
-      writer.WriteElementString(StringTable.GetString(401138524), info);
+    writer.WriteStartElement(ResourceStringLoader.GetString(401138517));
+    foreach (var info in PrincipalCatalog.GetMemberHeaders()) {
+      writer.WriteElementString(ResourceStringLoader.GetString(401138524), info);
     }
     writer.WriteEndElement();
 
-    var group = PrincipalCatalog.OrderAndFlattenGroupMembers(principal, includeNestedMemberData);
+    var group = PrincipalCatalog.GetMembers(principal, includeNestedMemberData);
     // This flag tracks whether any row was written. A stop request before the first row also
     // yields the "no items" row.
     var foundGroups = false;
@@ -722,21 +722,21 @@ public sealed class HtmlReportExporter( ) : ExportJob {
       }
 
       foundGroups = true;
-      var infos = PrincipalCatalog.GroupRowColumns(details);
+      var infos = PrincipalCatalog.GetMemberRow(details);
 
-      writer.WriteStartElement(StringTable.GetString(401138517));
+      writer.WriteStartElement(ResourceStringLoader.GetString(401138517));
       foreach (var info in infos) {
-        writer.WriteElementString(StringTable.GetString(401138503), info);
+        writer.WriteElementString(ResourceStringLoader.GetString(401138503), info);
       }
       writer.WriteEndElement();
     }
 
     // If no GroupMembers were found, write a row for no members.
     if (!foundGroups) {
-      writer.WriteStartElement(StringTable.GetString(401138517));
-      writer.WriteStartElement(StringTable.GetString(401138503));
+      writer.WriteStartElement(ResourceStringLoader.GetString(401138517));
+      writer.WriteStartElement(ResourceStringLoader.GetString(401138503));
       // The span equals the member column count, so the placeholder row covers the whole table.
-      writer.WriteAttributeString(StringTable.GetString(401138510), PrincipalCatalog.MemberColumns().Length.ToString());
+      writer.WriteAttributeString(ResourceStringLoader.GetString(401138510), PrincipalCatalog.GetMemberHeaders().Length.ToString());
       writer.WriteString(CommonStrings.NoItemsText);
       writer.WriteEndElement();
       writer.WriteEndElement();
@@ -746,13 +746,13 @@ public sealed class HtmlReportExporter( ) : ExportJob {
 
 
   private void writeMemberOfTableXml(XmlWriter writer, SecurityPrincipalDetails principal) {
-    writer.WriteElementString(StringTable.GetString(401138099), Strings.MemberOfHeader);
-    writer.WriteStartElement(StringTable.GetString(401138529));
+    writer.WriteElementString(ResourceStringLoader.GetString(401138099), Strings.MemberOfHeader);
+    writer.WriteStartElement(ResourceStringLoader.GetString(401138529));
 
     // Write table headers.
-    writer.WriteStartElement(StringTable.GetString(401138517));
-    foreach (var info in PrincipalCatalog.MemberOfColumns()) {
-      writer.WriteElementString(StringTable.GetString(401138524), info);
+    writer.WriteStartElement(ResourceStringLoader.GetString(401138517));
+    foreach (var info in PrincipalCatalog.GetMemberOfHeaders()) {
+      writer.WriteElementString(ResourceStringLoader.GetString(401138524), info);
     }
     writer.WriteEndElement();
 
@@ -761,11 +761,11 @@ public sealed class HtmlReportExporter( ) : ExportJob {
       if (IsWriting()) {
         break;
       }
-      var infos = PrincipalCatalog.MemberOfRowColumns(memberOf);
+      var infos = PrincipalCatalog.GetMemberOfRow(memberOf);
 
-      writer.WriteStartElement(StringTable.GetString(401138517));
+      writer.WriteStartElement(ResourceStringLoader.GetString(401138517));
       foreach (var info in infos) {
-        writer.WriteElementString(StringTable.GetString(401138503), info);
+        writer.WriteElementString(ResourceStringLoader.GetString(401138503), info);
       }
       writer.WriteEndElement();
     }
@@ -774,45 +774,45 @@ public sealed class HtmlReportExporter( ) : ExportJob {
 
 
   private void writeStatisticsTableXml(XmlWriter writer, SecurityPrincipalDetails principal) {
-    List<FilterRuleEntry> stats = PrincipalCatalog.Statistics(principal).ToList();
+    List<FilterRuleEntry> stats = PrincipalCatalog.GetStatistics(principal).ToList();
     // When there are no statistics, neither the heading nor the table is written, so no empty
     // table appears.
     if (stats.Count == 0) {
       return;
     }
 
-    writer.WriteElementString(StringTable.GetString(401138099), Strings.StatisticsLabel);
-    writer.WriteStartElement(StringTable.GetString(401138529));
+    writer.WriteElementString(ResourceStringLoader.GetString(401138099), Strings.StatisticsLabel);
+    writer.WriteStartElement(ResourceStringLoader.GetString(401138529));
 
     // Write table headers.
-    writer.WriteStartElement(StringTable.GetString(401138517));
-    foreach (var info in PrincipalCatalog.StatisticsColumns()) {
-      writer.WriteElementString(StringTable.GetString(401138524), info);
+    writer.WriteStartElement(ResourceStringLoader.GetString(401138517));
+    foreach (var info in PrincipalCatalog.GetStatisticsHeaders()) {
+      writer.WriteElementString(ResourceStringLoader.GetString(401138524), info);
     }
     writer.WriteEndElement();
 
     // Write table rows.
     foreach (FilterRuleEntry stat in stats) {
-      writer.WriteStartElement(StringTable.GetString(401138517));
-      writer.WriteElementString(StringTable.GetString(401138503), stat.Description);
+      writer.WriteStartElement(ResourceStringLoader.GetString(401138517));
+      writer.WriteElementString(ResourceStringLoader.GetString(401138503), stat.Description);
       // The counts use the same numeric format string as the owner counts.
-      writer.WriteElementString(StringTable.GetString(401138503), stat.Count.ToString(StringTable.GetString(401144704)));
+      writer.WriteElementString(ResourceStringLoader.GetString(401138503), stat.Count.ToString(ResourceStringLoader.GetString(401144704)));
       writer.WriteEndElement();
     }
     writer.WriteEndElement();
   }
 
 
-  private void writeMetricsData(XmlWriter writer, ExportRequest request) {
+  private void writeMetricsData(XmlWriter writer, PermissionsReportOptions request) {
     foreach (ReportSection section in ReportSections.GetSections(request)) {
       if (IsWriting()) {
         return;
       }
       // Progress ticks once per section, after it is written. A section cut short by a stop
       // request still ticks once.
-      GetExportState().SetMessage(section.SectionName);
+      GetExportState().StartOperation(section.SectionName);
       writeMetricsSection(writer, section);
-      GetExportState().IncrementProgress(1L);
+      GetExportState().AddCompletedWork(1L);
     }
   }
 
@@ -825,37 +825,37 @@ public sealed class HtmlReportExporter( ) : ExportJob {
         return;
       }
 
-      writer.WriteElementString(StringTable.GetString(401138144), info.GetName());
+      writer.WriteElementString(ResourceStringLoader.GetString(401138144), info.GetName());
       // A table is opened for every metric group, even one whose items produce no rows, and it is
       // closed after the item loop.
-      writer.WriteStartElement(StringTable.GetString(401138529));
+      writer.WriteStartElement(ResourceStringLoader.GetString(401138529));
       
       foreach (ReportField entry in info.GetItems()) {
         switch (entry.Type) {
-          case VisualizationKind.TextValue: {
-            writer.WriteStartElement(StringTable.GetString(401138517));
-            writer.WriteElementString(StringTable.GetString(401138503), entry.Label);
-            writer.WriteElementString(StringTable.GetString(401138503), entry.Value);
+          case VisualizationKind.KeyValue: {
+            writer.WriteStartElement(ResourceStringLoader.GetString(401138517));
+            writer.WriteElementString(ResourceStringLoader.GetString(401138503), entry.Label);
+            writer.WriteElementString(ResourceStringLoader.GetString(401138503), entry.Value);
             writer.WriteEndElement();
           } break;
-          case VisualizationKind.ColumnHeader:
-          case VisualizationKind.ColumnValueRow: {
+          case VisualizationKind.Table:
+          case VisualizationKind.Chart: {
             // Entries without details write nothing. Header and value-row kinds are handled alike:
             // each writes its own header row and then all of its rows.
             if (entry.Details == null) {
               break;
             }
-            writer.WriteStartElement(StringTable.GetString(401138517));
-            foreach (var info1 in entry.Details.GetColumnHeaders()) {
-              writer.WriteElementString(StringTable.GetString(401138524), info1);
+            writer.WriteStartElement(ResourceStringLoader.GetString(401138517));
+            foreach (var info1 in entry.Details.GetValues()) {
+              writer.WriteElementString(ResourceStringLoader.GetString(401138524), info1);
             }
             writer.WriteEndElement();
 
-            var items = entry.Details.GetColumnValueRows();
+            var items = entry.Details.GetGroups();
             foreach (List<string> items1 in items) {
-              writer.WriteStartElement(StringTable.GetString(401138517));
+              writer.WriteStartElement(ResourceStringLoader.GetString(401138517));
               foreach (var info1 in items1) {
-                writer.WriteElementString(StringTable.GetString(401138503), info1);
+                writer.WriteElementString(ResourceStringLoader.GetString(401138503), info1);
               }
               writer.WriteEndElement();
             }
@@ -874,7 +874,7 @@ public sealed class HtmlReportExporter( ) : ExportJob {
 
 
   private void incrementProgress() {
-    GetExportState().IncrementProgress(1L);
+    GetExportState().AddCompletedWork(1L);
   }
   #endregion
 }

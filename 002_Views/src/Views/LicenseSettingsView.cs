@@ -29,7 +29,7 @@ namespace Views
                 try
                 {
                     // this will throw if the settings is licensed-only
-                    DialogService.EnsureLicensed("ShowNTFSDetails", GlobalSettings.Instance.License);
+                    LicenseHelper.EnsureFeatureLicensed("ShowNTFSDetails", GlobalSettings.Instance.License);
                 }
                 catch (LicenseException ex)
                 {
@@ -51,7 +51,7 @@ namespace Views
                 try
                 {
                     // this will throw if the settings is licensed-only
-                    DialogService.EnsureLicensed("NTFSThumbnailMode", GlobalSettings.Instance.License);
+                    LicenseHelper.EnsureFeatureLicensed("NTFSThumbnailMode", GlobalSettings.Instance.License);
                 }
                 catch (LicenseException ex)
                 {
@@ -70,7 +70,7 @@ namespace Views
             // we need to skip showing the error message if the control isn't displayed yet
             if (Application.Current.MainWindow != null && comboBox.IsVisible)
             {
-                DialogService.ShowWarning(Application.Current.MainWindow, ex.Message);
+                DialogService.ShowError(ex.Message, Application.Current.MainWindow);
             }
         }
 
@@ -83,7 +83,7 @@ namespace Views
             // we need to skip showing the error message if the control isn't displayed yet
             if (Application.Current.MainWindow != null && toggleButton.IsVisible)
             {
-                DialogService.ShowWarning(Application.Current.MainWindow, ex.Message);
+                DialogService.ShowError(ex.Message, Application.Current.MainWindow);
             }
         }
     }

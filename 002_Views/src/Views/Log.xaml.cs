@@ -76,7 +76,7 @@ public sealed class EventLogViewModel : ViewModelBase
                 // Index 2 is the second filter entry, the per-occurrence CSV format; the index is
                 // one-based.
                 Logger.Instance.SaveLog(dialog.FileName, dialog.FilterIndex == 2);
-                ServiceHost.GetCurrent().GetServiceProvider().GetService<IDialogService>()
+                AppHost.GetCurrent().GetServiceProvider().GetService<IDialogService>()
                     ?.ShowMessage(string.Format(DialogStrings.EventLogSaved, dialog.FileName), null);
             }
             catch (Exception exception)

@@ -212,7 +212,7 @@ public sealed partial class MainViewModel : ViewModelBase
             PermissionsStore.GetInstance().ClearFilters();
             RefreshAllViews();
 
-            _filterRulesWindow?.RefreshSelectionPanel();
+            _filterRulesWindow?.RefreshFilterPanel();
         });
         CloseUpdatePanelCommand = new RelayCommand(() =>
         {
@@ -240,7 +240,9 @@ public sealed partial class MainViewModel : ViewModelBase
 
     /// <summary>
     /// Commands must exist before anything else runs, because bindings and timers may call them.
+    /// InitCommands sets every required command, so the window's markup can create the model.
     /// </summary>
+    [System.Diagnostics.CodeAnalysis.SetsRequiredMembers]
     public MainViewModel()
     {
         InitCommands();
@@ -293,7 +295,7 @@ public sealed partial class MainViewModel : ViewModelBase
         {
             var view = CollectionViewSource.GetDefaultView(PermissionsStore.GetInstance().GetOwnerData());
             view.SortDescriptions.Clear();
-            view.SortDescriptions.Add(new SortDescription(nameof(OwnerData.Principal), ListSortDirection.Ascending));
+            view.SortDescriptions.Add(new SortDescription(nameof(OwnerData.Name), ListSortDirection.Ascending));
             return view;
         }
     }
@@ -523,7 +525,7 @@ public sealed partial class MainViewModel : ViewModelBase
         }
     }
 
-    public static IDialogService? DialogService => ServiceHost.GetInstance().GetServiceProvider().GetService<IDialogService>();
+    public static IDialogService? DialogService => AppHost.GetInstance().GetServiceProvider().GetService<IDialogService>();
 
     /// <summary>
     /// The tree map redraw is only requested when it becomes visible during a scan.
@@ -796,7 +798,7 @@ public sealed partial class MainViewModel : ViewModelBase
         {
             LicenseHelper.EnsureFeatureLicensed(value, GlobalSettings.Instance.License);
         }
-        catch (LicenseException ex)
+        catch (PermissionsReporter.Licensing.LicenseException ex)
         {
             LicenseHelper.ShowLicenseLimit(Application.Current.MainWindow, ex.Message);
             return false;
@@ -832,7 +834,7 @@ public sealed partial class MainViewModel : ViewModelBase
             _filterRulesWindow.WindowState = WindowState.Normal;
         }
 
-        _filterRulesWindow.RefreshSelectionPanel();
+        _filterRulesWindow.RefreshFilterPanel();
         _ = _filterRulesWindow.Activate();
     }
 
@@ -849,9 +851,18 @@ public sealed partial class MainViewModel : ViewModelBase
         }
     }
 
+    /// <summary>
+    /// The folder list is watched so a scan's first root folder updates the views bound to
+    /// FolderNodes.
+    /// </summary>
+    private void InitializeSubscriptions()
+    {
+        PermissionsStore.GetInstance().RootFolderNodes.CollectionChanged += OnFolderNodeCollectionChanged;
+    }
+
     private void RegisterForNodeMessages()
     {
-        _ = WeakReferenceMessenger.Default.Register<NodeHolder>(this, OnNodeHolderReceived);
+        WeakReferenceMessenger.Default.Register<NodeHolder>(this, OnNodeHolderReceived);
     }
 
     /// <summary>
@@ -859,8 +870,8 @@ public sealed partial class MainViewModel : ViewModelBase
     /// </summary>
     private void RegisterForMessages()
     {
-        _ = WeakReferenceMessenger.Default.Register<TaggedValue>(this, OnTaggedValueReceived);
-        _ = WeakReferenceMessenger.Default.Register<FolderSelectedMessage>(this, (_, message) =>
+        WeakReferenceMessenger.Default.Register<TaggedValue>(this, OnTaggedValueReceived);
+        WeakReferenceMessenger.Default.Register<FolderSelectedMessage>(this, (_, message) =>
         {
             OnFolderSelected(message.GetFolder());
         });
@@ -970,7 +981,7 @@ public sealed partial class MainViewModel : ViewModelBase
                 if (!hasFailed)
                 {
                     RefreshProperties(false, true, true);
-                    _ = WeakReferenceMessenger.Default.Send(new TaggedValue(this, ResourceStringLoader.GetString(401198103)));
+                    WeakReferenceMessenger.Default.Send(new TaggedValue(this, ResourceStringLoader.GetString(401198103)));
                 }
 
                 // The command runner's post-scan step is skipped when the user cancelled.
@@ -1364,7 +1375,7 @@ public sealed partial class MainViewModel : ViewModelBase
             return;
         }
 
-        new ComparisonWindow { Owner = Application.Current.MainWindow }.ShowDialog();
+        new CompareWizard { Owner = Application.Current.MainWindow }.ShowDialog();
     }
 
     private static void ShowCommandLineHelp()
@@ -1394,7 +1405,7 @@ public sealed partial class MainViewModel : ViewModelBase
             return;
         }
 
-        new SchedulerWindow { Owner = Application.Current.MainWindow }.ShowDialog();
+        new LiveStatusWindow { Owner = Application.Current.MainWindow }.ShowDialog();
     }
 
     public void ShowLicense()

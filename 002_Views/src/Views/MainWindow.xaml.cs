@@ -25,11 +25,11 @@ namespace Views;
 [Guid("CBE5E2B5-6C37-4410-AEA5-99CA4C330DAA")]
 public sealed partial class MainWindow : ChromeWindow
 {
-    private readonly FolderGridControl _folderGrid = new FolderGridControl();
+    private readonly MainDisplayView _folderGrid = new MainDisplayView();
     private readonly GridViewHost _shareGrid = new GridViewHost();
     private readonly FileGridControl _fileGrid = new FileGridControl();
-    private readonly OwnerGridControl _ownerGrid = new OwnerGridControl();
-    private readonly PrincipalGridControl _principalGrid = new PrincipalGridControl();
+    private readonly OwnersView _ownerGrid = new OwnersView();
+    private readonly PrincipalsView _principalGrid = new PrincipalsView();
 
     public MainWindow()
     {
@@ -360,7 +360,7 @@ public sealed partial class MainWindow : ChromeWindow
                 }
             }
         }
-        catch (LicenseException)
+        catch (PermissionsReporter.Licensing.LicenseException)
         {
         }
     }

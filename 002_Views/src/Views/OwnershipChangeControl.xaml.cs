@@ -18,7 +18,7 @@ public sealed partial class LiveStatusWindow : ChromeWindow
     /// </summary>
     protected override void OnClosed(EventArgs e)
     {
-        (DataContext as LiveStatusViewModel)?.StopRefreshTimer();
+        (DataContext as ScheduledTasksViewModel)?.StopRefreshTimer();
         base.OnClosed(e);
     }
 }

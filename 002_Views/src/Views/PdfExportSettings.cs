@@ -113,17 +113,17 @@ public sealed partial class PdfExportSettings : ReportSectionBase
 
             if (options.IncludeFolderData)
             {
-                totalSteps += GetDataSource().FolderCount(options.IncludePermissionsTableGroupMembers);
+                totalSteps += GetDataSource().SumTotalEntries(options.IncludePermissionsTableGroupMembers);
             }
 
             if (options.IncludeFilePermissionsData)
             {
-                totalSteps += GetDataSource().GetAllFileData().Count;
+                totalSteps += GetDataSource().GetPrincipalEntries().Count;
             }
 
             // The overall progress total combines CountExportItems with the per-row counts of the
             // folder and file sections added above.
-            GetExportState().SetTotalCount(CountExportItems(options, 2) + totalSteps);
+            GetExportState().SetTotalWork(CountExportItems(options, 2) + totalSteps);
             // This is a process-wide QuestPDF setting, so it also applies to any other document
             // generated later in the process.
             QuestPDF.Settings.EnableCaching = true;
@@ -182,14 +182,14 @@ public sealed partial class PdfExportSettings : ReportSectionBase
             // finished temp file is discarded and the destination is left untouched.
             if (IsWriting())
             {
-                _ = LanguageUtils.IgnoreErrors(() => File.Delete(tempPath));
+                LanguageUtils.IgnoreErrors(() => File.Delete(tempPath));
 
                 return;
             }
 
             if (writeTask.IsFaulted)
             {
-                _ = LanguageUtils.IgnoreErrors(() => File.Delete(tempPath));
+                LanguageUtils.IgnoreErrors(() => File.Delete(tempPath));
 
                 // The first inner exception is rethrown rather than the AggregateException, so the
                 // caller sees the real failure type. The temp file is removed first.
@@ -244,7 +244,7 @@ public sealed partial class PdfExportSettings : ReportSectionBase
         if (_lastProgressLabel != label)
         {
             _lastProgressLabel = label;
-            GetExportState().SetCurrentLabel(label);
+            GetExportState().StartOperation(label);
         }
     }
 
@@ -280,7 +280,7 @@ public sealed partial class PdfExportSettings : ReportSectionBase
         // document.
         container.Page(PdfPageDescriptor);
 
-        GetExportState().PostCommenceWorkCountLabel(ExportStrings.RenderingPdfLabel);
+        GetExportState().StartFinalizing(ExportStrings.RenderingPdfLabel);
         return;
 
         void PdfPageDescriptor(PageDescriptor pageDescriptor)
@@ -329,7 +329,7 @@ public sealed partial class PdfExportSettings : ReportSectionBase
             // being laid out.
             if (options.IncludeFolderData && !IsWriting())
             {
-                GetExportState().SetCurrentLabel(GetFolderPermissionsTitle());
+                GetExportState().StartOperation(GetFolderPermissionsTitle());
                 _ = cd.Item().PageBreak();
 
                 RenderFolderSection(cd, options);
@@ -337,7 +337,7 @@ public sealed partial class PdfExportSettings : ReportSectionBase
 
             if (options.IncludeFilePermissionsData && !IsWriting())
             {
-                GetExportState().SetCurrentLabel(GetFilePermissionsTitle());
+                GetExportState().StartOperation(GetFilePermissionsTitle());
                 _ = cd.Item().PageBreak();
 
                 RenderFilePermissionsSection(cd, options);
@@ -345,7 +345,7 @@ public sealed partial class PdfExportSettings : ReportSectionBase
 
             if (options.IncludeOwnerData && !IsWriting())
             {
-                GetExportState().SetCurrentLabel(GetFileOwnersTitle());
+                GetExportState().StartOperation(GetFileOwnersTitle());
                 _ = cd.Item().PageBreak();
 
                 RenderOwnerSection(cd, options);
@@ -353,7 +353,7 @@ public sealed partial class PdfExportSettings : ReportSectionBase
 
             if (options.IncludeSharePermissionsData && !IsWriting())
             {
-                GetExportState().SetCurrentLabel(GetSharesTitle());
+                GetExportState().StartOperation(GetSharesTitle());
                 _ = cd.Item().PageBreak();
 
                 RenderSharePermissionsSection(cd, options);
@@ -361,7 +361,7 @@ public sealed partial class PdfExportSettings : ReportSectionBase
 
             if (options.IncludePrincipalsReport && !IsWriting())
             {
-                GetExportState().SetCurrentLabel(GetPrincipalsTitle());
+                GetExportState().StartOperation(GetPrincipalsTitle());
                 _ = cd.Item().PageBreak();
 
                 RenderPrincipalsData(cd, options);
@@ -369,7 +369,7 @@ public sealed partial class PdfExportSettings : ReportSectionBase
 
             if (options.IncludeEventLogData && !IsWriting())
             {
-                GetExportState().SetCurrentLabel(GetEventLogTitle());
+                GetExportState().StartOperation(GetEventLogTitle());
                 _ = cd.Item().PageBreak();
 
                 RenderEventLogData(cd);
@@ -419,7 +419,7 @@ public sealed partial class PdfExportSettings : ReportSectionBase
             _ = col.Item().PaddingVertical(10);
             _ = col.Item().Text(ExportStrings.ProjectPathsLabel + separator + Project.Instance.FolderPathsString).FontSize(10).FontColor(ReportForegroundColor);
             _ = col.Item().Text(ExportStrings.ExcludedPathsLabel + separator + Project.Instance.ExcludedFolderPathsString).FontSize(10).FontColor(ReportForegroundColor);
-            _ = col.Item().Text(ExportStrings.FilterStatusLabel + separator + GetDataSource().FilterStatusString()).FontSize(10).FontColor(ReportForegroundColor);
+            _ = col.Item().Text(ExportStrings.FilterStatusLabel + separator + GetDataSource().GetFilterStatusText()).FontSize(10).FontColor(ReportForegroundColor);
         });
     }
 
@@ -603,7 +603,7 @@ public sealed partial class PdfExportSettings : ReportSectionBase
         });
     }
 
-    private void BuildFolderPermissionsRows(TableDescriptor tableDescriptor, List<FolderPermissionEntry> dataItems, int start, int count, PermissionsReportOptions options)
+    private void BuildFolderPermissionsRows(TableDescriptor tableDescriptor, List<AccessEntry> dataItems, int start, int count, PermissionsReportOptions options)
     {
         int columnCount = options.FolderPermissionsColumns.Count;
 
@@ -634,7 +634,7 @@ public sealed partial class PdfExportSettings : ReportSectionBase
                         .Text(GetFolderPermissionsColText(col, dataItem))
                         .FontColor(ToHexRgb(dataItem.DescriptionForeGroundColor.Color));
                 }
-                else if (col.FolderPermissionsColumnOption == FolderPermissionsColumnEnum.Path && dataItem.Parent.State != ScanState.OK)
+                else if (col.FolderPermissionsColumnOption == FolderPermissionsColumnEnum.Path && dataItem.Parent.State != FolderNode.NodeState.Complete)
                 {
                     _ = cell
                         .Text(GetFolderPermissionsColText(col, dataItem))
@@ -943,7 +943,7 @@ public sealed partial class PdfExportSettings : ReportSectionBase
         var _ => throw new System.ComponentModel.InvalidEnumArgumentException(),
     };
 
-    private static string? GetFolderPermissionsColText(FolderPermissionsColumn column, FolderPermissionEntry item) => column.FolderPermissionsColumnOption switch
+    private static string? GetFolderPermissionsColText(FolderPermissionsColumn column, AccessEntry item) => column.FolderPermissionsColumnOption switch
     {
         FolderPermissionsColumnEnum.Path => item.FullPath,
         FolderPermissionsColumnEnum.AccountType => item.TypeString,
@@ -957,10 +957,10 @@ public sealed partial class PdfExportSettings : ReportSectionBase
         FolderPermissionsColumnEnum.Modified => item.Modified?.ToString(ResourceStringLoader.GetString(401138468)),
         FolderPermissionsColumnEnum.BasicPermissions => item.BasicPermissionDescription,
         FolderPermissionsColumnEnum.AccessScope => item.ScopeString,
-        FolderPermissionsColumnEnum.AdvancedPermissions => item.GetAdvancedPermissionsString(),
+        FolderPermissionsColumnEnum.AdvancedPermissions => item.AdvancedPermissionsDescription,
         FolderPermissionsColumnEnum.DisplayName => item.DisplayName,
         FolderPermissionsColumnEnum.Depth => item.Depth.ToString(),
-        FolderPermissionsColumnEnum.AccountEnabled => item.GetAccountEnabledString(),
+        FolderPermissionsColumnEnum.AccountEnabled => item.GetEnabledText(),
         FolderPermissionsColumnEnum.ScanState => item.ScanStateString,
         FolderPermissionsColumnEnum.Risk => item.RiskString,
         FolderPermissionsColumnEnum.FolderInherits => YesNoFormatter.FormatYesNo(item.FolderInherits),
@@ -989,7 +989,7 @@ public sealed partial class PdfExportSettings : ReportSectionBase
 
     private void RenderPrincipal(ColumnDescriptor cd, SecurityPrincipalDetails principal, PermissionsReportOptions options)
     {
-        int memberCount = PrincipalCatalog.CountMembers(principal, options.IncludeNestedMemberData);
+        int memberCount = PrincipalCatalog.GetMemberCount(principal, options.IncludeNestedMemberData);
         string memberCountText = PrincipalCatalog.FormatMemberCount(principal, memberCount);
 
         _ = cd.Item().PaddingTop(5).Text(principal.AccountName + memberCountText)
@@ -1180,11 +1180,11 @@ public sealed partial class PdfExportSettings : ReportSectionBase
                 return;
             }
 
-            GetExportState().SetCurrentLabel(section.SectionName);
+            GetExportState().StartOperation(section.SectionName);
             _ = cd.Item().PageBreak();
             RenderSection(cd, section);
             // Each statistics section adds one step to progress after it is composed.
-            GetExportState().IncrementCompleted(1);
+            GetExportState().AddCompletedWork(1);
         }
     }
 
@@ -1236,7 +1236,7 @@ public sealed partial class PdfExportSettings : ReportSectionBase
                 }
 
                 // Progress is counted per row before the row's cells are added.
-                Share.Owner.GetExportState().IncrementCompleted(1);
+                Share.Owner.GetExportState().AddCompletedWork(1);
                 anyRows = true;
                 ++rowIndex;
 
@@ -1287,7 +1287,7 @@ public sealed partial class PdfExportSettings : ReportSectionBase
 
                 // Progress counts every principal, including those that ShouldInclude filters out,
                 // so the bar advances over the full list.
-                Owner.GetExportState().IncrementCompleted(1);
+                Owner.GetExportState().AddCompletedWork(1);
                 if (PrincipalCatalog.ShouldInclude(principal, Options.IncludeEmptyGroups))
                 {
                     // The stripe counter advances only for rows that are written, so filtered
@@ -1347,7 +1347,7 @@ public sealed partial class PdfExportSettings : ReportSectionBase
 
         internal void ComposeHeader(TableCellDescriptor header)
         {
-            foreach (var columnName in Field.Details.GetHeaders())
+            foreach (var columnName in Field.Details.GetValues())
             {
                 _ = header.Cell()
                     .Background(ReportAccentColor)
@@ -1369,10 +1369,10 @@ public sealed partial class PdfExportSettings : ReportSectionBase
     {
         public List<FolderPermissionsColumn> Columns = null!;
         public float[] Widths = null!;
-        public List<FolderPermissionEntry> Entries = null!;
+        public List<AccessEntry> Entries = null!;
         public FolderPermissionsContext Context = null!;
 
-        internal string?[] GetRow(FolderPermissionEntry entry)
+        internal string?[] GetRow(AccessEntry entry)
         {
             return Columns.Select(column => GetFolderPermissionsColText(column, entry)).ToArray();
         }
@@ -1408,7 +1408,7 @@ public sealed partial class PdfExportSettings : ReportSectionBase
                     break;
                 }
 
-                Owner.GetExportState().IncrementCompleted(1);
+                Owner.GetExportState().AddCompletedWork(1);
                 anyRows = true;
                 ++rowIndex;
 
@@ -1475,7 +1475,7 @@ public sealed partial class PdfExportSettings : ReportSectionBase
 
     private sealed class FolderEntryHolder
     {
-        public FolderPermissionEntry Entry = null!;
+        public AccessEntry Entry = null!;
     }
 
     private sealed class OwnerColumnsTable
@@ -1554,7 +1554,7 @@ public sealed partial class PdfExportSettings : ReportSectionBase
                 // The label is set through SetProgressLabel, so repeated slices of the same
                 // section post it only once.
                 owner.SetProgressLabel(ReportSectionBase.GetFilePermissionsTitle());
-                owner.GetExportState().IncrementCompleted(Count);
+                owner.GetExportState().AddCompletedWork(Count);
             }
 
             container.Table(ComposeTable);
@@ -1604,7 +1604,7 @@ public sealed partial class PdfExportSettings : ReportSectionBase
             {
                 RenderCount++;
                 owner.SetProgressLabel(ReportSectionBase.GetFolderPermissionsTitle());
-                owner.GetExportState().IncrementCompleted(Count);
+                owner.GetExportState().AddCompletedWork(Count);
             }
 
             container.Table(ComposeTable);
@@ -1628,7 +1628,7 @@ public sealed partial class PdfExportSettings : ReportSectionBase
             table.Header(Field.ComposeHeader);
 
             int rowIndex = 0;
-            foreach (List<string> row in Field.Field.Details.GetRows())
+            foreach (List<string> row in Field.Field.Details.GetGroups())
             {
                 ++rowIndex;
                 foreach (var value in row)

@@ -59,8 +59,8 @@ public struct PermissionDifference
     /// Names go through a shared cache per category, so equal strings repeated across many rows
     /// share one instance; a null read back becomes empty.
     /// </summary>
-    public string AccountName { readonly get => field ?? string.Empty; set => field = StringCache.GetInstance(StringCacheCategory.Account).Intern(value); }
-    public string SidString { readonly get => field ?? string.Empty; set => field = StringCache.GetInstance(StringCacheCategory.Sid).Intern(value); }
+    public string AccountName { readonly get => field ?? string.Empty; set => field = StringCache.GetInstance(StringCacheCategory.TrusteeName).Intern(value); }
+    public string SidString { readonly get => field ?? string.Empty; set => field = StringCache.GetInstance(StringCacheCategory.TrusteeSid).Intern(value); }
 
     public readonly string ReasonString
     {
@@ -76,7 +76,7 @@ public struct PermissionDifference
     }
 
     public readonly SolidColorBrush BasicPermissionBackgroundColor => PermissionMapper.GetScopedRightsBrush(GetFileSystemRights(), GetApplyScope());
-    public readonly string BasicPermissionDescription => PermissionMapper.SetBasicPermissionDescription(GetFileSystemRights(), GetApplyScope());
+    public readonly string BasicPermissionDescription => PermissionMapper.GetBasicPermissionsDescription(GetFileSystemRights(), GetApplyScope());
 
     /// <summary>
     /// The text colour is taken from the background brush's colour, so it changes whenever the

@@ -42,7 +42,7 @@ public sealed partial class PrincipalsView
 
     private void RegisterMessages()
     {
-        WeakReferenceMessenger.Default.Register<ComparisonCompletedMessage>(this, OnMessageReceived);
+        WeakReferenceMessenger.Default.Register<TaggedValue>(this, OnMessageReceived);
     }
 
     private void OnLoaded(object sender, RoutedEventArgs e)
@@ -88,7 +88,7 @@ public sealed partial class PrincipalsView
 
     private void OnContextMenuItemClick(object sender, Telerik.Windows.RadRoutedEventArgs e)
     {
-        if (PrincipalsGrid.SelectedItem is not PrincipalItem item)
+        if (PrincipalsGrid.SelectedItem is not PrincipalDetailsViewModel item)
         {
             return;
         }
@@ -116,15 +116,15 @@ public sealed partial class PrincipalsView
     /// Reload sorts principals by account name; a load-start message empties the grid until the new
     /// list arrives.
     /// </summary>
-    private void OnMessageReceived(object recipient, ComparisonCompletedMessage message)
+    private void OnMessageReceived(object recipient, TaggedValue message)
     {
         List<SecurityPrincipalDetails> principals;
         string tag = message.Tag;
         if (tag == "OnUpdateSPSList")
         {
-            principals = PrincipalDirectory.GetInstance().GetPrincipalCache().GetPrincipals(false);
+            principals = PermissionsStore.GetInstance().GetPrincipalCache().GetPrincipals(false);
             PrincipalsGrid.ResetItemsSource(principals.OrderBy(principal => principal.AccountName)
-                .Select(principal => new PrincipalItem(principal)));
+                .Select(principal => new PrincipalDetailsViewModel(principal)));
         }
         else if (tag == "OnSPSListLoadStarted")
         {

@@ -38,7 +38,7 @@ public sealed class ReportExporter(
         return ex != null && ex.IsWriting();
     }
 
-    public void Export(string path, ExportFileFormat exportType, bool includeFolderPermissions, bool includeOwners, bool includeFilePermissions, bool reportFlag1, bool reportFlag2, bool includeShares, HtmlReportExporter.HTMLExportMode htmlExportMode, PdfReportExporter.PdfPageSize pdfSize, PdfReportExporter.PdfPageOrientation pdfOrientation, bool option1, bool option2, bool option3, bool option4, bool option5, bool option6, bool option7, bool option8, bool option9, bool option10, bool option11, bool option12, bool option13, bool option14, bool option15, IProgress<ScanTarget> progress)
+    public void Export(string path, ExportFileFormat exportType, bool includeFolderPermissions, bool includeOwners, bool includeFilePermissions, bool reportFlag1, bool reportFlag2, bool includeShares, HtmlReportExporter.HTMLExportMode htmlExportMode, PdfExportSettings.PdfPageSize pdfSize, PdfExportSettings.PdfPageOrientation pdfOrientation, bool option1, bool option2, bool option3, bool option4, bool option5, bool option6, bool option7, bool option8, bool option9, bool option10, bool option11, bool option12, bool option13, bool option14, bool option15, IProgress<ScanTarget> progress)
     {
         ReportSectionBase ex;
         var extension = Path.GetExtension(path);
@@ -66,7 +66,7 @@ public sealed class ReportExporter(
             case ExportFileFormat.Csv: ex = new CsvExporter(); break;
             case ExportFileFormat.Excel: ex = new global::ReportExporter(); break;
             case ExportFileFormat.Pdf:
-                var pdf = new PdfReportExporter();
+                var pdf = new PdfExportSettings();
                 pdf.SetPageSize(pdfSize);
                 pdf.SetPageOrientation(pdfOrientation);
                 ex = pdf;
@@ -202,7 +202,7 @@ public sealed class ReportExporter(
             ".xlsx" => ExportFileFormat.Excel,
             ".xml" => ExportFileFormat.Xml,
             ".pdf" => ExportFileFormat.Pdf,
-            ".json" => ExportFileFormat.Json,
+            ".json" or ".jsonl" => ExportFileFormat.Json,
             _ => ExportFileFormat.Unknown
         };
     }

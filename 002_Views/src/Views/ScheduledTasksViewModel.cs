@@ -11,6 +11,7 @@ using System.IO;
 using System.Linq;
 using System.Windows;
 using System.Windows.Threading;
+using Task = Microsoft.Win32.TaskScheduler.Task;
 
 namespace Views;
 /// <summary>
@@ -26,8 +27,8 @@ public sealed class ScheduledTasksViewModel : ViewModelBase
     private RelayCommand runCommand;
     private RelayCommand stopCommand;
     private RelayCommand refreshCommand;
-    private ScheduledTaskItem selectedTask;
-    private ObservableCollection<ScheduledTaskItem> scheduledTaskList;
+    private ScheduledTaskViewModel selectedTask;
+    private ObservableCollection<ScheduledTaskViewModel> scheduledTaskList;
 
     /// <summary>
     /// Background priority keeps the 1.5 second status poll behind input and rendering work on the
@@ -118,7 +119,7 @@ public sealed class ScheduledTasksViewModel : ViewModelBase
         set => refreshCommand = value;
     }
 
-    public ScheduledTaskItem SelectedTask
+    public ScheduledTaskViewModel SelectedTask
     {
         get => selectedTask;
         set
@@ -134,7 +135,7 @@ public sealed class ScheduledTasksViewModel : ViewModelBase
 
     public bool IsTaskSelected => SelectedTask != null;
 
-    public ObservableCollection<ScheduledTaskItem> ScheduledTaskList
+    public ObservableCollection<ScheduledTaskViewModel> ScheduledTaskList
     {
         get => scheduledTaskList;
         set => scheduledTaskList = value;
@@ -150,13 +151,13 @@ public sealed class ScheduledTasksViewModel : ViewModelBase
         ScheduledTaskList.Clear();
         try
         {
-            using OperationScope scope = new();
+            using WaitCursorScope scope = new();
             using TaskService service = new();
             AddTasksFromFolder(service.RootFolder);
         }
         catch (Exception ex)
         {
-            AppHost.GetInstance().GetServiceProvider().GetService<DialogService>()?.ShowError(ex, null);
+            AppHost.GetInstance().GetServiceProvider().GetService<IDialogService>()?.ShowError(ex, null);
         }
     }
 
@@ -172,7 +173,7 @@ public sealed class ScheduledTasksViewModel : ViewModelBase
             // action is checked.
             if (task.Definition.Actions.FirstOrDefault() is ExecAction action && action.Path.Contains(Path.GetFileName(appExePath), StringComparison.OrdinalIgnoreCase))
             {
-                ScheduledTaskList.Add(new ScheduledTaskItem(task));
+                ScheduledTaskList.Add(new ScheduledTaskViewModel(task));
             }
         }
     }
@@ -206,7 +207,7 @@ public sealed class ScheduledTasksViewModel : ViewModelBase
         }
         catch (Exception ex)
         {
-            AppHost.GetInstance().GetServiceProvider().GetService<DialogService>()?.ShowError(ex, null);
+            AppHost.GetInstance().GetServiceProvider().GetService<IDialogService>()?.ShowError(ex, null);
         }
     }
 
@@ -219,7 +220,7 @@ public sealed class ScheduledTasksViewModel : ViewModelBase
 
         if (SelectedTask.Task.State != TaskState.Running)
         {
-            AppHost.GetInstance().GetServiceProvider().GetService<DialogService>()?.ShowError(ValidationStrings.TaskNotRunning, null);
+            AppHost.GetInstance().GetServiceProvider().GetService<IDialogService>()?.ShowError(ValidationStrings.TaskNotRunning, null);
             return;
         }
 
@@ -229,7 +230,7 @@ public sealed class ScheduledTasksViewModel : ViewModelBase
         }
         catch (Exception ex)
         {
-            AppHost.GetInstance().GetServiceProvider().GetService<DialogService>()?.ShowError(ex, null);
+            AppHost.GetInstance().GetServiceProvider().GetService<IDialogService>()?.ShowError(ex, null);
         }
     }
 
@@ -237,7 +238,7 @@ public sealed class ScheduledTasksViewModel : ViewModelBase
     {
         if (SelectedTask == null)
         {
-            AppHost.GetInstance().GetServiceProvider().GetService<DialogService>()?.ShowError(ValidationStrings.NoTaskSelected, null);
+            AppHost.GetInstance().GetServiceProvider().GetService<IDialogService>()?.ShowError(ValidationStrings.NoTaskSelected, null);
             return;
         }
 
@@ -245,7 +246,7 @@ public sealed class ScheduledTasksViewModel : ViewModelBase
         // reported with their name instead.
         if (SelectedTask.Task.State != TaskState.Ready)
         {
-            AppHost.GetInstance().GetServiceProvider().GetService<DialogService>()?.ShowError(string.Format(ValidationStrings.TaskCannotRun, SelectedTask.State), null);
+            AppHost.GetInstance().GetServiceProvider().GetService<IDialogService>()?.ShowError(string.Format(ValidationStrings.TaskCannotRun, SelectedTask.State), null);
             return;
         }
 
@@ -255,7 +256,7 @@ public sealed class ScheduledTasksViewModel : ViewModelBase
         }
         catch (Exception ex)
         {
-            AppHost.GetInstance().GetServiceProvider().GetService<DialogService>()?.ShowError(ex, null);
+            AppHost.GetInstance().GetServiceProvider().GetService<IDialogService>()?.ShowError(ex, null);
         }
     }
 
@@ -270,7 +271,7 @@ public sealed class ScheduledTasksViewModel : ViewModelBase
         // re-registered underneath itself.
         if (SelectedTask.Task.State != TaskState.Ready)
         {
-            AppHost.GetInstance().GetServiceProvider().GetService<DialogService>()?.ShowError(string.Format(ValidationStrings.TaskCannotEdit, SelectedTask.State), null);
+            AppHost.GetInstance().GetServiceProvider().GetService<IDialogService>()?.ShowError(string.Format(ValidationStrings.TaskCannotEdit, SelectedTask.State), null);
             return;
         }
 
@@ -283,7 +284,7 @@ public sealed class ScheduledTasksViewModel : ViewModelBase
         }
         catch (Exception ex)
         {
-            AppHost.GetInstance().GetServiceProvider().GetService<DialogService>()?.ShowError(ex, null);
+            AppHost.GetInstance().GetServiceProvider().GetService<IDialogService>()?.ShowError(ex, null);
         }
     }
 
@@ -296,7 +297,7 @@ public sealed class ScheduledTasksViewModel : ViewModelBase
 
         // A missing dialog service yields null, which is not false, so the delete proceeds without
         // asking.
-        if (AppHost.GetInstance().GetServiceProvider().GetService<DialogService>()?.ConfirmAction($"Delete task {SelectedTask.Name}?", null) == false)
+        if (AppHost.GetInstance().GetServiceProvider().GetService<IDialogService>()?.ConfirmAction($"Delete task {SelectedTask.Name}?", null) == false)
         {
             return;
         }
@@ -312,7 +313,7 @@ public sealed class ScheduledTasksViewModel : ViewModelBase
         }
         catch (Exception ex)
         {
-            AppHost.GetInstance().GetServiceProvider().GetService<DialogService>()?.ShowError(ex, null);
+            AppHost.GetInstance().GetServiceProvider().GetService<IDialogService>()?.ShowError(ex, null);
         }
     }
 
@@ -336,13 +337,13 @@ public sealed class ScheduledTasksViewModel : ViewModelBase
             }
 
             name = taskDialog.TaskName;
-            TaskDetailsDialog detailsDialog = new() { Owner = Application.Current.MainWindow };
+            CredentialsDialog detailsDialog = new() { Owner = Application.Current.MainWindow };
             if (detailsDialog.ShowDialog() != true)
             {
                 continue;
             }
 
-            string userId = detailsDialog.GetUserId();
+            string userId = detailsDialog.GetUserName();
             string password = detailsDialog.GetPassword();
             using (TaskService service = new())
             {
@@ -369,7 +370,7 @@ public sealed class ScheduledTasksViewModel : ViewModelBase
                 }
                 catch (Exception ex)
                 {
-                    AppHost.GetInstance().GetServiceProvider().GetService<DialogService>()?.ShowError(ex, null);
+                    AppHost.GetInstance().GetServiceProvider().GetService<IDialogService>()?.ShowError(ex, null);
                     continue;
                 }
 
@@ -387,7 +388,7 @@ public sealed class ScheduledTasksViewModel : ViewModelBase
                     }
                     catch (Exception ex)
                     {
-                        AppHost.GetInstance().GetServiceProvider().GetService<DialogService>()?.ShowError(ex, null);
+                        AppHost.GetInstance().GetServiceProvider().GetService<IDialogService>()?.ShowError(ex, null);
                     }
                 }
             }

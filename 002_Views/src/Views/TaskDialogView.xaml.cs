@@ -20,7 +20,7 @@ public sealed partial class TaskDialogView : ChromeWindow
 
     private void RegisterForCloseMessage()
     {
-        WeakReferenceMessenger.Default.Register<ComparisonCompletedMessage>(this, delegate (object _, ComparisonCompletedMessage message)
+        WeakReferenceMessenger.Default.Register<TaggedValue>(this, delegate (object _, TaggedValue message)
         {
             // Every open dialog receives the message; only the one whose view model is the payload
             // reacts.
@@ -32,7 +32,7 @@ public sealed partial class TaskDialogView : ChromeWindow
             bool? dialogResult;
             // A matching tag forces a true result; any other tag reassigns the current result,
             // which still closes the dialog.
-            if (message.Tag == StringTable.GetString(401198786))
+            if (message.Tag == SaveTaskEventTypes.Save)
             {
                 dialogResult = true;
             }

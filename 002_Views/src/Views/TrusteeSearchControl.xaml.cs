@@ -22,7 +22,7 @@ public sealed partial class AccountGridView : UserControl
     /// Built once per type and shared by all instances; keys are property names compared ordinally,
     /// so sort member names must match case exactly.
     /// </summary>
-    private static readonly Dictionary<string, Func<FolderPermissionEntry, object>> propertyAccessors = CreatePropertyAccessors()
+    private static readonly Dictionary<string, Func<AccessEntry, object>> propertyAccessors = CreatePropertyAccessors()
         ;
 
     public AccountGridView()
@@ -74,7 +74,7 @@ public sealed partial class AccountGridView : UserControl
     /// Tags the switch does not recognise are not errors; they are forwarded with the entry's
     /// parent so another receiver can handle them.
     /// </summary>
-    private static void HandleMenuCommand(FolderPermissionEntry value, string? tag)
+    private static void HandleMenuCommand(AccessEntry value, string? tag)
     {
         bool success = true;
         try
@@ -91,7 +91,7 @@ public sealed partial class AccountGridView : UserControl
                     Clipboard.SetText(value.GetPrincipal().DisplayName);
                     break;
                 case "1d3775d29b134eb79b2f60a85b57d7cf":
-                    Clipboard.SetText(value.FormatAsText(true));
+                    Clipboard.SetText(value.BuildDescription(true));
                     break;
                 case "1d3775d29b134eb79b2f60a85b57d7d0":
                     // Resetting the rule group first makes this replace the existing filter rules;
@@ -135,18 +135,18 @@ public sealed partial class AccountGridView : UserControl
     /// comparison. A property whose lambda fails to compile gets no entry, so its column cannot be
     /// sorted.
     /// </summary>
-    private static Dictionary<string, Func<FolderPermissionEntry, object>> CreatePropertyAccessors()
+    private static Dictionary<string, Func<AccessEntry, object>> CreatePropertyAccessors()
     {
-        Dictionary<string, Func<FolderPermissionEntry, object>> accessors = new Dictionary<string, Func<FolderPermissionEntry, object>>(StringComparer.Ordinal);
-        ParameterExpression parameterItem = Expression.Parameter(typeof(FolderPermissionEntry), "item");
-        foreach (PropertyInfo propertyInfo in typeof(FolderPermissionEntry).GetProperties())
+        Dictionary<string, Func<AccessEntry, object>> accessors = new Dictionary<string, Func<AccessEntry, object>>(StringComparer.Ordinal);
+        ParameterExpression parameterItem = Expression.Parameter(typeof(AccessEntry), "item");
+        foreach (PropertyInfo propertyInfo in typeof(AccessEntry).GetProperties())
         {
             // Skip parameterized properties (e.g., this[int])
             if (propertyInfo.GetIndexParameters().Length == 0 && propertyInfo.CanRead)
             {
                 try
                 {
-                    var lambda = Expression.Lambda<Func<FolderPermissionEntry, object>>(Expression.Convert(Expression.Property(parameterItem, propertyInfo), typeof(object)), parameterItem);
+                    var lambda = Expression.Lambda<Func<AccessEntry, object>>(Expression.Convert(Expression.Property(parameterItem, propertyInfo), typeof(object)), parameterItem);
                     accessors[propertyInfo.Name] = lambda.Compile();
                 }
                 catch
@@ -167,8 +167,8 @@ public sealed partial class AccountGridView : UserControl
         }
 
         string dataMemberName = column.GetDataMemberName();
-        if (!propertyAccessors.TryGetValue(dataMemberName, out Func<FolderPermissionEntry, object>? access))
-        {   // The specified sort member doesn't correspond to a property of FolderPermissionEntry
+        if (!propertyAccessors.TryGetValue(dataMemberName, out Func<AccessEntry, object>? access))
+        {   // The specified sort member doesn't correspond to a property of AccessEntry
             return;
         }
 

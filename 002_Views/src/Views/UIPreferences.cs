@@ -183,7 +183,7 @@ public sealed class ThemeSettings : PermissionsReporter.Model.ObservableObject
         // accent.
         Palette.AccentControlForegroundColor = isDark ? Colors.Black : Colors.White;
         ThemeEffectsHelper.IsAcrylicEnabled = false;
-        fmi();
+        RefreshMainWindow();
         // Raised last, so handlers already see the updated palette values.
         ThemeChanged?.Invoke(IsDark);
     }
@@ -281,7 +281,7 @@ public sealed class ThemeSettings : PermissionsReporter.Model.ObservableObject
         Palette.FontSizeL = (double)fontSize + 2;
         Palette.FontSizeXL = (double)fontSize + 4;
         // Runs after all four sizes are set, so nothing sees a partly updated set.
-        fmi();
+        RefreshMainWindow();
     }
 }
 public sealed partial class FilterRuleView : UserControl, IFilterRuleView
@@ -292,18 +292,4 @@ public sealed partial class FilterRuleView : UserControl, IFilterRuleView
     /// </summary>
     /// <param name="baseRule">The filter rule the row edits.</param>
     public FilterRuleView(PermissionsReporter.Model.FilterRule baseRule) : this() => DataContext = new BasicPermissionFilter(baseRule);
-}
-/// <summary>
-/// One-way converter that shows an enum value's description text.
-/// </summary>
-public sealed class EnumDescriptionConverter : IValueConverter
-{
-    /// <summary>
-    /// A value that is not an Enum reaches the extension as null.
-    /// </summary>
-    object IValueConverter.Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture) => (value as Enum).GetEnumDescription();
-    /// <summary>
-    /// Binding.DoNothing leaves the source unchanged, so two-way bindings never write text back.
-    /// </summary>
-    object IValueConverter.ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture) => Binding.DoNothing;
 }

@@ -16,6 +16,6 @@ public sealed partial class FilterRuleView4 : UserControl, IFilterRuleView
     /// </summary>
     public FilterRuleView4(FilterRule filterRule) : this()
     {
-        this.DataContext = new UserAccountSearchViewModel(filterRule);
+        this.DataContext = new ApplyScopeRuleViewModel(filterRule);
     }
 }

@@ -116,7 +116,7 @@ namespace Views
         {
             get
             {
-                PermissionsReporter.Core.Model.SecurityPrincipalDetails? ownerPrincipal = Parent.OwnerPrincipal;
+                var ownerPrincipal = Parent.OwnerPrincipal;
                 // A folder without an owner principal yields null here, not an empty string.
                 if (ownerPrincipal == null)
                 {
@@ -255,6 +255,15 @@ namespace Views
             return other != null && IsSameItem(other);
         }
 
+        /// <summary>
+        /// Identifies the entry by its folder and account, so another instance of the same entry
+        /// (e.g. one sent from a grid) finds its node among the tree's siblings.
+        /// </summary>
+        public (FolderNode Folder, PermissionsReporter.Core.Model.SecurityPrincipalDetails Principal) GetKey()
+        {
+            return (Parent, GetPrincipal());
+        }
+
         protected bool IsSameItem(AccessEntry other)
         {
             return IsSameAs(other) && Equals(Parent, other.Parent);
@@ -285,7 +294,7 @@ namespace Views
                 PermissionsNode permissionsNode = this as PermissionsNode;
                 if (permissionsNode != null && permissionsNode.HasGroupMembers)
                 {
-                    stringBuilder.AppendLine("      " + string.Format(CultureInfo.CurrentCulture, PermissionsReporter.Strings.NodeViewStrings.GroupMembersHeaderFormat, permissionsNode.GetPrincipal().GroupMemberCount));
+                    stringBuilder.AppendLine("      " + string.Format(CultureInfo.CurrentCulture, PermissionsReporter.Strings.NodeViewStrings.GroupMembersHeaderFormat, permissionsNode.GroupMemberCount));
                     foreach (PermissionsReporter.Core.Model.SecurityPrincipalDetails securityPrincipalDetails in permissionsNode.GetPrincipal().GroupMembers)
                     {
                         string text = (securityPrincipalDetails.IsNestedMember ? (" " + PermissionsReporter.Strings.NodeViewStrings.NestedIndicator) : string.Empty);
@@ -567,7 +576,7 @@ namespace Views
 
                 // A file that fails to load is removed from the recent-files list before the error
                 // is shown, so it is not offered again.
-                ProductEdition.GetInstance().RemoveRecentFile(path);
+                ProductEdition.GetInstance().Remove(path);
                 DialogService.ShowError(PermissionsReporter.Strings.ValidationStrings.FilterFileLoadFailed, this);
             }
         }

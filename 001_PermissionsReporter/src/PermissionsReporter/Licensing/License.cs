@@ -9,6 +9,11 @@ namespace PermissionsReporter.Licensing;
 [DataContract(Name = "License", Namespace = "http://schemas.datacontract.org/2004/07/PermissionsReporter.Licensing")]
 public class License
 {
+    /// <summary>
+    /// The feature name the export gate passes to LicenseHelper.EnsureFeatureLicensed.
+    /// </summary>
+    public const string TRIAL_NAME = nameof(TRIAL_NAME);
+
     public License()
     {
         Defaults();

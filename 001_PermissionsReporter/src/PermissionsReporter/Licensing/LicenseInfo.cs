@@ -20,6 +20,9 @@ public class LicenseInfo
 
     public LicenseType LicenseType { get; }
     public bool IsTrialLicense => LicenseType == LicenseType.Trial;
+    public bool IsFreeLicense => LicenseType == LicenseType.None;
+    /// <summary>DateTime.MinValue: the free edition never expires.</summary>
+    public DateTime ProductExpires => DateTime.MinValue;
     public int TrialDaysLeft => 0;
     public int MajorVersionLicensed => 0;
 }

@@ -2,8 +2,11 @@ using System.ComponentModel;
 using System.Globalization;
 using System.Runtime.InteropServices;
 using System.Security.AccessControl;
+using System.Security.Principal;
+using PermissionsReporter.Core.Model;
 using PermissionsReporter.Core.NativeMethods;
 using PermissionsReporter.Core.Strings;
+using PermissionsReporter.Core.Utility;
 using static PermissionsReporter.Core.Utility.MemoryManagement;
 using static PermissionsReporter.Core.Utility.WindowsApi;
 
@@ -13,6 +16,37 @@ public static class AccessControl
 {
     private const uint ErrorFileNotFound = 2;
     private const uint ErrorPathNotFound = 3;
+
+    /// <summary>
+    /// Reads the security descriptor of a file or folder. With <paramref name="ownerOnly"/> only
+    /// the owner is read (enough for owner names); otherwise the access rules and the owner.
+    /// T is FileSecurity or DirectorySecurity.
+    /// </summary>
+    public static T GetAccessControlCore<T>(string path, bool ownerOnly) where T : FileSystemSecurity
+    {
+        AccessControlSections sections = ownerOnly ? AccessControlSections.Owner : AccessControlSections.Access | AccessControlSections.Owner;
+        uint errorCode = Security.GetNamedSecurityInfo(PathCommon.GetLongPath(path), Security.SE_FILE_OBJECT, ConvertSections(sections),
+            out _, out _, out _, out _, out SafeLocalMemoryHandle ptrSD);
+        return CreateSecurity<T>(errorCode, ptrSD);
+    }
+
+    /// <summary>
+    /// The owner of a file as a principal: the owner SID given, else the owner in
+    /// <paramref name="security"/>, else the owner read from the file. Null when none is found or
+    /// the lookup fails.
+    /// </summary>
+    public static SecurityPrincipalInfo? GetSecurityPrincipalInfo(string path, SecurityIdentifier? owner, FileSystemSecurity? security)
+    {
+        try
+        {
+            owner ??= (SecurityIdentifier?)(security ?? GetAccessControlCore<FileSecurity>(path, true)).GetOwner(typeof(SecurityIdentifier));
+            return owner == null ? null : WindowsSecurity.GetPrincipalInfoFromSid(owner, PathHelper.GetComputerFromPath(path));
+        }
+        catch (Exception ex) when (ex is not OutOfMemoryException)
+        {
+            return null;
+        }
+    }
 
     /// <summary>
     /// Converts each managed section flag to its native flag; any section not requested stays

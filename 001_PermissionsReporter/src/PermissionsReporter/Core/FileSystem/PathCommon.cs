@@ -36,7 +36,7 @@ public static class PathCommon
     /// <summary>
     /// True for \\server\share paths, in plain or \\?\UNC\ form.
     /// </summary>
-    public static bool IsPathUnc(string path)
+    public static bool IsPathUnc(this string path)
     {
         if (string.IsNullOrEmpty(path))
             return false;
@@ -47,6 +47,47 @@ public static class PathCommon
         return path.StartsWith(@"\\", StringComparison.Ordinal)
             && !path.StartsWith(LongPathPrefix, StringComparison.Ordinal)
             && !path.StartsWith(@"\\.\", StringComparison.Ordinal);
+    }
+
+    /// <summary>
+    /// The path with one trailing separator ("C:\Data" gives "C:\Data\"); null and empty stay as
+    /// they are.
+    /// </summary>
+    public static string GetWhackedPath(this string path)
+    {
+        if (string.IsNullOrEmpty(path) || path.EndsWith(PathConstants.DirectorySeparatorChar))
+            return path;
+
+        return path + PathConstants.DirectorySeparatorChar;
+    }
+
+    /// <summary>
+    /// The path without trailing separators ("C:\" gives "C:", "\\srv\share\" gives "\\srv\share").
+    /// </summary>
+    public static string GetUnWhackedPath(string path)
+    {
+        return string.IsNullOrEmpty(path) ? path : path.TrimEnd(PathConstants.DirectorySeparatorChar);
+    }
+
+    /// <summary>
+    /// The last segment of a path, ignoring a trailing separator ("C:\Data\Sub\" gives "Sub").
+    /// </summary>
+    public static string GetFileName(string path)
+    {
+        string trimmed = GetUnWhackedPath(path);
+        if (string.IsNullOrEmpty(trimmed))
+            return trimmed;
+
+        int separator = trimmed.LastIndexOf(PathConstants.DirectorySeparatorChar);
+        return separator < 0 ? trimmed : trimmed.Substring(separator + 1);
+    }
+
+    /// <summary>
+    /// A computer name without the leading backslashes of its UNC form ("\\server" gives "server").
+    /// </summary>
+    public static string StripUncPrexix(string name)
+    {
+        return string.IsNullOrEmpty(name) ? name : name.TrimStart(PathConstants.DirectorySeparatorChar);
     }
 
     /// <summary>
@@ -93,6 +134,24 @@ public static class PathCommon
     public static bool GetFileExistsLong(string path)
     {
         return File.Exists(GetLongPath(path));
+    }
+
+    /// <summary>
+    /// Deletes a file, long paths included. A missing file gives false when
+    /// <paramref name="ignoreMissing"/> is set, else FileNotFoundException.
+    /// </summary>
+    public static bool DeleteFilePathLong(string path, bool ignoreMissing)
+    {
+        string longPath = GetLongPath(path);
+        if (!File.Exists(longPath))
+        {
+            if (ignoreMissing)
+                return false;
+            throw new FileNotFoundException(null, path);
+        }
+
+        File.Delete(longPath);
+        return true;
     }
 
     private static string GetDataFolderPath(Environment.SpecialFolder folder, bool create, string subFolder)

@@ -12,7 +12,7 @@ public static class PathHelper
     /// </summary>
     private static readonly char? _rootDriveLetter = PathCommon.GetRootDriveLetter();
 
-    public static string? GetComputerFromPath(string path)
+    public static string? GetComputerFromPath(this string path)
     {
         if (string.IsNullOrEmpty(path))
             throw new ArgumentException("Value cannot be null or empty.", nameof(path));

@@ -26,6 +26,19 @@ public class SecurityPrincipalInfo
         LogonSession
     }
 
+    public SecurityPrincipalInfo()
+    {
+    }
+
+    public SecurityPrincipalInfo(SecurityIdentifier sid, string accountName, string domain, string computer, SidType type)
+    {
+        Sid = sid;
+        AccountName = accountName;
+        Domain = domain;
+        Computer = computer;
+        Type = type;
+    }
+
     public SecurityIdentifier Sid { get; set; }
     public string SidString => Sid?.Value;
     public string AccountName { get; set; } = string.Empty;

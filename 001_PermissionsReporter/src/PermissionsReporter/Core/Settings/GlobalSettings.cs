@@ -24,6 +24,12 @@ public class GlobalSettings
         Defaults();
     }
 
+    /// <summary>
+    /// The element that marks an export configuration file (ExportReportViewModel writes it under
+    /// the Settings root).
+    /// </summary>
+    public const string ExportSettingsNode = "ExportConfig";
+
     public static GlobalSettings Instance
     {
         get

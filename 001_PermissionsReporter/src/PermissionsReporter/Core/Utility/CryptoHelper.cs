@@ -17,4 +17,24 @@ public static class CryptoHelper
         byte[] protectedBytes = ProtectedData.Protect(Encoding.UTF8.GetBytes(plainText), null, DataProtectionScope.CurrentUser);
         return Convert.ToBase64String(protectedBytes);
     }
+
+    /// <summary>
+    /// Reverses EncryptString. Empty text, and text that is not a secret protected for this user
+    /// (for example one copied from another account), give an empty string.
+    /// </summary>
+    public static string DecryptString(string encryptedText)
+    {
+        if (string.IsNullOrEmpty(encryptedText))
+            return string.Empty;
+
+        try
+        {
+            byte[] plainBytes = ProtectedData.Unprotect(Convert.FromBase64String(encryptedText), null, DataProtectionScope.CurrentUser);
+            return Encoding.UTF8.GetString(plainBytes);
+        }
+        catch (Exception ex) when (ex is CryptographicException or FormatException)
+        {
+            return string.Empty;
+        }
+    }
 }

@@ -24,7 +24,7 @@ public static class SecurityIdentifierPool
     }
 
     /// <summary>
-    /// Returns the pooled instance, its string form and whether it is a well-known SID.
+    /// Returns the pooled instance, its string form and whether it is a valid SID (IsValid).
     /// </summary>
     public static (SecurityIdentifier sid, string sidString, bool isKnown) GetOrAddWithKey(SecurityIdentifier sid)
     {
@@ -33,17 +33,31 @@ public static class SecurityIdentifierPool
     }
 
     /// <summary>
-    /// True for a well-known SID (BUILTIN group, NT AUTHORITY principal, ...), whose name is the same
-    /// on every computer.
+    /// True when the SID's binary form is a valid SID (advapi32 IsValidSid); the scan logs and
+    /// skips an access entry whose SID is not.
     /// </summary>
     public static bool IsValid(SecurityIdentifier sid)
     {
-        return WellKnownSidHelper.IsSidWellKnown(sid);
+        if (sid == null)
+            return false;
+
+        byte[] binary = new byte[sid.BinaryLength];
+        sid.GetBinaryForm(binary, 0);
+        return WindowsApi.IsValidSid(binary);
     }
 
     public static string? GetCachedString(SecurityIdentifier sid)
     {
         return sid != null && _strings.TryGetValue(sid, out var value) ? value : null;
+    }
+
+    /// <summary>
+    /// Drops every pooled SID, so a new scan starts empty.
+    /// </summary>
+    public static void Clear()
+    {
+        _byString.Clear();
+        _strings.Clear();
     }
 
     private static SecurityIdentifier GetOrAdd(SecurityIdentifier sid)

@@ -4,7 +4,16 @@ namespace PermissionsReporter.Core.Utility;
 
 public enum StringCacheCategory
 {
-    AccountName
+    AccountName,
+    FileExt,
+    FullPaths,
+    TrusteeSid,
+    TrusteeName,
+    Computer,
+    /// <summary>
+    /// Names of permission entries (PermissionEntry.Name).
+    /// </summary>
+    DigitalSignatureDecoratorsNames
 }
 
 /// <summary>
@@ -18,6 +27,15 @@ public sealed class StringCache
     public static StringCache GetInstance(StringCacheCategory category)
     {
         return _instances.GetOrAdd(category, _ => new StringCache());
+    }
+
+    /// <summary>
+    /// Empties every category, so a new scan does not keep the strings of the last one.
+    /// </summary>
+    public static void ClearAll()
+    {
+        foreach (var cache in _instances.Values)
+            cache._strings.Clear();
     }
 
     /// <summary>

@@ -56,7 +56,7 @@ namespace PermissionsReporter.Core.Utility
             return errorCode == 0;
         }
 
-        public static bool DisconnectRemote(string remoteUNC)
+        public static bool DisconnectRemote(this string remoteUNC)
         {
             // Flag 1 also drops the remembered connection, and force false fails while files on
             // the share are still open.

@@ -4,6 +4,7 @@ using System.Runtime.InteropServices;
 using Microsoft.Win32;
 using System.Security.Principal;
 using System.Collections.Concurrent;
+using PermissionsReporter.Core.ActiveDirectory;
 using PermissionsReporter.Core.Model;
 using SearchOption = System.IO.SearchOption;
 
@@ -71,16 +72,16 @@ namespace PermissionsReporter.Core.Utility
 
             // Pooling the SID first lets the cache and later calls share one instance and its
             // string form.
-            var (pooledSid, sidString, isKnown) = SecurityIdentifierPool.GetOrAddWithKey(sid);
-            return GetPrincipalInfoCore(pooledSid, sidString, computer, defaultName, isKnown);
+            var (pooledSid, sidString, _) = SecurityIdentifierPool.GetOrAddWithKey(sid);
+            return GetPrincipalInfoCore(pooledSid, sidString, computer, defaultName, WellKnownSidHelper.IsSidWellKnown(pooledSid));
         }
 
         public static SecurityPrincipalInfo GetPrincipalInfoFromPooledSid(SecurityIdentifier sid, string sidString, string computer, string defaultName = null)
         {
             ArgumentNullException.ThrowIfNull(sid, StringTable.ayd(1804630482));
-            // The caller supplies an already pooled SID and string, so only the known flag is
+            // The caller supplies an already pooled SID and string, so only the well-known flag is
             // computed here.
-            var isKnown = SecurityIdentifierPool.IsValid(sid);
+            var isKnown = WellKnownSidHelper.IsSidWellKnown(sid);
             return GetPrincipalInfoCore(sid, sidString, computer, defaultName, isKnown);
         }
     }

@@ -1,0 +1,60 @@
+using System;
+using System.Globalization;
+using System.Threading;
+using System.Windows;
+using PermissionsReporter.Core.Localization;
+using PermissionsReporter.Core.Settings;
+
+namespace Views;
+
+/// <summary>
+/// The program's start. It sets the UI culture, builds the service host and checks the stored
+/// licence once, merges the theme resources and the ChromeWindow style, and opens the main window,
+/// whose markup creates the main view model. The command-line mode runs through the same start:
+/// the view model hands the command line to CommandRunner.
+/// </summary>
+public sealed class App : Application
+{
+    /// <summary>
+    /// Where the resource dictionaries lie in the assembly (their path in the project).
+    /// </summary>
+    private const string ResourceFolder = "/PermissionsReporter;component/002_Views/src/Views/";
+
+    [STAThread]
+    public static void Main()
+    {
+        SetUiCulture(LanguageProvider.ResolveStartupCulture());
+
+        AppHost.GetInstance();
+        AppHost.ValidateLicense(GlobalSettings.Instance.License);
+
+        var app = new App { ShutdownMode = ShutdownMode.OnMainWindowClose };
+        app.MergeResources();
+        app.Run(new MainWindow());
+    }
+
+    /// <summary>
+    /// A culture name this machine does not know leaves the system's UI culture in place.
+    /// </summary>
+    private static void SetUiCulture(string cultureName)
+    {
+        try
+        {
+            var culture = CultureInfo.GetCultureInfo(cultureName);
+            CultureInfo.DefaultThreadCurrentUICulture = culture;
+            Thread.CurrentThread.CurrentUICulture = culture;
+        }
+        catch (CultureNotFoundException)
+        {
+        }
+    }
+
+    /// <summary>
+    /// The brushes come first, so the window style's resource references find them.
+    /// </summary>
+    private void MergeResources()
+    {
+        Resources.MergedDictionaries.Add(new ResourceDictionary { Source = new Uri(ResourceFolder + "ThemeResources.xaml", UriKind.Relative) });
+        Resources.MergedDictionaries.Add(new ResourceDictionary { Source = new Uri(ResourceFolder + "MainWindowStyle.xaml", UriKind.Relative) });
+    }
+}
