@@ -7,6 +7,7 @@ using PermissionsReporter.Core.Model;
 using PermissionsReporter.Model.Columns;
 using Views;
 using Xunit;
+using Dispatcher = Views.ReportExporter;
 
 namespace PermissionsReporter.Tests;
 
@@ -21,10 +22,10 @@ public class ExportsTests : IDisposable
 
     public void Dispose() => Directory.Delete(_dir, true);
 
-    private static Views.ReportExporter CreateExporter(IEnumerable<FolderPermissionsColumn> folderColumns) =>
+    private static Dispatcher CreateExporter(IEnumerable<FolderPermissionsColumn> folderColumns) =>
         new(folderColumns, FilePermissionsColumn.CreateAll(), SharePermissionsOption.GetAllOptions(), OwnerReportColumnOption.GetAllOptions());
 
-    private static void Export(Views.ReportExporter exporter, string path, Views.ReportExporter.ExportFileFormat format) =>
+    private static void Export(Dispatcher exporter, string path, Dispatcher.ExportFileFormat format) =>
         exporter.Export(path, format, true, false, false, false, false, false,
             HtmlReportExporter.HTMLExportMode.Table, PdfExportSettings.PdfPageSize.A4, PdfExportSettings.PdfPageOrientation.Landscape,
             false, false, false, false, false, false, false, false, false, false, false, false, false, false, false,
@@ -38,7 +39,7 @@ public class ExportsTests : IDisposable
             .Select(static c => new FolderPermissionsColumn(c)).ToList();
         var path = Path.Combine(_dir, "report.csv");
 
-        Export(CreateExporter(columns), path, Views.ReportExporter.ExportFileFormat.Csv);
+        Export(CreateExporter(columns), path, Dispatcher.ExportFileFormat.Csv);
 
         var header = File.ReadLines(path).First();
         Assert.Contains(columns[0].ColumnDescription, header);
@@ -47,13 +48,13 @@ public class ExportsTests : IDisposable
     }
 
     [Theory]
-    [InlineData(".PDF", Views.ReportExporter.ExportFileFormat.Pdf)]
-    [InlineData(".jsonl", Views.ReportExporter.ExportFileFormat.Json)]
-    [InlineData(".xlsx", Views.ReportExporter.ExportFileFormat.Excel)]
-    [InlineData(".txt", Views.ReportExporter.ExportFileFormat.Unknown)]
-    public void ParseFormatMapsExtensionsIgnoringCase(string extension, Views.ReportExporter.ExportFileFormat expected)
+    [InlineData(".PDF", Dispatcher.ExportFileFormat.Pdf)]
+    [InlineData(".jsonl", Dispatcher.ExportFileFormat.Json)]
+    [InlineData(".xlsx", Dispatcher.ExportFileFormat.Excel)]
+    [InlineData(".txt", Dispatcher.ExportFileFormat.Unknown)]
+    public void ParseFormatMapsExtensionsIgnoringCase(string extension, Dispatcher.ExportFileFormat expected)
     {
-        Assert.Equal(expected, Views.ReportExporter.ParseFormat(extension));
+        Assert.Equal(expected, Dispatcher.ParseFormat(extension));
     }
 
     [Fact]
@@ -61,9 +62,9 @@ public class ExportsTests : IDisposable
     {
         var exporter = CreateExporter([]);
 
-        Assert.Throws<ArgumentException>(() => Export(exporter, Path.Combine(_dir, "noextension"), Views.ReportExporter.ExportFileFormat.Xml));
-        Assert.Throws<InvalidOperationException>(() => Export(exporter, Path.Combine(_dir, "r.csv"), Views.ReportExporter.ExportFileFormat.Csv));
-        Assert.Throws<InvalidEnumArgumentException>(() => Export(exporter, Path.Combine(_dir, "r.txt"), Views.ReportExporter.ExportFileFormat.Unknown));
+        Assert.Throws<ArgumentException>(() => Export(exporter, Path.Combine(_dir, "noextension"), Dispatcher.ExportFileFormat.Xml));
+        Assert.Throws<InvalidOperationException>(() => Export(exporter, Path.Combine(_dir, "r.csv"), Dispatcher.ExportFileFormat.Csv));
+        Assert.Throws<InvalidEnumArgumentException>(() => Export(exporter, Path.Combine(_dir, "r.txt"), Dispatcher.ExportFileFormat.Unknown));
         Assert.Empty(Directory.GetFiles(_dir));
     }
 
@@ -77,7 +78,7 @@ public class ExportsTests : IDisposable
             IncludeEmptyGroups = true,
             IncludeEventLogData = false,
             SeparateCsvFieldsSemicolon = true,
-            FileExportFormat = Views.ReportExporter.ExportFileFormat.Json,
+            FileExportFormat = Dispatcher.ExportFileFormat.Json,
         };
         saved.FolderPermissionsColumns[0].IsChecked = !saved.FolderPermissionsColumns[0].IsChecked;
         saved.WriteExportConfig(path);
@@ -88,7 +89,7 @@ public class ExportsTests : IDisposable
         Assert.True(loaded.IncludeEmptyGroups);
         Assert.False(loaded.IncludeEventLogData);
         Assert.True(loaded.SeparateCsvFieldsSemicolon);
-        Assert.Equal(Views.ReportExporter.ExportFileFormat.Json, loaded.FileExportFormat);
+        Assert.Equal(Dispatcher.ExportFileFormat.Json, loaded.FileExportFormat);
         Assert.Equal(saved.FolderPermissionsColumns[0].IsChecked, loaded.FolderPermissionsColumns[0].IsChecked);
     }
 
@@ -159,7 +160,7 @@ public class ExportsTests : IDisposable
         Assert.Contains("Depth:", lines);
         Assert.Contains("  Total: 3", lines);
         Assert.Contains("  Name  | N    ", lines);
-        Assert.Contains("  ------+------", lines.Select(static l => l.Replace("-+-", "+")));
+        Assert.Contains("  ------+------", lines);
         Assert.Contains("  alpha | 12345", lines);
         Assert.Contains("  b     | 1    ", lines);
     }
