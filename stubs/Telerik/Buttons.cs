@@ -51,38 +51,27 @@ namespace Telerik.Windows.Controls
     }
 
     /// <summary>
-    /// A button that opens a drop-down holding <see cref="DropDownContent"/> when clicked.
+    /// What <see cref="RadDropDownButton"/> and <see cref="RadSplitButton"/> share: the drop-down holding
+    /// <see cref="DropDownContent"/>, opened and closed by <see cref="IsOpen"/>.
     /// </summary>
-    public class RadDropDownButton : RadButton
+    public abstract class DropDownButtonBase : RadButton
     {
-        public static readonly DependencyProperty IsOpenProperty = DropDownPart.RegisterIsOpen(typeof(RadDropDownButton));
+        public static readonly DependencyProperty IsOpenProperty = DropDownPart.RegisterIsOpen(typeof(DropDownButtonBase));
 
         public static readonly DependencyProperty DropDownContentProperty = DependencyProperty.Register(
-            nameof(DropDownContent), typeof(object), typeof(RadDropDownButton),
-            new PropertyMetadata(null, (d, e) => ((RadDropDownButton)d).OnDropDownContentChanged(e.OldValue, e.NewValue)));
+            nameof(DropDownContent), typeof(object), typeof(DropDownButtonBase),
+            new PropertyMetadata(null, (d, e) => ((DropDownButtonBase)d).OnDropDownContentChanged(e.OldValue, e.NewValue)));
 
         public static readonly DependencyProperty DropDownContentTemplateProperty = DependencyProperty.Register(
-            nameof(DropDownContentTemplate), typeof(DataTemplate), typeof(RadDropDownButton), new PropertyMetadata(null));
+            nameof(DropDownContentTemplate), typeof(DataTemplate), typeof(DropDownButtonBase), new PropertyMetadata(null));
 
-        public static readonly RoutedEvent DropDownOpeningEvent = EventManager.RegisterRoutedEvent(
-            nameof(DropDownOpening), RoutingStrategy.Bubble, typeof(RoutedEventHandler), typeof(RadDropDownButton));
+        private protected readonly DropDownPart part;
 
-        private readonly DropDownPart part;
-
-        public RadDropDownButton()
+        private protected DropDownButtonBase()
         {
             part = new DropDownPart(this, IsOpenProperty, DropDownContentProperty, DropDownContentTemplateProperty);
             AddLogicalChild(part.Popup);
-            Template = DropDownPart.CreateTemplate(typeof(RadDropDownButton));
-        }
-
-        /// <summary>
-        /// Raised before the drop-down opens.
-        /// </summary>
-        public event RoutedEventHandler DropDownOpening
-        {
-            add { AddHandler(DropDownOpeningEvent, value); }
-            remove { RemoveHandler(DropDownOpeningEvent, value); }
+            Template = DropDownPart.CreateTemplate(GetType());
         }
 
         public bool IsOpen
@@ -119,6 +108,24 @@ namespace Telerik.Windows.Controls
             {
                 AddLogicalChild(newElement);
             }
+        }
+    }
+
+    /// <summary>
+    /// A button that opens a drop-down holding <see cref="DropDownButtonBase.DropDownContent"/> when clicked.
+    /// </summary>
+    public class RadDropDownButton : DropDownButtonBase
+    {
+        public static readonly RoutedEvent DropDownOpeningEvent = EventManager.RegisterRoutedEvent(
+            nameof(DropDownOpening), RoutingStrategy.Bubble, typeof(RoutedEventHandler), typeof(RadDropDownButton));
+
+        /// <summary>
+        /// Raised before the drop-down opens.
+        /// </summary>
+        public event RoutedEventHandler DropDownOpening
+        {
+            add { AddHandler(DropDownOpeningEvent, value); }
+            remove { RemoveHandler(DropDownOpeningEvent, value); }
         }
 
         /// <summary>
@@ -142,64 +149,10 @@ namespace Telerik.Windows.Controls
 
     /// <summary>
     /// A button with an action part (raises Click) and an arrow part at its right edge that opens the drop-down
-    /// holding <see cref="DropDownContent"/>. Alt+Down and F4 open it from the keyboard.
+    /// holding <see cref="DropDownButtonBase.DropDownContent"/>. Alt+Down and F4 open it from the keyboard.
     /// </summary>
-    public class RadSplitButton : RadButton
+    public class RadSplitButton : DropDownButtonBase
     {
-        public static readonly DependencyProperty IsOpenProperty = DropDownPart.RegisterIsOpen(typeof(RadSplitButton));
-
-        public static readonly DependencyProperty DropDownContentProperty = DependencyProperty.Register(
-            nameof(DropDownContent), typeof(object), typeof(RadSplitButton),
-            new PropertyMetadata(null, (d, e) => ((RadSplitButton)d).OnDropDownContentChanged(e.OldValue, e.NewValue)));
-
-        public static readonly DependencyProperty DropDownContentTemplateProperty = DependencyProperty.Register(
-            nameof(DropDownContentTemplate), typeof(DataTemplate), typeof(RadSplitButton), new PropertyMetadata(null));
-
-        private readonly DropDownPart part;
-
-        public RadSplitButton()
-        {
-            part = new DropDownPart(this, IsOpenProperty, DropDownContentProperty, DropDownContentTemplateProperty);
-            AddLogicalChild(part.Popup);
-            Template = DropDownPart.CreateTemplate(typeof(RadSplitButton));
-        }
-
-        public bool IsOpen
-        {
-            get { return (bool)GetValue(IsOpenProperty); }
-            set { SetValue(IsOpenProperty, value); }
-        }
-
-        public object DropDownContent
-        {
-            get { return GetValue(DropDownContentProperty); }
-            set { SetValue(DropDownContentProperty, value); }
-        }
-
-        public DataTemplate DropDownContentTemplate
-        {
-            get { return (DataTemplate)GetValue(DropDownContentTemplateProperty); }
-            set { SetValue(DropDownContentTemplateProperty, value); }
-        }
-
-        protected override IEnumerator LogicalChildren
-        {
-            get { return DropDownPart.Append(base.LogicalChildren, part?.Popup, DropDownContent, this); }
-        }
-
-        private void OnDropDownContentChanged(object oldValue, object newValue)
-        {
-            if (oldValue is FrameworkElement oldElement && oldElement.Parent == this)
-            {
-                RemoveLogicalChild(oldElement);
-            }
-
-            if (newValue is FrameworkElement newElement && newElement.Parent == null)
-            {
-                AddLogicalChild(newElement);
-            }
-        }
-
         protected override void OnPreviewMouseLeftButtonDown(MouseButtonEventArgs e)
         {
             if (e.GetPosition(this).X >= ActualWidth - DropDownPart.ArrowZoneWidth)

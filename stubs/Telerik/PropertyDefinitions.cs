@@ -2,9 +2,6 @@
 // PropertyDefinitionCollection): the rows of a RadPropertyGrid and their collection, whose change notifications
 // can be held back while it is refilled.
 using System.Collections.Generic;
-using System.Collections.ObjectModel;
-using System.Collections.Specialized;
-using System.ComponentModel;
 using System.Windows.Data;
 
 namespace Telerik.Windows.Controls.Data.PropertyGrid
@@ -30,33 +27,8 @@ namespace Telerik.Windows.Controls.Data.PropertyGrid
     /// Property definitions. Between SuspendNotifications and ResumeNotifications no change is reported; resuming
     /// reports one reset if anything changed.
     /// </summary>
-    public class PropertyDefinitionCollection : ObservableCollection<PropertyDefinition>
+    public class PropertyDefinitionCollection : Telerik.Windows.Data.SuspendableDescriptorCollection<PropertyDefinition>
     {
-        private int suspendCount;
-        private bool changedWhileSuspended;
-
-        public void SuspendNotifications()
-        {
-            suspendCount++;
-        }
-
-        public void ResumeNotifications()
-        {
-            if (suspendCount == 0)
-            {
-                return;
-            }
-
-            suspendCount--;
-            if (suspendCount == 0 && changedWhileSuspended)
-            {
-                changedWhileSuspended = false;
-                OnPropertyChanged(new PropertyChangedEventArgs(nameof(Count)));
-                OnPropertyChanged(new PropertyChangedEventArgs("Item[]"));
-                OnCollectionChanged(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Reset));
-            }
-        }
-
         public void AddRange(IEnumerable<PropertyDefinition> definitions)
         {
             SuspendNotifications();
@@ -71,27 +43,6 @@ namespace Telerik.Windows.Controls.Data.PropertyGrid
             {
                 ResumeNotifications();
             }
-        }
-
-        protected override void OnCollectionChanged(NotifyCollectionChangedEventArgs e)
-        {
-            if (suspendCount > 0)
-            {
-                changedWhileSuspended = true;
-                return;
-            }
-
-            base.OnCollectionChanged(e);
-        }
-
-        protected override void OnPropertyChanged(PropertyChangedEventArgs e)
-        {
-            if (suspendCount > 0)
-            {
-                return;
-            }
-
-            base.OnPropertyChanged(e);
         }
     }
 }
