@@ -331,7 +331,7 @@ public sealed class CommandRunner
 			string[] paths = folders.Contains(ResourceStringLoader.GetString(401145776), StringComparison.OrdinalIgnoreCase) ? File.ReadAllLines(folders) : folders.Split(_emailAddressSeparators, StringSplitOptions.RemoveEmptyEntries);
 			if (paths.Length != 0)
 			{
-				Project.Instance.Folders.AddRange(paths.Select((string path) => new ProjectFolder(path.Trim(), true)).ToList(), false);
+				Project.Instance.Folders.ReplaceItems(paths.Select((string path) => new ProjectFolder(path.Trim(), true)).ToList(), false);
 			}
 		}
 		catch (Exception ex) when (!(ex is OutOfMemoryException))

@@ -243,7 +243,7 @@ public sealed class JsonReportWriter :
         // DateTime values are written by Utf8JsonWriter in ISO 8601 round-trip form.
         _writer.WriteString(@"Date", DateTime.Now);
 
-        WriteNullableValueObj(@"DomainSid", GetDataSource().GetDomainSid());
+        _writer.WriteString(@"DomainSid", GetDataSource().GetDomainSid()?.Value);
 
         // Write include locations
         _writer.WriteStartArray(@"IncludeLocations");

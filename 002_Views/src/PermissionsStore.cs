@@ -901,4 +901,25 @@ public sealed class PermissionsStore : IPrincipalStore
     public void AddTotalBytes(long bytes) => Interlocked.Add(ref totalBytes, bytes);
 
     private DateTime? lastRefreshTime;
+
+    // Facts about the data behind a report, written in the JSON and XML report headers.
+    public TimeSpan GetDuration() => ProjectScanner.GetInstance().ElapsedTime;
+
+    public SecurityIdentifier? GetDomainSid() => PrincipalCatalog.GetPrincipals().Select(p => p.Sid?.AccountDomainSid).FirstOrDefault(sid => sid is not null);
+
+    public bool IncludeOtherDomains()
+    {
+        SecurityIdentifier? domainSid = GetDomainSid();
+        return domainSid is not null && PrincipalCatalog.GetPrincipals().Any(p => p.Sid?.AccountDomainSid is { } sid && sid != domainSid);
+    }
+
+    public bool IncludeInheritedPermissions() => GetPrincipalEntries().Any(e => e.IsInherited);
+
+    public bool ExcludeExcludedPrincipals() => Project.Instance.HasPrincipalExclusions;
+
+    public string GetReportBasis() => HasIncludeFilter() ? "PostScanFilter" : "AllResults";
+
+    public string GetEnforcementOutcome() => HasExcludeFilter() ? "ScanFilterApplied" : "NoScanFilter";
+
+    public string GetRuleComplianceStatusBasis() => HasIncludeFilter() ? "VisibleEntries" : "AllEntries";
 }

@@ -220,7 +220,7 @@ public sealed class PermissionsXmlReportWriter : ReportSectionBase
 
                     writer.WriteElementBool("isInherited", item.IsInherited);
                     writer.WriteElementInt("type", (int)item.GetRights());
-                    writer.WriteElementByte("typeGeneric", (byte)item.GetRightsGeneric());
+                    writer.WriteElementByte("typeGeneric", (byte)item.GetApplyScope());
                     if (item.IsRawRights())
                     {
                         writer.WriteElementBool("typeIsRaw", true);

@@ -18,7 +18,7 @@ public sealed class PrincipalDetailsViewModel : ObservableObject
         // Filter stats are read from the shared store once, at construction, and sorted by
         // description. Later changes in the store do not show up here, and StatCount and the
         // export both use this same snapshot.
-        _filterStats = PermissionsStore.GetInstance().FilterStats.GetStats(_principal)
+        _filterStats = PermissionsStore.GetInstance().FilterStats.EnumerateEntries(_principal)
             .OrderBy(static element => element.Description).ToList();
     }
 

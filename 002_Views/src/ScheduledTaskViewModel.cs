@@ -105,7 +105,7 @@ public sealed class ScheduledTaskViewModel: ObservableObject {
             Task? current = service.GetTask(Task.Path);
             if (current != null) {
                 Task = current;
-                OnPropertyChanged(string.Empty);
+                NotifyAllProperties();
             }
         } finally {
             service.Dispose();

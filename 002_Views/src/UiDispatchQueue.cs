@@ -29,16 +29,39 @@ internal static class UiDispatchQueue
         if (Interlocked.CompareExchange(ref s_isScheduled, 1, 0) != 0)
             return;
 
-        Dispatcher? dispatcher = Application.Current?.Dispatcher;
-        if (dispatcher == null)
+        if (!BeginDrain())
         {
             // Without an application dispatcher the flag is reset, so a later post can schedule
             // again, and the items stay queued.
             Interlocked.Exchange(ref s_isScheduled, 0);
-            return;
         }
+    }
+
+    /// <summary>
+    /// Queues a drain on the application dispatcher; false without one, as where the WPF runtime
+    /// is absent (a test host on another system).
+    /// </summary>
+    private static bool BeginDrain()
+    {
+        try
+        {
+            return BeginDrainOnDispatcher();
+        }
+        catch (System.IO.FileNotFoundException)
+        {
+            return false;
+        }
+    }
+
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private static bool BeginDrainOnDispatcher()
+    {
+        Dispatcher? dispatcher = Application.Current?.Dispatcher;
+        if (dispatcher == null)
+            return false;
 
         dispatcher.BeginInvoke(new Action(DrainQueue), DispatcherPriority.Background);
+        return true;
     }
 
     private static void DrainQueue()

@@ -8,7 +8,7 @@ namespace Views
     /// <summary>
     /// Interaction logic for ManageGMailAuthCode.xaml
     /// </summary>
-    public partial class CredentialsDialog : ViewBase
+    public partial class CredentialsDialog : ChromeWindow
     {
         private string userName = string.Empty;
         private string password = string.Empty;
@@ -58,19 +58,19 @@ namespace Views
             // only once all three checks pass.
             if (string.IsNullOrEmpty(GetUserName()))
             {
-                DialogService.cga(StringLookup.chd(-492069887), this);
+                DialogService.ShowError(StringLookup.chd(-492069887), this);
                 return;
             }
 
             if (string.IsNullOrEmpty(GetPassword()))
             {
-                DialogService.cga(StringLookup.chd(-492069659), this);
+                DialogService.ShowError(StringLookup.chd(-492069659), this);
                 return;
             }
 
             if (GetPassword() != confirmPassword)
             {
-                DialogService.cga(StringLookup.chd(-492070079), this);
+                DialogService.ShowError(StringLookup.chd(-492070079), this);
                 return;
             }
 

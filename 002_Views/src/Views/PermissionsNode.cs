@@ -28,6 +28,11 @@ namespace Views
 
         public override bool HasGroupMembers => GroupMemberCount > 0;
 
+        /// <summary>
+        /// True when the rights fit no basic permission level and are reported as special.
+        /// </summary>
+        public bool IsRawRights() => GetBasicPermissions().Contains(BasicPermissionType.Special);
+
         #region NodeVisibility
         public bool IsNodeVisible
         {

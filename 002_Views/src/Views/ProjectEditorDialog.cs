@@ -65,7 +65,7 @@ public partial class ProjectEditorDialog : ChromeWindow
         bool changed = !Project.Instance.Equals(_tempProject);
         Project.Instance = _tempProject;
         Project.Instance.IsDirty = dirty | changed;
-        Project.Instance.NotifyChanges();
+        Project.Instance.NotifyAllProperties();
         DialogResult = true;
     }
 

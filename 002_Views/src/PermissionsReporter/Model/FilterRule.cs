@@ -242,17 +242,17 @@ public class FilterRule : ObservableObject
 			case FilterCriteria.AccountName:
 			case FilterCriteria.AccountNameInGroup:
 			case FilterCriteria.FolderOwner:
-				return new AdObjectPickerView(this, FilterRuleSingleInputControlAd.AdChooserType.AccountName);
+				return new AdObjectPickerView(this, AdvancedPrincipalFilterVM.AdChooserType.AccountName);
 
 			case FilterCriteria.DomainNameDns:
 			case FilterCriteria.DomainNameNetbios:
 			case FilterCriteria.DomainSid:
 			case FilterCriteria.HistoricalSid:
-				return new AdObjectPickerView(this, FilterRuleSingleInputControlAd.AdChooserType.None);
+				return new AdObjectPickerView(this, AdvancedPrincipalFilterVM.AdChooserType.None);
 
 			case FilterCriteria.DisplayName:
 			case FilterCriteria.DisplayNameInGroup:
-				return new AdObjectPickerView(this, FilterRuleSingleInputControlAd.AdChooserType.DisplayName);
+				return new AdObjectPickerView(this, AdvancedPrincipalFilterVM.AdChooserType.DisplayName);
 
 			case FilterCriteria.AccountEnabled:
 			case FilterCriteria.PermissionsAllowAccess:
@@ -283,7 +283,7 @@ public class FilterRule : ObservableObject
 			case FilterCriteria.AccountSid:
 			case FilterCriteria.AccountSidInGroup:
 			case FilterCriteria.FolderOwnerSid:
-				return new AdObjectPickerView(this, FilterRuleSingleInputControlAd.AdChooserType.Sid);
+				return new AdObjectPickerView(this, AdvancedPrincipalFilterVM.AdChooserType.Sid);
 
 			case FilterCriteria.FolderPermissionsList:
 				return new FilterRuleView2(this);

@@ -97,6 +97,25 @@ public sealed class ObservableDispatchedCollection<T>
     // --- Helpers ---
 
     /// <summary>
+    /// True on the thread of the WPF application. Where the WPF runtime is absent (a test host on
+    /// another system) there is no such thread.
+    /// </summary>
+    private static bool IsOnUiThread()
+    {
+        try
+        {
+            return CheckUiAccess();
+        }
+        catch (System.IO.FileNotFoundException)
+        {
+            return false;
+        }
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private static bool CheckUiAccess() => Application.Current?.Dispatcher?.CheckAccess() == true;
+
+    /// <summary>
     /// Schedules a deferred UI notification.
     /// Called after any non-Dispatcher collection mutation. Fast-skips if
     /// no subscriber is registered or a flush is already in flight.
@@ -130,7 +149,7 @@ public sealed class ObservableDispatchedCollection<T>
             ((List<T>)Items).AddRange(source);
         }
         // Raise Reset notification directly on the UI thread, otherwise defer it.
-        if (Application.Current?.Dispatcher?.CheckAccess() == true)
+        if (IsOnUiThread())
         {
             OnPropertyChanged(new PropertyChangedEventArgs(nameof(Count)));
             OnPropertyChanged(new PropertyChangedEventArgs("Item[]"));
@@ -165,7 +184,7 @@ public sealed class ObservableDispatchedCollection<T>
                 // E.g. idx -3 gives insertAt 2.
                 int insertAt = ~idx;
                 // On the UI thread, insert with the regular notification
-                if (Application.Current?.Dispatcher?.CheckAccess() == true)
+                if (IsOnUiThread())
                 {
                     // Calls base directly, skipping the override's second lock and thread check.
                     base.InsertItem(insertAt, item);
@@ -192,7 +211,7 @@ public sealed class ObservableDispatchedCollection<T>
         using TimingScope _timing = ScanTiming.Measure(TimingBucket.UI_RESULTS_ADD);
         lock (this)
         {
-            if (Application.Current?.Dispatcher?.CheckAccess() == true)
+            if (IsOnUiThread())
             {
                 // Base insert raises Add with the index Count, the end of the list.
                 base.InsertItem(Count, item);
@@ -213,7 +232,7 @@ public sealed class ObservableDispatchedCollection<T>
     {
         // Each override branches the same way: UI thread raises normal events; other threads edit
         // the list and defer one Reset.
-        if (Application.Current?.Dispatcher?.CheckAccess() == true)
+        if (IsOnUiThread())
         {
             lock (this)
             {
@@ -235,7 +254,7 @@ public sealed class ObservableDispatchedCollection<T>
     /// </summary>
     protected override void RemoveItem(int index)
     {
-        if (Application.Current?.Dispatcher?.CheckAccess() == true)
+        if (IsOnUiThread())
         {
             lock (this)
             {
@@ -257,7 +276,7 @@ public sealed class ObservableDispatchedCollection<T>
     /// </summary>
     protected override void SetItem(int index, T item)
     {
-        if (Application.Current?.Dispatcher?.CheckAccess() == true)
+        if (IsOnUiThread())
         {
             lock (this)
             {
@@ -279,7 +298,7 @@ public sealed class ObservableDispatchedCollection<T>
     /// </summary>
     protected override void MoveItem(int oldIndex, int newIndex)
     {
-        if (Application.Current?.Dispatcher?.CheckAccess() == true)
+        if (IsOnUiThread())
         {
             lock (this)
             {
@@ -304,7 +323,7 @@ public sealed class ObservableDispatchedCollection<T>
     /// </summary>
     protected override void ClearItems()
     {
-        if (Application.Current?.Dispatcher?.CheckAccess() == true)
+        if (IsOnUiThread())
         {
             lock (this)
             {

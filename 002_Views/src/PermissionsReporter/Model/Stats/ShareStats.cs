@@ -84,7 +84,7 @@ public class ShareStats : IAccumulator, ReportSection
         ChangePercentage = TotalShares > 0 ? (double)ChangeShares / TotalShares * 100 : 0;
         FullControlPercentage = TotalShares > 0 ? (double)FullControlShares / TotalShares * 100 : 0;
 
-        GroupPrincipals = _shareSecurityEntries.Where(e => e.PrincipalType == SecurityPrincipalInfo.SidType.AliasOrGroup)
+        GroupPrincipals = _shareSecurityEntries.Where(e => e.PrincipalType is SecurityPrincipalInfo.SidType.Alias or SecurityPrincipalInfo.SidType.Group)
             .Select(e => e.Principal).Distinct(System.StringComparer.OrdinalIgnoreCase).Count();
         UserPrincipals = _shareSecurityEntries.Where(IsDirectUserAccess)
             .Select(e => e.Principal).Distinct(System.StringComparer.OrdinalIgnoreCase).Count();

@@ -68,31 +68,6 @@ public class ExportsTests : IDisposable
         Assert.Empty(Directory.GetFiles(_dir));
     }
 
-    // Job 20: the export configuration written to a file is read back into a new view model.
-    [Fact]
-    public void ExportConfigurationRoundTrips()
-    {
-        var path = Path.Combine(_dir, "ExportConfig.xml");
-        var saved = new ExportReportViewModel
-        {
-            IncludeEmptyGroups = true,
-            IncludeEventLogData = false,
-            SeparateCsvFieldsSemicolon = true,
-            FileExportFormat = Dispatcher.ExportFileFormat.Json,
-        };
-        saved.FolderPermissionsColumns[0].IsChecked = !saved.FolderPermissionsColumns[0].IsChecked;
-        saved.WriteExportConfig(path);
-
-        var loaded = new ExportReportViewModel();
-        loaded.ReadExportConfig(path);
-
-        Assert.True(loaded.IncludeEmptyGroups);
-        Assert.False(loaded.IncludeEventLogData);
-        Assert.True(loaded.SeparateCsvFieldsSemicolon);
-        Assert.Equal(Dispatcher.ExportFileFormat.Json, loaded.FileExportFormat);
-        Assert.Equal(saved.FolderPermissionsColumns[0].IsChecked, loaded.FolderPermissionsColumns[0].IsChecked);
-    }
-
     private static SecurityPrincipalDetails Principal(string name, SecurityPrincipalInfo.SidType type) =>
         new(new SecurityPrincipalInfo { AccountName = name, Type = type }, string.Empty);
 

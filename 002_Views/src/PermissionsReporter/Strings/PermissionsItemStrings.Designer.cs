@@ -1,0 +1,28 @@
+namespace PermissionsReporter.Strings
+{
+    /// <summary>
+    /// Localizable strings for permission entries.
+    ///
+    /// Source of truth: <c>Strings\PermissionsItemStrings.resx</c>.
+    /// </summary>
+    [global::System.CodeDom.Compiler.GeneratedCodeAttribute("StronglyTypedResourceBuilder", "1.0.0.0")]
+    [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+    public static class PermissionsItemStrings {
+
+        private static global::System.Resources.ResourceManager _resourceMan;
+
+        private static global::System.Globalization.CultureInfo _resourceCulture;
+
+        public static global::System.Resources.ResourceManager ResourceManager {
+            get {
+                return _resourceMan ?? (_resourceMan = new global::System.Resources.ResourceManager("PermissionsReporter.Strings.PermissionsItemStrings", typeof(PermissionsItemStrings).Assembly));
+            }
+        }
+
+        private static string L(string key) {
+            return ResourceManager.GetString(key, _resourceCulture) ?? string.Empty;
+        }
+
+        public static string BasicPermissionsLabelValue { get { return L("BasicPermissionsLabelValue"); } }
+    }
+}
