@@ -54,6 +54,7 @@ public sealed class CommandLineParser {
             ["sendEmailAddress"] = OptionKind.Value,
             ["emailSubject"] = OptionKind.Value,
             ["attachmentType"] = OptionKind.Value,
+            ["logFile"] = OptionKind.Path,
         };
 
     /// <summary>

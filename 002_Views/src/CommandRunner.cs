@@ -238,7 +238,7 @@ public sealed class CommandRunner
 
 	private void Finish()
 	{
-		if (CommandLineParser.GetCurrent().TryGetOption(ResourceStringLoader.GetString(401143468), out var logFile) && logFile != null)
+		if (CommandLineParser.GetCurrent().TryGetOption("logFile", out var logFile) && logFile != null)
 		{
 			try
 			{

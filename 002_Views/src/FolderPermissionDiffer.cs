@@ -311,7 +311,7 @@ public sealed class FolderPermissionDiffer
     {
         // IsInherited is part of identity, so an entry that only switched between inherited and
         // explicit shows as removed plus added.
-        return firstItem.SidString.Equals(secondItem.SidString, StringComparison.Ordinal) &&
+        return string.Equals(firstItem.SidString, secondItem.SidString, StringComparison.Ordinal) &&
                firstItem.GetRights() == secondItem.GetRights() &&
                firstItem.Allow == secondItem.Allow &&
                firstItem.GetApplyScope() == secondItem.GetApplyScope() &&
@@ -323,7 +323,7 @@ public sealed class FolderPermissionDiffer
     {
         // A member matches only if its SID and nesting flag agree and the entries granting access
         // carry identical rights, allow flag, scope and propagation.
-        return firstPrincipal.SidString.Equals(secondPrincipal.SidString, StringComparison.Ordinal) &&
+        return string.Equals(firstPrincipal.SidString, secondPrincipal.SidString, StringComparison.Ordinal) &&
                firstAccess.GetRights() == secondAccess.GetRights() &&
                firstAccess.Allow == secondAccess.Allow &&
                firstAccess.GetApplyScope() == secondAccess.GetApplyScope() &&

@@ -3,8 +3,13 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.IO;
 using System.Linq;
+using System.Security.AccessControl;
+using System.Text.Json;
+using System.Xml.Linq;
 using PermissionsReporter.Core.Model;
+using PermissionsReporter.Model;
 using PermissionsReporter.Model.Columns;
+using PermissionsReporter.Strings;
 using Views;
 using Xunit;
 using Dispatcher = Views.ReportExporter;
@@ -12,15 +17,61 @@ using Dispatcher = Views.ReportExporter;
 namespace PermissionsReporter.Tests;
 
 /// <summary>
-/// Jobs 19, 20 and 27: the export dispatcher and its writers over the (empty) in-memory store, the
+/// Jobs 19, 20 and 27: the export dispatcher and its writers over an in-memory store, the
 /// export configuration saved and loaded back, the principals section shared by the writers, and
 /// the statistics text and age buckets.
+/// The writers read the shared PermissionsStore and Logger, so these tests run in the Logger
+/// collection, one at a time with the other tests of those singletons.
+/// Writers that cannot run on the Linux test host: JSON/JSONL (ReportSections scans the assembly
+/// with GetTypes, which fails on its WPF types), xlsx (the global ReportExporter holds WPF Colors),
+/// PDF (its static colours come from WPF), HTML pages (numeric placeholder tag names, no
+/// templates); the XML writer stops at folders (SecurityIdentifier comparison).
 /// </summary>
+[Collection("Logger")]
 public class ExportsTests : IDisposable
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("exports-tests").FullName;
 
-    public void Dispose() => Directory.Delete(_dir, true);
+    public void Dispose()
+    {
+        PermissionsStore.GetInstance().ResetStore();
+        Directory.Delete(_dir, true);
+    }
+
+    // The store is filled as the report import fills it: each folder gets its permissions one at
+    // a time, its visibility refreshed, then it is handed to the store. Only top-level folders:
+    // adding a child folder goes through WPF's dispatcher.
+    private static PermissionsStore Store(params FolderNode[] folders)
+    {
+        var store = PermissionsStore.GetInstance();
+        store.ResetStore();
+        foreach (var folder in folders)
+        {
+            folder.RefreshVisibility();
+            store.AddRootFolderNode(folder);
+        }
+
+        return store;
+    }
+
+    private static FolderNode Folder(string path, params (string Account, FileSystemRights Rights, bool Allow, bool Inherited)[] entries)
+    {
+        var folder = new FolderNode(path, new DateTime(2024, 1, 2), null);
+        foreach (var (account, rights, allow, inherited) in entries)
+        {
+            var node = new PermissionsNode(folder, new SecurityPrincipalDetails { AccountName = account, DisplayName = account, Type = SecurityPrincipalDetails.PrincipalType.User });
+            node.SetRights(rights);
+            node.SetApplyScope(ApplyScope.ThisFolderSubFoldersAndFiles);
+            node.Allow = allow;
+            node.IsInherited = inherited;
+            folder.AddPermissionsNodes(new SingleItemList<PermissionsNode>(node), PermissionsStore.GetInstance().GetStatistics());
+        }
+
+        return folder;
+    }
+
+    private static List<FolderPermissionsColumn> FolderColumns(params FolderPermissionsColumnEnum[] columns) =>
+        columns.Select(static c => new FolderPermissionsColumn(c)).ToList();
 
     private static Dispatcher CreateExporter(IEnumerable<FolderPermissionsColumn> folderColumns) =>
         new(folderColumns, FilePermissionsColumn.CreateAll(), SharePermissionsOption.GetAllOptions(), OwnerReportColumnOption.GetAllOptions());
@@ -45,6 +96,164 @@ public class ExportsTests : IDisposable
         Assert.Contains(columns[0].ColumnDescription, header);
         Assert.Contains(columns[1].ColumnDescription, header);
         Assert.Single(Directory.GetFiles(_dir));
+    }
+
+    // Job 19, CSV rows: one per permission entry, fields in the chosen column order, every field
+    // quoted, quotes doubled, formula starts defused, and the semicolon option as separator.
+    [Fact]
+    public void CsvExportWritesOneEscapedRowPerEntryInColumnOrder()
+    {
+        Store(Folder(@"C:\Data", ("Alice", FileSystemRights.FullControl, true, false)),
+            Folder(@"D:\Share", ("=Bob \"B\"", FileSystemRights.ReadAndExecute, false, true)));
+        var columns = FolderColumns(FolderPermissionsColumnEnum.AccountName, FolderPermissionsColumnEnum.Path, FolderPermissionsColumnEnum.AccessType);
+        var path = Path.Combine(_dir, "report.csv");
+
+        CreateExporter(columns).Export(path, Dispatcher.ExportFileFormat.Csv, true, false, false, false, false, false,
+            HtmlReportExporter.HTMLExportMode.Table, PdfExportSettings.PdfPageSize.A4, PdfExportSettings.PdfPageOrientation.Landscape,
+            false, false, true, false, false, false, false, false, false, false, false, false, false, false, false,
+            new Progress<ScanTarget>());
+
+        Assert.Equal(
+        [
+            string.Join(";", columns.Select(static c => $"\"{c.ColumnDescription}\"")),
+            $"\"Alice\";\"C:\\Data\";\"{CommonStrings.Allow}\"",
+            $"\"'=Bob \"\"B\"\"\";\"D:\\Share\";\"{CommonStrings.Deny}\"",
+        ], File.ReadAllLines(path));
+    }
+
+    // A writer that fails part-way writes to a temp file beside the target, so the earlier report
+    // stays as it was and no temp file is left behind.
+    [Fact]
+    public void FailedExportKeepsTheEarlierFileAndLeavesNoTempFile()
+    {
+        Store(Folder(@"C:\Data", ("Alice", FileSystemRights.FullControl, true, false)));
+        var path = Path.Combine(_dir, "report.csv");
+        Export(CreateExporter(FolderColumns(FolderPermissionsColumnEnum.Path)), path, Dispatcher.ExportFileFormat.Csv);
+        var earlier = File.ReadAllBytes(path);
+
+        Assert.Throws<InvalidEnumArgumentException>(() =>
+            Export(CreateExporter(FolderColumns(FolderPermissionsColumnEnum.Path, (FolderPermissionsColumnEnum)99)), path, Dispatcher.ExportFileFormat.Csv));
+
+        Assert.Equal(earlier, File.ReadAllBytes(path));
+        Assert.Single(Directory.GetFiles(_dir));
+    }
+
+    [Theory]
+    [InlineData("", "\"\"")]
+    [InlineData("a,b", "\"a,b\"")]
+    [InlineData("-1", "\"'-1\"")]
+    [InlineData("\t@x", "\"'\t@x\"")]
+    [InlineData("x=1", "\"x=1\"")]
+    public void CsvFieldsAreQuotedAndOnlyALeadingFormulaCharacterIsDefused(string value, string expected)
+    {
+        Assert.Equal(expected, CsvExporter.EscapeCsvField(value));
+    }
+
+    // Job 19, XML: the command-line export (CommandRunner.ExportReport with the export settings
+    // view model) writes the full report whatever the section boxes say; read back, the shares and
+    // owners are there with markup characters intact.
+    [Fact]
+    public void XmlExportThroughTheCommandLineWritesSharesAndOwners()
+    {
+        var store = Store();
+        store.AddShareSecurityEntry(new ShareSecurityEntry("srv", "R&D <x>", string.Empty, FileSystemRights.FullControl,
+            AceType.AccessAllowed, AceFlags.None, "Everyone", @"D:\RD", "Admin", SecurityPrincipalInfo.SidType.WellKnownGroup));
+        var owner = new OwnerData("Alice");
+        owner.FileTypeList[".txt"] = new FileTypeData { Parent = owner, Ext = ".txt", Size = 300, Count = 2 };
+        store.AddOwnerData(owner);
+        var settings = new ExportReportViewModel { IncludeSharePermissionsData = false, IncludeOwnerData = false };
+        var path = Path.Combine(_dir, "report.xml");
+
+        CommandRunner.ExportReport(path, settings);
+
+        var report = XDocument.Load(path).Root!;
+        var share = Assert.Single(report.Element("shares")!.Elements("share"));
+        Assert.Equal(["srv", "R&D <x>", "Everyone", @"D:\RD", "Admin"],
+            new[] { "computer", "name", "entry", "path", "owner" }.Select(n => share.Element(n)!.Value));
+        var ownerElement = Assert.Single(report.Element("ownershipNodes")!.Elements("owner"));
+        Assert.Equal("Alice", ownerElement.Element("name")!.Value);
+        Assert.Equal(".txt", ownerElement.Descendants("ownershipNode").Single().Element("type")!.Value);
+        Assert.Empty(report.Element("accessControlResults")!.Elements());
+        Assert.Single(Directory.GetFiles(_dir));
+    }
+
+    // Job 19, HTML: the folder permissions table is the data block that HtmlReportExporter embeds,
+    // written by PermissionsExporter over the same rows (table mode: the flattened entries).
+    // Equal access shapes share one row, principals are kept apart, and markup is escaped so the
+    // block cannot close the page's script element.
+    [Fact]
+    public void HtmlTableDataSharesAccessRowsAndEscapesMarkup()
+    {
+        var store = Store(Folder(@"C:\Data", ("Alice", FileSystemRights.FullControl, true, false), ("</script>", FileSystemRights.FullControl, true, false)),
+            Folder(@"D:\Share", ("Bob", FileSystemRights.ReadAndExecute, false, true)));
+        var columns = FolderColumns(FolderPermissionsColumnEnum.Path, FolderPermissionsColumnEnum.AccountName);
+        var entries = PermissionRowFlattener.FlattenPermissions(store.GetRootFolderNodesSnapshot(), false);
+        using var stream = new MemoryStream();
+
+        new PermissionsExporter().ExportFolderPermissionsJson(stream, store.RootFolderNodes, entries, columns, false, false, false, false);
+
+        var text = System.Text.Encoding.UTF8.GetString(stream.ToArray());
+        Assert.DoesNotContain("</script>", text);
+        // Root properties in order: settings, principals, access shapes, folders, entries, strings.
+        var parts = JsonDocument.Parse(text).RootElement.EnumerateObject().Select(static p => p.Value).ToArray();
+        var strings = parts[5].EnumerateArray().Select(static s => s.GetString()).ToArray();
+        var rows = parts[4].EnumerateArray().Select(static r => r.EnumerateArray().Select(static c => c.GetInt32()).ToArray()).ToArray();
+        string Account(int[] row) => strings[parts[1][row[1]][1].GetInt32()]!;
+        string FolderPath(int[] row) => strings[parts[3][row[0]][0].GetInt32()]!;
+
+        Assert.Equal(["</script>", "Alice", "Bob"], rows.Select(Account).Order(StringComparer.Ordinal));
+        Assert.Equal([@"C:\Data", @"C:\Data", @"D:\Share"], rows.Select(FolderPath).Order(StringComparer.Ordinal));
+        Assert.Equal(2, parts[2].GetArrayLength());
+        Assert.Equal([1, 2, 2], rows.Select(static r => r[3]).Order());
+        Assert.Equal(columns.Count, parts[0].EnumerateObject().Single(static p => p.Value.ValueKind == JsonValueKind.Array).Value.GetArrayLength());
+    }
+
+    // Tree mode takes the folder tree instead of the entries and leaves out folders with nothing
+    // visible; each kept folder carries its own permission triples.
+    [Fact]
+    public void HtmlTreeDataLeavesOutFoldersWithoutVisiblePermissions()
+    {
+        var store = Store(Folder(@"C:\Data", ("Alice", FileSystemRights.Modify, true, false)), Folder(@"E:\Empty"));
+        using var stream = new MemoryStream();
+
+        new PermissionsExporter().ExportFolderPermissionsJson(stream, store.RootFolderNodes, null!, [], true, false, false, false);
+
+        var parts = JsonDocument.Parse(stream.ToArray()).RootElement.EnumerateObject().Select(static p => p.Value).ToArray();
+        Assert.Equal(5, parts.Length);
+        var folder = Assert.Single(parts[3].EnumerateArray());
+        Assert.Equal(@"C:\Data", parts[4][folder[0].GetInt32()].GetString());
+        Assert.Equal(-1, folder[1].GetInt32());
+        Assert.Equal(1, folder[8].GetArrayLength());
+    }
+
+    // The newline-delimited JSON form is chosen by the .jsonl extension alone.
+    [Theory]
+    [InlineData("report.jsonl", true)]
+    [InlineData("REPORT.JSONL", true)]
+    [InlineData("report.json", false)]
+    public void JsonLinesFollowTheExtension(string path, bool expected)
+    {
+        Assert.Equal(expected, JsonReportWriter.IsJsonExtension(path));
+    }
+
+    // The export settings decide which sections a format carries: CSV only folders, XML every
+    // section whatever the boxes, JSON no principals or statistics, rich formats follow the boxes.
+    [Fact]
+    public void ExportSettingsGateSectionsByFormat()
+    {
+        var settings = new ExportReportViewModel { IncludeFolderData = false, IncludeEventLogData = false, IncludePrincipalsReport = false };
+
+        Assert.True(settings.AnyFolderColumnChecked(Dispatcher.ExportFileFormat.Csv));
+        Assert.False(settings.AnyFolderColumnChecked(Dispatcher.ExportFileFormat.Html));
+        Assert.False(settings.AnyFileColumnChecked(Dispatcher.ExportFileFormat.Csv));
+        Assert.False(settings.AnyShareColumnChecked(Dispatcher.ExportFileFormat.Csv));
+        Assert.True(settings.AnyShareColumnChecked(Dispatcher.ExportFileFormat.Json));
+        Assert.True(settings.CanIncludeEventLog(Dispatcher.ExportFileFormat.Xml));
+        Assert.False(settings.CanIncludeEventLog(Dispatcher.ExportFileFormat.Pdf));
+        Assert.True(settings.CanIncludeEmptyGroups(Dispatcher.ExportFileFormat.Xml));
+        Assert.False(settings.CanIncludePrincipals(Dispatcher.ExportFileFormat.Excel));
+        Assert.False(settings.CanIncludeStats(Dispatcher.ExportFileFormat.Json));
+        Assert.True(settings.CanIncludeStats(Dispatcher.ExportFileFormat.Excel));
     }
 
     [Theory]

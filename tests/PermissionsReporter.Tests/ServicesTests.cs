@@ -1,9 +1,14 @@
 using System.Globalization;
 using System.IO;
+using System.IO.Compression;
+using System.Reflection;
+using PermissionsReporter.Core.Extensions;
 using PermissionsReporter.Core.Logging;
 using PermissionsReporter.Core.Settings;
+using PermissionsReporter.Core.Utility;
 using PermissionsReporter.CoreStd.Utility;
 using PermissionsReporter.Licensing;
+using Views;
 using Xunit;
 
 namespace PermissionsReporter.Tests;
@@ -281,5 +286,290 @@ public class ServicesEmailAndLicenceTests
 
         Assert.Equal(before, GlobalSettings.Instance.License.LicenseKey);
         Assert.False(LicenseHelper.HasTrialLicenseOfType(LicenseType.Trial));
+    }
+}
+
+/// <summary>
+/// Jobs 24 and 26 (unattended run): the export list of the command line written in the formats its
+/// extensions name, and the e-mail step that zips the written reports or attaches them separately.
+/// CommandRunner reads the process's own command line (CommandLineParser.GetCurrent), so the tests
+/// put a parser built from their arguments in its place for the duration of the run. No message is
+/// sent: the e-mail settings name a provider that is not signed in, so sending stops before any
+/// network call and the run records the failure with the attachment it would have sent.
+/// </summary>
+[Collection("Logger")]
+public sealed class ServicesUnattendedRunTests : IDisposable
+{
+    private readonly string _dir = Directory.CreateTempSubdirectory("unattended-run-tests").FullName;
+
+    public void Dispose() => Directory.Delete(_dir, true);
+
+    private static string Option(int key) => "/" + ResourceStringLoader.GetString(key);
+
+    private static void WithCommandLine(IEnumerable<string> arguments, Action run)
+    {
+        var current = typeof(CommandLineParser).GetField("currentInstance", BindingFlags.NonPublic | BindingFlags.Static)!;
+        var previous = current.GetValue(null);
+        current.SetValue(null, CommandLineParser.Create(arguments));
+        try
+        {
+            run();
+        }
+        finally
+        {
+            current.SetValue(null, previous);
+            ((List<string>)typeof(CommandRunner).GetField("_errorNotificationLines", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!).Clear();
+        }
+    }
+
+    private static void RunExports() =>
+        typeof(CommandRunner).GetMethod("RunExports", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, null);
+
+    // Job 26: the export list (the step Execute(true) runs; Execute itself is not called, because its
+    // Finish writes the error log under the common application data folder): one timestamp for the
+    // batch, empty entries dropped, each format from its extension.
+    [Fact]
+    public void UnattendedRun_WritesEachListedReportInItsFormat_WithOneSharedTimestamp()
+    {
+        Logger.Instance.Clear();
+        string exports = Path.Combine(_dir, "r.csv") + ";;" + Path.Combine(_dir, "r.xml");
+
+        WithCommandLine(new[] { Option(401143518) + ":" + exports, Option(401143109) }, RunExports);
+
+        Assert.False(Logger.Instance.HasErrors());
+        var files = Directory.GetFiles(_dir).Select(Path.GetFileName).Order(StringComparer.Ordinal).ToArray();
+        Assert.Equal(2, files.Length);
+        Assert.Matches(@"^r_\d{8}_\d{6}\.csv$", files[0]);
+        Assert.Equal(Path.ChangeExtension(files[0], ".xml"), files[1]);
+        Assert.NotNull(System.Xml.Linq.XDocument.Load(Path.Combine(_dir, files[1])).Root);
+        Logger.Instance.Clear();
+    }
+
+    [Fact]
+    public void ExportReport_RefusesAnExtensionWithNoFormat()
+    {
+        string path = Path.Combine(_dir, "r.txt");
+
+        Assert.Throws<Exception>(() => CommandRunner.ExportReport(path, new ExportReportViewModel()));
+        Assert.Empty(Directory.GetFiles(_dir));
+    }
+
+    // Job 24: the written reports go to the e-mail step zipped by default and separately with the
+    // scheduler's "no compression" switch; the temporary zip folder is removed either way.
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)]
+    public void WrittenReports_AreZippedOrAttachedSeparately_AsTheSwitchSays(bool zipped)
+    {
+        Logger.Instance.Clear();
+        var previousSettings = GlobalSettings.Instance;
+        GlobalSettings.Instance = new GlobalSettings { EmailTypeCustom = false, EmailTypeGmail = true };
+        string csv = Path.Combine(_dir, "r.csv");
+        string attachmentSwitch = zipped ? GlobalStrings.CommandLineSwitches.CompressAttachment : GlobalStrings.CommandLineSwitches.NoCompressAttachment;
+        try
+        {
+            WithCommandLine(new[] { Option(401143518) + ":" + csv, GlobalStrings.CommandLineSwitches.Email.Trim() + "a@b.c", attachmentSwitch.Trim() },
+                RunExports);
+        }
+        finally
+        {
+            GlobalSettings.Instance = previousSettings;
+        }
+
+        Assert.True(File.Exists(csv));
+        var failure = Assert.Single(Logger.Instance.LogEntries, e => e.Severity == LogEntry.ErrorSeverity.Error);
+        if (zipped)
+        {
+            Assert.Equal("Reports.zip", Path.GetFileName(failure.RelatedPath));
+            Assert.StartsWith(Path.GetTempPath(), failure.RelatedPath);
+            Assert.False(Directory.Exists(Path.GetDirectoryName(failure.RelatedPath)));
+        }
+        else
+        {
+            Assert.Equal(string.Empty, failure.RelatedPath);
+        }
+        Logger.Instance.Clear();
+    }
+
+    [Fact]
+    public void EmailStep_WithoutSettingsOrReports_RecordsAnErrorAndSendsNothing()
+    {
+        Logger.Instance.Clear();
+        var previousSettings = GlobalSettings.Instance;
+        GlobalSettings.Instance = new GlobalSettings { EmailSMTPServer = string.Empty };
+        var send = typeof(CommandRunner).GetMethod("SendReportsByEmail", BindingFlags.NonPublic | BindingFlags.Static)!;
+        string csv = Path.Combine(_dir, "r.csv");
+        File.WriteAllText(csv, "x");
+        try
+        {
+            WithCommandLine(new[] { GlobalStrings.CommandLineSwitches.Email.Trim() + "a@b.c" }, () =>
+            {
+                send.Invoke(null, new object[] { new List<string>() });
+                send.Invoke(null, new object[] { new List<string> { csv } });
+            });
+        }
+        finally
+        {
+            GlobalSettings.Instance = previousSettings;
+        }
+
+        var errors = Logger.Instance.LogEntries.Where(e => e.Severity == LogEntry.ErrorSeverity.Error).Select(e => e.Message).ToArray();
+        Assert.Equal(new[] { ResourceStringLoader.GetString(401145025), ResourceStringLoader.GetString(401144968) }, errors);
+        Logger.Instance.Clear();
+    }
+}
+
+/// <summary>
+/// Job 24 (and 23): the messages the OAuth providers send, built from the report files and read back.
+/// The SMTP path connects before it builds its message, so it has no such seam; Gmail's builder is
+/// private and is reached by name.
+/// </summary>
+public sealed class ServicesEmailMessageTests : IDisposable
+{
+    private readonly string _dir = Directory.CreateTempSubdirectory("email-message-tests").FullName;
+
+    public void Dispose() => Directory.Delete(_dir, true);
+
+    private string[] WriteReports()
+    {
+        string csv = Path.Combine(_dir, "r.csv");
+        string zip = Path.Combine(_dir, "Reports.zip");
+        File.WriteAllText(csv, "Path,Account\r\nC:\\A,Users\r\n");
+        using (var archive = ZipFile.Open(zip, ZipArchiveMode.Create))
+        {
+            using var writer = new StreamWriter(archive.CreateEntry("r.json").Open());
+            writer.Write("{}");
+        }
+        return new[] { csv, zip, Path.Combine(_dir, "missing.xlsx") };
+    }
+
+    [Fact]
+    public void GmailMessage_CarriesTheHtmlBodyAndEachExistingFile()
+    {
+        string[] files = WriteReports();
+        var build = typeof(GmailSender).GetMethod("CreateGmailMessage", BindingFlags.NonPublic | BindingFlags.Static)!;
+
+        var message = (Google.Apis.Gmail.v1.Data.Message)build.Invoke(null, new object[] { "a@b.c; d@e.f,", "Report", "<p>Done</p>", files })!;
+
+        string raw = message.Raw.Replace('-', '+').Replace('_', '/');
+        raw = raw.PadRight(raw.Length + ((4 - (raw.Length % 4)) % 4), '=');
+        var mime = MimeKit.MimeMessage.Load(new MemoryStream(Convert.FromBase64String(raw)));
+        Assert.Equal(new[] { "a@b.c", "d@e.f" }, mime.To.Mailboxes.Select(m => m.Address));
+        Assert.Equal("Report", mime.Subject);
+        Assert.Equal("<p>Done</p>", mime.HtmlBody);
+        var attachments = mime.Attachments.OfType<MimeKit.MimePart>().ToArray();
+        Assert.Equal(new[] { "r.csv", "Reports.zip" }, attachments.Select(a => a.FileName));
+        using var content = new MemoryStream();
+        attachments[1].Content.DecodeTo(content);
+        content.Position = 0;
+        using var archive = new ZipArchive(content, ZipArchiveMode.Read);
+        Assert.Equal("r.json", Assert.Single(archive.Entries).FullName);
+    }
+
+    [Fact]
+    public void GmailMessage_WithNoExistingFile_IsASingleHtmlBody()
+    {
+        var build = typeof(GmailSender).GetMethod("CreateGmailMessage", BindingFlags.NonPublic | BindingFlags.Static)!;
+
+        var message = (Google.Apis.Gmail.v1.Data.Message)build.Invoke(null, new object[] { "a@b.c", "s", "<b>x</b>", new[] { Path.Combine(_dir, "gone.csv") } })!;
+
+        Assert.DoesNotContain('=', message.Raw);
+        string raw = message.Raw.Replace('-', '+').Replace('_', '/');
+        raw = raw.PadRight(raw.Length + ((4 - (raw.Length % 4)) % 4), '=');
+        var mime = MimeKit.MimeMessage.Load(new MemoryStream(Convert.FromBase64String(raw)));
+        var body = Assert.IsType<MimeKit.TextPart>(mime.Body);
+        Assert.True(body.IsHtml);
+        Assert.Equal("<b>x</b>", body.Text.TrimEnd());
+    }
+
+    [Fact]
+    public void GraphMessage_CarriesEachExistingFileAsBase64()
+    {
+        string[] files = WriteReports();
+
+        var json = O365EmailSender.CreateGraphMessage("a@b.c;d@e.f", "Report", "<p>Done</p>", files);
+
+        var message = json["message"]!;
+        Assert.Equal(new[] { "a@b.c", "d@e.f" }, message["toRecipients"]!.AsArray().Select(r => (string?)r!["emailAddress"]!["address"]));
+        var attachments = message["attachments"]!.AsArray();
+        Assert.Equal(new[] { "r.csv", "Reports.zip" }, attachments.Select(a => (string?)a!["name"]));
+        Assert.Equal(File.ReadAllBytes(files[0]), Convert.FromBase64String((string)attachments[0]!["contentBytes"]!));
+        Assert.Null(O365EmailSender.CreateGraphMessage("a@b.c", "s", "b", new[] { files[2] })["message"]!["attachments"]);
+    }
+}
+
+/// <summary>
+/// Job 32: the update check reads the published version file and shows the banner only when that
+/// version is above the running one (MainViewModel compares the two Version values).
+/// </summary>
+public class ServicesVersionTests
+{
+    [Fact]
+    public void PublishedVersion_IsReadFromTheFirstLine_AndComparedByNumber()
+    {
+        var running = new Version(3, 2, 0, 0);
+
+        Assert.True(running < VersionHelper.ParseVersion("v3.10\r\nRelease notes\r\n"));
+        Assert.True(running < VersionHelper.ParseVersion(" 3.2.1 "));
+        Assert.False(running < VersionHelper.ParseVersion("3.2.0"));
+        Assert.False(running < VersionHelper.ParseVersion("V3.1.9.9"));
+    }
+
+    [Fact]
+    public void UnreadableVersionFile_Throws()
+    {
+        Assert.ThrowsAny<Exception>(() => VersionHelper.ParseVersion("<html><body>Not found</body></html>"));
+        Assert.ThrowsAny<Exception>(() => VersionHelper.ParseVersion(""));
+        Assert.ThrowsAny<Exception>(() => VersionHelper.ParseVersion("3.x"));
+    }
+}
+
+/// <summary>
+/// Job 29: the settings file of an older version (fewer members) and the copy the options dialog
+/// edits. AppSettings/RegistrySettings keep their values only in the registry, which this build
+/// cannot reach, so they have no test here.
+/// </summary>
+public sealed class ServicesSettingsTests : IDisposable
+{
+    private readonly string _dir = Directory.CreateTempSubdirectory("settings-tests").FullName;
+
+    public void Dispose() => Directory.Delete(_dir, true);
+
+    [Fact]
+    public void OlderSettingsFile_KeepsItsValues_AndDefaultsTheMissingOnes()
+    {
+        string path = Path.Combine(_dir, "UserSettings.xml");
+        File.WriteAllText(path,
+            "<UserSettingsFile xmlns=\"http://schemas.datacontract.org/2004/07/PermissionsReporter.Settings\">" +
+            "<GridPageSize>50</GridPageSize><ThreadLimit>8</ThreadLimit></UserSettingsFile>");
+
+        GlobalSettings loaded = GlobalSettings.TryLoad(path);
+
+        Assert.Equal(50, loaded.GridPageSize);
+        Assert.Equal(8, loaded.ThreadLimit);
+        var defaults = new GlobalSettings();
+        Assert.Equal(defaults.LdapBatchSize, loaded.LdapBatchSize);
+        Assert.Equal(defaults.MaxLogFileEntries, loaded.MaxLogFileEntries);
+        Assert.Equal(defaults.EmailSubject, loaded.EmailSubject);
+        Assert.Equal(defaults.PermissionMergeMode, loaded.PermissionMergeMode);
+        Assert.True(loaded.EnableAutoUpdateChecks);
+        Assert.NotNull(loaded.License);
+        Assert.Empty(loaded.TrialLicenses);
+    }
+
+    [Fact]
+    public void DialogCopy_IsIndependentOfTheLiveSettings()
+    {
+        var live = new GlobalSettings { ThreadLimit = 2, EmailSMTPServer = "mail.example.org", EmailSMTPPort = 2525 };
+
+        var copy = live.DeepCopy();
+        copy.ThreadLimit = 6;
+        copy.TrialLicenses.Add(new License());
+
+        Assert.Equal(2, live.ThreadLimit);
+        Assert.Empty(live.TrialLicenses);
+        Assert.Equal("mail.example.org", copy.EmailSMTPServer);
+        Assert.Equal(2525, copy.EmailSMTPPort);
+        Assert.NotSame(live.License, copy.License);
     }
 }

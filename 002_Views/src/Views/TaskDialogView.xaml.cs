@@ -32,7 +32,7 @@ public sealed partial class TaskDialogView : ChromeWindow
             bool? dialogResult;
             // A matching tag forces a true result; any other tag reassigns the current result,
             // which still closes the dialog.
-            if (message.Tag == SaveTaskEventTypes.Save)
+            if (message.Tag == ResourceStringLoader.GetString(401198786))
             {
                 dialogResult = true;
             }

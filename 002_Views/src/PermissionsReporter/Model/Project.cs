@@ -636,7 +636,8 @@ namespace PermissionsReporter.Model
             FilePermissionsIncludeLessThanParent = true;
             FilePermissionsIncludeNonInheriting = true;
             SharePermissionsFilter = SharePermissionsFilterOption.ReportAllSharesPerHost;
-            Version2MigrationFlag = false;
+            // A new project already uses the new file-report properties, so loading it must not migrate them.
+            Version2MigrationFlag = true;
             ShowExcludedFoldersInResults = false;
             DomainController = string.Empty;
             ExcludeSystemAccount = false;
