@@ -13,7 +13,7 @@ public static class ReportSections
     {
         List<ReportSection> sections = new List<ReportSection>();
 
-        foreach (Type sectionType in Assembly.GetExecutingAssembly().GetTypes().Where(IsSectionType))
+        foreach (Type sectionType in GetAssemblyTypes().Where(IsSectionType))
         {
             try
             {
@@ -28,6 +28,22 @@ public static class ReportSections
         }
 
         return sections.OrderBy(section => section.ExportPriority).ToList();
+    }
+
+    /// <summary>
+    /// The types of this assembly. Where the WPF runtime is absent (a test host on another system)
+    /// the types built on it do not load, and only the top-level types that did are used.
+    /// </summary>
+    private static IEnumerable<Type> GetAssemblyTypes()
+    {
+        try
+        {
+            return Assembly.GetExecutingAssembly().GetTypes();
+        }
+        catch (ReflectionTypeLoadException ex)
+        {
+            return ex.Types.OfType<Type>().Where(type => (type.Attributes & TypeAttributes.VisibilityMask) is TypeAttributes.Public or TypeAttributes.NotPublic);
+        }
     }
 
     /// <summary>

@@ -22,8 +22,7 @@ namespace PermissionsReporter.Tests;
 /// the statistics text and age buckets.
 /// The writers read the shared PermissionsStore and Logger, so these tests run in the Logger
 /// collection, one at a time with the other tests of those singletons.
-/// Writers that cannot run on the Linux test host: JSON/JSONL (ReportSections scans the assembly
-/// with GetTypes, which fails on its WPF types), xlsx (the global ReportExporter holds WPF Colors),
+/// Writers that cannot run on the Linux test host: xlsx (the global ReportExporter holds WPF Colors),
 /// PDF (its static colours come from WPF), HTML pages (numeric placeholder tag names, no
 /// templates); the XML writer stops at folders (SecurityIdentifier comparison).
 /// </summary>
@@ -234,6 +233,24 @@ public class ExportsTests : IDisposable
     public void JsonLinesFollowTheExtension(string path, bool expected)
     {
         Assert.Equal(expected, JsonReportWriter.IsJsonExtension(path));
+    }
+
+    // Job 19, JSON: the dispatcher writes one JSON document with a folder entry per permission,
+    // which reads back with its account and path.
+    [Fact]
+    public void JsonExportWritesTheFolderEntries()
+    {
+        Store(Folder(@"C:\Data", ("Alice", FileSystemRights.FullControl, true, false)));
+        var columns = FolderColumns(FolderPermissionsColumnEnum.Path, FolderPermissionsColumnEnum.AccountName);
+        var path = Path.Combine(_dir, "report.json");
+
+        Export(CreateExporter(columns), path, Dispatcher.ExportFileFormat.Json);
+
+        using var report = JsonDocument.Parse(File.ReadAllText(path));
+        var text = report.RootElement.GetRawText();
+        Assert.Contains("Alice", text);
+        Assert.Contains(@"C:\\Data", text);
+        Assert.Single(Directory.GetFiles(_dir));
     }
 
     // The export settings decide which sections a format carries: CSV only folders, XML every
