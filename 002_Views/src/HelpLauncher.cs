@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using System.Diagnostics;
+using PermissionsReporter.Core.FileSystem;
 
 public static class HelpLauncher
 {
@@ -29,8 +29,10 @@ public static class HelpLauncher
 
     private static void OpenUrl(string url)
     {
-        // UseShellExecute is required so the URL opens in the default browser instead of being
-        // launched as an executable.
-        Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
+        // The URL opens in the default browser; a failure to launch is reported, not thrown.
+        if (!PathHelper.OpenWebLink(url))
+        {
+            global::DialogService.ShowBrowserLaunchFailure();
+        }
     }
 }

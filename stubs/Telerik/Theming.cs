@@ -67,10 +67,31 @@ namespace Telerik.Windows.Controls
 
     /// <summary>
     /// Colours, focus thickness and font sizes of the Windows 11 theme; <see cref="Palette"/> is the instance in
-    /// use and <see cref="LoadPreset"/> puts back the light or dark colours.
+    /// use and <see cref="LoadPreset"/> puts back the light or dark colours. The theme's brushes in the
+    /// application resources follow the preset and the accent.
     /// </summary>
     public sealed class Windows11Palette
     {
+        /// <summary>
+        /// The theme's brush resources that follow the light or dark preset: key, light colour, dark colour.
+        /// </summary>
+        private static readonly (string Key, Color Light, Color Dark)[] PresetBrushes =
+        {
+            ("StateSuccessColorBrush", Color.FromRgb(0x10, 0x7C, 0x10), Color.FromRgb(0x6C, 0xCB, 0x5F)),
+            ("StateWarningColorBrush", Color.FromRgb(0xBC, 0x4B, 0x09), Color.FromRgb(0xFC, 0xE1, 0x00)),
+            ("BackgroundSecondaryColorBrush", Color.FromRgb(0xF3, 0xF3, 0xF3), Color.FromRgb(0x20, 0x20, 0x20)),
+            ("BackgroundTertiaryColorBrush", Color.FromRgb(0xEB, 0xEB, 0xEB), Color.FromRgb(0x2C, 0x2C, 0x2C)),
+            ("TextContentPrimaryColorBrush", Color.FromRgb(0x1B, 0x1B, 0x1B), Color.FromRgb(0xFF, 0xFF, 0xFF)),
+            ("TextContentSecondaryColorBrush", Color.FromRgb(0x5D, 0x5D, 0x5D), Color.FromRgb(0xC5, 0xC5, 0xC5)),
+            ("TextContentTertiaryColorBrush", Color.FromRgb(0x8A, 0x8A, 0x8A), Color.FromRgb(0x9E, 0x9E, 0x9E)),
+            ("TextContentElevatedColorBrush", Color.FromRgb(0x00, 0x00, 0x00), Color.FromRgb(0xFF, 0xFF, 0xFF)),
+            ("TextContentInverseColorBrush", Color.FromRgb(0xFF, 0xFF, 0xFF), Color.FromRgb(0x00, 0x00, 0x00)),
+        };
+
+        private Color accentColor;
+
+        private Color accentSelectedColor;
+
         private Windows11Palette()
         {
             ApplyColors(ColorVariation.Light);
@@ -87,9 +108,25 @@ namespace Telerik.Windows.Controls
 
         public static Windows11Palette Palette { get; } = new Windows11Palette();
 
-        public Color AccentColor { get; set; }
+        public Color AccentColor
+        {
+            get => accentColor;
+            set
+            {
+                accentColor = value;
+                PublishBrush("AccentSecondaryColorBrush", value);
+            }
+        }
 
-        public Color AccentSelectedColor { get; set; }
+        public Color AccentSelectedColor
+        {
+            get => accentSelectedColor;
+            set
+            {
+                accentSelectedColor = value;
+                PublishBrush("AccentTertiaryColorBrush", value);
+            }
+        }
 
         public Color AccentControlForegroundColor { get; set; }
 
@@ -128,6 +165,23 @@ namespace Telerik.Windows.Controls
             TertiaryForegroundColor = dark ? Color.FromArgb(0x8B, 0xFF, 0xFF, 0xFF) : Color.FromArgb(0x72, 0x00, 0x00, 0x00);
             ValidationColor = dark ? Color.FromRgb(0xFF, 0x99, 0xA4) : Color.FromRgb(0xC4, 0x2B, 0x1C);
             FocusThickness = new Thickness(2);
+            foreach (var (key, light, darkColor) in PresetBrushes)
+            {
+                PublishBrush(key, dark ? darkColor : light);
+            }
+        }
+
+        /// <summary>
+        /// Puts a new brush under the key in the application resources (brushes handed out before may be frozen,
+        /// so they are replaced, not changed); without an application there is nothing to colour.
+        /// </summary>
+        private static void PublishBrush(string key, Color color)
+        {
+            var resources = Application.Current?.Resources;
+            if (resources != null)
+            {
+                resources[key] = new SolidColorBrush(color);
+            }
         }
     }
 

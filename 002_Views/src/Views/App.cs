@@ -2,6 +2,8 @@ using System;
 using System.Globalization;
 using System.Threading;
 using System.Windows;
+using System.Windows.Threading;
+using CommunityToolkit.Mvvm.Messaging;
 using PermissionsReporter.Core.Localization;
 using PermissionsReporter.Core.Settings;
 
@@ -11,7 +13,7 @@ namespace Views;
 /// The program's start. It sets the UI culture, builds the service host and checks the stored
 /// licence once, merges the theme resources and the ChromeWindow style, and opens the main window,
 /// whose markup creates the main view model. The command-line mode runs through the same start:
-/// the view model hands the command line to CommandRunner.
+/// the view model hands the command line to CommandRunner, and the window is not shown.
 /// </summary>
 public sealed class App : Application
 {
@@ -30,7 +32,30 @@ public sealed class App : Application
 
         var app = new App { ShutdownMode = ShutdownMode.OnMainWindowClose };
         app.MergeResources();
-        app.Run(new MainWindow());
+        app.DispatcherUnhandledException += OnDispatcherUnhandledException;
+        // The view model's constructor may already start a command-line scan, whose continuation
+        // runs through this thread's synchronization context.
+        SynchronizationContext.SetSynchronizationContext(new DispatcherSynchronizationContext(app.Dispatcher));
+        var window = new MainWindow();
+        if (CommandLineParser.GetCurrent().HasFailed())
+        {
+            // A command-line run shows no window; CommandRunner ends the process with its exit code.
+            app.Run();
+        }
+        else
+        {
+            app.Run(window);
+        }
+    }
+
+    /// <summary>
+    /// An exception that reaches the dispatcher goes to the main window as the views send theirs
+    /// (a dialog, or the log in a command-line run) and the program goes on.
+    /// </summary>
+    private static void OnDispatcherUnhandledException(object sender, DispatcherUnhandledExceptionEventArgs e)
+    {
+        WeakReferenceMessenger.Default.Send(e.Exception);
+        e.Handled = true;
     }
 
     /// <summary>

@@ -1617,11 +1617,12 @@ public sealed partial class MainViewModel : ViewModelBase
     }
 
     /// <summary>
-    /// Skipped when checks are disabled, in a non-interactive session, or under a debugger.
+    /// Skipped when checks are disabled, in a non-interactive session, under a debugger, or when
+    /// no version file address is known.
     /// </summary>
     private void CheckAutoUpdateInBackground()
     {
-        if (!GlobalSettings.Instance.EnableAutoUpdateChecks || !Environment.UserInteractive || Debugger.IsAttached)
+        if (!GlobalSettings.Instance.EnableAutoUpdateChecks || !Environment.UserInteractive || Debugger.IsAttached || VersionHelper.LatestVersionUrl is null)
         {
             return;
         }

@@ -213,10 +213,22 @@ public sealed class ThemeSettings : PermissionsReporter.Model.ObservableObject
             _ => throw new ArgumentOutOfRangeException(ResourceStringLoader.GetString(401206313), accentColor, null)
         };
 
-        // ColorConverter throws if the loaded string is not a colour it can parse.
-        var lightColor = (Color)ColorConverter.ConvertFromString(lightHex);
-        var darkColor = (Color)ColorConverter.ConvertFromString(darkHex);
+        // A code that is not a colour ColorConverter can parse keeps the accent the palette preset
+        // already has.
+        var lightColor = ConvertColorCode(lightHex) ?? Palette.AccentColor;
+        var darkColor = ConvertColorCode(darkHex) ?? Palette.AccentColor;
         return (lightColor, darkColor);
+    }
+    private static Color? ConvertColorCode(string code)
+    {
+        try
+        {
+            return (Color)ColorConverter.ConvertFromString(code);
+        }
+        catch (FormatException)
+        {
+            return null;
+        }
     }
     /// <summary>
     /// Returns the saved dark-mode choice, or else whether the current user's Windows settings ask for a dark theme; true when neither can be read.

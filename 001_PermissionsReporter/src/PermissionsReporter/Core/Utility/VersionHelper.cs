@@ -12,9 +12,9 @@ public static class VersionHelper
 {
     /// <summary>
     /// The plain-text version file on the product site. The maker's address is not part of the
-    /// source, so this points at the same placeholder site as GlobalStrings.ProductWebsite.
+    /// source, so there is none: while it is null, no update check is made.
     /// </summary>
-    public const string LatestVersionUrl = "https://www.example.com/version.txt";
+    public const string? LatestVersionUrl = null;
 
     public static int GetMajorProductVersion()
     {
