@@ -6,5 +6,5 @@ namespace Views;
 /// </summary>
 public static class ExportResultMessage
 {
-    public const string ExportCompletionMessageString = nameof(ExportCompletionMessageString);
+    public static string ExportCompletionMessageString => ResourceStringLoader.GetString(401198774);
 }

@@ -14,14 +14,14 @@ public sealed partial class ImportWindow : ChromeWindow
     {
         InitializeComponent();
 
-        // Only "ep_ok" messages whose payload is this window's DataContext close the dialog;
+        // Only import-success messages whose payload is this window's DataContext close the dialog;
         // messages meant for other import windows are ignored.
         WeakReferenceMessenger.Default.Register<TaggedValue>(this, (_, m) =>
         {
             if (m.GetPayload() != DataContext)
                 return;
 
-            if (m.Tag == "ep_ok")
+            if (m.Tag == ResourceStringLoader.GetString(401198368))
             {
                 DialogResult = true;
             }

@@ -59,7 +59,7 @@ public static class GlobalStrings
 
     /// <summary>Messenger tags (TaggedValue) shared by sender and listeners.</summary>
     public const string MessageSettingsChanged = nameof(MessageSettingsChanged);
-    public const string RequestWindowCloseMessageString = nameof(RequestWindowCloseMessageString);
+    public static string RequestWindowCloseMessageString => ResourceStringLoader.GetString(401198786);
 
     /// <summary>Theme resource keys that ThemeBrushes looks up.</summary>
     public const string AccentSecondaryColorBrush = nameof(AccentSecondaryColorBrush);
