@@ -33,6 +33,8 @@ public static class FilterOptionSources
 
     public static IEnumerable<BasicPermissionType> BasicPermissionTypes => Enum.GetValues<BasicPermissionType>();
 
+    public static IEnumerable<ApplyScope> ApplyScopes => Enum.GetValues<ApplyScope>();
+
     /// <summary>
     /// Only rights that have an entry in PermissionMapper.RightsLabels are offered, not every
     /// FileSystemRights value.

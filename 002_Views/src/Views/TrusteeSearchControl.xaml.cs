@@ -98,20 +98,20 @@ public sealed partial class AccountGridView : UserControl
                     // the matching case without the reset adds to them.
                     FilterRuleManager.GetInstance().ResetRuleGroup();
                     FilterRuleManager.ImportRuleStringIfValid(value.SidString);
-                    WeakReferenceMessenger.Default.Send(new TaggedValue("FilterRulesImported"));
+                    WeakReferenceMessenger.Default.Send(new TaggedValue(ResourceStringLoader.GetString(401136800)));
                     break;
                 case "1d3775d29b134eb79b2f60a85b57d7d1":
                     FilterRuleManager.ImportRuleStringIfValid(value.SidString);
-                    WeakReferenceMessenger.Default.Send(new TaggedValue("FilterRulesImported"));
+                    WeakReferenceMessenger.Default.Send(new TaggedValue(ResourceStringLoader.GetString(401136800)));
                     break;
                 case "1d3775d29b134eb79b2f60a85b57d7d2":
                     FilterRuleManager.GetInstance().ResetRuleGroup();
                     FilterRuleManager.ImportRuleString(value.AccountName);
-                    WeakReferenceMessenger.Default.Send(new TaggedValue("FilterRulesImported"));
+                    WeakReferenceMessenger.Default.Send(new TaggedValue(ResourceStringLoader.GetString(401136800)));
                     break;
                 case "1d3775d29b134eb79b2f60a85b57d7d3":
                     FilterRuleManager.ImportRuleString(value.AccountName);
-                    WeakReferenceMessenger.Default.Send(new TaggedValue("FilterRulesImported"));
+                    WeakReferenceMessenger.Default.Send(new TaggedValue(ResourceStringLoader.GetString(401136800)));
                     break;
                 default:
                     success = false;

@@ -478,11 +478,11 @@ namespace Views
 
             if (!FilterRuleGroup.IsScanFilterRulePresent(FilterRuleManager.GetInstance().GetFilterRuleGroup()))
             {
-                // With no scan rule but a filter already applied, the "Filter Report" tag is sent
+                // With no scan rule but a filter already applied, the clear-filters tag is sent
                 // instead of an error.
                 if (PermissionsStore.GetInstance().HasActiveFilter())
                 {
-                    IMessengerExtensions.Send<TaggedValue>(WeakReferenceMessenger.Default, new TaggedValue(this, "Filter Report"));
+                    IMessengerExtensions.Send<TaggedValue>(WeakReferenceMessenger.Default, new TaggedValue(this, ResourceStringLoader.GetString(401197893)));
                     return;
                 }
 
@@ -496,7 +496,7 @@ namespace Views
                 return;
             }
 
-            IMessengerExtensions.Send<TaggedValue>(WeakReferenceMessenger.Default, new TaggedValue(this, "None"));
+            IMessengerExtensions.Send<TaggedValue>(WeakReferenceMessenger.Default, new TaggedValue(this, ResourceStringLoader.GetString(401197887)));
         }
 
         private void ExportButton_Click(object sender, RoutedEventArgs e)
