@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
+using PermissionsReporter.Model.Stats;
 
 public static class ReportSections
 {
@@ -47,11 +48,11 @@ public static class ReportSections
     }
 
     /// <summary>
-    /// Only concrete classes in one resource-named namespace that implement ReportSection qualify.
+    /// Only concrete classes in the statistics types' namespace that implement ReportSection qualify.
     /// </summary>
     private static bool IsSectionType(Type type)
     {
-        return type.Namespace == ResourceStringLoader.GetString(401137559) &&
+        return type.Namespace == typeof(FolderStats).Namespace &&
             type.GetInterfaces().Contains(typeof(ReportSection)) &&
             !type.IsInterface &&
             !type.IsAbstract;

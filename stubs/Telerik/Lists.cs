@@ -1,11 +1,15 @@
 // Stand-in for Telerik UI for WPF list, input and layout controls (Telerik.Windows.Controls.RadListBox, RadComboBox,
 // RadTabControl, RadTabItem, RadWatermarkTextBox, RadToggleSwitchButton, RadExpander, RadGlyph, RadTreeMap,
-// RadCartesianChart; Telerik.Windows.Controls.Primitives.ItemsControlSelector): the matching WPF controls.
+// RadCartesianChart with its axes and bar series; Telerik.Windows.Controls.Primitives.ItemsControlSelector): the
+// matching WPF controls.
+using System.Collections;
+using System.Collections.ObjectModel;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Documents;
 using System.Windows.Input;
+using System.Windows.Markup;
 using System.Windows.Media;
 using Telerik.Windows.Controls.Primitives;
 
@@ -99,9 +103,66 @@ namespace Telerik.Windows.Controls
     }
 
     /// <summary>
-    /// Cartesian chart; the code only declares and names it.
+    /// Cartesian chart: holds its axes and series (the series as logical children, so they bind to the
+    /// chart's DataContext); it draws nothing.
     /// </summary>
+    [ContentProperty(nameof(Series))]
     public class RadCartesianChart : Control
+    {
+        public RadCartesianChart()
+        {
+            Series.CollectionChanged += (sender, e) =>
+            {
+                foreach (object series in e.NewItems ?? new object[0])
+                {
+                    AddLogicalChild(series);
+                }
+            };
+        }
+
+        public CartesianAxis HorizontalAxis { get; set; }
+
+        public CartesianAxis VerticalAxis { get; set; }
+
+        public ObservableCollection<CartesianSeries> Series { get; } = new ObservableCollection<CartesianSeries>();
+    }
+
+    /// <summary>
+    /// An axis of a <see cref="RadCartesianChart"/>.
+    /// </summary>
+    public class CartesianAxis : FrameworkElement
+    {
+    }
+
+    public class CategoricalAxis : CartesianAxis
+    {
+    }
+
+    public class LinearAxis : CartesianAxis
+    {
+    }
+
+    /// <summary>
+    /// A series of a <see cref="RadCartesianChart"/>: its items and the names of the item properties
+    /// that give each point's category and value.
+    /// </summary>
+    public class CartesianSeries : FrameworkElement
+    {
+        public static readonly DependencyProperty ItemsSourceProperty = DependencyProperty.Register(
+            nameof(ItemsSource), typeof(IEnumerable), typeof(CartesianSeries));
+
+        public IEnumerable ItemsSource
+        {
+            get { return (IEnumerable)GetValue(ItemsSourceProperty); }
+            set { SetValue(ItemsSourceProperty, value); }
+        }
+
+        public string CategoryBinding { get; set; }
+
+        public string ValueBinding { get; set; }
+    }
+
+    public class BarSeries : CartesianSeries
     {
     }
 

@@ -30,6 +30,14 @@ public sealed partial class MainWindow : ChromeWindow
     private readonly FileGridControl _fileGrid = new FileGridControl();
     private readonly OwnersView _ownerGrid = new OwnersView();
     private readonly PrincipalsView _principalGrid = new PrincipalsView();
+    // Statistics of the files, accounts and shares pages, shown below each page's grid as the
+    // folder page shows its statistics footer.
+    private readonly FileStatsPanel _fileStats = new FileStatsPanel();
+    private readonly PrincipalStatsView _principalStats = new PrincipalStatsView();
+    private readonly ShareStatsView _shareStats = new ShareStatsView();
+    private DockPanel _filePage;
+    private DockPanel _principalPage;
+    private DockPanel _sharePage;
 
     public MainWindow()
     {
@@ -43,6 +51,8 @@ public sealed partial class MainWindow : ChromeWindow
         _fileGrid.DataContext = DataContext;
         _ownerGrid.DataContext = DataContext;
         _principalGrid.DataContext = DataContext;
+        // The account statistics list the permission statistics of the account selected in the grid.
+        _principalStats.selectedAccount.SetBinding(ContentControl.ContentProperty, new System.Windows.Data.Binding(nameof(DataGrid.SelectedItem)) { Source = _principalGrid.PrincipalsGrid });
         InitializeTaskbarInfo();
         RegisterExceptionMessages();
         RegisterTaggedMessages();
@@ -213,16 +223,16 @@ public sealed partial class MainWindow : ChromeWindow
                 content = _folderGrid;
                 break;
             case SecurableObjectKind.File:
-                content = _fileGrid;
+                content = _filePage ??= CreatePage(_fileGrid, _fileStats, StatsStrings.FilePermissionsStatisticsSection);
                 break;
             case SecurableObjectKind.Principal:
-                content = _principalGrid;
+                content = _principalPage ??= CreatePage(_principalGrid, _principalStats, StatsStrings.PrincipalStatisticsSection);
                 break;
             case SecurableObjectKind.Owner:
                 content = _ownerGrid;
                 break;
             case SecurableObjectKind.Share:
-                content = _shareGrid;
+                content = _sharePage ??= CreatePage(_shareGrid, _shareStats, StatsStrings.SharePermissionsStatisticsSection);
                 break;
             default:
                 content = navigationView.Content;
@@ -237,6 +247,20 @@ public sealed partial class MainWindow : ChromeWindow
                 .OfType<RadNavigationViewItem>()
                 .FirstOrDefault(item => item.Tag.ToString() == kind.ToString());
         }
+    }
+
+    /// <summary>
+    /// A page's grid with its statistics view in an expander below it, headed by the statistics
+    /// section's name.
+    /// </summary>
+    private static DockPanel CreatePage(UIElement grid, UIElement stats, string title)
+    {
+        Expander expander = new Expander { Header = title, Content = stats };
+        DockPanel.SetDock(expander, Dock.Bottom);
+        DockPanel page = new DockPanel();
+        page.Children.Add(expander);
+        page.Children.Add(grid);
+        return page;
     }
 
     /// <summary>

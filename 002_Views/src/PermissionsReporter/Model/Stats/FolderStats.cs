@@ -165,7 +165,7 @@ public class FolderStats : IAccumulator, ReportSection
     #region ReportSection Implementation
 
     public string SectionName => Strings.StatsStrings.FolderPermissionsStatisticsSection;
-    public string SectionId => "folder_stats";
+    public string SectionId => ResourceStringLoader.GetString(401137277);
     public bool IncludeByDefault => true;
     /// <summary>
     /// This value sets the section's place when sections are ordered for export.

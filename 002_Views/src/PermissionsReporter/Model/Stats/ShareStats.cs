@@ -211,7 +211,7 @@ public class ShareStats : IAccumulator, ReportSection
     }
 
     public string SectionName => StatsStrings.SharePermissionsStatisticsSection;
-    public string SectionId => "Statistics.ShareStats";
+    public string SectionId => ResourceStringLoader.GetString(401137226);
     public bool IncludeByDefault => true;
     public int ExportPriority => 400;
 

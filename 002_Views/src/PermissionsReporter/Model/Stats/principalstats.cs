@@ -240,7 +240,7 @@ public class PrincipalStats : IAccumulator, ReportSection
     /// This identifier is fixed and does not depend on language, unlike SectionName, which is taken
     /// from the localised strings.
     /// </summary>
-    public string SectionId => "principal-statistics";
+    public string SectionId => ResourceStringLoader.GetString(401137247);
     public bool IncludeByDefault => true;
     /// <summary>
     /// This is the ordering weight that the report export uses for this section among the other

@@ -6,5 +6,5 @@ namespace PermissionsReporter.Streams.Email;
 /// </summary>
 public static class EmailMessageContext
 {
-    public const string FileStatsPartId = "file_stats";
+    public static readonly string FileStatsPartId = ResourceStringLoader.GetString(401137263);
 }
