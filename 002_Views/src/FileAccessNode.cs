@@ -364,9 +364,7 @@ public sealed class FileAccessNode : FileSystemNode
         stb.AppendLine($"{CommonStrings.FullPathLabel}: {this.FullPath}");
         stb.AppendLine($"{CommonStrings.FolderLabel}: {this.FolderPath}");
         stb.AppendLine($"{CommonStrings.OwnerLabel}: {this.Owner}");
-        // The format string is " G", with a leading space, so the date is the general pattern plus
-        // a space before it.
-        stb.AppendLine($"{CommonStrings.ModifiedLabel}: {this.Modified: G}");
+        stb.AppendLine($"{CommonStrings.ModifiedLabel}: {this.Modified:G}");
         stb.AppendLine($"{CommonStrings.InheritanceLabel}: {this.InheritanceDescription}");
         stb.AppendLine($"{NodeViewStrings.InclusionReasonLabel}: {this.ReasonString}");
 

@@ -92,9 +92,9 @@ namespace Telerik.Windows.Controls
     }
 
     /// <summary>
-    /// Tree-map chart; the code only declares and names it.
+    /// Tree-map chart: a WPF ItemsControl over its items (ItemsSource).
     /// </summary>
-    public class RadTreeMap : Control
+    public class RadTreeMap : ItemsControl
     {
     }
 

@@ -27,7 +27,6 @@ namespace Telerik.Windows.Controls
         private static readonly ContextMenuEventHandler OwnerOpeningHandler = OnOwnerContextMenuOpening;
 
         private DependencyObject clickedSource;
-        private DependencyObject clickedOwner;
 
         public RadContextMenu()
         {
@@ -55,7 +54,8 @@ namespace Telerik.Windows.Controls
 
         /// <summary>
         /// The element of type T under the mouse when the menu opened: the clicked element itself or its nearest
-        /// ancestor of that type, up to the element the menu is attached to; null when there is none.
+        /// ancestor of that type (also above the element the menu is attached to, as when the menu sits in an item
+        /// template); null when there is none.
         /// </summary>
         public T GetClickedElement<T>()
             where T : DependencyObject
@@ -66,11 +66,6 @@ namespace Telerik.Windows.Controls
                 if (current is T match)
                 {
                     return match;
-                }
-
-                if (ReferenceEquals(current, clickedOwner))
-                {
-                    break;
                 }
 
                 current = VisualTreeWalker.GetParent(current);
@@ -112,7 +107,6 @@ namespace Telerik.Windows.Controls
         {
             if (sender is DependencyObject owner && GetContextMenu(owner) is RadContextMenu menu)
             {
-                menu.clickedOwner = owner;
                 menu.clickedSource = e.OriginalSource as DependencyObject ?? owner;
             }
         }

@@ -22,12 +22,34 @@ public sealed partial class FolderTreeView : UserControl
     public FolderTreeView()
     {
         InitializeComponent();
+        // Paths given to BringPathIntoView are joined with this key (FileSystemNode.JoinSegments).
+        treeView.PathSeparator = ResourceStringLoader.GetString(401142221);
+        SetFolderMenuCommands();
         RegisterNodeMessages();
         RegisterSourceMessages();
         RegisterValueMessages();
         // The theme handler is a strong subscription on a singleton, so it keeps this view
         // reachable.
         ThemeSettings.Instance.ThemeChanged += new ThemeSettings.ThemeChangedHandler(OnThemeChanged);
+    }
+
+    /// <summary>
+    /// Gives the folder menu's items, in their order in the markup, the commands that
+    /// OnContextMenuItemClick and ExecuteFolderCommand compare; the last item holds the
+    /// expand-levels commands, each with its level count.
+    /// </summary>
+    private void SetFolderMenuCommands()
+    {
+        int[] keys = { 401126433, 401127135, 401127116, 401126403, 401127101, 401127080, 401126630, 401126416, 401126610, 401126471, 401126455 };
+        RadContextMenu menu = (RadContextMenu)Resources["FolderContextMenu"];
+        for (int i = 0; i < keys.Length; i++)
+        {
+            ((RadMenuItem)menu.Items[i]).CommandParameter = ResourceStringLoader.GetString(keys[i]);
+        }
+        foreach (RadMenuItem levelItem in ((RadMenuItem)menu.Items[keys.Length]).Items)
+        {
+            levelItem.CommandParameter = ResourceStringLoader.GetString(401126603) + ResourceStringLoader.GetString(401142121) + levelItem.Tag;
+        }
     }
 
     public void SaveTreeWidth()

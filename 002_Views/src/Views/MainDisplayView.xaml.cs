@@ -54,14 +54,13 @@ public sealed partial class MainDisplayView : System.Windows.Controls.UserContro
     /// </summary>
     private void DoDialogMsg(object recipient, TaggedValue m)
     {
-        switch (m.Tag)
+        if (m.Tag == ResourceStringLoader.GetString(401126002))
         {
-            case "OpenSettingsAndAbout":
-                resultsPanel.SelectFirstItem();
-                break;
-            case "OpenDebugResults":
-                resultsPanel.CollapseTree();
-                break;
+            resultsPanel.SelectFirstItem();
+        }
+        else if (m.Tag == ResourceStringLoader.GetString(401125544))
+        {
+            resultsPanel.CollapseTree();
         }
     }
 }

@@ -1518,6 +1518,7 @@ public sealed partial class MainViewModel : ViewModelBase
         if (scanStarted || fullRefresh)
         {
             OnPropertyChanged(nameof(FolderNodes));
+            OnPropertyChanged(nameof(OwnersCollectionView));
             OnPropertyChanged(ResourceStringLoader.GetString(401187416));
             OnPropertyChanged(nameof(TrialOfferVisibility));
             OnPropertyChanged(ResourceStringLoader.GetString(401187311));

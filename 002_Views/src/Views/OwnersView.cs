@@ -13,6 +13,7 @@ public sealed partial class OwnersView : UserControl
 	public OwnersView()
 	{
 		InitializeComponent();
+		copyDetailsMenuItem.CommandParameter = ResourceStringLoader.GetString(401127006);
 		this.OwnerTreeList.KeyboardCommandProvider = new TreeListKeyboardCommandProvider(this.OwnerTreeList);
 	}
 

@@ -120,13 +120,13 @@ public sealed partial class PrincipalsView
     {
         List<SecurityPrincipalDetails> principals;
         string tag = message.Tag;
-        if (tag == "OnUpdateSPSList")
+        if (tag == ResourceStringLoader.GetString(401129244))
         {
             principals = PermissionsStore.GetInstance().GetPrincipalCache().GetPrincipals(false);
             PrincipalsGrid.ResetItemsSource(principals.OrderBy(principal => principal.AccountName)
                 .Select(principal => new PrincipalDetailsViewModel(principal)));
         }
-        else if (tag == "OnSPSListLoadStarted")
+        else if (tag == ResourceStringLoader.GetString(401129457))
         {
             PrincipalsGrid.ClearItemSource();
         }

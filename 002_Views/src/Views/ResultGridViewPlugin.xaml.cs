@@ -22,6 +22,15 @@ public sealed partial class FileGridControl
     public FileGridControl()
     {
         InitializeComponent();
+        // The menu items carry the commands that HandleMenuCommand compares.
+        openMenuItem.CommandParameter = ResourceStringLoader.GetString(401127150);
+        copyPathMenuItem.CommandParameter = ResourceStringLoader.GetString(401127135);
+        copyNameMenuItem.CommandParameter = ResourceStringLoader.GetString(401127116);
+        copySummaryMenuItem.CommandParameter = ResourceStringLoader.GetString(401127006);
+        propertiesMenuItem.CommandParameter = ResourceStringLoader.GetString(401127101);
+        propertiesPageMenuItem.CommandParameter = ResourceStringLoader.GetString(401127080);
+        folderPropertiesMenuItem.CommandParameter = ResourceStringLoader.GetString(401127055);
+        folderPropertiesPageMenuItem.CommandParameter = ResourceStringLoader.GetString(401126752);
         RegisterMessages();
     }
 
