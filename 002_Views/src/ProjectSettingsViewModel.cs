@@ -533,6 +533,7 @@ public sealed class ProjectSettingsViewModel : ViewModelBase
             {
                 _Project.EnableFilePermissionsReport = value;
                 OnPropertyChanged(nameof(EnableFilePermissionsReport));
+                OnPropertyChanged(nameof(EnableFilePermsCompareOptions));
             }
         }
     }

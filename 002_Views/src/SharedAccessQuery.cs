@@ -415,7 +415,7 @@ public static class SharedAccessQuery
                                                                         if (sidBytes != null && sidBytes.Length > 0 && WindowsApi.IsValidSid(sidBytes))
                                                                         {
                                                                             SecurityIdentifier sid = new(sidBytes, 0);
-                                                                            string sidString = (string)trustee["SID"];
+                                                                            string sidString = sid.Value;
                                                                             string domainPart = (string)trustee["Domain"];
                                                                             string namePart = (string)trustee["Name"];
                                                                             // The name comes from the trustee WMI returned,

@@ -33,6 +33,13 @@ public static class FilterOptionSources
 
     public static IEnumerable<BasicPermissionType> BasicPermissionTypes => Enum.GetValues<BasicPermissionType>();
 
+    public static IEnumerable<Project.SharePermissionsFilterOption> SharePermissionsFilterOptions => Enum.GetValues<Project.SharePermissionsFilterOption>();
+
+    /// <summary>
+    /// Every FileSystemRights value, for the thresholds of the over-exposed accounts.
+    /// </summary>
+    public static IEnumerable<FileSystemRights> AllFileSystemRights => Enum.GetValues<FileSystemRights>();
+
     /// <summary>
     /// Only rights that have an entry in PermissionMapper.RightsLabels are offered, not every
     /// FileSystemRights value.

@@ -25,6 +25,10 @@ public partial class ProjectEditorDialog : ChromeWindow
     {
         _selectTabItemName = selectTabItemName;
         InitializeComponent();
+        // Callers open these two tabs by the same keys: the scan filter (MainViewModel.ShowScanFilterDialog)
+        // and a new exclusion (FolderNavPanel).
+        ScanFilterTab.Tag = ResourceStringLoader.GetString(401187433);
+        ExclusionsTab.Tag = ResourceStringLoader.GetString(401126590);
         _tempProject = Project.Instance.DeepCopy();
         if (resetProject)
             _tempProject.ResetProject();

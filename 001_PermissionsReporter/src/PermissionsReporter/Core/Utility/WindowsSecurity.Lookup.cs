@@ -52,7 +52,7 @@ namespace PermissionsReporter.Core.Utility
             var info = new SecurityPrincipalInfo
             {
                 Sid = sid,
-                AccountName = domainName.Length > 0 ? domainName + "\\" + name : name.ToString(),
+                AccountName = name.ToString(),
                 Domain = domainName,
                 Computer = lookupComputer ?? string.Empty,
                 Type = (SecurityPrincipalInfo.SidType)use

@@ -62,7 +62,9 @@ namespace PermissionsReporter.Core.Utility
 
         public static string SidToAccountName(SecurityIdentifier sid, string computerName, string defaultName = null)
         {
-            return GetPrincipalInfoFromSid(sid, computerName, defaultName).AccountName;
+            // Its callers take "DOMAIN\name"; the looked-up info holds the bare name and the domain apart.
+            SecurityPrincipalInfo info = GetPrincipalInfoFromSid(sid, computerName, defaultName);
+            return string.IsNullOrEmpty(info.Domain) ? info.AccountName : info.Domain + "\\" + info.AccountName;
         }
 
         public static SecurityPrincipalInfo GetPrincipalInfoFromSid(SecurityIdentifier sid, string computer, string defaultName = null)
