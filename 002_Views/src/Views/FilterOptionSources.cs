@@ -35,6 +35,13 @@ public static class FilterOptionSources
 
     public static IEnumerable<ApplyScope> ApplyScopes => Enum.GetValues<ApplyScope>();
 
+    public static IEnumerable<Project.SharePermissionsFilterOption> SharePermissionsFilterOptions => Enum.GetValues<Project.SharePermissionsFilterOption>();
+
+    /// <summary>
+    /// Every FileSystemRights value, for the thresholds of the over-exposed accounts.
+    /// </summary>
+    public static IEnumerable<FileSystemRights> AllFileSystemRights => Enum.GetValues<FileSystemRights>();
+
     /// <summary>
     /// Only rights that have an entry in PermissionMapper.RightsLabels are offered, not every
     /// FileSystemRights value.
