@@ -49,12 +49,10 @@ public sealed class CommandLineParser {
             [ResourceStringLoader.GetString(401143046)] = OptionKind.Flag,
             [ResourceStringLoader.GetString(401143282)] = OptionKind.Flag,
             // Options that CommandRunner reads by these names.
-            ["projectFile"] = OptionKind.Path,
             ["startingPath"] = OptionKind.Path,
             ["sendEmailAddress"] = OptionKind.Value,
             ["emailSubject"] = OptionKind.Value,
             ["attachmentType"] = OptionKind.Value,
-            ["logFile"] = OptionKind.Path,
         };
 
     /// <summary>

@@ -68,7 +68,7 @@ public sealed class CommandRunner
 			{
 				// In the OAuth setup mode any export or project options are ignored; a warning is
 				// logged, not an error.
-				if (CommandLineParser.GetCurrent().HasFlagThree() || CommandLineParser.GetCurrent().TryGetOption("projectFile", out var _))
+				if (CommandLineParser.GetCurrent().HasFlagThree() || CommandLineParser.GetCurrent().TryGetOption(ResourceStringLoader.GetString(401143302), out var _))
 				{
 					Logger.Instance.AddWarning(ResourceStringLoader.GetString(401142197), string.Empty);
 				}
@@ -80,7 +80,7 @@ public sealed class CommandRunner
 				Export();
 				isRunningUnattended = true;
 			}
-			else if (CommandLineParser.GetCurrent().TryGetOption("projectFile", out var projectFile) && projectFile != null)
+			else if (CommandLineParser.GetCurrent().TryGetOption(ResourceStringLoader.GetString(401143302), out var projectFile) && projectFile != null)
 			{
 				LoadProject(projectFile);
 			}
@@ -238,7 +238,7 @@ public sealed class CommandRunner
 
 	private void Finish()
 	{
-		if (CommandLineParser.GetCurrent().TryGetOption("logFile", out var logFile) && logFile != null)
+		if (CommandLineParser.GetCurrent().TryGetOption(ResourceStringLoader.GetString(401143468), out var logFile) && logFile != null)
 		{
 			try
 			{

@@ -29,6 +29,9 @@ using System.Threading.Tasks;
 /// <param name="settings">Global settings instance.</param>
 public sealed class GmailSender(GlobalSettings settings) : IAsyncDataSource
 {
+    /// <summary>The value stored in GlobalSettings.OAuthProvider for this provider.</summary>
+    public static readonly string ProviderName = ResourceStringLoader.GetString(401144844);
+
     private readonly GlobalSettings _settings = settings;
     private static readonly string[] sGmailScopes = [GmailService.Scope.GmailSend, "email"];
     /// <summary>
@@ -69,7 +72,7 @@ public sealed class GmailSender(GlobalSettings settings) : IAsyncDataSource
         // reads the refresh token back from the settings.
         PersistCredential(cred);
         _settings.OAuthProfileName = await GetSummaryAsync(ct);
-        _settings.OAuthProvider = "Gmail";
+        _settings.OAuthProvider = ProviderName;
         return true;
     }
 

@@ -4,5 +4,5 @@
 /// </summary>
 public static class SaveTaskEventTypes
 {
-    public const string Save = "Save";
+    public static string Save => ResourceStringLoader.GetString(401198786);
 }

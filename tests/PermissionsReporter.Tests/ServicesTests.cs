@@ -117,10 +117,10 @@ public class ServicesCommandLineTests
     [Fact]
     public void Options_AreParsedWithColonOrNextArgumentValues()
     {
-        var parser = CommandLineParser.Create(new[] { @"/projectFile:C:\p.psp", "-sendEmailAddress", "a@b.c", Option(401143109) });
+        var parser = CommandLineParser.Create(new[] { Option(401143302) + @":C:\p.psp", "-sendEmailAddress", "a@b.c", Option(401143109) });
 
         Assert.False(parser.HasErrors);
-        Assert.True(parser.TryGetOption("PROJECTFILE", out var project));
+        Assert.True(parser.TryGetOption(ResourceStringLoader.GetString(401143302), out var project));
         Assert.Equal(@"C:\p.psp", project);
         Assert.True(parser.TryGetOption("sendEmailAddress", out var address));
         Assert.Equal("a@b.c", address);
@@ -194,7 +194,7 @@ public class ServicesCommandLineTests
     [Fact]
     public void ValueOption_WithoutValue_IsAnError()
     {
-        var parser = CommandLineParser.Create(new[] { "/emailSubject", "/projectFile:C:\\p.psp" });
+        var parser = CommandLineParser.Create(new[] { "/emailSubject", Option(401143302) + ":C:\\p.psp" });
 
         Assert.True(parser.HasErrors);
         Assert.False(parser.TryGetOption("emailSubject", out _));

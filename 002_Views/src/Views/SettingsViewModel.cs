@@ -640,12 +640,12 @@ namespace Views
 		{
 			// The provider is matched by exact, case-sensitive string. Any value other than
 			// "Office365", including null, closes through the Gmail sender.
-			if (_nativeSettings.OAuthProvider == "Gmail")
+			if (_nativeSettings.OAuthProvider == ResourceStringLoader.GetString (401144844))
 			{
 				IAsyncDataSource authProvider = new GmailSender (_nativeSettings);
 				authProvider.Close ();
 			}
-			else if (_nativeSettings.OAuthProvider == "Office365")
+			else if (_nativeSettings.OAuthProvider == ResourceStringLoader.GetString (401145072))
 			{
 				IAsyncDataSource authProvider = new O365EmailSender (_nativeSettings);
 				authProvider.Close ();

@@ -280,7 +280,7 @@ public class GlobalSettings
 
     public static string GetGlobalSettingsFilePath()
     {
-        string commonPath = Path.Combine(PathCommon.GetCommonAppDataFolderPath(), "UserSettings.xml");
+        string commonPath = Path.Combine(PathCommon.GetCommonAppDataFolderPath(true), "UserSettings.xml");
 
         // Migration: move legacy roaming file to common location if it exists and common location doesn't
         try

@@ -7,7 +7,7 @@ namespace PermissionsReporter.CoreStd.Utility;
 public static class GenericKeys
 {
     public const string UpdateGlobalSettings = nameof(UpdateGlobalSettings);
-    public const string SwitchToAboutId = nameof(SwitchToAboutId);
+    public static string SwitchToAboutId => ResourceStringLoader.GetString(401135844);
 
     /// <summary>Href of the purchase link in DialogStrings.TrialNoticeFooter.</summary>
     public const string PurchaseLink = "purchase";

@@ -58,7 +58,7 @@ public static class GlobalStrings
     public static string OperationSaveFailed => CommonStrings.Error + ": ";
 
     /// <summary>Messenger tags (TaggedValue) shared by sender and listeners.</summary>
-    public const string MessageSettingsChanged = nameof(MessageSettingsChanged);
+    public static string MessageSettingsChanged => ResourceStringLoader.GetString(401135678);
     public const string RequestWindowCloseMessageString = nameof(RequestWindowCloseMessageString);
 
     /// <summary>Theme resource keys that ThemeBrushes looks up.</summary>
@@ -90,7 +90,7 @@ public static class GlobalStrings
     /// </summary>
     public static class CommandLineSwitches
     {
-        public const string ProjStart = " /projectFile:";
+        public static string ProjStart => " /" + ResourceStringLoader.GetString(401143302) + ":";
         public static string ExportFile => " /" + ResourceStringLoader.GetString(401143518) + ":";
         public static string ExportConfig => " /" + ResourceStringLoader.GetString(401143501) + ":";
         public const string Email = " /sendEmailAddress:";
