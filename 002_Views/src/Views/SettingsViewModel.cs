@@ -639,7 +639,7 @@ namespace Views
 		private void OnDisconnectOAuth ()
 		{
 			// The provider is matched by exact, case-sensitive string. Any value other than
-			// "Office365", including null, closes through the Gmail sender.
+			// the Office 365 provider name, including null, closes through the Gmail sender.
 			if (_nativeSettings.OAuthProvider == ResourceStringLoader.GetString (401144844))
 			{
 				IAsyncDataSource authProvider = new GmailSender (_nativeSettings);
