@@ -639,13 +639,13 @@ namespace Views
 		private void OnDisconnectOAuth ()
 		{
 			// The provider is matched by exact, case-sensitive string. Any value other than
-			// "Office365", including null, closes through the Gmail sender.
-			if (_nativeSettings.OAuthProvider == "Gmail")
+			// the Office 365 provider name, including null, closes through the Gmail sender.
+			if (_nativeSettings.OAuthProvider == ResourceStringLoader.GetString (401144844))
 			{
 				IAsyncDataSource authProvider = new GmailSender (_nativeSettings);
 				authProvider.Close ();
 			}
-			else if (_nativeSettings.OAuthProvider == "Office365")
+			else if (_nativeSettings.OAuthProvider == ResourceStringLoader.GetString (401145072))
 			{
 				IAsyncDataSource authProvider = new O365EmailSender (_nativeSettings);
 				authProvider.Close ();
