@@ -69,7 +69,6 @@ public class FilterRule : ObservableObject
 			{
 				_filterCriteria = value;
 				OnPropertyChanged(nameof(PermissionsReporter.Model.FilterRule.FilterCriteria));
-				FilterCriteriaView = null; // When setting new criteria, we need to build a new view
 			}
 
 			// This runs outside the change check, so assigning the same criteria again still
@@ -82,6 +81,7 @@ public class FilterRule : ObservableObject
 			{
 				_initial = false;
 			}
+			FilterCriteriaView = null; // A new view is built for the criteria, from the values just reset for it
 		} 
 	}
 
