@@ -56,6 +56,8 @@ public sealed class ExclusionViewModel : ViewModelBase
                 Exclusion.ExclusionType.FolderName;
             OnPropertyChanged(ResourceStringLoader.GetString(401190831));
             OnPropertyChanged(ResourceStringLoader.GetString(401190809));
+            OnPropertyChanged(nameof(ExclusionByPath));
+            OnPropertyChanged(nameof(ExclusionByName));
         }
     }
 
@@ -81,6 +83,8 @@ public sealed class ExclusionViewModel : ViewModelBase
                 Exclusion.ExclusionType.FolderPath;
             OnPropertyChanged(ResourceStringLoader.GetString(401190809));
             OnPropertyChanged(ResourceStringLoader.GetString(401190831));
+            OnPropertyChanged(nameof(ExclusionByPath));
+            OnPropertyChanged(nameof(ExclusionByName));
         }
     }
 
@@ -107,6 +111,7 @@ public sealed class ExclusionViewModel : ViewModelBase
             {
                 m_Exclusion.PathOrName = value.Trim();
                 OnPropertyChanged(ResourceStringLoader.GetString(401190513));
+                OnPropertyChanged(nameof(ExclusionByPath));
             }
         }
     }
@@ -128,6 +133,7 @@ public sealed class ExclusionViewModel : ViewModelBase
             {
                 m_Exclusion.PathOrName = value.Trim();
                 OnPropertyChanged(ResourceStringLoader.GetString(401190511));
+                OnPropertyChanged(nameof(ExclusionByName));
             }
         }
     }

@@ -466,6 +466,7 @@ public sealed class ProjectSettingsViewModel : ViewModelBase
                 // 9999 are stored unchanged.
                 _Project.MaxFolderDepth = Math.Min(value, 9999);
                 OnPropertyChanged(nameof(MaxFolderDepth));
+                OnPropertyChanged(nameof(ExcludeFoldersMaxDepth));
             }
         }
     }
@@ -500,6 +501,7 @@ public sealed class ProjectSettingsViewModel : ViewModelBase
                 _Project.MaxFolderDepth = 1;
             }
             OnPropertyChanged(ResourceStringLoader.GetString(401189658));
+            OnPropertyChanged(nameof(MaxFolderDepth));
         }
     }
 
@@ -868,6 +870,7 @@ public sealed class ProjectSettingsViewModel : ViewModelBase
             {
                 _Project.ImpersonationUserAccount = value;
                 OnPropertyChanged(ResourceStringLoader.GetString(401189001));
+                OnPropertyChanged(nameof(ImpersonationUserAccount));
             }
         }
     }

@@ -125,8 +125,9 @@ public sealed class FilterRuleCommand : ObservableObject, ICommand
         FilterRuleManager.GetInstance().ResetAndCopy(TargetGroup);
 
         TargetGroup.Reset();
-        // Listeners learn that filtering changed, with this command as the sender.
-        _ = WeakReferenceMessenger.Default.Send(new TaggedValue(this, nameof(Execute)));
+        // The main view model shows the filter editor with the copied rules, as after the other
+        // preset paths.
+        _ = WeakReferenceMessenger.Default.Send(new TaggedValue(this, ResourceStringLoader.GetString(401136800)));
     }
     #endregion
 }

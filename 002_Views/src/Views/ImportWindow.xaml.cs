@@ -25,6 +25,8 @@ namespace Views
 
         private void Ok_Click(object sender, System.Windows.RoutedEventArgs e)
         {
+            // Enter leaves the focus in a path box; taking it commits the box's text first.
+            ((System.Windows.UIElement)sender).Focus();
             DialogResult = true;
         }
 

@@ -1281,7 +1281,9 @@ public sealed partial class MainViewModel : ViewModelBase
         OnPropertyChanged(ResourceStringLoader.GetString(401187416));
         OnPropertyChanged(nameof(WindowTitle));
         OnPropertyChanged(ResourceStringLoader.GetString(401124842));
+        OnPropertyChanged(nameof(FilePermissionsReportFilterSummary));
         OnPropertyChanged(ResourceStringLoader.GetString(401187377));
+        OnPropertyChanged(nameof(SharePermissionsReportFilterSummary));
         OnPropertyChanged(ResourceStringLoader.GetString(401188050));
         OnPropertyChanged(ResourceStringLoader.GetString(401188041));
         RefreshDerivedProperties(true);
@@ -1533,6 +1535,7 @@ public sealed partial class MainViewModel : ViewModelBase
         }
 
         OnPropertyChanged(ResourceStringLoader.GetString(401187218));
+        OnPropertyChanged(nameof(StatusBarText));
         OnPropertyChanged(ResourceStringLoader.GetString(401187214));
         OnPropertyChanged(ResourceStringLoader.GetString(401186938));
         OnPropertyChanged(ResourceStringLoader.GetString(401186901));
@@ -1709,6 +1712,7 @@ public sealed partial class MainViewModel : ViewModelBase
     private void CancelAnalysis()
     {
         LanguageUtils.ExecIfTrue(CancelScan, () => IsRunning);
+        OnPropertyChanged(nameof(StatusBarText));
     }
 
     /// <summary>

@@ -223,7 +223,8 @@ public sealed partial class MainWindow : ChromeWindow
                 content = _folderGrid;
                 break;
             case SecurableObjectKind.File:
-                content = _filePage ??= CreatePage(_fileGrid, _fileStats, StatsStrings.FilePermissionsStatisticsSection);
+                content = _filePage ??= CreatePage(_fileGrid, _fileStats, StatsStrings.FilePermissionsStatisticsSection,
+                    CreateFilterSummary(nameof(MainViewModel.FilePermissionsReportFilterSummary), nameof(MainViewModel.FilePermissionsReportFilterSummaryVisibility), nameof(MainViewModel.HideFilePermissionsReportFilterSummaryCommand)));
                 break;
             case SecurableObjectKind.Principal:
                 content = _principalPage ??= CreatePage(_principalGrid, _principalStats, StatsStrings.PrincipalStatisticsSection);
@@ -232,7 +233,8 @@ public sealed partial class MainWindow : ChromeWindow
                 content = _ownerGrid;
                 break;
             case SecurableObjectKind.Share:
-                content = _sharePage ??= CreatePage(_shareGrid, _shareStats, StatsStrings.SharePermissionsStatisticsSection);
+                content = _sharePage ??= CreatePage(_shareGrid, _shareStats, StatsStrings.SharePermissionsStatisticsSection,
+                    CreateFilterSummary(nameof(MainViewModel.SharePermissionsReportFilterSummary), nameof(MainViewModel.ShareReportFilterSummaryVisibility), nameof(MainViewModel.HideSharePermissionsReportFilterSummaryCommand)));
                 break;
             default:
                 content = navigationView.Content;
@@ -251,16 +253,36 @@ public sealed partial class MainWindow : ChromeWindow
 
     /// <summary>
     /// A page's grid with its statistics view in an expander below it, headed by the statistics
-    /// section's name.
+    /// section's name, and the page's filter summary, if it has one, above it.
     /// </summary>
-    private static DockPanel CreatePage(UIElement grid, UIElement stats, string title)
+    private static DockPanel CreatePage(UIElement grid, UIElement stats, string title, UIElement summary = null)
     {
         Expander expander = new Expander { Header = title, Content = stats };
         DockPanel.SetDock(expander, Dock.Bottom);
         DockPanel page = new DockPanel();
+        if (summary != null)
+        {
+            DockPanel.SetDock(summary, Dock.Top);
+            page.Children.Add(summary);
+        }
         page.Children.Add(expander);
         page.Children.Add(grid);
         return page;
+    }
+
+    /// <summary>
+    /// A report's filter summary with its Hide button, bound to the main view model's members.
+    /// </summary>
+    private static DockPanel CreateFilterSummary(string summaryPath, string visibilityPath, string hideCommandPath)
+    {
+        RadButton hideButton = new RadButton { Content = "Hide" };
+        hideButton.SetBinding(RadButton.CommandProperty, hideCommandPath);
+        DockPanel.SetDock(hideButton, Dock.Right);
+        TextBlock summaryText = new TextBlock { TextWrapping = TextWrapping.Wrap };
+        summaryText.SetBinding(TextBlock.TextProperty, summaryPath);
+        DockPanel summary = new DockPanel { Children = { hideButton, summaryText } };
+        summary.SetBinding(VisibilityProperty, visibilityPath);
+        return summary;
     }
 
     /// <summary>
