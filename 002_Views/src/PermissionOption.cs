@@ -37,6 +37,7 @@ public abstract class ExportColumnBase: ObservableObject {
             if (isChecked != value) {
                 isChecked = value;
                 base.OnPropertyChanged(ResourceStringLoader.GetString(401128747));
+                base.OnPropertyChanged(nameof(IsChecked));
             }
         }
     }

@@ -856,6 +856,7 @@ namespace Views
                     {
                         this.isIncludeOwnerDataChecked = value;
                         this.OnPropertyChanged("IncludeOwnerData");
+                        this.OnPropertyChanged(nameof(IsOwnerReportColumnChooserEnabled));
                     }
                 }
             }
