@@ -190,6 +190,7 @@ namespace Views
           this.targetReportUseCurrent = value;
           OnPropertyChanged( nameof( this.TargetReportUseCurrent ) );
           OnPropertyChanged( nameof( TargetReportPathEnabled ) );
+          OnPropertyChanged( nameof( ReportResultsTarget ) );
         }
       }
     }

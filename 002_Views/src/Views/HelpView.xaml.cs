@@ -15,6 +15,7 @@ public sealed partial class HelpView : ChromeWindow
     public HelpView()
     {
         InitializeComponent();
+        DataContext = new AboutViewModel();
 
         LoadReadme();
     }

@@ -43,6 +43,10 @@ public sealed partial class TaskDialogView : ChromeWindow
 
             DialogResult = dialogResult;
         });
+
+        // The view model sends a schedule it cannot build as a text message; the dialog shows it
+        // and stays open.
+        WeakReferenceMessenger.Default.Register<string>(this, (_, error) => DialogService.ShowError(error, this));
     }
 
     /// <summary>
