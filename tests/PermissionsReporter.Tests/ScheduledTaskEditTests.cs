@@ -29,7 +29,13 @@ public sealed class ScheduledTaskEditTests
         var closeMessages = new List<TaggedValue>();
         var recipient = new object();
         WeakReferenceMessenger.Default.Register<string>(recipient, (_, m) => errors.Add(m));
-        WeakReferenceMessenger.Default.Register<TaggedValue>(recipient, (_, m) => closeMessages.Add(m));
+        WeakReferenceMessenger.Default.Register<TaggedValue>(recipient, (_, m) =>
+        {
+            if (m.GetPayload() == editor)
+            {
+                closeMessages.Add(m);
+            }
+        });
         try
         {
             editor.SaveCommand.Execute(null);
