@@ -13,4 +13,10 @@ public sealed partial class ExclusionWindow
         DataContext = model;
 
     }
+
+    private void Ok_Click(object sender, System.Windows.RoutedEventArgs e)
+    {
+        // Enter leaves the focus in a text box; taking it commits the box's text before SaveCommand runs.
+        ((System.Windows.UIElement)sender).Focus();
+    }
 }
