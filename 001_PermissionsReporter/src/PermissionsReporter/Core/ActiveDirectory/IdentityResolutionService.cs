@@ -146,7 +146,7 @@ public class IdentityResolutionService : IDisposable
 
         // SIDs without an account domain part (for example well-known SIDs such as S-1-1-0) cannot
         // be looked up in any domain or SAM, so no step is planned.
-        SecurityIdentifier? accountDomainSid = sid.AccountDomainSid;
+        SecurityIdentifier? accountDomainSid = sid?.AccountDomainSid;
         if (accountDomainSid is null)
         {
             return ResolutionSteps.None;
