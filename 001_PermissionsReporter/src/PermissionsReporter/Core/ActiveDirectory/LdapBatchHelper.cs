@@ -13,7 +13,7 @@ namespace PermissionsReporter.Core.ActiveDirectory;
 
 /// <summary>
 /// Helper for bulk LDAP operations to dramatically reduce the number of AD queries needed.
-/// Uses batch queries with OR filters (e.g., |(member=dn1)(member=dn2)) to fetch multiple
+/// Uses batch queries with OR filters (e.g., |(distinguishedName=dn1)(distinguishedName=dn2)) to fetch multiple
 /// AD objects in a single query instead of N individual queries.
 /// </summary>
 public static class LdapBatchHelper
@@ -622,7 +622,7 @@ public static class LdapBatchHelper
 
 	/// <summary>
 	/// Executes a batch LDAP query to fetch multiple objects by their DNs.
-	/// Uses OR filter: |(member=dn1)(member=dn2)(member=dn3)...
+	/// Uses OR filter: |(distinguishedName=dn1)(distinguishedName=dn2)(distinguishedName=dn3)...
 	/// </summary>
 	/// <param name="dns">List of DNs to fetch (max ~1000 for performance)</param>
 	/// <param name="domainName">Domain name for the query</param>
@@ -644,7 +644,7 @@ public static class LdapBatchHelper
 			using var entry = DomainEntryFactory.CreateDomainEntry(domainName);
 			using var searcher = DomainEntryFactory.CreateSearcher(entry, 1000, false);
 
-			// Build OR filter: |(member=dn1)(member=dn2)(member=dn3)...
+			// Build OR filter: |(distinguishedName=dn1)(distinguishedName=dn2)(distinguishedName=dn3)...
 			searcher.Filter = BuildDnOrFilter(dns);
 			searcher.PropertiesToLoad.AddRange(propertiesToLoad);
 
@@ -837,21 +837,21 @@ public static class LdapBatchHelper
 	}
 
 	/// <summary>
-	/// Builds an OR filter for multiple DNs: |(member=dn1)(member=dn2)...
-	/// For single DN, returns simple filter: (member=dn1)
+	/// Builds an OR filter for multiple DNs: |(distinguishedName=dn1)(distinguishedName=dn2)...
+	/// For single DN, returns simple filter: (distinguishedName=dn1)
 	/// </summary>
 	private static string BuildDnOrFilter(List<string> dns)
 	{
 		// A single DN gets a plain clause without the "(|" wrapper.
 		if (dns.Count == 1)
 		{
-			return $"({PropertyNames.Member}={EscapeLdapDnValue(dns[0])})";
+			return $"({PropertyNames.DistinguishedName}={EscapeLdapDnValue(dns[0])})";
 		}
 
 		var filter = new System.Text.StringBuilder("(|");
 		foreach (string dn in dns)
 		{
-			filter.Append($"({PropertyNames.Member}={EscapeLdapDnValue(dn)})");
+			filter.Append($"({PropertyNames.DistinguishedName}={EscapeLdapDnValue(dn)})");
 		}
 		filter.Append(")");
 
