@@ -16,12 +16,12 @@ public static class WellKnownSidHelper
     public static string LocalUsersSidString => WellKnownSidType.BuiltinUsersSid.GetSidString(); // S-1-5-32-545
 
     /// <summary>
-    /// Swaps the trailing RID for a wildcard so the pattern matches that RID in any domain's range.
+    /// Puts a wildcard before the trailing RID so the pattern matches that RID in any domain's range.
     /// It rests on the library's domain SID text ending in that RID.
     /// </summary>
     public static string DomainUsersGlobPattern => WellKnownSidType
         .AccountDomainUsersSid.GetSidString()
-        .Replace("-513", "-*");
+        .Replace("-513", "-*-513");
 
     /// <summary>
     /// Turns the BUILTIN Administrators SID into a pattern for domain-relative SIDs ending in 544.
@@ -35,7 +35,7 @@ public static class WellKnownSidHelper
 
     public static string DomainGuestsGlobPattern => WellKnownSidType
         .AccountDomainGuestsSid.GetSidString()
-        .Replace("-514", "-*");
+        .Replace("-514", "-*-514");
 
     public static string GuestAccountGlobPattern => WellKnownSidType
         .AccountGuestSid.GetSidString()
