@@ -330,7 +330,7 @@ public static class AdHelper
             DirectoryEntry? childEntry = null;
             try
             {
-                childEntry = new DirectoryEntry($"LDAP://{computerName}/{accountName}");
+                childEntry = new DirectoryEntry($"WinNT://{computerName}/{accountName}");
                 if (MatchesCurrentSidProperty(childEntry, principal.Sid))
                 {
                     return childEntry;
@@ -346,7 +346,7 @@ public static class AdHelper
             childEntry?.Dispose();
         }
 
-        DirectoryEntry container = new DirectoryEntry($"LDAP://{computerName}");
+        DirectoryEntry container = new DirectoryEntry($"WinNT://{computerName},computer");
         try
         {
             // Limits enumeration to user and group objects, so other child types are never
@@ -477,9 +477,9 @@ public static class AdHelper
             536870912 => "DomainAlias",     // Alias to domain group
             536870913 => "LocalGroup",      // Local alias
             805306368 => "NormalUser",
-            805306369 => "InterDomainTrust",
-            805306370 => "WorkstationTrust",
-            1073741824 => "Computer",
+            805306369 => "Computer",
+            805306370 => "InterDomainTrust",
+            1073741824 => "ApplicationGroup",
             1073741825 => "SecurityEnabledGroup",
             _ => CoreCommonStrings.Unknown
         };
