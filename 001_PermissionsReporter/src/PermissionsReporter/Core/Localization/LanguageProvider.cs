@@ -11,11 +11,11 @@ public static class LanguageProvider
     {
         { "English", "en-US" },
         { "Deutsch", "de-DE" },
-        { "русский", "es-ES" },
-        { "Українська", "it-IT" },
-        { "Español", "fr-FR" },
-        { "Português Brasileiro", "pt-PT" },
-        { "简体中文", "pl-PL" }
+        { "русский", "ru-RU" },
+        { "Українська", "uk-UA" },
+        { "Español", "es-ES" },
+        { "Português Brasileiro", "pt-BR" },
+        { "简体中文", "zh-CN" }
     };
 
     public static string? GetInstallerSelectedLanguageCulture()
