@@ -66,6 +66,18 @@ public class GlobalSettings
         Defaults();
     }
 
+    /// <summary>
+    /// Reads the encrypted properties before any member is written, so their getters encrypt and
+    /// clear the plaintext values ahead of the alphabetically earlier plaintext members.
+    /// </summary>
+    [OnSerializing]
+    void OnSerializing(StreamingContext context)
+    {
+        _ = OAuthAccessTokenEncrypted;
+        _ = OAuthRefreshTokenEncrypted;
+        _ = ProxyPasswordEncrypted;
+    }
+
     private void Defaults()
     {
         EnableTooltips = true;
