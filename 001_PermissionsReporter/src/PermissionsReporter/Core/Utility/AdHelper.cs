@@ -65,7 +65,7 @@ namespace PermissionsReporter.Core.Utility
     {
       // Returns null rather than an empty list when there is no history, so callers must check for
       // null.
-      if (de.NativeGuid != null && de.Properties["sidHistory"]?.Value != null && de.Properties["sidHistory"]?.Value is SecurityIdentifier[] sids && sids.Length != 0)
+      if (de.NativeGuid != null && de.Properties["sidHistory"]?.Value != null && de.Properties["sidHistory"].Cast<byte[]>().Select(b => new SecurityIdentifier(b, 0)).ToArray() is SecurityIdentifier[] sids && sids.Length != 0)
       {
         return sids.ToList();
       }
@@ -82,9 +82,9 @@ namespace PermissionsReporter.Core.Utility
         "objectsid",
         "primaryGroupToken"
       });
-      string ds = (string)group.Properties["objectsid"].Value;
-      // Uses the part of the stored path from the first '>' onward as the search root.
-      DirectoryEntry directoryEntry = new DirectoryEntry("LDAP://" + ds.Substring(ds.IndexOf(">", StringComparison.Ordinal)));
+      string ds = "<SID=" + new SecurityIdentifier((byte[])group.Properties["objectsid"].Value, 0).AccountDomainSid.Value + ">";
+      // Uses the domain object, bound by the domain part of the group's SID, as the search root.
+      DirectoryEntry directoryEntry = new DirectoryEntry("LDAP://" + ds);
       string filter = string.Format("(primaryGroupID={0})", group.Properties["primaryGroupToken"].Value);
       SearchResultCollection users = new DirectorySearcher(directoryEntry, filter, new string[1]
       {
