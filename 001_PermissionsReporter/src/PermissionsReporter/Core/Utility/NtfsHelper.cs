@@ -32,7 +32,7 @@ namespace PermissionsReporter.Core.Utility
       short ioControlCode = 1;
       if (WindowsApi.DeviceIoControl2(handle, 0x9C040U, ref ioControlCode, 2U, IntPtr.Zero, 0U, ref lpBytesReturned,
         IntPtr.Zero)) return;
-      Marshal.ThrowExceptionForHR(Marshal.GetLastWin32Error());
+      Marshal.ThrowExceptionForHR(Marshal.GetHRForLastWin32Error());
     }
 
     public static Core.NativeMethods.LinkTargetInfo GetLinkTargetInfo(string reparsePath)
