@@ -69,10 +69,8 @@ internal sealed partial class dje_qG4PEYWFGS35EK5H5R8CLJSM8QVLAAD3MWJKUUWLQQ5NNT
         code.Add(from.anc.aea(), new(from.anc, cag));
         code.Add(from.aor.aea(), new(from.aor, cca));
         code.Add(from.ams.aea(), new(from.ams, btn));
-        // This line is keyed by akv's code but stores ahw as the entry's item. Line 104 also
-        // stores ahw, so ahw appears in two entries with different routines. Anything that reads
-        // the item back from the entry looked up by akv's code gets ahw.
-        code.Add(from.akv.aea(), new(from.ahw, bua));
+        // This line is keyed by akv's code and stores akv as the entry's item.
+        code.Add(from.akv.aea(), new(from.akv, bua));
         code.Add(from.aju.aea(), new(from.aju, cak));
         code.Add(from.anr.aea(), new(from.anr, bwm));
         code.Add(from.air.aea(), new(from.air, cbn));
@@ -112,8 +110,7 @@ internal sealed partial class dje_qG4PEYWFGS35EK5H5R8CLJSM8QVLAAD3MWJKUUWLQQ5NNT
         code.Add(from.amz.aea(), new(from.amz, bqq));
         code.Add(from.ahx.aea(), new(from.ahx, btl));
         code.Add(from.alc.aea(), new(from.alc, bwg));
-        // This entry is keyed by ahw's own code, so it is separate from the entry that also holds
-        // ahw but is keyed by akv's code.
+        // This entry is keyed by ahw's own code and holds ahw.
         code.Add(from.ahw.aea(), new(from.ahw, cdr));
         code.Add(from.anz.aea(), new(from.anz, bun));
         code.Add(from.agq.aea(), new(from.agq, bwj));
