@@ -34,9 +34,12 @@ public class AccumulatorViewModel : ViewModelBase
             // Only the settings load tag matters here; all other tagged values are ignored.
             if (message.Tag == GenericKeys.UpdateGlobalSettings) // Settings were imported or reset
             {
-                // The reset runs on the messenger thread without the lock used by
+                // The reset runs on the messenger thread under the lock used by
                 // AccumulateWorker.
-                mainDataCache.Reset(); // Reset the data cache
+                lock (mainDataCache)
+                {
+                    mainDataCache.Reset(); // Reset the data cache
+                }
                 Rebind(); // Rebind the datagrid
             }
         });
