@@ -3,6 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
 using System.Windows;
@@ -166,7 +167,16 @@ public sealed class FolderNode : TreeNodeBase, IComparable<FolderNode>, INotifyP
 			try
 			{
 				using System.Drawing.Bitmap bitmap = PermissionsReporter.Core.Shell.ShellEx.GetBitmapFromFolderPath(FullPath, PermissionsReporter.Core.Shell.ShellEx.IconSizeEnum.Medium);
-				BitmapSource bitmapSource = System.Windows.Interop.Imaging.CreateBitmapSourceFromHBitmap(bitmap.GetHbitmap(), IntPtr.Zero, Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());
+				IntPtr hBitmap = bitmap.GetHbitmap();
+				BitmapSource bitmapSource;
+				try
+				{
+					bitmapSource = System.Windows.Interop.Imaging.CreateBitmapSourceFromHBitmap(hBitmap, IntPtr.Zero, Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());
+				}
+				finally
+				{
+					DeleteObject(hBitmap);
+				}
 				// A frozen bitmap can be read by threads other than the one that created it.
 				if (bitmapSource.CanFreeze)
 				{
@@ -807,8 +817,11 @@ public sealed class FolderNode : TreeNodeBase, IComparable<FolderNode>, INotifyP
 			}
 			return current;
 		}
-		return null;
+		return this;
 	}
+
+	[DllImport("gdi32.dll")]
+	private static extern bool DeleteObject(IntPtr hObject);
 
 	protected void OnPropertyChanged(string propertyName)
 	{
