@@ -110,9 +110,10 @@ namespace FolderTree
 					// nested member, and each member cascades to its own members in turn.
 					if (HasGroupMembers)
 						GroupMemberNodes.ForEach(e => { e.IsNodeVisible = newValue; });
-					// Only NestingStateVisibility is announced here; NodeVisibility, which also
-					// reads this switch, gets no change notification from this setter.
+					// NestingStateVisibility and NodeVisibility, which reads this switch, are both
+					// announced here.
 					OnPropertyChanged(nameof(NestingStateVisibility));
+					OnPropertyChanged(nameof(NodeVisibility));
 				}
 			}
 		}
@@ -314,7 +315,7 @@ namespace FolderTree
 		/// <inheritdoc/>
 		public override int GetHashCode()
 		{
-			return HashCode.Combine(GetApplyScope(), Allow, GetRights(), IsInherited, GetSecurityPrinicpalDetails(), IsNodeVisible, m_GroupMemberNodes, Parent);
+			return HashCode.Combine(GetApplyScope(), Allow, GetRights(), IsInherited, GetSecurityPrinicpalDetails(), IsNodeVisible, GroupMemberCount, Parent);
 		}
 		/// <summary>
 		/// Gets the background color to use for a node based on a list of basic permission types
