@@ -183,7 +183,8 @@ public sealed class PermissionTreeBuilder
 
 	/// <summary>
 	/// Rows match only when inheritance, no-propagate flag, allow/deny and SID are all equal and
-	/// both rights values count as small. The row with the narrower apply scope is the one removed.
+	/// both rights values count as small. The row with the narrower apply scope is the one removed,
+	/// and only when its rights are contained in the wider row's rights.
 	/// With equal scopes, node2 is removed and node1 stays.
 	/// </summary>
 	private static bool AreTrusteeNodesIdentical(
@@ -215,14 +216,16 @@ public sealed class PermissionTreeBuilder
 			return true;
 		}
 
-		if (IsLargerRightsType(node1.GetApplyScope(), node2.GetApplyScope()))
+		if (IsLargerRightsType(node1.GetApplyScope(), node2.GetApplyScope()) &&
+			(node1.GetRights() & ~node2.GetRights()) == 0)
 		{
 			removeNode = node1;
 			stayNode = node2;
 			return true;
 		}
 
-		if (IsLargerRightsType(node2.GetApplyScope(), node1.GetApplyScope()))
+		if (IsLargerRightsType(node2.GetApplyScope(), node1.GetApplyScope()) &&
+			(node2.GetRights() & ~node1.GetRights()) == 0)
 		{
 			removeNode = node2;
 			stayNode = node1;
