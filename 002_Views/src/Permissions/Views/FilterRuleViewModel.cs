@@ -10,12 +10,15 @@ public sealed class FilterRuleViewModel : ViewModelBase
   public FilterRuleViewModel( FilterRule filterRule )
     {
       _filterRule = filterRule;
-      // The rule is forced to basic-permissions type, overwriting whatever type it had.
-      _filterRule.FilterDataType = FilterDataType.PermissionsBasic;
-      // Defaults are applied through the setters, so a rule already holding these values raises no
-      // change notification.
-      FilterOperator = FilterOperator.Contains;
-      BasicPermissions = PermissionsItem.BasicPermissionType.FullControl;
+      if ( _filterRule.FilterDataType != FilterDataType.PermissionsBasic )
+        {
+          // A rule of another type is switched to basic-permissions type, overwriting whatever type it had.
+          _filterRule.FilterDataType = FilterDataType.PermissionsBasic;
+          // Defaults are applied through the setters, so a rule already holding these values raises no
+          // change notification.
+          FilterOperator = FilterOperator.Contains;
+          BasicPermissions = PermissionsItem.BasicPermissionType.FullControl;
+        }
     }
 
   public FilterOperator FilterOperator
