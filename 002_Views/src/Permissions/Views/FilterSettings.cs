@@ -107,11 +107,11 @@ namespace Permissions.Views
 
         public static void AddSidFilterGroup(PermissionsTreeNode acl)
         {
-            var ruleGroup = new FilterRuleGroup { FilterLogicalOperator = FilterLogicalOperator.And };
+            var ruleGroup = new FilterRuleGroup { FilterLogicalOperator = FilterLogicalOperator.Or };
 
             ruleGroup.AddRule(new FilterRule(FilterDataType.Text, FilterOperator.Equals, new FilterValue(acl.SidString), FilterCriteria.Sid));
             // Both rules hold the same SID, matched against the current SID and the SID history,
-            // under an And operator.
+            // under an Or operator.
             ruleGroup.AddRule(new FilterRule(FilterDataType.Text, FilterOperator.Equals, new FilterValue(acl.SidString), FilterCriteria.SidHistory)); 
 
             // New groups are always appended under the root's first child group, never directly
@@ -121,7 +121,7 @@ namespace Permissions.Views
 
         public static void AddAccountNameFilterGroup(PermissionsTreeNode acl)
         {
-            var ruleGroup = new FilterRuleGroup { FilterLogicalOperator = FilterLogicalOperator.And };
+            var ruleGroup = new FilterRuleGroup { FilterLogicalOperator = FilterLogicalOperator.Or };
 
             ruleGroup.AddRule(new FilterRule(FilterDataType.Text, FilterOperator.Equals, new FilterValue(acl.AccountName), FilterCriteria.AccountName));
             // The account name is matched against both the account name and the display name with
