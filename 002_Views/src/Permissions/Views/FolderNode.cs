@@ -3,6 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Data;
 using System.Windows.Interop;
@@ -30,6 +31,9 @@ public sealed class FolderNode : FileItem, IComparable<FolderNode?>, INotifyProp
 		new AsyncObservableCollection<FolderNode>();
 
 	private readonly NativeMethods.StrCmpLogicalDescendingComparer logicalComparer = new NativeMethods.StrCmpLogicalDescendingComparer();
+
+	[DllImport("gdi32.dll")]
+	private static extern bool DeleteObject(IntPtr hObject);
 
 	public enum NodeState : byte
 	{
@@ -160,9 +164,18 @@ public sealed class FolderNode : FileItem, IComparable<FolderNode?>, INotifyProp
 			try
 			{
 				using var bitmapFromFolderPath = ShellEx.GetBitmapFromFolderPath(FullPath, ShellEx.IconSizeEnum.ExtraLarge);
-				var bitmapSource = Imaging.CreateBitmapSourceFromHBitmap(bitmapFromFolderPath.GetHbitmap(),
-				                                                         IntPtr.Zero, Int32Rect.Empty,
-				                                                         BitmapSizeOptions.FromEmptyOptions());
+				var hBitmap = bitmapFromFolderPath.GetHbitmap();
+				BitmapSource bitmapSource;
+				try
+				{
+					bitmapSource = Imaging.CreateBitmapSourceFromHBitmap(hBitmap,
+					                                                     IntPtr.Zero, Int32Rect.Empty,
+					                                                     BitmapSizeOptions.FromEmptyOptions());
+				}
+				finally
+				{
+					DeleteObject(hBitmap);
+				}
 
 				if (bitmapSource.CanFreeze)
 				{
