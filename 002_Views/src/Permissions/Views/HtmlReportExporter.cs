@@ -34,8 +34,8 @@ namespace Permissions.Views
         ];
 
         /// <summary>
-        /// Built once, when the type is first initialised. The date placeholder therefore holds
-        /// that moment, not the time of each export.
+        /// Built once, when the type is first initialised. The date placeholder is refreshed at
+        /// the start of each export.
         /// </summary>
         private static readonly string?[,] placeHolders =
         {
@@ -98,6 +98,8 @@ namespace Permissions.Views
             // template therefore fails without leaving an empty report behind.
             VerifyCoreHtmlExportFilesExist(headerFilePathString,
                 footerFilePathString);
+
+            placeHolders[0, 1] = DateTime.Now.ToString(CultureInfo.CurrentCulture);
 
             // Create the item on the destination folder.
             using var f = File.Create(e.GetOutputPathString());
@@ -761,6 +763,7 @@ namespace Permissions.Views
                     ExecuteNodeHelper(writer, sNode.ChildFolderNodes, includeMemberData, includeEmptyGroups, false);
                 }
 
+                writer.WriteRaw("</div>");
                 writer.WriteEndElement();
             }
 
