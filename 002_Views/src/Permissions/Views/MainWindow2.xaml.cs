@@ -306,8 +306,8 @@ public sealed partial class MainWindow2 : Window
 
     /// <summary>
     /// Sorting is done on the shared data and the grid's own sort is cancelled. Each click moves
-    /// through three states: None to Ascending (sorted ascending), Ascending to Descending (no
-    /// re-sort here), then Descending to None (sorted descending).
+    /// through three states: None to Ascending (sorted ascending), Ascending to Descending (sorted
+    /// descending), then Descending to None (sorted descending).
     /// </summary>
     private void dirgridview_Sorting(object e, GridViewSortingEventArgs eventArgs)
     {
@@ -338,6 +338,7 @@ public sealed partial class MainWindow2 : Window
                     break;
                 case SortingState.Ascending:
                     eventArgs.NewSortingState = SortingState.Descending;
+                    DataRoot.GetInstance().SortItemsBy(node => propertyDescriptor.GetValue(node), true);
                     break;
                 default:
                     // Any other value of the old sorting state is rejected.
