@@ -99,6 +99,7 @@ namespace Permissions.Views
                         GroupMemberNodes?.ForEach(s => s.IsNodeVisible = value);
                     }
                     RaisePropertyChanged(nameof(IsNodeVisible));
+                    RaisePropertyChanged(nameof(NodeVisibility));
                 }
             }
         }
