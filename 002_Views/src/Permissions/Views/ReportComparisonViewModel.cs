@@ -727,6 +727,11 @@ namespace Permissions.Views
         /// </summary>
         public void StartComparison(bool runAsync)
         {
+            // A request while the worker is still busy does not start a second run.
+            if (runAsync && compareWorker.IsBusy)
+            {
+                return;
+            }
             IsComparing = true;
             IsComparisonComplete = false;
             CompareResults.Clear();
@@ -773,6 +778,7 @@ namespace Permissions.Views
                         FolderNode start = node.FindDescendantFolder(StartingPath);
                         if (start != null)
                         {
+                            selectedSource.Clear();
                             selectedSource.Add(start);
                             // The first root containing StartingPath ends the search, so only one
                             // starting folder is taken per side.
@@ -781,10 +787,7 @@ namespace Permissions.Views
                     }
                     // Reached only when StartingPath is empty or not found so far. Each root
                     // without a match still adds its selected folders.
-                    if (selectedSource.Count == 0)
-                    {
-                        CollectTopSelectedNodes(node, selectedSource);
-                    }
+                    CollectTopSelectedNodes(node, selectedSource);
                 }
                 foreach (FolderNode node in ReportResultsTarget.FolderNodes)
                 {
@@ -793,14 +796,12 @@ namespace Permissions.Views
                         FolderNode start = node.FindDescendantFolder(StartingPath);
                         if (start != null)
                         {
+                            selectedTarget.Clear();
                             selectedTarget.Add(start);
                             break;
                         }
                     }
-                    if (selectedTarget.Count == 0)
-                    {
-                        CollectTopSelectedNodes(node, selectedTarget);
-                    }
+                    CollectTopSelectedNodes(node, selectedTarget);
                 }
                 // Selections are applied only when both sides have one. If only one side has
                 // selected folders, neither is used and both sides compare whole trees. For
