@@ -10,7 +10,7 @@ public class FileTypeData
 
 	public required OwnerData Parent { get; init; }
 	
-	public long PreferredSpacialMetric => Project.Instance.TreeMapPreferSizeMetric ? Count : Size;
+	public long PreferredSpacialMetric => Project.Instance.TreeMapPreferSizeMetric ? Size : Count;
 	
 	// File byte size
 	public long Size { get; set; }
