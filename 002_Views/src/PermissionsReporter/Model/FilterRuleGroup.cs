@@ -84,7 +84,7 @@ public class FilterRuleGroup : ObservableObject
 	{
 		ChildGroups.Clear();
 		ChildRules.Clear();
-		ChildGroups.Add(new());
+		ChildGroups.Add(new FilterRuleGroup(this));
 	}
 
 	public bool HasGroupMemberTargetRules()
