@@ -52,18 +52,23 @@ public sealed class AsyncObservableCollection<T> : ObservableCollection<T>
   /// <param name="clearFirst">True to remove the existing items before adding</param>
   public void AddRange2(IEnumerable<T> items, bool clearFirst)
     {
-    if (clearFirst)
+    InvokeOnDispatcher(Do);
+
+    void Do()
       {
-      // Clearing and adding touch the inner list directly, so no per-item event is raised and
-      // these steps run on the calling thread, not through the dispatcher.
-      Items!.Clear();
+      if (clearFirst)
+        {
+        // Clearing and adding touch the inner list directly, so no per-item event is raised and
+        // these steps run on the GUI thread through the dispatcher.
+        Items!.Clear();
+        }
+
+      ((List<T>)Items!).AddRange(items);
+
+      // One Reset stands for the whole bulk change: Count, the indexer and the item list all move
+      // together, so views rebuild once instead of once per item.
+      OnReset();
       }
-
-    ((List<T>)Items!).AddRange(items);
-
-    // One Reset stands for the whole bulk change: Count, the indexer and the item list all move
-    // together, so views rebuild once instead of once per item.
-    InvokeOnDispatcher(OnReset);
     }
 
   /// <summary>
