@@ -168,6 +168,7 @@ namespace PermissionsReporter.Utility
                             // Looks the column up by its saved UniqueName, so columns renamed or
                             // removed since the save affect how restore behaves.
                             GridViewColumn column = dataGrid.Columns[proxy.UniqueName];
+                            if (column == null) { continue; }
                             // Applied in saved order; e.g. saved indexes 2, 0, 1 are set one at a
                             // time, and each assignment can shift the other columns.
                             column.DisplayIndex = proxy.DisplayOrder;
