@@ -1425,6 +1425,14 @@ namespace PermissionsReporter.Views
 
             #region Report Data
 
+            // The saved format is applied first so the guarded include setters below are judged
+            // against it rather than the format selected before loading.
+            XmlNode _savedFileExportFormat = _rootNode.SelectSingleNode("FileExportFormat");
+            if(_savedFileExportFormat != null)
+            {
+                FileExportFormat = Enum.Parse<ExportFileFormat>(_savedFileExportFormat.InnerText);
+            }
+
             // Each setting is optional: a missing element leaves the current value. Values are
             // applied one at a time, so a parse failure part way leaves the earlier ones applied.
             XmlNode _includeNestedMemberData = _rootNode.SelectSingleNode("IncludeNestedMemberData");
@@ -1450,9 +1458,9 @@ namespace PermissionsReporter.Views
             XmlNode _includeOwnerData = _rootNode.SelectSingleNode("IncludeOwnerData");
             if(_includeOwnerData != null)
             {
-                // These guarded setters are judged against the format in effect before
-                // FileExportFormat is read further down. A file saved as HTML and loaded while XML
-                // is selected therefore drops its owner, file, folder and share choices.
+                // These guarded setters are judged against the format already applied from the
+                // file above, so a file saved as HTML keeps its owner, file, folder and share
+                // choices whatever format was selected before loading.
                 IncludeOwnerData = Convert.ToBoolean(_includeOwnerData.InnerText);
             }
 
