@@ -804,7 +804,7 @@ public sealed class PermissionsStore : IPrincipalStore
         // group.
         FilterRuleGroup? activeFilter = filter is null ? null : GetIncludeRules();
 
-        foreach (FolderNode node in RootFolderNodes)
+        foreach (FolderNode node in GetRootFolderNodesSnapshot())
         {
             ApplyFilterRecursive(activeFilter, node);
         }
@@ -834,9 +834,17 @@ public sealed class PermissionsStore : IPrincipalStore
 
         if (folderNode.HasFolderNodes)
         {
-            for (int i = 0; i < folderNode.ChildFolderNodes.Count; i++)
+            var childFolderNodes = folderNode.ChildFolderNodes;
+            FolderNode[] children;
+            // ReSharper disable once InconsistentlySynchronizedField
+            lock (childFolderNodes)
             {
-                FolderNode child = folderNode.ChildFolderNodes[i];
+                children = childFolderNodes.ToArray();
+            }
+
+            for (int i = 0; i < children.Length; i++)
+            {
+                FolderNode child = children[i];
                 ApplyFilterRecursive(filter, child);
             }
         }
