@@ -327,7 +327,7 @@ public sealed class PrincipalImporter
 		_cancel = false;
 
 		// Progress events come from the wrapping stream as it is read, in 16384-byte steps.
-		using var fs = new ProgressStream(new FileStream(reportPath, FileMode.Open), 16384);
+		using var fs = new ProgressStream(new FileStream(reportPath, FileMode.Open, FileAccess.Read, FileShare.Read), 16384);
 		if (originalProgress != null)
 		{
 			fs.ProgressChanged += (s, e) =>
