@@ -22,6 +22,7 @@ public sealed class ProjectScanner : IDisposable
     private const int ErrorSessionCredentialConflict = 1219;
 
     private long _activeNodeCount;
+    private readonly object _nodeCompleteLock = new();
     private ScanOperation? _context;
     private bool _enableProjectFilterRuleFiltering;
     private PermissionsStore? _progressService;
@@ -591,6 +592,7 @@ public sealed class ProjectScanner : IDisposable
 
         result.SelfScanComplete = true;
 
+        lock (_nodeCompleteLock)
         while (true)
         {
             if (!result.SelfScanComplete || result.HasScanningChild())
