@@ -370,6 +370,7 @@ public sealed class HtmlReportExporter : ExportWriter
     /// <param name="context">The export settings and destination</param>
     public override void WriteReport(ExportContext context)
     {
+        _htmlReportData[0, 1] = DateTime.Now.ToString(CultureInfo.CurrentCulture);
         var appTemplatePath = PathHelper.GetAppTemplatePath();
         var sourceHeaderFileName = Path.Combine(appTemplatePath, GlobalStrings.HtmlHeaderFileName);
         var sourceFooterFileName = Path.Combine(appTemplatePath, GlobalStrings.HtmlFooterFileName);
