@@ -262,9 +262,8 @@ public sealed class SecurityPrincipalCache
     /// </summary>
     public List<SecurityPrincipalDetails> GetGroups()
     {
-        // GetPrincipals(false) already drops groups, so a result here depends on IsGroup
-        // disagreeing with Type.
-        return [.. GetPrincipals(false).Where(static p => p.IsGroup)];
+        // Groups are read from the main cache, since the direct-permission maps hold no groups.
+        return [.. _PrincipalPermissionsCache.Values.Where(static p => p.IsGroup).DistinctBy(static p => p.SidString)];
     }
 
     /// <summary>
