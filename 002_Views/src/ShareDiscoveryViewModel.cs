@@ -348,10 +348,10 @@ public sealed partial class ShareDiscoveryViewModel : ViewModelBase
 		if ((openFileDialog.ShowDialog() == true) &&
 			!string.IsNullOrEmpty(openFileDialog.FileName))
 		{
-			// Lines are joined with spaces, which are not separators, so each server should be
-			// separated by a comma, semicolon or bar inside the file.
+			// Lines are joined with commas, so the file may list one server per line or use a
+			// comma, semicolon or bar between servers.
 			var lines = File.ReadLines(openFileDialog.FileName);
-			var joinedServerNames = string.Join(" ", lines);
+			var joinedServerNames = string.Join(",", lines);
 			ServerNames = joinedServerNames;
 		}
 	}
@@ -377,7 +377,7 @@ public sealed partial class ShareDiscoveryViewModel : ViewModelBase
 			enumeratedPaths.Add(FolderPath);
 		}
 		// Folders from import file textbox
-		else if (PathCommon.GetFileExistsLong(ImportFilePath))
+		else if (InputModeFolderImport && PathCommon.GetFileExistsLong(ImportFilePath))
 		{
 			var lines = File.ReadLines(ImportFilePath);
 			// Blank lines and folders that do not exist at read time are dropped silently.
