@@ -576,7 +576,7 @@ namespace Views
         try
         {
           ImportDataInvoke();
-          IsDataImportComplete = true;
+          IsDataImportComplete = !IsCancelled;
         }
         catch ( Exception x )
         {
@@ -597,6 +597,7 @@ namespace Views
     private void OnBgWorkerSearchDoWork(object? sender, DoWorkEventArgs e)
     {
       ImportDataInvoke();
+      e.Cancel = IsCancelled;
     }    
 
     /// <summary>
@@ -784,6 +785,10 @@ namespace Views
         catch ( Exception x )
         {
           throw new Exception( string.Format( DialogStrings.ComparisonFailed, x.Message ), x );
+        }
+        finally
+        {
+          IsComparing = false;
         }
       }
     }
