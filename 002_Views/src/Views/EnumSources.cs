@@ -40,11 +40,11 @@ public static class EnumSources
     /// <summary>
     /// Gets the operators offered for text filter criteria.
     /// </summary>
-    public static IEnumerable<PermissionsReporter.Model.FilterOperator> TextFilterOperators => EqualityOperators;
+    public static IEnumerable<PermissionsReporter.Model.FilterOperator> TextFilterOperators => LikeOperators;
     /// <summary>
     /// Gets the operators offered for numeric filter criteria.
     /// </summary>
-    public static IEnumerable<PermissionsReporter.Model.FilterOperator> NumericFilterOperators => LikeOperators;
+    public static IEnumerable<PermissionsReporter.Model.FilterOperator> NumericFilterOperators => EqualityOperators;
     /// <summary>
     /// Gets the principal types offered in the principal search dropdown.
     /// </summary>
