@@ -516,7 +516,7 @@ namespace Views
         {
             if (_Exporter != null)
             {
-                return _Exporter.IsCancelled();
+                return !_Exporter.IsCancelled();
             }
             return false;
         }
