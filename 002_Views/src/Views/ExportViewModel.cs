@@ -558,6 +558,13 @@ namespace Views
                         IncludeEventLogData = Convert.ToBoolean(filePermReportNode.InnerText);
                     }
 
+                    var formatNode = cfg.SelectSingleNode("FileExportFormat");
+                    if (formatNode != null)
+                    {
+                        FileExportFormat =
+                            (ExportFileFormat)Enum.Parse(typeof(ExportFileFormat), formatNode.InnerText);
+                    }
+
                     var nodeOwnerData = cfg.SelectSingleNode("IncludeOwnerReport");
                     if (nodeOwnerData != null)
                     {
@@ -588,9 +595,9 @@ namespace Views
                         IncludeSharePermissionsData = Convert.ToBoolean(seaEnabled.InnerText);
                     }
 
-                    // The format is applied after the section flags above, so those setters were
-                    // judged against the format in place before loading. For example, if the
-                    // current format is Csv, loaded owner, file and share flags are ignored.
+                    // The format is also applied before the section flags above, so those setters
+                    // were judged against the loaded format. For example, if the loaded format is
+                    // Csv, loaded owner, file and share flags are ignored.
                     var node = cfg.SelectSingleNode("FileExportFormat");
                     if (node != null)
                     {
