@@ -53,8 +53,8 @@ public sealed partial class AdObjectPickerControl : IFilterView
             picker.MultiSelect = true;
             picker.ShowAdvancedView = true;
             // The order of these attributes sets the FetchedAttributes indexes used below: 0 is
-            // objectSid, 1 is name, 2 is samAccountName.
-            picker.AttributesToFetch = new Collection<string> { "objectSid", "name", "samAccountName" };
+            // objectSid, 1 is displayName, 2 is samAccountName.
+            picker.AttributesToFetch = new Collection<string> { "objectSid", "displayName", "samAccountName" };
             if (picker.ShowDialog() == System.Windows.Forms.DialogResult.OK)
             {
                 List<string> selectedPrincipals = new List<string>();
