@@ -42,7 +42,7 @@ namespace Views
             set
             {
                 // Notification is raised only when the stored value changes.
-                if (this.filterRule.FilterValue.Value != value)
+                if (!object.Equals(this.filterRule.FilterValue.Value, value))
                 {
                     this.filterRule.FilterValue.Value = value;
                     this.RaisePropertyChanged(() => AccountType);
