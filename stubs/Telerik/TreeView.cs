@@ -169,6 +169,14 @@ namespace Telerik.Windows.Controls
             }
         }
 
+        /// <summary>
+        /// The container of <paramref name="item"/> at any depth, or null while it has none.
+        /// </summary>
+        public RadTreeViewItem ContainerFromItemRecursive(object item)
+        {
+            return FindContainer(this, item);
+        }
+
         protected override DependencyObject GetContainerForItemOverride()
         {
             return new RadTreeViewItem();

@@ -367,9 +367,15 @@ public sealed partial class FolderTreeView : UserControl
         treeView.BringPathIntoView(entry.Parent.JoinSegments());
         if ((object)entry is GroupNode)
         {
-            // Group nodes are matched by key among the siblings of the selected container, not by
-            // reference; this needs a selected container.
-            foreach (object? child in treeView.SelectedContainer!.ParentItem.Items)
+            // Group nodes are matched by key among the members of the permission row that holds
+            // them, not by reference, since each enumeration builds new member nodes; this needs
+            // that row's container to exist.
+            PermissionsNode? holder = entry.Parent.PermissionsNodes.FirstOrDefault(p => p.GroupMemberNodes.Any(m => m.GetKey().Equals(entry.GetKey())));
+            if (holder == null || treeView.ContainerFromItemRecursive(holder) is not RadTreeViewItem parentContainer)
+            {
+                return;
+            }
+            foreach (object? child in parentContainer.Items)
             {
                 if (child is GroupNode group && group.GetKey().Equals(entry.GetKey()))
                 {
