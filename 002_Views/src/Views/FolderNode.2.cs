@@ -12,6 +12,7 @@ using System.ComponentModel;
 using System.Drawing;
 using System.Linq;
 using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
 using System.Windows;
@@ -330,7 +331,16 @@ public sealed partial class FolderNode : NodeBase, IComparable<FolderNode>, INot
 				using Bitmap bitmap = ShellEx.GetBitmapFromFolderPath(FullPath, ShellEx.IconSizeEnum.Small32);
 				// The source is frozen so it can be used from threads other than the one that
 				// created it.
-				BitmapSource bitmapSource = Imaging.CreateBitmapSourceFromHBitmap(bitmap.GetHbitmap(), IntPtr.Zero, Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());
+				IntPtr hBitmap = bitmap.GetHbitmap();
+				BitmapSource bitmapSource;
+				try
+				{
+					bitmapSource = Imaging.CreateBitmapSourceFromHBitmap(hBitmap, IntPtr.Zero, Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());
+				}
+				finally
+				{
+					DeleteBitmapHandle(hBitmap);
+				}
 				if (bitmapSource.CanFreeze)
 				{
 					bitmapSource.Freeze();
@@ -1271,6 +1281,10 @@ public sealed partial class FolderNode : NodeBase, IComparable<FolderNode>, INot
 	{
 		PropertyChanged?.Invoke(this, PropertyChangeArgsFactory.Create(propertyName));
 	}
+
+	[DllImport("gdi32.dll", EntryPoint = "DeleteObject")]
+	[return: MarshalAs(UnmanagedType.Bool)]
+	private static extern bool DeleteBitmapHandle(IntPtr hObject);
 
 	private void RaiseAsyncDisplayRefreshCore()
 	{
