@@ -269,12 +269,12 @@ public sealed partial class FolderNode
 
 	public void ExpandToDepth(int depth)
 	{
-		// A folder is expanded when its depth is below the limit. The recursion only visits
-		// shallower children, so deeper folders keep their current expansion.
+		// A folder is expanded when its depth is below the limit. The recursion visits every
+		// child, so deeper folders are collapsed.
 		Expanded = Depth < depth;
 		if (HasFolderNodes)
 		{
-			foreach (FolderNode childFolder in ChildFolderNodes.Where(folder => folder.Depth < depth))
+			foreach (FolderNode childFolder in ChildFolderNodes.ToList())
 			{
 				childFolder.ExpandToDepth(depth);
 			}
