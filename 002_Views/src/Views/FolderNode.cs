@@ -653,7 +653,10 @@ namespace Views
 
 				if (this.Parent.HasFolderNodes)
 				{
-					this.Parent.ChildFolderNodes.Remove(this);
+					lock (this.Parent.ChildFolderNodes)
+					{
+						this.Parent.ChildFolderNodes.Remove(this);
+					}
 				}
 
 				this.Parent.NotifyStateChanged(true);
@@ -700,9 +703,9 @@ namespace Views
 
 			if (this.HasFolderNodes)
 			{
-				// Children at the limit are not visited, so deeper nodes keep whatever expanded
-				// state they already had.
-				foreach (FolderNode node in this.ChildFolderNodes.Where(child => child.Depth < maxExpandToLevel))
+				// Children past the limit are not visited, so deeper nodes keep whatever expanded
+				// state they already had beneath a collapsed parent.
+				foreach (FolderNode node in this.ChildFolderNodes.Where(child => child.Depth <= maxExpandToLevel))
 				{
 					node.ExpandToDepth(maxExpandToLevel);
 				}
@@ -722,8 +725,8 @@ namespace Views
 
 			lock (this.PermissionsNodes)
 			{
-				// Replaces the entries instead of appending them, so calling this twice for the
-				// same folder keeps only the second set.
+				// Appends the entries (the list is not cleared first), so each call adds its set to
+				// the folder's entries and to the statistics.
 				this.PermissionsNodes.ReplaceItems(nodes, false);
 
 				for (int i = 0; i < nodes.Count; i++)
