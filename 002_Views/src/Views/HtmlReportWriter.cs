@@ -45,9 +45,8 @@ public sealed class HtmlReportWriter : ReportExportBase
     private static readonly string[,] templateReplacements;
 
     /// <summary>
-    /// Everything here runs once per process. The timestamp in templateReplacements is therefore
-    /// the time the type was first used, not the time of each report, so two reports in one session
-    /// show the same time.
+    /// Everything here runs once per process. WriteReport refreshes the timestamp in
+    /// templateReplacements before each report, so each report shows its own time.
     /// </summary>
     static HtmlReportWriter()
     {
@@ -134,6 +133,7 @@ public sealed class HtmlReportWriter : ReportExportBase
         string path = Path.Combine(templatePath, GlobalStrings.HtmlHeaderFileName);
         string path2 = Path.Combine(templatePath, GlobalStrings.HtmlFooterFileName);
         ValidateTemplates(path, path2);
+        templateReplacements[0, 1] = DateTime.Now.ToString(CultureInfo.CurrentCulture);
         using FileStream fileStream = File.Create(settings.cti());
         if (GlobalSettings.Instance.EnableNtfsCompression)
         {
@@ -805,10 +805,12 @@ public sealed class HtmlReportWriter : ReportExportBase
             // Otherwise WritePrincipalDetails might not write that anchor.
             if (linkGroups && node.fhk().Type == SecurityPrincipalDetails.PrincipalType.Group && (node.HasGroupMembers | showAllPrincipals))
             {
+                writer.WriteStartElement("TD");
                 writer.WriteStartElement("A");
                 writer.WriteAttributeString("href", "#" + node.AccountName);
                 writer.WriteString(node.DisplayName ?? string.Empty);
                 writer.WriteEndElement();
+                writer.WriteFullEndElement();
             }
             else
             {
