@@ -196,7 +196,7 @@ namespace Views
                 {
                     Logger.Instance.SaveLog(saveFileDialog.FileName);
                     IDialogService? dialogService = AppHost.GetInstance().GetServices().GetService<IDialogService>();
-                    dialogService?.SendEmail("Saved log to " + saveFileDialog.FileName, null);
+                    dialogService?.ShowMessage("Saved log to " + saveFileDialog.FileName, null);
                 }
                 catch (Exception ex)
                 {
