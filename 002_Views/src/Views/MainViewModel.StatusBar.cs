@@ -1333,6 +1333,7 @@ public sealed partial class MainViewModel : ViewModelBase
             string path = Project.Instance.ProjectPath;
             if (string.IsNullOrEmpty(Project.Instance.ProjectPath) | saveAs)
             {
+                path = string.Empty;
                 string lastProjectPath = UISettingsManager.GetLastProjectPath();
                 // Save As always suggests the default name. A plain save of an unsaved project
                 // reuses the last project's file name.
