@@ -1131,6 +1131,7 @@ public sealed partial class MainViewModel : ViewModelBase
                 // suggested when there is one.
                 var defaultFilename = string.IsNullOrEmpty(AppSettings.GetTertiaryText()) || saveAs ? ResourceStringLoader.GetString(401187847) : Path.GetFileName(AppSettings.GetTertiaryText());
 
+                fileToSaveAs = string.Empty;
                 var dlg = new Microsoft.Win32.SaveFileDialog
                 {
                     FileName = defaultFilename,
