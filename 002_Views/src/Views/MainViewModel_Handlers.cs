@@ -96,7 +96,12 @@ public sealed partial class MainViewModel
         var wasInStartupMode = StartupState.Instance.IsCommandLineRun;
 
         AnalysisRunner.Instance.StartAnalysis(Project.Instance, ReportContext.Instance, interactive)
-            .ContinueWith(_ => CompleteScan(wasInStartupMode), TaskScheduler.FromCurrentSynchronizationContext());
+            .ContinueWith(t =>
+            {
+                if (t.Exception is not null)
+                    Logger.Instance.AddError(t.Exception.GetBaseException(), string.Empty);
+                CompleteScan(wasInStartupMode);
+            }, TaskScheduler.FromCurrentSynchronizationContext());
 
         // Command-line runs have no live progress display, so neither the counts nor the progress
         // timer are started for them.
