@@ -179,6 +179,7 @@ public sealed partial class MainViewModel
                 };
 
                 // Show save file dialog box
+                filePath = string.Empty;
                 var result = dlg.ShowDialog();
 
                 // Process save file dialog box results
