@@ -466,7 +466,7 @@ namespace Views
                                 {
                                     ContextMenus.GotoItemCommandPrefix
                                 },
-                                StringSplitOptions.RemoveEmptyEntries);
+                                StringSplitOptions.None);
 
                             // Check
                             if (result.Length == 2)
