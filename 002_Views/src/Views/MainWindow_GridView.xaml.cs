@@ -24,10 +24,10 @@ namespace Views
             var helper = new GridViewPersistenceHelper();
             var majorProductVersion = VersionHelper.GetMajorProductVersion();
 
-            folderPermissionsView.SaveLayout(helper, majorProductVersion);
-            filePermissionsView.SaveLayout(helper, majorProductVersion);
-            principalPermissionsView.SaveLayout(helper, majorProductVersion);
-            sharePermissionsView.SaveLayout(helper, majorProductVersion);
+            folderPermissionsView.RestoreLayout(helper, majorProductVersion);
+            filePermissionsView.RestoreLayout(helper, majorProductVersion);
+            principalPermissionsView.RestoreLayout(helper, majorProductVersion);
+            sharePermissionsView.RestoreLayout(helper, majorProductVersion);
         }
 
         /// <summary>
