@@ -365,7 +365,7 @@ namespace Views
 
         public override int GetHashCode()
         {
-            return HashCode.Combine<AccessRuleBase.ApplyScope, bool?, FileSystemRights, bool, SecurityPrincipalDetails, bool, List<PermissionNode>, FolderNode>(GetApplyScope(), Allow, GetFileSystemRights(), IsInherited, GetPrincipal(), IsNodeVisible, groupMemberNodes, Parent);
+            return HashCode.Combine<AccessRuleBase.ApplyScope, bool?, FileSystemRights, bool, SecurityPrincipalDetails, int, FolderNode>(GetApplyScope(), Allow, GetFileSystemRights(), IsInherited, GetPrincipal(), GroupMemberCount, Parent);
         }
 
         public static SolidColorBrush GetDescriptionBrush(List<AccessRuleBase.BasicPermissionType> permissions)
