@@ -635,6 +635,11 @@ namespace Views
 
         public void CompareReports(bool useBackgroundWorker)
         {
+            if (useBackgroundWorker && _workerCompare.IsBusy)
+            {
+                return;
+            }
+
             IsComparing = true;
             IsComparisonComplete = false;
 
