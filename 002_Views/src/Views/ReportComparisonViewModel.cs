@@ -727,16 +727,15 @@ namespace Views
                         var folder = rootFolder.FindDescendantFolder(StartingPath);
                         if (folder != null)
                         {
+                            lhsFolders.Clear();
                             lhsFolders.Add(folder);
                             break;
                         }
                     }
 
-                    // Selected folders are gathered only while no StartingPath match has been
-                    // added. Once a root has contributed selected folders, the later roots are not
-                    // searched for StartingPath.
-                    if (lhsFolders.Count == 0)
-                        DiscoverSelectedFolderNodes(rootFolder, lhsFolders);
+                    // Selected folders are gathered from every root. A StartingPath match in a
+                    // later root replaces any selected folders gathered so far.
+                    DiscoverSelectedFolderNodes(rootFolder, lhsFolders);
                 }
 
                 // Now search the target report for the same nodes as found in
@@ -748,13 +747,13 @@ namespace Views
                         var folder = reportResultsTargetRootFolder.FindDescendantFolder(StartingPath);
                         if (folder != null)
                         {
+                            rhsFolders.Clear();
                             rhsFolders.Add(folder);
                             break;
                         }
                     }
 
-                    if (rhsFolders.Count == 0)
-                        DiscoverSelectedFolderNodes(reportResultsTargetRootFolder, rhsFolders);
+                    DiscoverSelectedFolderNodes(reportResultsTargetRootFolder, rhsFolders);
                 }
 
                 // Selected nodes are used only when both reports yield at least one. If either
