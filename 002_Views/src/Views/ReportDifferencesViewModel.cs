@@ -684,6 +684,11 @@ namespace Views
 
 		public void CompareReports(bool useBackgroundWorker)
 		{
+			if (useBackgroundWorker && this.m_compareWorker.IsBusy)
+			{
+				return;
+			}
+
 			this.IsComparing = true;
 			this.IsComparisonComplete = false;
 
