@@ -892,6 +892,14 @@ namespace Views
 				return;
 			}
 
+			// The saved format is applied before the include flags, so the guarded setters accept
+			// the values the file holds.
+			XmlNode formatNode = xmlRoot.SelectSingleNode("export-file-format");
+			if (formatNode != null)
+			{
+				FileExportFormat = Enum.Parse<ExportFileFormat>(formatNode.InnerText);
+			}
+
 			// Read values out.
 			XmlNode xmlNode = xmlRoot.SelectSingleNode("include-principals");
 			if (xmlNode != null)
@@ -1022,10 +1030,9 @@ namespace Views
 				IncludePermissionsTableGroupMembers = Convert.ToBoolean(xmlNode.InnerText);
 			}
 
-			// The format is applied after all the include flags. The guarded setters (folder,
-			// file, share and owner data) accept a value only when the format that was current
-			// before loading allows it. A file saved under CSV or XML can therefore leave those
-			// flags unchanged.
+			// The format was already applied before the include flags, so the guarded setters
+			// (folder, file, share and owner data) followed the saved format. Setting the same
+			// format again here changes nothing.
 			xmlNode = xmlRoot.SelectSingleNode("export-file-format");
 			if (xmlNode != null)
 			{
