@@ -62,7 +62,7 @@ public sealed class ScheduledTasksViewModel : ViewModelBase {
         // The list is filled once before the timer starts, so the first tick refreshes loaded
         // items.
         LoadTasks();
-        refreshTimer.Tick += OnRefreshTimerTick;
+        AttachRefreshTimer(refreshTimer, this);
         refreshTimer.Start();
     }
 
@@ -82,6 +82,26 @@ public sealed class ScheduledTasksViewModel : ViewModelBase {
         catch (Exception)
         {
         }
+    }
+
+    /// <summary>
+    /// Hooks the tick through a weak reference so the running timer does not keep the view model
+    /// alive; the timer stops once the view model has been collected.
+    /// </summary>
+    private static void AttachRefreshTimer(DispatcherTimer timer, ScheduledTasksViewModel owner)
+    {
+        WeakReference<ScheduledTasksViewModel> weakOwner = new WeakReference<ScheduledTasksViewModel>(owner);
+        timer.Tick += (sender, e) =>
+        {
+            if (weakOwner.TryGetTarget(out ScheduledTasksViewModel? target))
+            {
+                target.OnRefreshTimerTick(sender, e);
+            }
+            else
+            {
+                timer.Stop();
+            }
+        };
     }
 
     public RelayCommand NewTaskCommand
