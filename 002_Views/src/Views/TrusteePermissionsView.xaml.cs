@@ -155,9 +155,10 @@ namespace Views {
             default:
                 throw new global::System.ComponentModel.InvalidEnumArgumentException();
             }
-            // The grid is always refilled with expanded items, whatever the group-members toggle
-            // shows.
-            this.AccountGrid.ResetItemsSource(ReportContext.GetInstance().GetExpandedItems());
+            // The grid is refilled with expanded items only when the group-members toggle is on.
+            this.AccountGrid.ResetItemsSource((this.GroupMembersToggle.IsChecked.GetValueOrDefault()
+                            ? ReportContext.GetInstance().GetExpandedItems()
+                            : ReportContext.GetInstance().GetItems()));
             global::PermissionsReporter.Core.Utility.MemoryManagement.FlushMemory();
             // Cancelling stops the grid from sorting the items a second time on top of the source
             // order.
