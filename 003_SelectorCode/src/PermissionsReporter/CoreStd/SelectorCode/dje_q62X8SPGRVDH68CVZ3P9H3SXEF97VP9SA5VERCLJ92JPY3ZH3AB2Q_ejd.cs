@@ -138,7 +138,7 @@ namespace PermissionsReporter.CoreStd.SelectorCode
                 { selectors.yc.mr(), new ej(selectors.yc, fl.bqu ?? (fl.bqu = new fm(bfv))) },
                 { selectors.wp.mr(), new ej(selectors.wp, fl.bpl ?? (fl.bpl = new fm(axw))) },
                 { selectors.yq.mr(), new ej(selectors.yq, fl.bki ?? (fl.bki = new fm(bcl))) },
-                { selectors.sk.mr(), new ej(selectors.xi, fl.brj ?? (fl.brj = new fm(bdg))) },
+                { selectors.sk.mr(), new ej(selectors.sk, fl.brj ?? (fl.brj = new fm(bdg))) },
                 { selectors.xy.mr(), new ej(selectors.xy, fl.bol ?? (fl.bol = new fm(aws))) },
                 { selectors.rh.mr(), new ej(selectors.rh, fl.bjx ?? (fl.bjx = new fm(bgo))) },
                 { selectors.ur.mr(), new ej(selectors.ur, fl.bmp ?? (fl.bmp = new fm(bbw))) },
