@@ -31,7 +31,7 @@ public static class WellKnownSidHelper
 
     public static string DomainAdminsGlobPattern => WellKnownSidType
         .AccountDomainAdminsSid.GetSidString()
-        .Replace("-512", "-*");
+        .Replace("-512", "-*-512");
 
     public static string DomainGuestsGlobPattern => WellKnownSidType
         .AccountDomainGuestsSid.GetSidString()
@@ -39,7 +39,7 @@ public static class WellKnownSidHelper
 
     public static string GuestAccountGlobPattern => WellKnownSidType
         .AccountGuestSid.GetSidString()
-        .Replace("-501", "-*");
+        .Replace("-501", "-*-501");
 
     public static SecurityIdentifier EveryoneSid => new(EveryoneSidString);
 
