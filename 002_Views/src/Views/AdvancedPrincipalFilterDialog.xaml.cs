@@ -47,7 +47,7 @@ namespace Views
                 picker.ShowAdvancedView = true;
                 // Fetched attributes come back in this order, and the indexes 0, 1 and 2 below
                 // depend on it.
-                picker.AttributesToFetch = new Collection<string> { AdAttributeNames.ObjectSid, AdAttributeNames.Name, AdAttributeNames.SamAccountName };
+                picker.AttributesToFetch = new Collection<string> { AdAttributeNames.ObjectSid, AdAttributeNames.DisplayName, AdAttributeNames.SamAccountName };
                 if (picker.ShowDialog() == System.Windows.Forms.DialogResult.OK)
                 {
                     var input = new List<string>();
