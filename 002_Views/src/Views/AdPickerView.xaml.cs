@@ -38,7 +38,7 @@ namespace Views
             try
             {
                 // AttributesToFetch order fixes the FetchedAttributes indices used below: 0 is
-                // objectSid, 1 is name, 2 is sAMAccountName. Reordering this list breaks those
+                // objectSid, 1 is displayName, 2 is sAMAccountName. Reordering this list breaks those
                 // lookups.
                 var picker = new DirectoryObjectPickerDialog
                 {
@@ -50,7 +50,7 @@ namespace Views
                     DefaultLocations = Locations.JoinedDomain,
                     MultiSelect = true,
                     ShowAdvancedView = true,
-                    AttributesToFetch = new Collection<string> { "objectSid", "name", "sAMAccountName" }
+                    AttributesToFetch = new Collection<string> { "objectSid", "displayName", "sAMAccountName" }
                 };
 
                 using (picker)
