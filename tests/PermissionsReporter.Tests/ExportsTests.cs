@@ -81,6 +81,17 @@ public class ExportsTests : IDisposable
             false, false, false, false, false, false, false, false, false, false, false, false, false, false, false,
             new Progress<ScanTarget>());
 
+    // Job 27: entries added one at a time, as the import adds them, are all kept and all counted.
+    [Fact]
+    public void EntriesAddedOneAtATime_AreAllCountedInTheStatistics()
+    {
+        PermissionsStore.GetInstance().ResetStore();
+        var folder = Folder(@"D:\Data", ("alice", FileSystemRights.Modify, true, false), ("bob", FileSystemRights.ReadAndExecute, true, true));
+
+        Assert.Equal(2, folder.PermissionsNodeCount);
+        Assert.Equal(2, PermissionsStore.GetInstance().GetStatistics().GetNodeCount());
+    }
+
     // Job 19: the dispatcher picks the CSV writer, writes to a temp file and moves it over the target.
     [Fact]
     public void CsvExportWritesTheChosenFolderColumnsAsHeader()
