@@ -246,6 +246,22 @@ public class ProjectImportCompareTests : IDisposable
         folder.AddPermissionsNodes(entries, store.GetStatistics());
     }
 
+    // Job 8: expanding to fewer levels collapses the folders at the new limit.
+    [Fact]
+    public void ExpandToFewerLevels_CollapsesTheFoldersAtTheLimit()
+    {
+        var store = new PermissionsStore();
+        var root = AddFolder(store, null, @"D:\Data");
+        var child = AddFolder(store, root, "Team");
+        AddFolder(store, child, "Plans");
+
+        root.ExpandToDepth(3);
+        root.ExpandToDepth(1);
+
+        Assert.True(root.Expanded);
+        Assert.False(child.Expanded);
+    }
+
     [Fact]
     public void CompareTwoResults_ReportsAddedRemovedAndChangedEntries_AndExportsThemToCsv()
     {
