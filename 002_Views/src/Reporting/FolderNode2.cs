@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Drawing;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
 using System.Windows;
@@ -243,7 +244,16 @@ public sealed class FolderNode2 : TreeNodeBase, IComparable<FolderNode2>, INotif
             {
                 using (Bitmap bitmap = ShellEx.GetBitmapFromFolderPath(FullPath, ShellEx.IconSizeEnum.MediumIconSize))
                 {
-                    BitmapSource bitmapSource = System.Windows.Interop.Imaging.CreateBitmapSourceFromHBitmap(bitmap.GetHbitmap(), IntPtr.Zero, Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());
+                    IntPtr hBitmap = bitmap.GetHbitmap();
+                    BitmapSource bitmapSource;
+                    try
+                    {
+                        bitmapSource = System.Windows.Interop.Imaging.CreateBitmapSourceFromHBitmap(hBitmap, IntPtr.Zero, Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());
+                    }
+                    finally
+                    {
+                        DeleteObject(hBitmap);
+                    }
                     // A frozen bitmap can be read from threads other than the one that created it
                     // and can no longer be changed.
                     if (bitmapSource.CanFreeze)
@@ -585,7 +595,10 @@ public sealed class FolderNode2 : TreeNodeBase, IComparable<FolderNode2>, INotif
 		if (!bta() && gbt != null)
 		{
 			gbt.Selected = true;
-			gbt.ChildFolderNodes.Remove(this);
+			lock (gbt.ChildFolderNodes)
+			{
+				gbt.ChildFolderNodes.Remove(this);
+			}
 			gbt.NotifyChildrenChanged(enumerate: true);
 		}
 		else
@@ -617,12 +630,12 @@ public sealed class FolderNode2 : TreeNodeBase, IComparable<FolderNode2>, INotif
 
 	public void ApplyExpansionDepth(int expandToDepth)
 	{
-		// Sets the flag on this node whether or not it is being expanded. Recursion goes only into
-		// children shallower than the limit, so deeper nodes keep their earlier Expanded value.
+		// Sets the flag on this node whether or not it is being expanded. Recursion goes into
+		// children up to the limit, so those at the limit are collapsed.
 		Expanded = Depth < expandToDepth;
 		if (HasFolderNodes)
 		{
-			foreach (FolderNode2 item in ChildFolderNodes.Where((FolderNode2 e) => e.Depth < expandToDepth))
+			foreach (FolderNode2 item in ChildFolderNodes.Where((FolderNode2 e) => e.Depth <= expandToDepth))
 			{
 				item.ApplyExpansionDepth(expandToDepth);
 			}
@@ -810,7 +823,7 @@ public sealed class FolderNode2 : TreeNodeBase, IComparable<FolderNode2>, INotif
 		int startIndex = Name.Length;
 		path = path2.Substring(startIndex, path2.Length - startIndex);
 		string[] array = path.Split(PathConstants.DirectorySeparatorChar, StringSplitOptions.RemoveEmptyEntries);
-		// A path equal to the root's own Name leaves no segments and returns null, not this node.
+		// A path equal to the root's own Name leaves no segments and returns this node.
 		if (array.Length != 0)
 		{
 			FolderNode2 current = this;
@@ -829,8 +842,11 @@ public sealed class FolderNode2 : TreeNodeBase, IComparable<FolderNode2>, INotif
 			}
 			return current;
 		}
-		return null;
+		return this;
 	}
+
+	[DllImport("gdi32.dll")]
+	private static extern bool DeleteObject(IntPtr hObject);
 
 	protected void OnPropertyChanged(string info)
     {
