@@ -474,7 +474,10 @@ public sealed class FolderNode : TreeNodeBase, IComparable<FolderNode>, INotifyP
 		if (!djc() && gan != null)
 		{
 			gan.Selected = true;
-			gan.ChildFolderNodes.Remove(this);
+			lock (gan.ChildFolderNodes)
+			{
+				gan.ChildFolderNodes.Remove(this);
+			}
 			gan.UpdateSelectionState(syncSelectedNodes: true);
 		}
 		else
@@ -503,8 +506,8 @@ public sealed class FolderNode : TreeNodeBase, IComparable<FolderNode>, INotifyP
 	}
 
 	/// <summary>
-	/// Nodes at or below maxDepth are collapsed, and their subtrees are not visited, so deeper
-	/// nodes keep their current Expanded value.
+	/// Nodes at or below maxDepth are collapsed; the subtrees of those at maxDepth are not visited,
+	/// so deeper nodes keep their current Expanded value beneath a collapsed parent.
 	/// </summary>
 	public void ExpandToDepth(int maxDepth)
 	{
@@ -514,7 +517,7 @@ public sealed class FolderNode : TreeNodeBase, IComparable<FolderNode>, INotifyP
 		{
 			return;
 		}
-		foreach (FolderNode item in ChildFolderNodes.Where((FolderNode child) => child.Depth < maxDepth2))
+		foreach (FolderNode item in ChildFolderNodes.Where((FolderNode child) => child.Depth <= maxDepth2))
 		{
 			item.ExpandToDepth(maxDepth2);
 		}
