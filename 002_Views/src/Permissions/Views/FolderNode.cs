@@ -401,7 +401,10 @@ public sealed class FolderNode : FileItem, IComparable<FolderNode?>, INotifyProp
 			// The parent is selected before the removal, so the rebuild that follows is raised
 			// from the parent.
 			ParentNode.Selected = true;
-			ParentNode.ChildFolderNodes.Remove(this);
+			lock (ParentNode.ChildFolderNodes)
+			{
+				ParentNode.ChildFolderNodes.Remove(this);
+			}
 			ParentNode.UpdateSelectionState(true);
 		}
 		else
@@ -440,8 +443,8 @@ public sealed class FolderNode : FileItem, IComparable<FolderNode?>, INotifyProp
 	/// </summary>
 	public void ExpandToDepth(int maxDepth)
 	{
-		// A node is expanded only when its depth is below maxDepth. Children at or beyond maxDepth
-		// are not visited, so their Expanded value stays as it was.
+		// A node is expanded only when its depth is below maxDepth. Children at maxDepth are
+		// visited and collapsed; deeper ones keep their Expanded value beneath a collapsed parent.
 		Expanded = Depth < maxDepth;
 
 		if (!HasFolderNodes)
@@ -449,7 +452,7 @@ public sealed class FolderNode : FileItem, IComparable<FolderNode?>, INotifyProp
 			return;
 		}
 
-		foreach (var child in ChildFolderNodes.Where(e => e.Depth < maxDepth))
+		foreach (var child in ChildFolderNodes.Where(e => e.Depth <= maxDepth))
 		{
 			child.ExpandToDepth(maxDepth);
 		}
