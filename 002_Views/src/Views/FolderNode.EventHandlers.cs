@@ -234,7 +234,10 @@ public sealed partial class FolderNode
 			ParentFolder.Selected = true;
 			if (ParentFolder.HasFolderNodes)
 			{
-				ParentFolder.ChildFolderNodes.Remove(this);
+				lock (ParentFolder.ChildFolderNodes)
+				{
+					ParentFolder.ChildFolderNodes.Remove(this);
+				}
 			}
 
 			ParentFolder.NotifyDisplayChanged(true);
