@@ -15,11 +15,14 @@ namespace Views
         public BasicPermissionFilterViewModel(FilterRule rule)
         {
             filterRule = rule;
-            // The constructor overwrites the rule's type, operator and value, so passing in an
-            // existing rule resets it to Contains FullControl.
-            filterRule.FilterDataType = FilterDataType.PermissionsBasic;
-            FilterOperator = FilterOperator.Contains;
-            BasicPermissions = AccessRuleBase.BasicPermissionType.FullControl;
+            // Only a rule of another type is reset to Contains FullControl; an existing
+            // basic-permissions rule keeps its operator and value.
+            if (filterRule.FilterDataType != FilterDataType.PermissionsBasic)
+            {
+                filterRule.FilterDataType = FilterDataType.PermissionsBasic;
+                FilterOperator = FilterOperator.Contains;
+                BasicPermissions = AccessRuleBase.BasicPermissionType.FullControl;
+            }
         }
 
         public FilterOperator FilterOperator
