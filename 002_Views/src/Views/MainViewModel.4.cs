@@ -1163,6 +1163,7 @@ namespace Views
                         Filter = GlobalStrings.ProjectFileFilter
                     };
 
+                    path = string.Empty;
                     bool? result = saveFileDialog.ShowDialog();
 
                     if (result == true)
@@ -1174,8 +1175,8 @@ namespace Views
                     }                 
                 }
 
-                // An empty path here means a new project whose dialog was cancelled, so nothing is
-                // saved and no error is shown.
+                // An empty path here means the dialog was cancelled, so nothing is saved and no
+                // error is shown.
                 if (!string.IsNullOrEmpty(path))
                 {
                     Project.Instance.SaveProject(path);
