@@ -1485,6 +1485,7 @@ namespace Views
                         Filter = GlobalStrings.ProjectFileFilter
                     };
 
+                    path = string.Empty;
                     bool? result = saveDlg.ShowDialog();
                     if (result == true)
                     {
@@ -1496,7 +1497,7 @@ namespace Views
                     }
                 }
 
-                // When no path exists and the dialog is cancelled, nothing is saved.
+                // When the dialog is cancelled, nothing is saved.
                 if (!string.IsNullOrEmpty(path))
                 {
                     Project.Instance.SaveProject(path);
