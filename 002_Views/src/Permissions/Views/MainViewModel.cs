@@ -1562,9 +1562,8 @@ namespace Permissions.Views {
         }
         
         /// <summary>
-        /// Prompts for a path when none is set or when forced. A cancelled prompt on a new project
-        /// saves nothing. When forced, the suggested name is the default one instead of the last
-        /// project's.
+        /// Prompts for a path when none is set or when forced. A cancelled prompt saves nothing.
+        /// When forced, the suggested name is the default one instead of the last project's.
         /// </summary>
         public void SaveProject(bool forcePromptUser) {
             try {
@@ -1576,6 +1575,7 @@ namespace Permissions.Views {
                             DefaultExt = StringTable.Get(-1439001747),
                             Filter = PermissionsReporter.CoreStd.Utility.GlobalStrings.ProjectFileFilter,
                         };
+                    filePath = string.Empty;
                     System.Nullable<bool> result = saveFileDialog.ShowDialog();
                     if (((result.GetValueOrDefault() == true) 
                                 && !string.IsNullOrEmpty(saveFileDialog.FileName))) {
