@@ -2243,6 +2243,7 @@ public sealed class MainViewModel : ViewModelBase
                     Filter = GlobalStrings.ProjectFileFilter
                 };
 
+                projectPath = string.Empty;
                 if (saveFileDialog.ShowDialog().GetValueOrDefault() && !string.IsNullOrEmpty(saveFileDialog.FileName))
                 {
                     projectPath = saveFileDialog.FileName;
