@@ -51,7 +51,7 @@ namespace Views
             }
             set
             {
-                if (filterRule.FilterValue.Value != value)
+                if (!object.Equals(filterRule.FilterValue.Value, value))
                 {
                     filterRule.FilterValue.Value = value;
                     RaisePropertyChanged<AccessRuleBase.BasicPermissionType>(() => BasicPermissions);
