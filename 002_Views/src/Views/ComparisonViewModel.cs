@@ -758,14 +758,18 @@ namespace Views
     /// </summary>
     public void StartCompare(bool bUseBackgroundWorker)
     {
+      // A request while the worker is still busy does not start a second run.
+      if ( bUseBackgroundWorker && this.bgWorkerCompare.IsBusy )
+      {
+        return;
+      }
+
       IsComparing = true;
       IsComparisonComplete = false;
       CompareResults.Clear();
 
       if ( bUseBackgroundWorker )
       {
-        // If a comparison is already running, the new request is ignored, but the results were
-        // already cleared above.
         if ( !this.bgWorkerCompare.IsBusy )
         {
           this.bgWorkerCompare.RunWorkerAsync();
