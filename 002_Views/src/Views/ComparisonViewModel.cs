@@ -813,21 +813,19 @@ namespace Views
         foreach ( var root in this.ReportResultsSource.RootFolderNodes )
         {
           // A node at StartingPath takes priority, and the first root that contains it stops the
-          // search. Otherwise the selected nodes of each root are gathered, until one root yields
-          // a node.
+          // search and replaces any selection gathered so far. Otherwise the selected nodes of
+          // every root are gathered.
           if ( !string.IsNullOrEmpty( this.StartingPath) )
           {
             var node = root.FindByPath( this.StartingPath );
             if ( node != null )
             {
+              sourceSelectedNodes.Clear();
               sourceSelectedNodes.Add( node );
               break;
             }
           }
-          if (sourceSelectedNodes.Count == 0)
-          {
-            TraverseNodesForSelected( root, sourceSelectedNodes );
-          }
+          TraverseNodesForSelected( root, sourceSelectedNodes );
         }
         foreach ( var root in this.ReportResultsTarget.RootFolderNodes )
         {
@@ -836,14 +834,12 @@ namespace Views
             var node = root.FindByPath( this.StartingPath );
             if ( node != null )
             {
+              targetSelectedNodes.Clear();
               targetSelectedNodes.Add( node );
               break;
             }
           }
-          if (targetSelectedNodes.Count == 0)
-          {
-            TraverseNodesForSelected( root, targetSelectedNodes );
-          }
+          TraverseNodesForSelected( root, targetSelectedNodes );
         }
 
         // A selection on only one side is dropped, and both sides fall back to all root nodes.
