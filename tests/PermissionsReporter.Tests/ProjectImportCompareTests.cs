@@ -321,6 +321,23 @@ public class ProjectImportCompareTests : IDisposable
         Assert.Empty(compare.CompareResults);
     }
 
+    [Fact]
+    public void CompareSelectedFolders_TakesTheSelectionOfEveryRoot()
+    {
+        var compare = new ComparisonViewModel();
+        foreach (var store in new[] { compare.ReportResultsSource, compare.ReportResultsTarget })
+        {
+            var owner = store == compare.ReportResultsSource ? @"CORP\admin" : @"CORP\other";
+            AddFolder(store, AddFolder(store, null, @"D:\One"), "A", owner).Selected = true;
+            AddFolder(store, AddFolder(store, null, @"D:\Two"), "B", owner).Selected = true;
+        }
+
+        compare.StartCompare(false);
+
+        Assert.Equal([@"D:\One\A", @"D:\Two\B"], compare.CompareResults
+            .Where(c => c.Type == ChangeRecord.ChangeType.FolderOwnerChanged).Select(c => c.Path).Order());
+    }
+
     private static List<ChangeRecord> Diff(PermissionsStore before, PermissionsStore after, bool suppressUnchanged = true)
     {
         var changes = new List<ChangeRecord>();
