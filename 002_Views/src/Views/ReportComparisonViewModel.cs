@@ -532,7 +532,7 @@ namespace Views
                 try
                 {
                     ImportReportData();
-                    IsDataImportComplete = true;
+                    IsDataImportComplete = !IsCancelled;
                 }
                 catch (Exception e)
                 {
@@ -550,6 +550,7 @@ namespace Views
         private void OnImportWorkerDoWork(object? sender, DoWorkEventArgs e)
         {
             ImportReportData();
+            e.Cancel = IsCancelled;
         }
 
         private void ImportReportData()
@@ -673,6 +674,10 @@ namespace Views
 
         public void StartComparison(bool fUseWorkerThread)
         {
+            // A request while the worker is still busy does not start a second run.
+            if (fUseWorkerThread && _workerCompareTask.IsBusy)
+                return;
+
             IsComparing = true;
             IsComparisonComplete = false;
 
@@ -680,8 +685,6 @@ namespace Views
 
             if (fUseWorkerThread)
             {
-                // When a comparison is already running, the request is dropped. CompareResults has
-                // already been cleared above, so the running comparison refills it.
                 if (!_workerCompareTask.IsBusy)
                     _workerCompareTask.RunWorkerAsync();
             }
@@ -692,14 +695,16 @@ namespace Views
                 {
                     RunComparison();
                     GenerateStats();
-                    // IsComparing stays true if the synchronous comparison throws, because it is
-                    // only reset on success.
                     IsComparing = false;
                     IsComparisonComplete = true;
                 }
                 catch (Exception e)
                 {
                     throw new Exception(string.Format(DialogStrings.ComparisonFailed, e.Message), e);
+                }
+                finally
+                {
+                    IsComparing = false;
                 }
             }
         }
