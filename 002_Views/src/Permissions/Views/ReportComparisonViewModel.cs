@@ -100,7 +100,11 @@ namespace Permissions.Views
             // wrap, with a default of 0.
             WrapDescriptionColumn = AppSettingsStore.bmw(StringTable.ber(-1439013039), StringTable.ber(-1439016110), 0) == 1;
 
-            importWorker.DoWork += (sender, args) => LoadReports();
+            importWorker.DoWork += (sender, args) =>
+            {
+                LoadReports();
+                args.Cancel = IsCancelled;
+            };
             importWorker.RunWorkerCompleted += OnImportCompleted;
 
             compareWorker.DoWork += OnCompareDoWork;
@@ -581,7 +585,7 @@ namespace Permissions.Views
             try
             {
                 LoadReports();
-                IsDataImportComplete = true;
+                IsDataImportComplete = !IsCancelled;
             }
             catch (Exception ex)
             {
@@ -754,6 +758,10 @@ namespace Permissions.Views
                 catch (Exception ex)
                 {
                     throw new Exception(StringTable.ber(-1439017316) + ex.Message, ex);
+                }
+                finally
+                {
+                    IsComparing = false;
                 }
             }
         }
