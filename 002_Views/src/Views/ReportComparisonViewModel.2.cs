@@ -669,6 +669,10 @@ namespace Views
                 {
                     throw new Exception($"{Globals.FileCompareError}{ex.Message}", ex);
                 }
+                finally
+                {
+                    IsComparing = false;
+                }
             }
         }
 
