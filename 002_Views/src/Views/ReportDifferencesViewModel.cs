@@ -716,6 +716,10 @@ namespace Views
 			{
 				throw new Exception("An error occurred while comparing the source data. " + ex.Message, ex);
 			}
+			finally
+			{
+				this.IsComparing = false;
+			}
 		}
 
 		public void CompareFolderTrees()
