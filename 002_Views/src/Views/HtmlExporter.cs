@@ -41,9 +41,8 @@ namespace Views
         private static readonly string EventLogSectionId = "Event Log".Replace(Environment.NewLine, string.Empty);
 
         /// <summary>
-        /// Each row pairs a placeholder token with its replacement. The date is captured once when
-        /// the type is first initialised, so every export in the same process shows that same time
-        /// rather than the moment of export.
+        /// Each row pairs a placeholder token with its replacement. The date is refreshed at the
+        /// start of each export.
         /// </summary>
         private static readonly string[,] TemplateTokens = new string[,]
         {
@@ -130,6 +129,7 @@ namespace Views
             string htmlFooterFileFullPath = Path.Combine(templateDirectoryName, GlobalStrings.HtmlFooterFileName);
 
             ValidateAppFiles(htmlHeaderFileFullPath, htmlFooterFileFullPath);
+            TemplateTokens[0, 1] = DateTime.Now.ToString(CultureInfo.CurrentCulture);
 
             // File.Create truncates an existing report at this path.
             using var outputFileStream = File.Create(settings.OutputFilePath());
