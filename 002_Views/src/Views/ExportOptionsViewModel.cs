@@ -1290,6 +1290,14 @@ namespace Views
                 return;
             }
 
+            // The saved format is applied before the include flags, so the guarded setters accept
+            // the values the file holds.
+            XmlNode? savedFormatNode = exporterXmlNode.SelectSingleNode(nameof(this.FileExportFormat));
+            if (savedFormatNode != null)
+            {
+                this.FileExportFormat = Enum.Parse<ExportFileFormat>(savedFormatNode.InnerText);
+            }
+
             XmlNode? includeReportOptionNode = exporterXmlNode.SelectSingleNode(nameof(this.IncludePrincipalsReport));
 
             if (includeReportOptionNode != null)
