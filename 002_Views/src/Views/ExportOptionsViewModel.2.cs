@@ -1087,9 +1087,13 @@ namespace Views
                 return;
             }
 
-            // The section flags are applied before FileExportFormat. The folder, file, share and
-            // owner setters therefore judge the loaded values against the format in effect before
-            // loading. If that format is CSV or XML, those four values are dropped.
+            // The saved format is applied before the section flags, so the folder, file, share and
+            // owner setters judge the loaded values against the saved format.
+            var savedFormatNode = exportConfigNode.SelectSingleNode("FileExportFormat");
+            if (savedFormatNode != null)
+            {
+                FileExportFormat = (ExportFileFormat)Enum.Parse(typeof(ExportFileFormat), savedFormatNode.InnerText);
+            }
             var includeReportOptionListNode = exportConfigNode.SelectSingleNode("IncludePrincipalsReport");
             if (includeReportOptionListNode != null)
             {
@@ -1202,7 +1206,7 @@ namespace Views
                 IncludePermissionsTableGroupMembers = Convert.ToBoolean(includePermissionsTableGroupMembersDataNode.InnerText);
             }
 
-            // The format element is applied after the section flags. Its setter also resets
+            // The format element is applied again after the section flags. Its setter also resets
             // HTMLExportMode, so the saved mode is read after it.
             var fileExportFormatNode = exportConfigNode.SelectSingleNode("FileExportFormat");
             if (fileExportFormatNode != null)
