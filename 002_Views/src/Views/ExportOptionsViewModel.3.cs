@@ -560,6 +560,14 @@ namespace Views
                 XmlNode nodeFiles = nodeSettings.SelectSingleNode(AppStrings.Get(-652484954));
                 if (nodeFiles != null)
                 {
+                    // The saved format is applied before the include flags, so the guarded setters
+                    // accept the values the file holds.
+                    XmlNode nodeSavedFileType = nodeFiles.SelectSingleNode(AppStrings.Get(-652492294));
+                    if (nodeSavedFileType != null)
+                    {
+                        FileExportFormat = (ExportFileFormat)Enum.Parse(typeof(ExportFileFormat), nodeSavedFileType.InnerText);
+                    }
+
                     XmlNode nodeMembers = nodeFiles.SelectSingleNode(AppStrings.Get(-652484941));
                     if (nodeMembers != null)
                     {
@@ -609,9 +617,9 @@ namespace Views
                     XmlNode nodeFileType = nodeFiles.SelectSingleNode(AppStrings.Get(-652492294));
                     if (nodeFileType != null)
                     {
-                        // The format is applied after the include flags, so those flags were
-                        // stored under the format in effect before this load. Setting it also
-                        // resets HTMLExportMode and, for Xml, checks every column; the HTML mode
+                        // The format was already applied before the include flags, so setting
+                        // it again here changes nothing. A change of format resets HTMLExportMode
+                        // and, for Xml, checks every column; the HTML mode
                         // and column states read below then override those resets, so this must
                         // stay ahead of them.
                         FileExportFormat = (ExportFileFormat)Enum.Parse(typeof(ExportFileFormat), nodeFileType.InnerText);
