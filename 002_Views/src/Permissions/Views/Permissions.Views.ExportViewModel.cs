@@ -559,8 +559,14 @@ namespace Permissions.Views
                 return;
             }
 
-            // The flags are applied before FileExportFormat is read from the file. Their setter
-            // guards and getters therefore act on the format in effect before loading.
+            // The saved format is applied before the flags, so their setter guards act on it.
+            var savedFormatNode = exportPrefsNode . SelectSingleNode ( nameof ( FileExportFormat ) );
+
+            if ( savedFormatNode != null )
+            {
+                FileExportFormat = ( ReportExporter . ExportFileFormat ) Enum . Parse ( typeof ( ReportExporter . ExportFileFormat ), savedFormatNode . InnerText );
+            }
+
             var includeMemberNode = exportPrefsNode . SelectSingleNode ( nameof ( IncludeMemberData ) );
             
             if ( includeMemberNode != null )
