@@ -142,16 +142,15 @@ namespace PermissionsReporter.Model
         }
 
         /// <summary>
-        /// The property name and its branches disagree: when the size preference is on, this
-        /// returns the file count, and otherwise the byte size.
+        /// The byte size when the size preference is on, otherwise the file count.
         /// </summary>
         public long PreferredSpacialMetric { get { 
                 if (Project.Instance.TreeMapPreferSizeMetric)
                 {
-                    return Count;
+                    return Size;
                 }
 
-                return Size;
+                return Count;
             } }
         
         public long Size
