@@ -655,7 +655,7 @@ namespace PermissionsReporter.Model
             //Add initial root group
             ScanFilterRuleGroup.ChildGroups.Clear();
             ScanFilterRuleGroup.ChildRules.Clear();
-            ScanFilterRuleGroup.ChildGroups.Add(new FilterRuleGroup());
+            ScanFilterRuleGroup.ChildGroups.Add(new FilterRuleGroup(ScanFilterRuleGroup));
 
             if (GlobalSettings.Instance.AddDrivesNewProjects) {
                 AddDrives();
