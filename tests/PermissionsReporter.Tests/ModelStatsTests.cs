@@ -72,6 +72,25 @@ public class ModelStatsTests
     }
 
     [Fact]
+    public void TreeMapBySize_UsesTheByteSizeOfOwnersAndFileTypes()
+    {
+        var owner = OwnerWithFiles();
+        Project.Instance.TreeMapPreferSizeMetric = true;
+        try
+        {
+            Assert.Equal(1000, owner.PreferredSpacialMetric);
+            Assert.Equal(800, owner.FileTypeList["docx"].PreferredSpacialMetric);
+        }
+        finally
+        {
+            Project.Instance.TreeMapPreferSizeMetric = false;
+        }
+
+        Assert.Equal(4, owner.PreferredSpacialMetric);
+        Assert.Equal(1, owner.FileTypeList["docx"].PreferredSpacialMetric);
+    }
+
+    [Fact]
     public void FileType_WithoutExtension_IsLabelledNoExt()
     {
         var owner = new OwnerData("bob");
