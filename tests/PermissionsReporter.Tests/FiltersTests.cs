@@ -227,6 +227,19 @@ public class FiltersTests
     }
 
     [Fact]
+    public void Reset_TheNewGroupCanAddASiblingAndBeRemoved()
+    {
+        var root = Group(FilterLogicalOperator.And);
+        root.Reset();
+
+        root.ChildGroups[0].AddSiblingGroup();
+        Assert.Equal(2, root.ChildGroups.Count);
+
+        root.ChildGroups[0].RemoveGroup();
+        Assert.Single(root.ChildGroups);
+    }
+
+    [Fact]
     public void FilterFile_SavedAndLoadedBack_GivesTheSameRulesWithTheirParents()
     {
         var root = Group(FilterLogicalOperator.And,
