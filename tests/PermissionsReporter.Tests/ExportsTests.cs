@@ -81,7 +81,7 @@ public class ExportsTests : IDisposable
             false, false, false, false, false, false, false, false, false, false, false, false, false, false, false,
             new Progress<ScanTarget>());
 
-    // Job 27: entries added one at a time, as the import adds them, are all kept and all counted.
+    // Entries added one at a time, as the import adds them, are all kept and all counted.
     [Fact]
     public void EntriesAddedOneAtATime_AreAllCountedInTheStatistics()
     {
@@ -92,7 +92,7 @@ public class ExportsTests : IDisposable
         Assert.Equal(2, PermissionsStore.GetInstance().GetStatistics().GetNodeCount());
     }
 
-    // Job 19: the dispatcher picks the CSV writer, writes to a temp file and moves it over the target.
+    // The dispatcher picks the CSV writer, writes to a temp file and moves it over the target.
     [Fact]
     public void CsvExportWritesTheChosenFolderColumnsAsHeader()
     {
@@ -108,7 +108,7 @@ public class ExportsTests : IDisposable
         Assert.Single(Directory.GetFiles(_dir));
     }
 
-    // Job 19, CSV rows: one per permission entry, fields in the chosen column order, every field
+    // CSV rows: one per permission entry, fields in the chosen column order, every field
     // quoted, quotes doubled, formula starts defused, and the semicolon option as separator.
     [Fact]
     public void CsvExportWritesOneEscapedRowPerEntryInColumnOrder()
@@ -159,7 +159,7 @@ public class ExportsTests : IDisposable
         Assert.Equal(expected, CsvExporter.EscapeCsvField(value));
     }
 
-    // Job 19, XML: the command-line export (CommandRunner.ExportReport with the export settings
+    // XML: the command-line export (CommandRunner.ExportReport with the export settings
     // view model) writes the full report whatever the section boxes say; read back, the shares and
     // owners are there with markup characters intact.
     [Fact]
@@ -187,7 +187,7 @@ public class ExportsTests : IDisposable
         Assert.Single(Directory.GetFiles(_dir));
     }
 
-    // Job 19, HTML: the folder permissions table is the data block that HtmlReportExporter embeds,
+    // HTML: the folder permissions table is the data block that HtmlReportExporter embeds,
     // written by PermissionsExporter over the same rows (table mode: the flattened entries).
     // Equal access shapes share one row, principals are kept apart, and markup is escaped so the
     // block cannot close the page's script element.
@@ -246,7 +246,7 @@ public class ExportsTests : IDisposable
         Assert.Equal(expected, JsonReportWriter.IsJsonExtension(path));
     }
 
-    // Job 19, JSON: the dispatcher writes one JSON document with a folder entry per permission,
+    // JSON: the dispatcher writes one JSON document with a folder entry per permission,
     // which reads back with its account and path.
     [Fact]
     public void JsonExportWritesTheFolderEntries()
@@ -338,7 +338,7 @@ public class ExportsTests : IDisposable
         Assert.Equal(PrincipalCatalog.GetDetailsHeaders().Length, PrincipalCatalog.GetDetailsRow(group, false).Length);
     }
 
-    // Job 27: statistics as copied text.
+    // Statistics as copied text.
     private sealed class OneTableSection : ReportSection
     {
         public string SectionName => "Folders";

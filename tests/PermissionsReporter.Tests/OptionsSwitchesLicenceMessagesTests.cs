@@ -23,7 +23,7 @@ public sealed class OptionsSwitchesLicenceMessagesTests : IDisposable
 
     public void Dispose() => Directory.Delete(_dir, true);
 
-    // Job 29: on a machine where the common application data folder holds no program folder yet,
+    // On a machine where the common application data folder holds no program folder yet,
     // the first save creates it and the settings read back.
     [Fact]
     public void FirstSave_OnANewMachine_CreatesTheFolderAndReadsBack()
@@ -53,7 +53,7 @@ public sealed class OptionsSwitchesLicenceMessagesTests : IDisposable
         }
     }
 
-    // Job 23: the provider name each sender stores is the one the e-mail step and the command-line
+    // The provider name each sender stores is the one the e-mail step and the command-line
     // token refresh compare with, so each reaches its own sender (which stops at the missing
     // sign-in before any network call) instead of refusing an unknown provider.
     [Theory]
@@ -132,7 +132,7 @@ public sealed class OptionsSwitchesLicenceMessagesTests : IDisposable
         Logger.Instance.Clear();
     }
 
-    // Job 31: the message the licence view model sends after a key is saved or removed makes the
+    // The message the licence view model sends after a key is saved or removed makes the
     // main window refresh its title and trial offer.
     [Fact]
     public void LicenceChangedMessage_RefreshesTheMainWindowTitleAndTrialOffer()

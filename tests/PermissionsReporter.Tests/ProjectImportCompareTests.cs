@@ -29,7 +29,7 @@ public class ProjectImportCompareTests : IDisposable
         Directory.Delete(_dir, true);
     }
 
-    // Job 1: a project filled in the editor's way (folders, exclusions, scan filter, report options).
+    // A project filled in the editor's way (folders, exclusions, scan filter, report options).
     private static Project FillProject()
     {
         var project = Project.Instance;
@@ -114,7 +114,7 @@ public class ProjectImportCompareTests : IDisposable
         Assert.DoesNotContain(empty, SingletonValue.GetInstance().GetItems());
     }
 
-    // Job 1: the editor works on a copy and marks the project changed when the copy differs.
+    // The editor works on a copy and marks the project changed when the copy differs.
     [Fact]
     public void EditedCopy_DiffersFromTheProjectInNestedExclusionsAndScanRules()
     {
@@ -145,7 +145,7 @@ public class ProjectImportCompareTests : IDisposable
         Assert.Equal(impersonates, project.UseImpersonation);
     }
 
-    // Job 2: the recent-projects list.
+    // The recent-projects list.
     [Fact]
     public void RecentProjects_ReaddedPathMovesToTheFrontOnce_AndTheListKeepsTen()
     {
@@ -166,7 +166,7 @@ public class ProjectImportCompareTests : IDisposable
         Assert.DoesNotContain(Path.Combine(_dir, "p1.psp"), items);
     }
 
-    // Job 21: the import window checks the chosen file before it touches the shared store.
+    // The import window checks the chosen file before it touches the shared store.
     [Fact]
     public async Task ImportWindow_RefusesAnEmptyOrMissingPathWithoutImporting()
     {
@@ -211,7 +211,7 @@ public class ProjectImportCompareTests : IDisposable
         Assert.False(store.HasData);
     }
 
-    // Job 22: two results held in stores of their own, as the comparison window's importer builds
+    // Two results held in stores of their own, as the comparison window's importer builds
     // them: folders with their parent, owner, inheritance and entries.
     private static FolderNode AddFolder(PermissionsStore store, FolderNode parent, string name, string owner = @"CORP\admin", bool inherited = false)
     {
@@ -246,7 +246,7 @@ public class ProjectImportCompareTests : IDisposable
         folder.AddPermissionsNodes(entries, store.GetStatistics());
     }
 
-    // Job 8: expanding to fewer levels collapses the folders at the new limit.
+    // Expanding to fewer levels collapses the folders at the new limit.
     [Fact]
     public void ExpandToFewerLevels_CollapsesTheFoldersAtTheLimit()
     {

@@ -7,7 +7,7 @@ using Xunit;
 namespace PermissionsReporter.Tests;
 
 /// <summary>
-/// Job 25 (scheduled scans): the task editor's OK. The task definition normally comes from the
+/// Scheduled scans: the task editor's OK. The task definition normally comes from the
 /// Windows Task Scheduler, which Linux lacks; an empty one stands in for it, and the task keeps its
 /// own name so that no scheduler is asked whether the name is taken.
 /// </summary>

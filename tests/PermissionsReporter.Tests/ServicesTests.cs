@@ -14,7 +14,7 @@ using Xunit;
 namespace PermissionsReporter.Tests;
 
 /// <summary>
-/// Job 28 (scan error log): the shared Logger that the log view model, the exports and the
+/// Scan error log: the shared Logger that the log view model, the exports and the
 /// command-line run read. Logger is one instance for the process, so these tests run one at a time.
 /// </summary>
 [Collection("Logger")]
@@ -325,7 +325,7 @@ public sealed class ServicesUnattendedRunTests : IDisposable
     private static void RunExports() =>
         typeof(CommandRunner).GetMethod("RunExports", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, null);
 
-    // Job 26: the export list (the step Execute(true) runs; Execute itself is not called, because its
+    // The export list (the step Execute(true) runs; Execute itself is not called, because its
     // Finish writes the error log under the common application data folder): one timestamp for the
     // batch, empty entries dropped, each format from its extension.
     [Fact]
@@ -354,7 +354,7 @@ public sealed class ServicesUnattendedRunTests : IDisposable
         Assert.Empty(Directory.GetFiles(_dir));
     }
 
-    // Job 24: the written reports go to the e-mail step zipped by default and separately with the
+    // The written reports go to the e-mail step zipped by default and separately with the
     // scheduler's "no compression" switch; the temporary zip folder is removed either way.
     [Theory]
     [InlineData(true)]
@@ -420,7 +420,7 @@ public sealed class ServicesUnattendedRunTests : IDisposable
 }
 
 /// <summary>
-/// Job 24 (and 23): the messages the OAuth providers send, built from the report files and read back.
+/// The messages the OAuth providers send, built from the report files and read back.
 /// The SMTP path connects before it builds its message, so it has no such seam; Gmail's builder is
 /// private and is reached by name.
 /// </summary>
@@ -499,7 +499,7 @@ public sealed class ServicesEmailMessageTests : IDisposable
 }
 
 /// <summary>
-/// Job 32: the update check reads the published version file and shows the banner only when that
+/// The update check reads the published version file and shows the banner only when that
 /// version is above the running one (MainViewModel compares the two Version values).
 /// </summary>
 public class ServicesVersionTests
@@ -525,7 +525,7 @@ public class ServicesVersionTests
 }
 
 /// <summary>
-/// Job 29: the settings file of an older version (fewer members) and the copy the options dialog
+/// The settings file of an older version (fewer members) and the copy the options dialog
 /// edits. AppSettings/RegistrySettings keep their values only in the registry, which this build
 /// cannot reach, so they have no test here.
 /// </summary>

@@ -6,7 +6,7 @@ using Xunit;
 namespace PermissionsReporter.Tests;
 
 /// <summary>
-/// Issue 12: an export with the statistics options finds the statistics sections and includes
+/// An export with the statistics options finds the statistics sections and includes
 /// each by its flags. The sections count over the shared PermissionsStore, so this runs in the
 /// Logger collection with the other tests of that singleton.
 /// </summary>

@@ -8,7 +8,7 @@ namespace PermissionsReporter.Tests;
 /// <summary>
 /// The file summary that the file grid's "copy summary" puts on the clipboard.
 /// </summary>
-public class Issue12FileSummaryTests
+public class FileSummaryTests
 {
     [Fact]
     public void FileSummaryShowsTheModifiedDate()
