@@ -45,7 +45,7 @@ public sealed class JsonReportWriter :
     public bool IsNewlineDelimited() => _jsonl;
     public void SetNewlineDelimited(bool e) => _jsonl = e;
 
-    public static bool IsJsonExtension(string e) =>
+    public static bool IsJsonLinesExtension(string e) =>
         Path.GetExtension(e)
             .ToLowerInvariant() is @"." or @".jsonl";
 

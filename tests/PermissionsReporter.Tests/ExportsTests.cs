@@ -243,7 +243,7 @@ public class ExportsTests : IDisposable
     [InlineData("report.json", false)]
     public void JsonLinesFollowTheExtension(string path, bool expected)
     {
-        Assert.Equal(expected, JsonReportWriter.IsJsonExtension(path));
+        Assert.Equal(expected, JsonReportWriter.IsJsonLinesExtension(path));
     }
 
     // JSON: the dispatcher writes one JSON document with a folder entry per permission,

@@ -75,7 +75,7 @@ public sealed class ReportExporter(
                 var json = new JsonReportWriter();
                 // The writer is told the extension check result for the path, which decides
                 // newline-delimited output.
-                json.SetNewlineDelimited(JsonReportWriter.IsJsonExtension(path));
+                json.SetNewlineDelimited(JsonReportWriter.IsJsonLinesExtension(path));
                 ex = json;
                 break;
             default:
