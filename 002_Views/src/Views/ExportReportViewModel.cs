@@ -1449,7 +1449,7 @@ namespace Views
             {
                 // An empty or null result means the user cancelled the path selection, so no
                 // export starts.
-                string? saveFilePath = ReportExporter.GetFileFilter(FileExportFormat);
+                string? saveFilePath = ReportExporter.PromptForSaveFilePath(FileExportFormat);
 
                 if (string.IsNullOrEmpty(saveFilePath))
                 {

@@ -166,7 +166,7 @@ public sealed class ReportExporter(
     /// Returns null when the format has no filter, when the dialog is cancelled, or when no file
     /// name is chosen.
     /// </summary>
-    public static string? GetFileFilter(ExportFileFormat exportType)
+    public static string? PromptForSaveFilePath(ExportFileFormat exportType)
     {
         var filter = exportType switch
         {
