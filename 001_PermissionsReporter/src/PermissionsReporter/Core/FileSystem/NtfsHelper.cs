@@ -68,37 +68,37 @@ public static class NtfsHelper
             return null;
         var reparseDataBuffer = resultBuffer.PtrToStructure<ReparseDataBufferHeader>(0);
         // Offset where the tag-specific structure starts inside the header's data.
-        var num = (int)Marshal.OffsetOf<ReparseDataBufferHeader>("<StructData>k__BackingField").ToInt64();
+        var structDataOffset = (int)Marshal.OffsetOf<ReparseDataBufferHeader>("<StructData>k__BackingField").ToInt64();
         // Offset where the name data begins. This is the header offset plus the data offset inside
         // the mount-point or symbolic-link structure, which differ in layout.
-        var num2 = (int)(num + (reparseDataBuffer.ReparseTag == ReparsePointTag.MountPoint
+        var nameDataOffset = (int)(structDataOffset + (reparseDataBuffer.ReparseTag == ReparsePointTag.MountPoint
             ? Marshal.OffsetOf<MountPointReparseBuffer>("<StructData>k__BackingField")
             : Marshal.OffsetOf<SymbolicLinkReparseBuffer>("<StructData>k__BackingField")).ToInt64());
         switch (reparseDataBuffer.ReparseTag)
         {
             case ReparsePointTag.MountPoint:
             {
-                var mountPointReparseBuffer = resultBuffer.PtrToStructure<MountPointReparseBuffer>(num);
+                var mountPointReparseBuffer = resultBuffer.PtrToStructure<MountPointReparseBuffer>(structDataOffset);
                 // Name offsets and lengths are in bytes relative to the start of the name data.
-                // The copy therefore starts at num2 and takes the rest of the buffer, keeping
+                // The copy therefore starts at nameDataOffset and takes the rest of the buffer, keeping
                 // every offset inside the allocation.
-                var array = new byte[MaximumReparseDataBufferSize - num2];
-                resultBuffer.CopyTo(num2, array);
+                var nameData = new byte[MaximumReparseDataBufferSize - nameDataOffset];
+                resultBuffer.CopyTo(nameDataOffset, nameData);
                 return new LinkTargetInfo(
-                    Encoding.Unicode.GetString(array, mountPointReparseBuffer.SubstituteNameOffset,
+                    Encoding.Unicode.GetString(nameData, mountPointReparseBuffer.SubstituteNameOffset,
                         mountPointReparseBuffer.SubstituteNameLength),
-                    Encoding.Unicode.GetString(array, mountPointReparseBuffer.PrintNameOffset,
+                    Encoding.Unicode.GetString(nameData, mountPointReparseBuffer.PrintNameOffset,
                         mountPointReparseBuffer.PrintNameLength));
             }
             case ReparsePointTag.SymLink:
             {
-                var symbolicLinkReparseBuffer = resultBuffer.PtrToStructure<SymbolicLinkReparseBuffer>(num);
-                var array2 = new byte[MaximumReparseDataBufferSize - num2];
-                resultBuffer.CopyTo(num2, array2);
+                var symbolicLinkReparseBuffer = resultBuffer.PtrToStructure<SymbolicLinkReparseBuffer>(structDataOffset);
+                var nameData = new byte[MaximumReparseDataBufferSize - nameDataOffset];
+                resultBuffer.CopyTo(nameDataOffset, nameData);
                 return new SymbolicLinkTargetInfo(
-                    Encoding.Unicode.GetString(array2, symbolicLinkReparseBuffer.SubstituteNameOffset,
+                    Encoding.Unicode.GetString(nameData, symbolicLinkReparseBuffer.SubstituteNameOffset,
                         symbolicLinkReparseBuffer.SubstituteNameLength),
-                    Encoding.Unicode.GetString(array2, symbolicLinkReparseBuffer.PrintNameOffset,
+                    Encoding.Unicode.GetString(nameData, symbolicLinkReparseBuffer.PrintNameOffset,
                         symbolicLinkReparseBuffer.PrintNameLength), symbolicLinkReparseBuffer.Flags);
             }
             // Any other reparse tag yields null rather than an error.
