@@ -185,23 +185,23 @@ public sealed class CommandRunner
 		LoadExportConfig(exportSettings);
 		// Several export targets are separated by ";", the same separator used for email
 		// addresses. Empty entries are dropped.
-		string[] array = exportFiles.Split(_emailAddressSeparators, StringSplitOptions.RemoveEmptyEntries);
-		List<string> list = new List<string>();
-		List<string> list2 = new List<string>();
+		string[] fileNames = exportFiles.Split(_emailAddressSeparators, StringSplitOptions.RemoveEmptyEntries);
+		List<string> outFiles = new List<string>();
+		List<string> exportedFileNames = new List<string>();
 		// One timestamp is shared by every file in the batch, so all names carry the same suffix.
 		DateTime dateTime = DateTime.Now;
-		string[] array2 = array;
-		foreach (string text in array2)
+		string[] array2 = fileNames;
+		foreach (string fileName in array2)
 		{
 			// A failed export is logged and skipped. Only exports that succeed are emailed and
 			// have their older copies cleaned up.
-			if (TryExportReport(exportSettings, text, dateTime, list))
+			if (TryExportReport(exportSettings, fileName, dateTime, outFiles))
 			{
-				list2.Add(text.Trim());
+				exportedFileNames.Add(fileName.Trim());
 			}
 		}
-		SendReportsByEmail(list);
-		CleanUpOldReports(list2);
+		SendReportsByEmail(outFiles);
+		CleanUpOldReports(exportedFileNames);
 	}
 
 	private static void LogParserMessages()
@@ -210,9 +210,9 @@ public sealed class CommandRunner
 		{
 			Logger.Instance.AddWarning(warning, string.Empty);
 		}
-		foreach (string text in CommandLineParser.GetCurrent().GetErrors())
+		foreach (string error in CommandLineParser.GetCurrent().GetErrors())
 		{
-			AddErrorNotification(text, string.Empty);
+			AddErrorNotification(error, string.Empty);
 		}
 	}
 
@@ -251,18 +251,18 @@ public sealed class CommandRunner
 				AddErrorNotification("Error saving log: " + ex.Message, logFile);
 			}
 		}
-		int num = 0;
+		int exitCode = 0;
 		// Exit code 1 means at least one error was recorded; 0 means none.
 		if (_errorNotificationLines.Count > 0)
 		{
-			num = 1;
+			exitCode = 1;
 			WriteErrorLog();
 			_errorNotificationLines.Clear();
 		}
 		// This flag keeps the process running; otherwise Finish ends it here.
 		if (!CommandLineParser.GetCurrent().HasFlagTwo())
 		{
-			Environment.Exit(num);
+			Environment.Exit(exitCode);
 		}
 	}
 
@@ -559,7 +559,7 @@ public sealed class CommandRunner
 		string emailMessageBody = GlobalSettings.Instance.EmailMessageBody;
 		// Files are zipped unless attachmentType equals the one value that asks for separate
 		// files. A missing option also means zip.
-		bool flag = !CommandLineParser.GetCurrent().TryGetOption("attachmentType", out var attachmentType) || attachmentType == null || !attachmentType.Equals(ResourceStringLoader.GetString(401144598), StringComparison.OrdinalIgnoreCase);
+		bool zipAttachments = !CommandLineParser.GetCurrent().TryGetOption("attachmentType", out var attachmentType) || attachmentType == null || !attachmentType.Equals(ResourceStringLoader.GetString(401144598), StringComparison.OrdinalIgnoreCase);
 		string tempPath = Path.GetTempPath();
 		Guid guid = Guid.NewGuid();
 		// A unique folder for each call keeps concurrent runs from sharing one Reports.zip.
@@ -567,7 +567,7 @@ public sealed class CommandRunner
 		string path = Path.Combine(tempDirectory, "Reports.zip");
 		try
 		{
-			if (flag)
+			if (zipAttachments)
 			{
 				Directory.CreateDirectory(tempDirectory);
 				using (ZipArchive zipArchive = new ZipArchive(path, ArchiveOpenMode.Create))
@@ -582,18 +582,18 @@ public sealed class CommandRunner
 			{
 				// The last argument is passed straight to the sender. Its meaning is not shown
 				// here.
-				EmailSender.SendEmail(GlobalSettings.Instance, subject, emailAddress, emailMessageBody, flag ? new List<string> { path } : list, 90);
+				EmailSender.SendEmail(GlobalSettings.Instance, subject, emailAddress, emailMessageBody, zipAttachments ? new List<string> { path } : list, 90);
 			}).GetAwaiter().GetResult();
 		}
 		catch (Exception ex) when (!(ex is OutOfMemoryException))
 		{
-			AddErrorNotification("Error sending email: " + ex.Message, flag ? path : string.Empty);
+			AddErrorNotification("Error sending email: " + ex.Message, zipAttachments ? path : string.Empty);
 		}
 		finally
 		{
 			// The temp folder is removed whether the send succeeds or fails. A cleanup failure is
 			// only logged and does not change the exit code.
-			if (flag)
+			if (zipAttachments)
 			{
 				try
 				{
