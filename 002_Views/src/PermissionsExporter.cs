@@ -597,7 +597,7 @@ public sealed class PermissionsExporter
             // to this same object reuses this row. Members always get higher indexes than their
             // group.
             PrincipalIndex[securityPrincipalDetails] = value;
-            object[] array = new object[10]
+            object[] row = new object[10]
             {
                 Strings.Intern(e.DisplayName),
                 Strings.Intern(e.AccountName),
@@ -610,7 +610,7 @@ public sealed class PermissionsExporter
                 securityPrincipalDetails.HasGroupMembers ? 1 : 0,
                 0
             };
-            PrincipalRows.Add(array);
+            PrincipalRows.Add(row);
             // Members are expanded only in flat view with expansion requested. Otherwise cell 9
             // stays 0.
             if (FlatView & ExpandGroupMembers && securityPrincipalDetails.HasGroupMembers)
@@ -618,15 +618,15 @@ public sealed class PermissionsExporter
                 // Cell 9 changes from 0 to an int[] of member row indexes, sorted by display name.
                 // ToArray runs the lambda now, so member rows are appended at once. Only one level
                 // is expanded, because member rows keep 0 in cell 9.
-                array[9] = securityPrincipalDetails.GroupMembers.OrderBy((SecurityPrincipalDetails m) => m.DisplayName).Select(delegate (SecurityPrincipalDetails m)
+                row[9] = securityPrincipalDetails.GroupMembers.OrderBy((SecurityPrincipalDetails m) => m.DisplayName).Select(delegate (SecurityPrincipalDetails m)
                 {
-                    int value2;
-                    if (PrincipalIndex.TryGetValue(m, out value2))
+                    int memberIndex;
+                    if (PrincipalIndex.TryGetValue(m, out memberIndex))
                     {
-                        return value2;
+                        return memberIndex;
                     }
-                    value2 = PrincipalRows.Count;
-                    PrincipalIndex[m] = value2;
+                    memberIndex = PrincipalRows.Count;
+                    PrincipalIndex[m] = memberIndex;
                     // Member rows have no AccessEntry to read from. The type text comes from the
                     // enum description, and the historical SID and enabled cells are interned as
                     // empty.
@@ -643,7 +643,7 @@ public sealed class PermissionsExporter
                         m.HasGroupMembers ? 1 : 0,
                         0
                     });
-                    return value2;
+                    return memberIndex;
                 }).ToArray();
             }
             return value;
@@ -654,7 +654,7 @@ public sealed class PermissionsExporter
             // The count is captured before the add, so it equals this folder's row index. Children
             // use it as their parent link, and roots get -1.
             int count = FolderRows.Count;
-            object[] array = new object[9]
+            object[] row = new object[9]
             {
                 Strings.Intern(e.Name),
                 parentIndex,
@@ -666,10 +666,10 @@ public sealed class PermissionsExporter
                 0,
                 0
             };
-            FolderRows.Add(array);
+            FolderRows.Add(row);
             if (e.HasPermissionsNodes)
             {
-                List<int[]> list = new List<int[]>();
+                List<int[]> nodeTriples = new List<int[]>();
                 // Only visible nodes are written, ordered by display name. If cancelled partway,
                 // the nodes gathered so far are still kept.
                 foreach (PermissionsNode node in e.PermissionsNodes.Where((PermissionsNode a) => a.IsNodeVisible).OrderBy((PermissionsNode a) => a.DisplayName))
@@ -682,18 +682,18 @@ public sealed class PermissionsExporter
                     // Same bit layout as entry rows: inherited allow is 3, explicit deny or unset
                     // is 0.
                     int value = (node.IsInherited ? 1 : 0) | (node.Allow.GetValueOrDefault() ? 2 : 0);
-                    list.Add(new int[3]
+                    nodeTriples.Add(new int[3]
                     {
                         GetPrincipalIndex(node),
                         GetAccessEntryIndex(node),
                         value
                     });
                 }
-                if (list.Count > 0)
+                if (nodeTriples.Count > 0)
                 {
                     // Cell 8 becomes a list of [principal, access, flags] triples. A folder with
                     // no visible nodes, or one cancelled before its first node, keeps 0.
-                    array[8] = list;
+                    row[8] = nodeTriples;
                 }
             }
             if (!e.HasFolderNodes)

@@ -67,8 +67,8 @@ namespace Views
 
             set
             {
-                bool flag = HasSwitch(PermissionsReporter.Model.PermissionsItem.Switches.Selected);
-                if (flag != value)
+                bool wasSelected = HasSwitch(PermissionsReporter.Model.PermissionsItem.Switches.Selected);
+                if (wasSelected != value)
                 {
                     SetSwitch(PermissionsReporter.Model.PermissionsItem.Switches.Selected, value);
                     RaisePropertyChanged("Selected");
@@ -406,13 +406,13 @@ namespace Views
             get
             {
                 // Any non-null value that is not a bool makes this cast throw.
-                bool? flag = (bool?)filterRule.FilterValue.Value;
-                if (flag == null)
+                bool? storedValue = (bool?)filterRule.FilterValue.Value;
+                if (storedValue == null)
                 {
                     return true;
                 }
 
-                return flag != null && flag.GetValueOrDefault();
+                return storedValue != null && storedValue.GetValueOrDefault();
             }
 
             set

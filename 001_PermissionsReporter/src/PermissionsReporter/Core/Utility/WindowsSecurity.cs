@@ -20,10 +20,10 @@ namespace PermissionsReporter.Core.Utility
 
         public static bool SetPriv(string privName)
         {
-            nint num = 0;
+            nint tokenHandle = 0;
             // Access 0x28 combines query and adjust-privileges rights, both needed before
             // AdjustTokenPrivileges.
-            if (!WindowsApi.OpenProcessToken(WindowsApi.GetCurrentProcess(), 0x28, ref num))
+            if (!WindowsApi.OpenProcessToken(WindowsApi.GetCurrentProcess(), 0x28, ref tokenHandle))
                 return false;
             try
             {
@@ -32,7 +32,7 @@ namespace PermissionsReporter.Core.Utility
                 newst.Luid = 0L;
                 // Attribute 2 enables the privilege for a single entry.
                 newst.Attr = 2;
-                if (!(WindowsApi.LookupPrivilegeValue(null, privName, ref newst.Luid) && WindowsApi.AdjustTokenPrivileges(num, false, ref newst, 0, 0, 0)))
+                if (!(WindowsApi.LookupPrivilegeValue(null, privName, ref newst.Luid) && WindowsApi.AdjustTokenPrivileges(tokenHandle, false, ref newst, 0, 0, 0)))
                     return false;
                 // AdjustTokenPrivileges can return true without assigning anything, so error 1300
                 // (privilege not held) must be checked afterward.
@@ -41,7 +41,7 @@ namespace PermissionsReporter.Core.Utility
             finally
             {
                 // The token handle is closed on every path, including the early false return.
-                WindowsApi.CloseHandle(num);
+                WindowsApi.CloseHandle(tokenHandle);
             }
         }
 
