@@ -23,8 +23,8 @@ internal sealed class CombinedReadOnlyList : IList, IEnumerable, INotifyCollecti
     {
         _left = left;
         _right = right;
-        ((INotifyCollectionChanged)(object)left).CollectionChanged += new NotifyCollectionChangedEventHandler(OnSourceCollectionChanged);
-        ((INotifyCollectionChanged)(object)right).CollectionChanged += new NotifyCollectionChangedEventHandler(OnSourceCollectionChanged);
+        ((INotifyCollectionChanged)left).CollectionChanged += new NotifyCollectionChangedEventHandler(OnSourceCollectionChanged);
+        ((INotifyCollectionChanged)right).CollectionChanged += new NotifyCollectionChangedEventHandler(OnSourceCollectionChanged);
         _items = BuildSnapshot();
     }
 
@@ -39,7 +39,7 @@ internal sealed class CombinedReadOnlyList : IList, IEnumerable, INotifyCollecti
             do
             {
                 notifyCollectionChangedEventHandler2 = notifyCollectionChangedEventHandler;
-                NotifyCollectionChangedEventHandler value2 = (NotifyCollectionChangedEventHandler)(object)Delegate.Combine((Delegate)notifyCollectionChangedEventHandler2, (Delegate)value);
+                NotifyCollectionChangedEventHandler value2 = (NotifyCollectionChangedEventHandler)Delegate.Combine(notifyCollectionChangedEventHandler2, value);
                 notifyCollectionChangedEventHandler = global::System.Threading.Interlocked.CompareExchange(ref _collectionChanged, value2, notifyCollectionChangedEventHandler2);
             }
             while (notifyCollectionChangedEventHandler != notifyCollectionChangedEventHandler2);
@@ -51,7 +51,7 @@ internal sealed class CombinedReadOnlyList : IList, IEnumerable, INotifyCollecti
             do
             {
                 notifyCollectionChangedEventHandler2 = notifyCollectionChangedEventHandler;
-                NotifyCollectionChangedEventHandler value2 = (NotifyCollectionChangedEventHandler)(object)Delegate.Remove((Delegate)notifyCollectionChangedEventHandler2, (Delegate)value);
+                NotifyCollectionChangedEventHandler value2 = (NotifyCollectionChangedEventHandler)Delegate.Remove(notifyCollectionChangedEventHandler2, value);
                 notifyCollectionChangedEventHandler = global::System.Threading.Interlocked.CompareExchange(ref _collectionChanged, value2, notifyCollectionChangedEventHandler2);
             }
             while (notifyCollectionChangedEventHandler != notifyCollectionChangedEventHandler2);
@@ -67,7 +67,7 @@ internal sealed class CombinedReadOnlyList : IList, IEnumerable, INotifyCollecti
             do
             {
                 propertyChangedEventHandler2 = propertyChangedEventHandler;
-                PropertyChangedEventHandler value2 = (PropertyChangedEventHandler)(object)Delegate.Combine((Delegate)propertyChangedEventHandler2, (Delegate)value);
+                PropertyChangedEventHandler value2 = (PropertyChangedEventHandler)Delegate.Combine(propertyChangedEventHandler2, value);
                 propertyChangedEventHandler = global::System.Threading.Interlocked.CompareExchange(ref _propertyChanged, value2, propertyChangedEventHandler2);
             }
             while (propertyChangedEventHandler != propertyChangedEventHandler2);
@@ -79,7 +79,7 @@ internal sealed class CombinedReadOnlyList : IList, IEnumerable, INotifyCollecti
             do
             {
                 propertyChangedEventHandler2 = propertyChangedEventHandler;
-                PropertyChangedEventHandler value2 = (PropertyChangedEventHandler)(object)Delegate.Remove((Delegate)propertyChangedEventHandler2, (Delegate)value);
+                PropertyChangedEventHandler value2 = (PropertyChangedEventHandler)Delegate.Remove(propertyChangedEventHandler2, value);
                 propertyChangedEventHandler = global::System.Threading.Interlocked.CompareExchange(ref _propertyChanged, value2, propertyChangedEventHandler2);
             }
             while (propertyChangedEventHandler != propertyChangedEventHandler2);
