@@ -110,26 +110,26 @@ internal sealed class CombinedReadOnlyList : IList, IEnumerable, INotifyCollecti
         {
             lock (_right)
             {
-                int count = _left.Count;
-                int count2 = _right.Count;
-                int num = count + count2;
+                int leftCount = _left.Count;
+                int rightCount = _right.Count;
+                int totalCount = leftCount + rightCount;
                 // An empty pair shares the cached empty array instead of allocating a new one.
-                if (num == 0)
+                if (totalCount == 0)
                 {
                     return Array.Empty<object>();
                 }
-                object[] array = new object[num];
-                if (count > 0)
+                object[] snapshot = new object[totalCount];
+                if (leftCount > 0)
                 {
-                    _left.CopyTo(array, 0);
+                    _left.CopyTo(snapshot, 0);
                 }
-                if (count2 > 0)
+                if (rightCount > 0)
                 {
                     // The right items start at the left count. For example, with 3 left and 2
                     // right items, the right ones fill indices 3 and 4.
-                    _right.CopyTo(array, count);
+                    _right.CopyTo(snapshot, leftCount);
                 }
-                return array;
+                return snapshot;
             }
         }
     }
