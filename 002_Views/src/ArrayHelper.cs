@@ -18,6 +18,6 @@ internal static class ArrayHelper
             throw new ArgumentNullException();
         }
 
-        return items.Length == 0 ? default : (T)items[0];
+        return items.Length == 0 ? default : items[0];
     }
 }

@@ -174,7 +174,7 @@ public sealed class FilterEvaluator
                 // This evaluates the full group against each node, not just the current rule.
                 default:
                     result = folderEntry.HasPermissionsNodes &&
-                        ((IEnumerable<PermissionsNode>)folderEntry.PermissionsNodes).Any(permNode => FilterEvaluator2.MatchesGroup(permNode, filterRules, null));
+                        folderEntry.PermissionsNodes.Any(permNode => FilterEvaluator2.MatchesGroup(permNode, filterRules, null));
                     break;
             }
 

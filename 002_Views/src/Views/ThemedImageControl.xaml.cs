@@ -28,13 +28,13 @@ public sealed partial class ThemedImageControl : UserControl
 
     public object LightImage
     {
-        get { return (object)this.GetValue(LightImageProperty); }
+        get { return this.GetValue(LightImageProperty); }
         set { this.SetValue(LightImageProperty, value); }
     }
 
     public object DarkImage
     {
-        get { return (object)this.GetValue(DarkImageProperty); }
+        get { return this.GetValue(DarkImageProperty); }
         set { this.SetValue(DarkImageProperty, value); }
     }
 }

@@ -218,7 +218,7 @@ public sealed partial class AccountGridView : UserControl
         }
         finally
         {
-            ((IDisposable)scope).Dispose();
+            scope.Dispose();
         }
     }
 
