@@ -190,8 +190,7 @@ public sealed class CommandRunner
 		List<string> exportedFileNames = new List<string>();
 		// One timestamp is shared by every file in the batch, so all names carry the same suffix.
 		DateTime dateTime = DateTime.Now;
-		string[] array2 = fileNames;
-		foreach (string fileName in array2)
+		foreach (string fileName in fileNames)
 		{
 			// A failed export is logged and skipped. Only exports that succeed are emailed and
 			// have their older copies cleaned up.
@@ -548,7 +547,6 @@ public sealed class CommandRunner
 			AddErrorNotification(ResourceStringLoader.GetString(401145025), string.Empty);
 			return;
 		}
-		List<string> list = outFiles;
 		if (!GlobalSettings.Instance.IsEmailConfigured)
 		{
 			AddErrorNotification(ResourceStringLoader.GetString(401144968), string.Empty);
@@ -572,7 +570,7 @@ public sealed class CommandRunner
 				Directory.CreateDirectory(tempDirectory);
 				using (ZipArchive zipArchive = new ZipArchive(path, ArchiveOpenMode.Create))
 				{
-					foreach (string item in list)
+					foreach (string item in outFiles)
 					{
 						zipArchive.AddFile(item, Path.GetFileName(item));
 					}
@@ -582,7 +580,7 @@ public sealed class CommandRunner
 			{
 				// The last argument is passed straight to the sender. Its meaning is not shown
 				// here.
-				EmailSender.SendEmail(GlobalSettings.Instance, subject, emailAddress, emailMessageBody, zipAttachments ? new List<string> { path } : list, 90);
+				EmailSender.SendEmail(GlobalSettings.Instance, subject, emailAddress, emailMessageBody, zipAttachments ? new List<string> { path } : outFiles, 90);
 			}).GetAwaiter().GetResult();
 		}
 		catch (Exception ex) when (!(ex is OutOfMemoryException))

@@ -83,8 +83,7 @@ static public class EffectiveAccessCalculator
             }
 
             sb.Append('}');
-            string result = sb.ToString();
-            return result;
+            return sb.ToString();
         }
 
         private bool AppendMembers(System.Text.StringBuilder sb)

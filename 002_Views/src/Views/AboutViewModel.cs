@@ -20,8 +20,7 @@ public sealed class AboutViewModel : ViewModelBase
     {
         get
         {
-            var v = Assembly.GetExecutingAssembly().GetName().Version?.ToString() ?? throw new InvalidOperationException("Executing assembly version unavailable");
-            return v;
+            return Assembly.GetExecutingAssembly().GetName().Version?.ToString() ?? throw new InvalidOperationException("Executing assembly version unavailable");
         }
     }
 

@@ -38,8 +38,7 @@ public sealed class ImageFrameConverter : IValueConverter
         }
         BitmapDecoder icoSource = BitmapDecoder.Create(new Uri(strValue), BitmapCreateOptions.DelayCreation, BitmapCacheOption.OnDemand);
 
-        BitmapFrame? frame = SelectFrame(icoSource.Frames, width);
-        return frame;
+        return SelectFrame(icoSource.Frames, width);
     }
 
     private static BitmapFrame? SelectFrame(IEnumerable<BitmapFrame> bitmapFrames, int width)
