@@ -6,12 +6,12 @@ using System;
 [AttributeUsage(AttributeTargets.Property | AttributeTargets.Field | AttributeTargets.Parameter, AllowMultiple = true)]
 public sealed class LookupNameAttribute : Attribute
 {
-    private readonly string _val;
+    private readonly string _name;
     public LookupNameAttribute([GeneralFlag] string name)
     {
-        _val = name;
+        _name = name;
     }
 
     [GeneralFlag]
-    public string Name => _val;
+    public string Name => _name;
 }

@@ -6,14 +6,14 @@ public sealed class MethodAliasAttribute : Attribute
     /// <summary>
     /// Null when the parameterless constructor is used.
     /// </summary>
-    private readonly string? _val;
+    private readonly string? _alias;
     public MethodAliasAttribute() { }
 
     public MethodAliasAttribute([GeneralFlag] string name)
     {
-        _val = name;
+        _alias = name;
     }
 
     [MarkerAttribute2]
-    public string? Alias => _val;
+    public string? Alias => _alias;
 }

@@ -6,14 +6,14 @@ public sealed class MethodKeyAttribute : Attribute
     /// <summary>
     /// Null when the parameterless constructor is used.
     /// </summary>
-    private readonly string? _val;
+    private readonly string? _key;
     public MethodKeyAttribute() { }
 
     public MethodKeyAttribute([GeneralFlag] string name)
     {
-        _val = name;
+        _key = name;
     }
 
     [MarkerAttribute2]
-    public string? Key => _val;
+    public string? Key => _key;
 }

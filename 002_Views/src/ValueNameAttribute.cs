@@ -6,13 +6,13 @@ using System;
 [AttributeUsage(AttributeTargets.Assembly | AttributeTargets.Property | AttributeTargets.Field, AllowMultiple = true)]
 public sealed class ValueNameAttribute : Attribute
 {
-    private readonly string _val;
+    private readonly string _valueName;
 
     public ValueNameAttribute([GeneralFlag] string name)
     {
-        _val = name;
+        _valueName = name;
     }
 
     [GeneralFlag]
-    public string ValueName => _val;
+    public string ValueName => _valueName;
 }
