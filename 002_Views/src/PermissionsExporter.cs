@@ -719,29 +719,29 @@ public sealed class PermissionsExporter
             FolderNode parent = e.Parent;
             // Recursing up the parent chain makes every ancestor row exist first, so a parent
             // index is always lower than its child's. Recursion depth equals the folder's depth.
-            int parsedParentRowIdx = ((parent != null) ? GetFolderIndex(parent) : (-1));
+            int parentRowIndex = ((parent != null) ? GetFolderIndex(parent) : (-1));
             string pathSegment;
             // Only the suffix is stored when the child path starts with the parent path (ordinal).
             // For example, parent "C:\Share" and child "C:\Share\Docs" store "\Docs". Otherwise
             // the full path is stored and the row is treated as a root (-1), even though the
             // parent row was still created.
-            if (parsedParentRowIdx >= 0 && e.FullPath.StartsWith(parent.FullPath, StringComparison.Ordinal))
+            if (parentRowIndex >= 0 && e.FullPath.StartsWith(parent.FullPath, StringComparison.Ordinal))
             {
                 pathSegment = e.FullPath.Substring(parent.FullPath.Length);
             }
             else
             {
-                parsedParentRowIdx = -1;
+                parentRowIndex = -1;
                 pathSegment = e.FullPath;
             }
-            int idx2 = FolderRows.Count;
+            int rowIndex = FolderRows.Count;
             // These rows have 10 cells, while AddFolderRows builds 9. Each view mode fills
             // FolderRows through only one of the two methods, so a single export never mixes the
             // shapes.
             FolderRows.Add(new object[10]
             {
                 Strings.Intern(pathSegment),
-                parsedParentRowIdx,
+                parentRowIndex,
                 Strings.Intern(PermissionsExporter.GetNodeStateKey(e.State)),
                 e.IsInherited ? 1 : 0,
                 Strings.Intern(e.Owner),
@@ -751,8 +751,8 @@ public sealed class PermissionsExporter
                 0,
                 e.ExplicitPermissionsCount
             });
-            FolderIndex[e] = idx2;
-            return idx2;
+            FolderIndex[e] = rowIndex;
+            return rowIndex;
         }
     }
 

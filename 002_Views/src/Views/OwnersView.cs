@@ -82,13 +82,13 @@ public sealed partial class OwnersView : UserControl
 		}
 
 		// We have a valid row - select it
-		var tree1 = clickedRow.GetVisualParent<RadTreeListView>();
-		if (tree1 == null)
+		var treeList = clickedRow.GetVisualParent<RadTreeListView>();
+		if (treeList == null)
 		{
 			return;
 		}
 		// Selecting the clicked row keeps the selection in step with the row the menu acts on.
-		tree1.SelectedItem = clickedRow.Item;
+		treeList.SelectedItem = clickedRow.Item;
 	}
 
 	private void OnRowActivated(object sender, RowEventArgs e)
