@@ -20,7 +20,7 @@ public sealed class App : Application
     /// <summary>
     /// Where the resource dictionaries lie in the assembly (their path in the project).
     /// </summary>
-    private const string ResourceFolder = "/PermissionsReporter;component/002_Views/src/Views/";
+    private const string ResourceFolder = "/PermissionsReporter;component/src/Views/";
 
     [STAThread]
     public static void Main()
