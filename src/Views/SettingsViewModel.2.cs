@@ -892,14 +892,13 @@ namespace Views
         */
         public string ProxyPassword
         {
-            get { return _clone.ProxyPassword; }
+            get { return CryptoHelper.DecryptString(_clone.ProxyPasswordEncrypted); }
             set
             {
-                if (_clone.ProxyPassword != value)
+                if (ProxyPassword != value)
                 {
-                    // Unlike the SMTP password, this value is stored as entered, apart from
-                    // trimming.
-                    _clone.ProxyPassword = value.Trim();
+                    // Like the SMTP password, this value is stored encrypted, after trimming.
+                    _clone.ProxyPasswordEncrypted = CryptoHelper.EncryptString(value.Trim());
                     RaisePropertyChanged(() => ProxyPassword);
                 }
             }
