@@ -137,7 +137,7 @@ namespace Views
         {
             get
             {
-                if (!IsNotRunning)
+                if (IsNotRunning)
                 {
                     if (!ScanService.Instance.IsCancelled)
                     {
@@ -147,9 +147,9 @@ namespace Views
                         }
                         return "Last scan had no errors";
                     }
-                    return "Please wait while scan is in progress";
+                    return "Ready";
                 }
-                return "Ready";
+                return "Please wait while scan is in progress";
             }
         }
         /// <summary>
@@ -1766,7 +1766,7 @@ namespace Views
             if (CommandLineHelper.Instance.IsTimeStamped)
             {
                 var fname = Path.GetFileNameWithoutExtension(fixedFileName);            
-                string timedReportName = $"{fname}_{DateTime.Now}";
+                string timedReportName = $"{fname}_{DateTime.Now:yyyyMMdd_HHmmss}";
                 fixedFileName = ExtensionMethods.ReplaceLastOccurrence(fixedFileName, fname, timedReportName);
             }
             return fixedFileName;
@@ -2059,7 +2059,7 @@ namespace Views
             string proxyAddress = GlobalSettings.Instance.ProxyAddress;
             int proxyServerPort = GlobalSettings.Instance.ProxyServerPort;
             string proxyUsername = GlobalSettings.Instance.ProxyUsername;
-            string proxyPassword = GlobalSettings.Instance.ProxyPassword;
+            string proxyPassword = CryptoHelper.DecryptString(GlobalSettings.Instance.ProxyPasswordEncrypted);
             // The proxy settings are read into locals on the calling thread before the request
             // starts. A later settings change does not affect a check that is already running.
             VersionHelper.GetLatestVersion(CancellationToken.None, enableWebProxy, proxyAddress, proxyServerPort, proxyUsername, proxyPassword).ContinueWith(OnVersionCheckCompleted, TaskScheduler.FromCurrentSynchronizationContext());
