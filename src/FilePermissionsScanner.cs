@@ -178,10 +178,11 @@ public sealed partial class FilePermissionsScanner(PermissionsStore? dataProcess
         thresholdsComputed = true;
 
         // Keys are SID glob patterns, each mapped to the rights a matching account must hold to
-        // count as over-exposed. Two checked toggles with the same SidString make
-        // ToImmutableDictionary throw.
+        // count as over-exposed. Of two checked toggles with the same SidString, the first is
+        // kept.
         ImmutableDictionary<string, FileSystemRights> thresholds = project.FilePermissionsOverExposedSids
                                         .Where(static toggle => toggle.Checked)
+                                        .DistinctBy(static toggle => toggle.SidString)
                                         .ToImmutableDictionary(
                                             static toggle => toggle.SidString,
                                             static toggle => toggle.Threshold);
