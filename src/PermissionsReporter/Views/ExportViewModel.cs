@@ -1331,23 +1331,20 @@ namespace PermissionsReporter.Views
             // Any failure while reading the current region falls back to Letter.
             try
             {
-                //A4 countries as per (https://en.wikipedia.org/wiki/Letter_(paper_size))
-                string[] a4CountryCodes =
+                //Letter countries as per (https://en.wikipedia.org/wiki/Letter_(paper_size))
+                string[] letterCountryCodes =
                 {
-                    "AM",  // Armenia
-                    "BY",  // Belarus
-                    "BE",  // Belgium
-                    "BZ",  // Belize
-                    "KE",  // Kenya
-                    "KP",  // North Korea
-                    "KR",  // South Korea
-                    "RS",  // Serbia
-                    "ZA"   // South Africa
+                    "CA",  // Canada
+                    "GT",  // Guatemala
+                    "MX",  // Mexico
+                    "PR",  // Puerto Rico
+                    "PH",  // Philippines
+                    "US"   // United States
                 };
 
-                // Compares the two-letter ISO region code exactly. Example: "BE" gives A4 and "US"
-                // gives Letter, as does any code not in the list.
-                return a4CountryCodes.Contains(RegionInfo.CurrentRegion.TwoLetterISORegionName) ? PdfPageSize.A4 : PdfPageSize.Letter;
+                // Compares the two-letter ISO region code exactly. Example: "US" gives Letter and "BE"
+                // gives A4, as does any code not in the list.
+                return letterCountryCodes.Contains(RegionInfo.CurrentRegion.TwoLetterISORegionName) ? PdfPageSize.Letter : PdfPageSize.A4;
             }
             catch
             {
