@@ -206,7 +206,7 @@ public sealed partial class ShellWindow : MainWindowBase
                 ViewModel.IsShuttingDown = true;
                 int version = GetMajorProductVersion();
                 GridViewPersistenceHelper gridViewPersistenceHelper = new();
-                folderView.RestoreGridState(gridViewPersistenceHelper, version);
+                folderView.SaveGridState(gridViewPersistenceHelper, version);
                 fileView.SaveGridState(gridViewPersistenceHelper, version);
                 principalView.SaveLayout(gridViewPersistenceHelper, version);
                 shareView.SaveGridState(gridViewPersistenceHelper, version);
@@ -233,7 +233,7 @@ public sealed partial class ShellWindow : MainWindowBase
     {
         GridViewPersistenceHelper gridViewPersistenceHelper = new();
         int version = GetMajorProductVersion();
-        folderView.SaveGridState(gridViewPersistenceHelper, version);
+        folderView.RestoreGridState(gridViewPersistenceHelper, version);
         fileView.RestoreGridState(gridViewPersistenceHelper, version);
         principalView.RestoreLayout(gridViewPersistenceHelper, version);
         shareView.RestoreGridState(gridViewPersistenceHelper, version);
