@@ -38,10 +38,10 @@ namespace Views
             var majorProductVersion = VersionHelper.GetMajorProductVersion();
             var helper = new GridViewPersistenceHelper();
 
-            folderPermissionsView.RestoreLayout(helper, majorProductVersion);
-            filePermissionsView.RestoreLayout(helper, majorProductVersion);
-            principalPermissionsView.RestoreLayout(helper, majorProductVersion);
-            sharePermissionsView.RestoreLayout(helper, majorProductVersion);
+            folderPermissionsView.SaveLayout(helper, majorProductVersion);
+            filePermissionsView.SaveLayout(helper, majorProductVersion);
+            principalPermissionsView.SaveLayout(helper, majorProductVersion);
+            sharePermissionsView.SaveLayout(helper, majorProductVersion);
         }
     }
 }
