@@ -41,8 +41,8 @@ namespace Views
                         Filters.ResetFilters();
                         return;
                     }
-                    Filters.RefreshFilters();
                 }
+                Filters.RefreshFilters();
             };
             // The messenger holds the view weakly, so registration alone does not keep it alive.
             IMessengerExtensions.Register<CommandMessage>(messenger, this, handler);
@@ -57,7 +57,7 @@ namespace Views
         /// </summary>
         public void RestoreGridState(GridViewPersistenceHelper e, int index)
         {
-            GridLayout.SaveGridState(e, index);
+            GridLayout.RestoreGridState(e, index);
             Filters.RestoreState();
         }
         /// <summary>
@@ -65,7 +65,7 @@ namespace Views
         /// </summary>
         public void SaveGridState(GridViewPersistenceHelper e, int index)
         {
-            GridLayout.RestoreGridState(e, index);
+            GridLayout.SaveGridState(e, index);
             Filters.SaveState();
         }
     }
