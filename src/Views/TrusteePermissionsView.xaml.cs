@@ -147,10 +147,9 @@ namespace Views {
                 args.NewSortingState = global::Telerik.Windows.Controls.SortingState.Ascending;
                 ReportContext.GetInstance().SortItems(getter, false);
                 break;
-            // No SortItems call here, so moving from Ascending to Descending only rebuilds the
-            // grid from the current order.
             case global::Telerik.Windows.Controls.SortingState.Ascending:
                 args.NewSortingState = global::Telerik.Windows.Controls.SortingState.Descending;
+                ReportContext.GetInstance().SortItems(getter, true);
                 break;
             default:
                 throw new global::System.ComponentModel.InvalidEnumArgumentException();
