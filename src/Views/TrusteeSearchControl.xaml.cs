@@ -172,8 +172,7 @@ public sealed partial class AccountGridView : UserControl
             return;
         }
 
-        // Cycles None to Ascending to Descending to None. The store gets a new key on None and
-        // Descending; Ascending to Descending sets none, so the previous ascending key stays.
+        // Cycles None to Ascending to Descending to None. Leaving Descending keeps ascending order.
         switch (e.OldSortingState)
         {
             case SortingState.Descending:
@@ -182,10 +181,11 @@ public sealed partial class AccountGridView : UserControl
                 break;
             case SortingState.None:
                 e.NewSortingState = SortingState.Ascending;
-                PermissionsStore.GetInstance().SetSortKey(access, false);
+                PermissionsStore.GetInstance().SetSortKey(access, true);
                 break;
             case SortingState.Ascending:
                 e.NewSortingState = SortingState.Descending;
+                PermissionsStore.GetInstance().SetSortKey(access, false);
                 break;
             default:
                 throw new InvalidEnumArgumentException();
