@@ -114,7 +114,7 @@ public sealed class PermissionsXmlReportWriter : ReportSectionBase
             writer.WriteNullableDateTime("created", securityPrincipalDetails.Created);
             writer.WriteElementString("manager", securityPrincipalDetails.Manager);
             writer.WriteElementString("department", securityPrincipalDetails.Department);
-            writer.WriteElementString("businessUnit", securityPrincipalDetails.Title);
+            writer.WriteElementString("title", securityPrincipalDetails.Title);
             writer.WriteElementString("immediateParentGroup", securityPrincipalDetails.ImmediateParentGroup);
             writer.WriteElementBool("isNestedMember", securityPrincipalDetails.IsNestedMember);
             if (securityPrincipalDetails.WasResolvedFromHistoricalSid)
