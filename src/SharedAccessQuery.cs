@@ -578,16 +578,15 @@ public static class SharedAccessQuery
 
         // The page size of 1000 lets FindAll return more than a single page of results.
         using var search = DomainEntryFactory.CreateSearcher(searcher, 1000, false);
-        search.Filter = "(objectClass=user)";
-        search.PropertiesToLoad.Add("objectSid");
+        search.Filter = "(objectClass=computer)";
+        search.PropertiesToLoad.Add("name");
         using var results = search.FindAll();
         foreach (SearchResult result in results)
         {
-            if (result != null && result.Properties.Contains("objectSid") &&
-                result.Properties["objectSid"].Count > 0)
+            if (result != null && result.Properties.Contains("name") &&
+                result.Properties["name"].Count > 0)
             {
-                // The objectSid value is cast directly to string.
-                names.Add((string)result.Properties["objectSid"][0]);
+                names.Add((string)result.Properties["name"][0]);
             }
 
             // The cancellation check runs after each result is added, so the entry read just
