@@ -83,7 +83,8 @@ public sealed class PermissionsCollector
                 }
 
                 var (sid, sidString, wellKnownHit) = SecurityIdentifierPool.GetOrAddWithKey((SecurityIdentifier)rule.IdentityReference);
-                // A SID that is not valid (SecurityIdentifierPool.IsValid) is logged and skipped, so it adds no report entry.
+                // A SID that is not valid (SecurityIdentifierPool.IsValid) is logged and skipped, so
+                // it adds no report entry.
                 if (!wellKnownHit)
                 {
                     LogSidParseFailure(new ArgumentException(ErrorStrings.IndeterminateResultForSid + sidString),

@@ -1342,8 +1342,8 @@ namespace PermissionsReporter.Views
                     "US"   // United States
                 };
 
-                // Compares the two-letter ISO region code exactly. Example: "US" gives Letter and "BE"
-                // gives A4, as does any code not in the list.
+                // Compares the two-letter ISO region code exactly. Example: "US" gives Letter, and
+                // "BE" gives A4, as does any code not in the list.
                 return letterCountryCodes.Contains(RegionInfo.CurrentRegion.TwoLetterISORegionName) ? PdfPageSize.Letter : PdfPageSize.A4;
             }
             catch
