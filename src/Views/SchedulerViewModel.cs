@@ -45,7 +45,17 @@ public sealed class SchedulerViewModel : PermissionsReporter.ViewModel.ViewModel
         // reload.
         this.RefreshAppTaskList();
 
-        this.dispatcherTimer.Tick += this.OnTick;
+        // The tick reaches the view model through a weak reference, so the running timer does not
+        // keep it alive; the timer stops once the view model has been collected.
+        WeakReference<SchedulerViewModel> owner = new(target: this);
+        this.dispatcherTimer.Tick += (sender, e) => {
+            if (owner.TryGetTarget(target: out SchedulerViewModel? target)) {
+                target.OnTick(sender: sender, e: e);
+            }
+            else {
+                (sender as DispatcherTimer)?.Stop();
+            }
+        };
         this.dispatcherTimer.Start();
     }
 
