@@ -34,7 +34,20 @@ public sealed class ScheduledTasksViewModel : PermissionsReporter.ViewModel.View
 		// The list is filled once before the timer starts. Each tick only refreshes next run times
 		// on the existing items, so tasks added or removed outside this view appear only after
 		// RefreshTasks runs.
-		this.timer.Tick += this.RefreshGridView;
+		// The tick reaches the view model through a weak reference, so the running timer does not
+		// keep it alive; the timer stops once the view model has been collected.
+		WeakReference<ScheduledTasksViewModel> owner = new WeakReference<ScheduledTasksViewModel>(this);
+		this.timer.Tick += (s, e) =>
+		{
+			if (owner.TryGetTarget(out ScheduledTasksViewModel? target))
+			{
+				target.RefreshGridView(s, e);
+			}
+			else
+			{
+				(s as DispatcherTimer)?.Stop();
+			}
+		};
 		this.timer.Start();
 	}
 
