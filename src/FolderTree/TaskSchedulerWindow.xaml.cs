@@ -43,7 +43,20 @@ public sealed class ScheduledTasksViewModel : ViewModelBase
 
         ScheduledTaskList = new ObservableCollection<ScheduledTaskItem>();
         GetTaskList();
-        _dispatcherTimer.Tick += _dispatcherTimer_Tick;
+        // The tick reaches the view model through a weak reference, so the running timer does not
+        // keep it alive; the timer stops once the view model has been collected.
+        WeakReference<ScheduledTasksViewModel> owner = new WeakReference<ScheduledTasksViewModel>(this);
+        _dispatcherTimer.Tick += (sender, e) =>
+        {
+            if (owner.TryGetTarget(out ScheduledTasksViewModel? target))
+            {
+                target._dispatcherTimer_Tick(sender, e);
+            }
+            else
+            {
+                (sender as DispatcherTimer)?.Stop();
+            }
+        };
         _dispatcherTimer.Start();
     }
 
